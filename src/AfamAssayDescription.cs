@@ -1444,7 +1444,7 @@ namespace BelneLia.TorroRex.AfamData {
 
             ASCIIEncoding enc = new ASCIIEncoding();
             while (true) {
-                IAfamAssay assay = _case.FindAssayWithDescription(id);
+                IAfamAssayDescription assay = _case.FindAssayWithDescription(id);
                 
                 if (assay == null) {
                     break;

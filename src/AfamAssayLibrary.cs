@@ -821,8 +821,8 @@ namespace BelneLia.TorroRex.AfamData
 		private void SetLibraryProperties(AfamAssay assay)
 		{
 			AfamUnitTable table = AfamUnitTable.GetTable();
-			AfamDimension dim = table.FindDimension("Temperature");
-			AfamStandardUnit stdunit = dim.FindValue("F");
+			IAfamUnitDimension dim = table.FindDimension("Temperature");
+			IAfamUnitValue stdunit = dim.FindValue("F");
 			// These are cut percentages. Viscosity parameters are temperatures in SI units.
 			double[] cutpoints = new double[] { 1.0, 5.0, 10.0, 30.0, 50.0, 70.0, 90.0, 95.0, 99.0 };
 			double[] param_viscosities = new double[] { 37.78, 98.89 }; //100°F and 210°F

@@ -7,6 +7,15 @@ using BelneLia.TorroRex.Infrastructure;
 namespace BelneLia.TorroRex.AfamData
 {
     /// <summary>
+    /// The field of a component that UpdateComponent changes.
+    /// </summary>
+    internal enum AfamComponentField
+    {
+        Component = 0,
+        GroupName = 1
+    }
+
+    /// <summary>
     /// Catalogue of components keyed by upper-case (invariant) name. A component is either backed
     /// by the shared ComponentsTable or held as its own object in _internalComponents;
     /// _componentDirectory records which. A non-case list forwards user changes to its case list
@@ -14,6 +23,16 @@ namespace BelneLia.TorroRex.AfamData
     /// </summary>
     internal class AfamComponentList : IAfamComponentList, IAfamObject
     {
+        /// <summary>
+        /// The item numbers that AfamComponent hands to UpdateComponent.
+        /// </summary>
+        internal static class AfamComponentUpdateType
+        {
+            public const int Name = (int)AfamComponentField.Component;
+            public const int GroupChanged = (int)AfamComponentField.GroupName;
+            public const int AddAlias = 2;
+        }
+
         private SortedDictionary<string, List<string>> _groupNames = new SortedDictionary<string, List<string>>();
         private const int _internalVersion = 1;
         private static AfamComponentList theTable;

@@ -32,7 +32,7 @@ namespace BelneLia.TorroRex.AfamData
         /// Creates an empty temperature-range cut that belongs to cutset; the two bound values
         /// share the case's temperature property.
         /// </summary>
-        public AfamCutDescription(AfamCase acamCase, AfamCutSet cutset)
+        public AfamCutDescription(AfamCase acamCase, AfamCutSet cutset = null)
         {
             _temperatureProperty = AfamPropertyList.GetTable().Find("Temperature");
             _case = acamCase;

@@ -31,6 +31,14 @@ namespace BelneLia.TorroRex.AfamData
         public bool Fixup { get { return _fixup; } }
     }
 
+    /// <summary>
+    /// What myMerge reports for a cut of the merged set: 3 where the cut stands in both sets.
+    /// </summary>
+    internal enum CutSetMergeMapping
+    {
+        BothNonDuplicate = 3
+    }
+
     internal partial class AfamCutSet : IAfamCutSet
     {
         /// <summary>

@@ -6,6 +6,14 @@ using BelneLia.TorroRex.Infrastructure;
 
 namespace BelneLia.TorroRex.AfamData
 {
+    /// <summary>
+    /// What myMerge reports for an instance of the merged list: 3 where it stands in both lists.
+    /// </summary>
+    internal enum PropertyInstanceMergeMapping
+    {
+        BothNonDuplicate = 3
+    }
+
     internal class AfamPropertyInstanceList : IAfamPropertyInstanceList
     {
         private const int _internalVersion = 0;

@@ -1019,7 +1019,7 @@ namespace BelneLia.TorroRex.AfamData
 
             IAfamCase case1 = AfamCaseManager.GetCaseManager().CurrentCase;
             ((AfamPropertyList)(case1.CaseProps)).ChangeName(oldName, newName);
-            IList<IAfamAssay> assayps1 = case1.Assays;
+            IEnumerable<IAfamAssay> assayps1 = case1.Assays;
             foreach (IAfamAssay assay1 in assayps1)
             {
                 ((AfamPropertyList)assay1.ReferencedProperties).ChangeName(oldName, newName);

@@ -365,7 +365,7 @@ namespace BelneLia.TorroRex.AfamData
     /// Unlike the ValueSI setter, this raises the event only for table changes. It always returns
     /// true.
     /// </summary>
-    public bool SetValueSI(double valueSI, bool isTableChange)
+    public bool SetValueSI(double valueSI, bool isTableChange = false)
     {
       bool passed = true;
       updateEnumCode(AfamValueType.Real);

@@ -497,7 +497,7 @@ namespace BelneLia.TorroRex.AfamData
                     ad.Status == AfamAssayStatus.NotCharacterized ||
                     ad.Status == AfamAssayStatus.NotValidated)
                 {
-                    retVal = new AfamPropertyValue(propertyInstance.Property, _case as IAfamCase);
+                    retVal = new AfamPropertyValue(propertyInstance.Property, _case);
                 }
                 else
                 {
@@ -523,7 +523,7 @@ namespace BelneLia.TorroRex.AfamData
 
                     if (retVal == null)
                     {
-                        retVal = new AfamPropertyValue(propertyInstance.Property, _case as IAfamCase);
+                        retVal = new AfamPropertyValue(propertyInstance.Property, _case);
                     }
                 }
             }
@@ -641,7 +641,7 @@ namespace BelneLia.TorroRex.AfamData
                             assay.Description.Status == AfamAssayStatus.NotCharacterized ||
                             assay.Description.Status == AfamAssayStatus.NotValidated)
                         {
-                            pv = new AfamPropertyValue(propertyInstance.Property, _case as IAfamCase);
+                            pv = new AfamPropertyValue(propertyInstance.Property, _case);
                         }
                         else
                         {
@@ -1052,7 +1052,7 @@ namespace BelneLia.TorroRex.AfamData
                                 // before Restore fills it; description rows use a bare value.
                                 if (cp.DescriptionItem == AfamDescriptionItemType.NotItem)
                                 {
-                                    pv = new AfamPropertyValue(pi.Property, _case as IAfamCase);
+                                    pv = new AfamPropertyValue(pi.Property, _case);
                                 }
                                 else
                                 {

@@ -295,7 +295,7 @@ namespace BelneLia.TorroRex.AfamData
                 _propertyIndices.Add(name, i);
                 _properties.Add(name);
                 // The looked-up metadata is not used by this method.
-                AfamPropertyMetaData aprop = apropt.Find(name);
+                Infrastructure.IAfamProperty aprop = apropt.Find(name);
             }
 
             _values = new string[_numberOfComponents, _numberOfProperties];

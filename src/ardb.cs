@@ -753,4 +753,52 @@ namespace BelneLia.TorroRex.AfamData
             }
         }
     }
+
+    /// <summary>
+    /// Error codes that an AfamRandomFileException carries.
+    /// </summary>
+    public enum eAfamRFError
+    {
+    }
+
+    /// <summary>
+    /// One free byte range of the file: where it starts and how long it is.
+    /// </summary>
+    public class AfamRSpaceDescriptor
+    {
+        public long Location { get; set; }
+        public long Length { get; set; }
+
+        public AfamRSpaceDescriptor(long location, long length)
+        {
+            Location = location;
+            Length = length;
+        }
+
+        /// <summary>
+        /// Two 64-bit values, 8 + 8 bytes.
+        /// </summary>
+        public static long sSaveLength { get { return 16; } }
+
+        public void Save(BinaryWriter outstrm)
+        {
+            outstrm.Write(Location);
+            outstrm.Write(Length);
+        }
+
+        public static AfamRSpaceDescriptor Restore(BinaryReader instrm, int fileSchema)
+        {
+            return new AfamRSpaceDescriptor(instrm.ReadInt64(), instrm.ReadInt64());
+        }
+
+        /// <summary>
+        /// Takes in a touching range, so that this one covers both.
+        /// </summary>
+        public void Merge(AfamRSpaceDescriptor other)
+        {
+            long end = Math.Max(Location + Length, other.Location + other.Length);
+            Location = Math.Min(Location, other.Location);
+            Length = end - Location;
+        }
+    }
 }

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamAssayMCAdvData
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamAssayMolecularCharacterization
+    {
+        bool EnableRegression { get; set; }
+        IMCToMBReactorData MBReactorResults { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamCutCrudes
+    {
+        List<IAfamCutCrudesFracModelInfo> CrdFractionationList { get; }
+        void Restore(Stream saveStream);
+        void Save(Stream saveStream, double dver = -1);
+        IAfamCutCrudesTowerList TowerList { get; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamCutCrudesSCDCalibResults
+    {
+        void Restore(Stream saveStream);
+        void Save(Stream saveStream, double dver = -1);
+        Dictionary<string, double[]> TunedParam { get; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamCutCrudesSetUp
+    {
+        string PIMSCrudeCode { get; set; }
+        void Save(Stream saveStream, double dver = -1.0);
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamPropertyInstanceList
+    {
+        IAfamPropertyInstance CreatePropertyInstance(string propertyName);
+        IAfamPropertyInstance CreatePropertyInstance(string propertyName, bool doListChanged);
+        IAfamPropertyInstance CreatePropertyInstance(string propertyName, string MethodName);
+        IAfamPropertyInstance CreatePropertyInstance(string propertyName, string MethodName, string unit);
+        IAfamPropertyInstance CreatePropertyInstance(IAfamCase ICase, string propertyName);
+        int IndexOf(IAfamPropertyInstance property);
+        int Length { get; }
+        void Merge(IAfamPropertyInstanceList other);
+        IEnumerable<IAfamPropertyInstance> PropertyInstances { get; }
+        IEnumerable<IAfamPropertyInstance> PropertyInstancesForProperty(string propertyName);
+        bool RemovePropertyInstance(IAfamPropertyInstance property);
+        bool RemovePropertyInstanceAtBB(int index);
+        IAfamPropertyInstance this[int i] { get; }
+    }
+}

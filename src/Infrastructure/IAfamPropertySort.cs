@@ -1,0 +1,7 @@
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamPropertySort
+    {
+        int CompareInstance(IAfamPropertyInstance first, IAfamPropertyInstance second);
+    }
+}

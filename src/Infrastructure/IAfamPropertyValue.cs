@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamPropertyValue
+    {
+        void Save(Stream saveStream, double dver = -1);
+        bool SetValueSI(double valueSI, bool isTableChange = false);
+        AfamValueType VType { get; set; }
+        double ValueSI { get; set; }
+        string ValueStringSI { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamUnitDimension
+    {
+        IAfamUnitValue FindValue(string name);
+        string Name { get; }
+    }
+}

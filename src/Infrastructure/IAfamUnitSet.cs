@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelneLia.TorroRex.Infrastructure
+{
+    public interface IAfamUnitSet
+    {
+        IAfamUnitValue GetUnitValueForDimension(string dimensionName);
+        string Name { get; }
+    }
+}
