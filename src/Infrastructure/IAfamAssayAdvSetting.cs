@@ -8,5 +8,6 @@ namespace BelneLia.TorroRex.Infrastructure
         int CSVBoilingPointOption { get; set; }
         bool IsPureCompConsistency { get; set; }
         string LightestGC { get; set; }
+        bool IsColdPropertyConsistency { get; set; }
     }
 }

@@ -22,5 +22,6 @@ namespace BelneLia.TorroRex.Infrastructure
         string SourceReference { get; set; }
         AfamAssayStatus Status { get; set; }
         string Well { get; set; }
+        AfamAssayStatus MCStatus { get; set; }
     }
 }

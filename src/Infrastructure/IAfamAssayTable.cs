@@ -6,5 +6,6 @@ namespace BelneLia.TorroRex.Infrastructure
     public interface IAfamAssayTable
     {
         IAfamPropertiesForCutsTable CreatePropertiesForCutsTable(string name);
+        IDictionary<String, IAfamPropertiesForCutsTable> namedRawDataCuts { get; }
     }
 }

@@ -10,5 +10,9 @@ namespace BelneLia.TorroRex.Infrastructure
         void Restore(Stream saveStream);
         void Save(Stream saveStream, double dver = -1);
         IAfamCutCrudesTowerList TowerList { get; }
+        List<IAfamCutCrudesBuyTable> BuyTable { get; }
+        List<IAfamCutCrudesCrdDistTable> CrdDistTable { get; }
+        List<IAfamCutCrudesPropertyInfo> PropInfoList { get; }
+        List<IAfamCutCrudesSetUp> SetupList { get; }
     }
 }

@@ -5,5 +5,6 @@ namespace BelneLia.TorroRex.Infrastructure
 {
     public interface IAfamCutCrudesResultValueList
     {
+        void Intialize(IEnumerable<string> crudeCodes);
     }
 }

@@ -10,5 +10,6 @@ namespace BelneLia.TorroRex.Infrastructure
         int D86Method { get; set; }
         double FBP { get; set; }
         double IBP { get; set; }
+        void SetPropCalculator();
     }
 }

@@ -25,5 +25,9 @@ namespace BelneLia.TorroRex.Infrastructure
         string UnitDimensionName { get; set; }
         IAfamUnitDimension Units { get; set; }
         int UseEmpty { get; set; }
+        string BlendingMethod { get; set; }
+        double LowerLimit { get; set; }
+        IAfamUnitDimension ParameterUnits { get; set; }
+        double UpperLimit { get; set; }
     }
 }

@@ -15,5 +15,6 @@ namespace BelneLia.TorroRex.Infrastructure
         IAfamUnitDimension UnitDimension { get; set; }
         string UnitDimensionName { get; set; }
         IAfamUnitValue UnitValue { get; set; }
+        IAfamPropertyValue CreatePropertyValue();
     }
 }

@@ -18,5 +18,7 @@ namespace BelneLia.TorroRex.Infrastructure
         bool RemovePropertyInstance(IAfamPropertyInstance property);
         bool RemovePropertyInstanceAtBB(int index);
         IAfamPropertyInstance this[int i] { get; }
+        IAfamPropertyInstance CreatePropertyInstanceAt(string propertyName, int index);
+        IAfamPropertyInstance CreatePropertyInstanceNoUpdate(string propertyName);
     }
 }
