@@ -1,49 +1,52 @@
 namespace BelneLia.TorroRex.Infrastructure
 {
+    // Where the files spell one member in several ways, the fullest file's name is the member and
+    // the other spellings are aliases of the member their callers mean.
+
     public enum AfamAssayStatus
     {
-        Ok,
-        AFAM_ASSAYSTATUS_DELTA,
-        AFAM_ASSAYSTATUS_OUTDATE,
-        AFAM_ASSAYSTATUS_REGRESSION,
-        AFAM_ASSAYSTATUS_UPTODATE,
-        ChangedInputs,
-        Failed,
-        Issues,
         NotCharacterized,
         Successful,
-        DataChanged,
+        Issues,
+        Failed,
+        ChangedInputs,
         Processing,
-        Calculated,
-        Dirty,
-        NotValidated,
-        Characterized
+        AFAM_ASSAYSTATUS_REGRESSION = NotCharacterized,
+        AFAM_ASSAYSTATUS_UPTODATE = Successful,
+        AFAM_ASSAYSTATUS_OUTDATE = Failed,
+        AFAM_ASSAYSTATUS_DELTA = ChangedInputs,
+        Ok = Successful,
+        Calculated = Successful,
+        Characterized = Successful,
+        Dirty = Failed,
+        NotValidated = Failed,
+        DataChanged = ChangedInputs
     }
 
     public enum AfamAssaySulfurLevel
     {
-        High,
+        VeryLow,
         Low,
         Medium,
-        VeryHigh,
-        VeryLow
+        High,
+        VeryHigh
     }
 
     public enum AfamAssayType
     {
-        AFAM_ASSAYTYPE_UNKNOWN,
-        Characterized,
         Assay,
-        Blend
+        Blend,
+        AFAM_ASSAYTYPE_UNKNOWN = Assay,
+        Characterized = Assay
     }
 
     public enum AfamAssayWeightLevel
     {
-        ExtraHeavy,
         ExtraLight,
-        Heavy,
         Light,
-        Medium
+        Medium,
+        Heavy,
+        ExtraHeavy
     }
 
     public enum AfamComponentSource
@@ -51,7 +54,7 @@ namespace BelneLia.TorroRex.Infrastructure
         Built_in,
         Modified,
         User,
-        Assay
+        Assay = User
     }
 
     public enum AFAMCutCrudesPropertyCutMapMode
@@ -62,39 +65,39 @@ namespace BelneLia.TorroRex.Infrastructure
 
     public enum AFAMCutCrudesPropertyExcelFormulaUseType
     {
-        Exclude,
+        Nuetral,
         Include,
-        Nuetral
+        Exclude
     }
 
     public enum AFAMCutCrudesTowerCutType
     {
-        Feed,
-        Ignore,
-        Loss,
         None,
+        Feed,
+        Loss,
         Product,
+        Ignore,
         Swing,
-        ActivityModel,
         ProductAssay,
-        FeedStreamCut
+        FeedStreamCut = Feed,
+        ActivityModel = Product
     }
 
     public enum AfamDescriptionItemType
     {
+        Unknown,
+        TBPStream1,
+        TBPStream2,
+        TBPCut,
         Density,
-        IP,
         LightCut,
         LightStream1,
         LightStream2,
-        Miscellaneous,
         MolecularWeight,
         ReducedCrudeOilCut,
         SulfurWeightPercent,
-        TBPCut,
-        TBPStream1,
-        TBPStream2,
-        Unknown,
+        IP,
+        Miscellaneous,
         WindowCut,
         AssayDate,
         CharacterizationDate,
@@ -103,192 +106,191 @@ namespace BelneLia.TorroRex.Infrastructure
         Country,
         Description,
         LabName,
-        NotItem,
         PIMSTag,
         Region,
         SampleDate,
         SampleID,
         SourceReference,
-        Well
+        Well,
+        NotItem = Unknown
     }
 
     public enum AfamDisplayContext
     {
-        All,
-        Input,
         None,
-        Output
+        Input,
+        Output,
+        All
     }
 
     public enum AfamGradientType
     {
-        Decreasing,
+        None,
         Increasing,
-        None
+        Decreasing
     }
 
     public enum AfamGuidePointTableColumns
     {
-        AdjustedPredictedValue,
+        Input,
+        Ignore,
         GuidePoint,
         GuidePointIgnore,
-        Ignore,
-        Input,
-        PredictedValue
+        PredictedValue,
+        AdjustedPredictedValue
     }
 
     public enum AfamPropertyClass
     {
-        ComponentClass,
+        Internal,
         Component,
         Distillation,
-        Internal,
-        OutputOnly
+        OutputOnly,
+        ComponentClass = Component
     }
 
     public enum AfamPropertyRange
     {
-        Range,
         Whole,
-        NO_RANGE
+        Range,
+        NO_RANGE = Whole
     }
 
     public enum AfamRelative
     {
-        Max,
-        Min,
         Equal,
-        EqualOrAbove,
-        EqualOrBelow,
         GreaterThan,
         GreaterThanOrEqual,
         LessThan,
-        LessThanOrEqual
+        LessThanOrEqual,
+        EqualOrAbove,
+        EqualOrBelow,
+        Max = EqualOrAbove,
+        Min = EqualOrBelow
+    }
+
+    public enum AfamStreamType
+    {
     }
 
     public enum AfamValueState
     {
-        Invalid,
+        Normal,
         Maximum,
         Minimum,
-        Normal
+        Invalid
     }
 
     public enum AfamValueType
     {
-        AFAM_DATE,
-        AFAM_DOUBLE,
-        AFAM_INT,
-        AFAM_STRING,
-        AFAM_UNDEF,
-        Gap,
-        Defined,
-        BooleanValue,
-        IntegerValue,
-        NOVALUE,
-        RelativeValue,
-        SIValue,
-        Text,
-        VTYPE_BOOLVALUE,
-        VTYPE_IDVALUE,
-        VTYPE_INTVALUE,
-        VTYPE_REALVALUE,
-        VTYPE_STRVALUE,
-        ConstantValue,
-        NoValue,
-        Boolean,
-        Empty,
-        Missing,
-        AFAM_VALTYPE_Integer,
-        AFAM_VALTYPE_None,
-        AFAM_VALTYPE_Real,
-        AFAM_VALTYPE_String,
-        AFAM_VALTYPE_npos,
-        DOUBLE,
-        INTEGER,
-        NO_VALUE_TYPE,
-        STRING,
-        DateTime,
-        Integer,
+        AFAM_VALTYPE_npos = -1,
         None,
         Real,
         Relative,
         String,
-        Unknown,
-        NotSet
+        Integer,
+        Boolean,
+        DateTime,
+        VTYPE_IDVALUE,
+        AFAM_UNDEF = None,
+        AFAM_VALTYPE_None = None,
+        NO_VALUE_TYPE = None,
+        NOVALUE = None,
+        NoValue = None,
+        Empty = None,
+        Gap = None,
+        Missing = None,
+        NotSet = None,
+        Unknown = None,
+        AFAM_DOUBLE = Real,
+        AFAM_VALTYPE_Real = Real,
+        DOUBLE = Real,
+        SIValue = Real,
+        ConstantValue = Real,
+        Defined = Real,
+        VTYPE_REALVALUE = Real,
+        RelativeValue = Relative,
+        AFAM_STRING = String,
+        AFAM_VALTYPE_String = String,
+        STRING = String,
+        Text = String,
+        VTYPE_STRVALUE = String,
+        AFAM_INT = Integer,
+        AFAM_VALTYPE_Integer = Integer,
+        INTEGER = Integer,
+        IntegerValue = Integer,
+        VTYPE_INTVALUE = Integer,
+        BooleanValue = Boolean,
+        VTYPE_BOOLVALUE = Boolean,
+        AFAM_DATE = DateTime
     }
 
     public enum AssayChangeType
     {
-        Characterized,
-        Deleting,
         InputChanged,
+        Characterized,
         ResultChanged,
-        Modifying,
-        Renaming
+        Deleting,
+        Renaming,
+        Modifying = InputChanged
     }
 
     public enum BulkOption
     {
         ByCut,
-        ByCutAndWhole,
-        ByWholeCrude
+        ByWholeCrude,
+        ByCutAndWhole
     }
 
     public enum CAP
     {
-        SpceApp,
-        SpceWithDHC,
-        SpceWithPenn,
-        SpceWithSpgrav
+        SpceWithPenn = 1,
+        SpceWithSpgrav = 2,
+        SpceWithDHC = 3,
+        SpceApp = 4
     }
 
     public enum CutSetChangeType
     {
         Add,
-        Change,
         Remove,
+        Change,
         Merge,
-        Insert
+        Insert = Add
     }
 
     public enum PropertyInstanceListChangeType
     {
         Add,
-        Change,
         Remove,
+        Change,
         Merge,
-        PropertiesItemAdded,
-        Insert
+        Insert = Add,
+        PropertiesItemAdded = Add
     }
 
+    // A run mode is the int that the host hands to AfamCaseManager.SetAFAMRunMode.
     public enum RunMode
     {
-        RUNMODE_AAMDLL,
-        RUNMODE_UNDEFINED,
-        RUNMODE_XML,
-        Capping,
+        Unknown,
+        PIMS,
+        HYSYS,
+        RefSYS,
+        AdvOPT,
+        ControlPanel,
         Online,
+        Capping,
         AMXL,
         XLBuilder,
         RunPimsOnly,
         RunPowerRunOnly,
-        AdvOPT,
-        ControlPanel,
-        Unknown,
-        HYSYS,
-        PIMS,
-        RefSYS
+        RUNMODE_AAMDLL,
+        RUNMODE_XML,
+        RUNMODE_UNDEFINED = Unknown
     }
 
     public enum ViscosityFitOption
     {
         LogLog
     }
-
-    public enum AfamStreamType
-    {
-
-    }
-
 }

@@ -1,0 +1,17 @@
+using System.IO;
+using BelneLia.TorroRex.AfamData;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    public class StartTests
+    {
+        // J1: here the licence server can't be reached, so the tracking licence is refused.
+        [Fact]
+        public void LicenceCheckRefusesWithoutServer()
+        {
+            AfamCaseManager manager = AfamCaseManager.GetCaseManager();
+            Assert.False(manager.CheckTrackingLicense("SLM_TR_ALL_AFAM"));
+        }
+    }
+}
