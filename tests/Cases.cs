@@ -1,0 +1,17 @@
+using System.IO;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    /// <summary>
+    /// Starts behind the licence check, as AfamCaseManager.NewCase does after it.
+    /// </summary>
+    internal static class Cases
+    {
+        public static AfamCase New()
+        {
+            AfamRandomFile rf = new AfamRandomFile();
+            rf.Open(null, FileMode.Create, FileAccess.ReadWrite);
+            return new AfamCase(AfamCaseManager.GetCaseManager(), rf);
+        }
+    }
+}
