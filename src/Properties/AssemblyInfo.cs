@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("BelneLia.TorroRex.AfamData.Tests")]
+[assembly: InternalsVisibleTo("MakeTables")]

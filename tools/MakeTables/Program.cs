@@ -222,9 +222,8 @@ namespace MakeTables
             AfamCase c = new AfamCase(manager, rf);
             IAfamAssay assay = c.CreateAssay("Check");
             IAfamCutDescription cut = assay.MergedRawData.Cuts.CreateCut();
-            cut.LowerTemperature.ValueSI = 100.0;
             IAfamProperty cutT = ((AfamPropertyValue)cut.LowerTemperature).Property;
-            Console.WriteLine("cut: lower bound property {0}, {1} C", cutT == null ? "(missing)" : cutT.Name, cut.LowerTemperature.ValueSI);
+            Console.WriteLine("cut: lower bound property {0}", cutT == null ? "(missing)" : cutT.Name);
             return t != null && cutT == t ? 0 : 1;
         }
 
