@@ -13,10 +13,7 @@ namespace BelneLia.TorroRex.Infrastructure
         IAfamCutDescription CreateCut();
         IAfamPropertiesForCutsTable CreatePropertiesForCutsTable(string name);
         IAfamPropertyInstance CreatePropertyInstance(string propertyName);
-        IAfamPropertyValue CutProperty(IAfamPropertyInstance property, IAfamCutDescription cut);
         IAfamPropertyValue CutProperty(IAfamPropertyInstance property, double lowerTemperature, double upperTemperature);
-        IAfamPropertyValue CutProperty(IAfamPropertyInstance property, double lowerTemperature, double upperTemperature, IAfamUnitValue temperatureUnits);
-        IAfamPropertyValue CutProperty(IAfamPropertyInstance property, double lowerTemperature, double upperTemperature, String temperatureUnits);
         IAfamAssayDescription Description { get; }
         IAfamPropertiesForCutsTable DistillationData { get; }
         IAfamPropertyValue FinalBoilingPoint { get; }

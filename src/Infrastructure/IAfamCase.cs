@@ -19,7 +19,6 @@ namespace BelneLia.TorroRex.Infrastructure
         IAfamPIMSTables PIMSTables { get; }
         Dictionary<string, Dictionary<string, double>> PureCaseProps { get; }
         Dictionary<string, List<double>> RefCompMap { get; }
-        bool RemoveAssay(IAfamAssay value);
         bool RemoveAssay(string name);
     }
 }

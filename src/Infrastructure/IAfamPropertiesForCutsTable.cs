@@ -6,7 +6,6 @@ namespace BelneLia.TorroRex.Infrastructure
     public interface IAfamPropertiesForCutsTable
     {
         IAfamPropertyValue CreateAt(int cutIndex, int propertyIndex);
-        IAfamPropertyValue CreateAt(IAfamCutDescription cut, IAfamPropertyInstance property);
         IAfamCutSet Cuts { get; }
         void MergeAndOverwrite(IAfamPropertiesForCutsTable other);
         IAfamPropertyInstanceList Properties { get; }

@@ -6,7 +6,6 @@ namespace BelneLia.TorroRex.Infrastructure
     public interface IAfamPropertyGroup
     {
         bool AddProperty(IAfamProperty property);
-        bool AddProperty(string name);
         bool ModifyProperty(IAfamProperty property);
         IList<IAfamProperty> Properties { get; }
         bool RemoveProperty(IAfamProperty property);

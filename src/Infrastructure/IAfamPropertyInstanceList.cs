@@ -6,10 +6,7 @@ namespace BelneLia.TorroRex.Infrastructure
     public interface IAfamPropertyInstanceList
     {
         IAfamPropertyInstance CreatePropertyInstance(string propertyName);
-        IAfamPropertyInstance CreatePropertyInstance(string propertyName, bool doListChanged);
         IAfamPropertyInstance CreatePropertyInstance(string propertyName, string MethodName);
-        IAfamPropertyInstance CreatePropertyInstance(string propertyName, string MethodName, string unit);
-        IAfamPropertyInstance CreatePropertyInstance(IAfamCase ICase, string propertyName);
         int IndexOf(IAfamPropertyInstance property);
         int Length { get; }
         void Merge(IAfamPropertyInstanceList other);
