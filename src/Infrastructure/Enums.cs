@@ -206,7 +206,7 @@ namespace BelneLia.TorroRex.Infrastructure
         AFAM_VALTYPE_Real = Real,
         DOUBLE = Real,
         SIValue = Real,
-        ConstantValue = Real,
+        ConstantValue = Relative,
         Defined = Real,
         VTYPE_REALVALUE = Real,
         RelativeValue = Relative,
