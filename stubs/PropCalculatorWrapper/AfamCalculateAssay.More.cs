@@ -81,7 +81,11 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                 for (int k = 0; k < n; k++)
                     Write(micro, g.Rows[k], Col(micro, YieldNames[bs]), double.IsNaN(g.Y[bs][k]) ? FEMPTY : g.Y[bs][k]);
             FillDerived(g);
-            ResetAssayIBPFBP(b);
+            // The grid's first cut runs from absolute zero, so the blend boils from its lightest to its heaviest member.
+            b.InitialBoilingPoint.ValueSI = assays.Min(m => Num(m.InitialBoilingPoint) == FEMPTY ? double.PositiveInfinity : m.InitialBoilingPoint.ValueSI);
+            b.FinalBoilingPoint.ValueSI = assays.Max(m => Num(m.FinalBoilingPoint) == FEMPTY ? double.NegativeInfinity : m.FinalBoilingPoint.ValueSI);
+            if (double.IsInfinity(b.InitialBoilingPoint.ValueSI) || double.IsInfinity(b.FinalBoilingPoint.ValueSI))
+                ResetAssayIBPFBP(b);
             ReCut(b, b.Characterization);
             return 0;
         }

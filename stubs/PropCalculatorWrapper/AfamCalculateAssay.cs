@@ -478,6 +478,17 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             return 0;
         }
 
+        /// <summary>
+        /// Temperature at which the input curve reaches cumulative c.
+        /// </summary>
+        private static double TOf(List<CPoint> pts, double c)
+        {
+            for (int i = 1; i < pts.Count; i++)
+                if (pts[i].C >= c && pts[i].C > pts[i - 1].C)
+                    return pts[i - 1].T + (pts[i].T - pts[i - 1].T) * Math.Max(0, c - pts[i - 1].C) / (pts[i].C - pts[i - 1].C);
+            return pts[pts.Count - 1].T;
+        }
+
         public bool CharacterizeAssay(IAfamAssay assay)
         {
             AfamAssay a = (AfamAssay)assay;
@@ -522,7 +533,8 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     Write(micro, g.Rows[k], j, double.IsNaN(g.Y[b][k]) ? FEMPTY : g.Y[b][k]);
             }
             FillDerived(g);
-            ResetAssayIBPFBP(a);
+            a.InitialBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _ibpPct / 100);
+            a.FinalBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _fbpPct / 100);
             ReCut(a, a.Characterization);
             ReCut(a, a.CharacterizedComponents);
             ReCut(a, a.CharacterizedDistillation);
@@ -611,9 +623,22 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     {
                         double v = pts.Count == 0 ? bulk : Interp(pts, mid[k]);
                         if (pts.Count > 0 && idx) v = ConvertFromIndex(v, name);
-                        if (v != FEMPTY && ap != null) v = Math.Max(ap.LowerLimit, Math.Min(ap.UpperLimit, v));
                         vals[k] = v;
                     }
+                    // A few passes shift the grid values so that each input cut averages back to its input value.
+                    for (int pass = 0; pass < 20 && pts.Count > 1 && !idx && only == null; pass++)
+                    {
+                        for (int i = 0; i < src.Cuts.Length; i++)
+                        {
+                            double v = Num(src[i, jr]), lo = Bound(src.Cuts[i].LowerTemperature, false), hi = Bound(src.Cuts[i].UpperTemperature, true);
+                            double sw = 0, sv = 0;
+                            for (int k = 0; k < n && v != FEMPTY; k++) { double w = g.Phi(k, lo, hi) * g.Y[0][k]; sw += w; sv += w * vals[k]; }
+                            if (sw <= 0 || (double.IsInfinity(lo) && double.IsInfinity(hi))) continue;
+                            for (int k = 0; k < n; k++) vals[k] += (v - sv / sw) * g.Phi(k, lo, hi);
+                        }
+                    }
+                    for (int k = 0; k < n && ap != null; k++)
+                        if (vals[k] != FEMPTY) vals[k] = Math.Max(ap.LowerLimit, Math.Min(ap.UpperLimit, vals[k]));
                 }
                 for (int k = 0; k < n; k++)
                     Write(g.Table, g.Rows[k], j, vals[k]);
