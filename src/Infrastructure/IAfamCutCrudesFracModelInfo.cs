@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamCutCrudesFracModelInfo
+    public interface IAfamCutCrudesFracModelInfo : IAfamObject
     {
         string PIMSCutCode { get; set; }
         string PIMSCutDescription { get; set; }
         double SIBottom { get; set; }
         double SITop { get; set; }
-        void Save(Stream saveStream, double dver = -1);
     }
 }

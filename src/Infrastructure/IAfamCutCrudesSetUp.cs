@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamCutCrudesSetUp
+    public interface IAfamCutCrudesSetUp : IAfamObject
     {
         string PIMSCrudeCode { get; set; }
-        void Save(Stream saveStream, double dver = -1.0);
     }
 }

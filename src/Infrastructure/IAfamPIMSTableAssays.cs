@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamPIMSTableAssays
+    public interface IAfamPIMSTableAssays : IAfamObject
     {
         IAfamCutCrudes CutCrudes { get; set; }
         string PIMSTableAssayName { get; set; }

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamPropertyValue
+    public interface IAfamPropertyValue : IAfamObject
     {
-        void Save(Stream saveStream, double dver = -1);
         bool SetValueSI(double valueSI, bool isTableChange = false);
         AfamValueType VType { get; set; }
         double ValueSI { get; set; }
