@@ -7,6 +7,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
     /// </summary>
     internal static class Cases
     {
+        // The host loads the unit table before the property table, whose units it names.
+        static Cases()
+        {
+            AfamCaseManager.GetCaseManager().UnitTable(true);
+            AfamCaseManager.GetCaseManager().PropertyTable(true);
+        }
+
         public static AfamCase New()
         {
             AfamRandomFile rf = new AfamRandomFile();
