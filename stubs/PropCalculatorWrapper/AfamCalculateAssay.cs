@@ -251,8 +251,6 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             if (!cut.isHypo)
                 return CalcPure(g, cut, inst);
             double a = Bound(cut.LowerTemperature, false), b = Bound(cut.UpperTemperature, true);
-            if (double.IsInfinity(a) && double.IsInfinity(b) && a > 0)
-                return FEMPTY;
             int basis = BasisOf(name);
             if (name.StartsWith("CutYieldBy"))
                 return g.Has(basis) ? g.Yield(basis, a, b) : FEMPTY;
@@ -591,7 +589,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     double x = jc < 0 || comps.Cuts.Length == 0 ? FEMPTY : Num(comps[0, jc]);
                     IAfamComponent cp = inst.Parameter == null ? null : AfamComponentList.GetTable().FindComponent(inst.Parameter.StringValue);
                     double bp = cp == null ? FEMPTY : Num(cp.BoilingPoint);
-                    int kb = Array.FindIndex(g.Lo, lo => bp >= lo && bp != FEMPTY) >= 0 ? Enumerable.Range(0, n).Last(k => g.Lo[k] <= bp || k == 0) : 0;
+                    int kb = bp == FEMPTY ? 0 : Math.Max(0, Array.FindLastIndex(g.Lo, lo => lo <= bp));
                     for (int k = 0; k < n; k++)
                         vals[k] = x == FEMPTY ? FEMPTY : (k == kb && g.Y[0][k] > 0 ? Math.Min(100, 100 * x / g.Y[0][k]) : 0);
                 }
