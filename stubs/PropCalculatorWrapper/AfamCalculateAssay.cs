@@ -8,12 +8,14 @@
 //   shaping the curve between them); grid yields are differences along it, normalised to 100. Volume yields come
 //   from raw CutYieldByVol / volume TBP, else from wt/density; mole yields from wt/MolecularWeight.
 // - Other properties: raw cut values placed at their mid cumulative mass yield and interpolated linearly (flat
-//   beyond the data) at each grid cut's mid yield; a property known only for the whole crude fills every grid cut.
+//   beyond the data) at each grid cut's mid yield, then shifted so each input cut averages back to its input value;
+//   a property known only for the whole crude fills every grid cut.
 //   Compositions sit wholly in the grid cut holding the component's boiling point.
 // - Cut properties (CalculateProperty, ReCut): yields and distillation points from the grid curve; everything else
 //   averaged over the overlapped grid cuts, weighted by the yield on the property's blending basis (mass, volume
 //   or mole); viscosity is averaged as the index ln(ln(v + 0.8)), all other index conversions are identity.
-// - Blends: members' grid yields and values mixed by fraction (volume/mass converted with bulk density).
+// - Blends: members' grid yields and values mixed by fraction (volume/mass converted with bulk density); the blend's
+//   IBP/FBP are its lightest member's IBP and heaviest member's FBP.
 // - Back-blend: heavy cuts spread uniformly, light-stream components placed at their boiling points.
 // - Molecular characterization: each grid cut with yield is one pseudo-component (no molecular model).
 // - Refsys/spiral/chevron/PIMS/SCD/user mixing rules: plain recuts and linear mixing (see the second file).
