@@ -331,15 +331,14 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         /// <summary>
-        /// setHeavyProps runs only after the raw table has its cuts, so the properties it adds are
-        /// created against the existing default cuts.
+        /// The heavy input already holds its yield, density and sulfur columns from the
+        /// constructor, so the default cuts get a value for each of them.
         /// </summary>
         public void InitTables()
         {
             setDistillationTable(_heavyStreamRaw);
 
             setDistillationTable(_heavyStreamTable);
-            setHeavyProps(_heavyStreamRaw);
         }
 
         public virtual void Save(Stream saveStream, double dver = -1)

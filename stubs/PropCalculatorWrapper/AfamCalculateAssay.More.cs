@@ -164,8 +164,10 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     double m = ys * s.Value / xs;
                     wt[k] += m;
                     vol[k] += m;
-                    if (!comp.ContainsKey(c.Name)) comp[c.Name] = new double[n];
-                    comp[c.Name][k] += m;
+                    // Keyed by the name as the columns give it, which is how the results are read below.
+                    string key = s.Key.Parameter.StringValue;
+                    if (!comp.ContainsKey(key)) comp[key] = new double[n];
+                    comp[key][k] += m;
                 }
             }
             double tw = wt.Sum(), tv = vol.Sum();

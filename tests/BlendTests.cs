@@ -1,0 +1,71 @@
+using System.Linq;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    public class BlendTests
+    {
+        private static double Whole(IAfamAssay assay, string property)
+        {
+            IAfamPropertyInstance inst = assay.Characterization.Properties.PropertyInstancesForProperty(property).First();
+            return ((AfamAssay)assay).BulkProperty(inst).ValueSI;
+        }
+
+        // J10: a blend of two characterized assays lies between them, moves with the fractions, is kept as an assay.
+        [Fact]
+        public void BlendTwoAssaysAndSaveAsAssay()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B", 3.0);
+            Assert.True(a.Characterize() && b.Characterize());
+            double sa = Whole(a, "SulfurByWt"), sb = Whole(b, "SulfurByWt");
+            AfamBlend blend = (AfamBlend)theCase.CreateBlend();
+            blend.AddAssay(a, 0.25);
+            blend.AddAssay(b, 0.75);
+            Assert.True(blend.Blend());
+            double s1 = Whole(blend, "SulfurByWt");
+            Assert.Equal(0.25 * sa + 0.75 * sb, s1, 6);
+            Assert.True(blend.SetFraction(a, 0.75) && blend.SetFraction(b, 0.25));
+            Assert.True(blend.Blend());
+            double s2 = Whole(blend, "SulfurByWt");
+            Assert.True(sa < s2 && s2 < s1 && s1 < sb);
+            Assert.True(blend.SaveAsAssay("AB"));
+            IAfamAssay kept = theCase.FindAssay("AB");
+            Assert.Equal(AfamAssayType.Blend, kept.AssayType);
+            Assert.Equal(s2, Whole(kept, "SulfurByWt"), 6);
+        }
+
+        // J11: a back-blend of a light stream (components) and a heavy stream (cuts) fills both result tables.
+        [Fact]
+        public void BackBlendFillsStreamTables()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssay assay = (AfamAssay)theCase.CreateAssay("BB");
+            assay.IsBackBlend = true;
+            Backblend bb = (Backblend)assay.BackBlend;
+            bb.InitTables();
+            IAfamPropertiesForCutsTable heavy = bb.HeavyStreamRaw, light = bb.LightStreamRaw;
+            double[] yv = { 30, 40, 30 }, rho = { 750, 850, 950 }, sul = { 0.1, 1.0, 2.0 };
+            for (int i = 0; i < 3; i++)
+            {
+                heavy[i, 0].ValueSI = yv[i];
+                heavy[i, 1].ValueSI = rho[i];
+                heavy[i, 2].ValueSI = sul[i];
+            }
+            IAfamCutDescription lc = light.Cuts.CreateCut();
+            lc.Name = "Gas";
+            lc.LightBasis = "mass";
+            light.Properties.CreatePropertyInstance("MassComposition").Parameter.StringValue = "Propane";
+            light.Properties.CreatePropertyInstance("MassComposition").Parameter.StringValue = "n-Butane";
+            light.CreateAt(0, 0).SetValueSI(5);
+            light.CreateAt(0, 1).SetValueSI(40);
+            light.CreateAt(0, 2).SetValueSI(60);
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable ht = bb.HeavyStreamTable, lt = bb.LightStreamTable;
+            int s = ht.Properties.IndexOf(ht.Properties.PropertyInstancesForProperty("SulfurByWt").First());
+            Assert.InRange(ht[0, s].ValueSI, 0.1, 2.0);
+            Assert.Equal(40.0 / 60.0, lt[0, 1].ValueSI / lt[0, 2].ValueSI, 6);
+        }
+    }
+}
