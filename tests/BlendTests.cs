@@ -67,5 +67,41 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.InRange(ht[0, s].ValueSI, 0.1, 2.0);
             Assert.Equal(40.0 / 60.0, lt[0, 1].ValueSI / lt[0, 2].ValueSI, 6);
         }
+
+        // J12, issue 5: an assay characterized with MC on gives MC results from its own data; they come back
+        // after save and reopen.
+        [Fact]
+        public void MolecularCharacterizationKeptAfterReopen()
+        {
+            AfamCase theCase = Cases.New();
+            theCase.bMolecularCharacterization = true;
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "M");
+            Assert.True(assay.MolecularCharacterization);
+            Assert.True(assay.Characterize());
+            double[] mass = theCase.GetMBMassComposition(assay.uuid, "Mass");
+            Assert.Equal(100.0, mass.Sum() * 100, 6);
+            var info = (AfamAssayMCCompInfo)assay.GetMCCompInfo("Mass", -300, 1400, "C");
+            Assert.Equal(mass, info.MassFrac);
+            Assert.Equal(info.MassFrac, assay.PlotMCSegmentProbability(0).Values.ToArray());
+            string file = System.IO.Path.GetTempFileName();
+            try
+            {
+                Assert.True(AfamCaseManager.GetCaseManager().SaveCaseAs(theCase, file));
+                AfamCaseManager.GetCaseManager().CloseCase(theCase);
+                AfamRandomFile rf = new AfamRandomFile();
+                rf.Open(file, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+                AfamCase reopened = new AfamCase(AfamCaseManager.GetCaseManager(), rf);
+                reopened.Load();
+                AfamAssay back = (AfamAssay)reopened.FindAssay("M");
+                Assert.True(back.MolecularCharacterization);
+                Assert.Equal(mass, ((AfamAssayMolecularCharacterization)back.MolChar).MassFrac);
+                Assert.Equal(info.MassFrac, ((AfamAssayMCCompInfo)back.GetMCCompInfo("Mass", -300, 1400, "C")).MassFrac);
+                reopened.Close();
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
     }
 }

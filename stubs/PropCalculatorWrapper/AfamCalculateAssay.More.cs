@@ -208,10 +208,20 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             return Enumerable.Range(0, g.Lo.Length).Where(k => !double.IsNaN(g.Y[0][k]) && g.Y[0][k] > 0).ToList();
         }
 
+        /// <summary>
+        /// Mass fractions of the pseudo-components; the reactor results map each one to itself (there is no
+        /// molecular-based library), on every basis the grid has.
+        /// </summary>
         public void FindProfforAssay(IAfamAssay assay)
         {
             Grid g = GridOf(assay);
-            ((AfamAssayMolecularCharacterization)((AfamAssay)assay).MolChar).MassFrac = Pseudo(g).Select(k => g.Y[0][k] / 100).ToArray();
+            List<int> pc = Pseudo(g);
+            var mc = (AfamAssayMolecularCharacterization)((AfamAssay)assay).MolChar;
+            mc.MassFrac = pc.Select(k => g.Y[0][k] / 100).ToArray();
+            string[] names = pc.Select(k => g.Table.Cuts[g.Rows[k]].Name).ToArray();
+            Func<int, double[]> frac = bs => g.Has(bs) ? pc.Select(k => g.Y[bs][k] / 100).ToArray() : null;
+            mc.MBReactorResults = new MCToMBReactorData { NumberOfComponents = pc.Count, MBComponentName = names, SPCComponentName = names,
+                MBMassFractionComposition = frac(0), MBVolumeFractionComposition = frac(1), MBMolFractionComposition = frac(2), MBMassFractionTotal = mc.MassFrac.Sum() };
         }
 
         /// <summary>

@@ -538,6 +538,8 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             ReCut(a, a.Characterization);
             ReCut(a, a.CharacterizedComponents);
             ReCut(a, a.CharacterizedDistillation);
+            if (a.MolecularCharacterization)
+                FindProfforAssay(a);
             return true;
         }
 
