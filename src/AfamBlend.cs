@@ -174,8 +174,9 @@ namespace BelneLia.TorroRex.AfamData {
             if (assay == null) return false;
             if (_assayList.ContainsKey(assay.Name) != true) return false;
             SetInputChanged();
-            // The change handler stays attached to the original assay after removal. A later
-            // Modifying event for it will then throw at the dictionary lookup.
+            // The change handler attached in AddAssay is taken off, so later edits of the original
+            // no longer look up the removed entry.
+            ((AfamAssay)assay).AssayChanged -= new AssayChangedEventHandler(theAssay_AssayChanged);
             return _assayList.Remove(assay.Name);
         }
 

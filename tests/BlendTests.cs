@@ -103,5 +103,67 @@ namespace BelneLia.TorroRex.AfamData.Tests
                 System.IO.File.Delete(file);
             }
         }
+
+        // The blend holds copies: a member's edit reaches it only through UpdateAssay; a removed member is no
+        // longer tracked.
+        [Fact]
+        public void BlendTracksMemberEditsUntilUpdated()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B", 3.0);
+            Assert.True(a.Characterize() && b.Characterize());
+            AfamBlend blend = (AfamBlend)theCase.CreateBlend();
+            blend.AddAssay(a, 0.5);
+            blend.AddAssay(b, 0.5);
+            Assert.True(blend.Blend());
+            double s0 = Whole(blend, "SulfurByWt");
+            IAfamPropertiesForCutsTable raw = a.namedRawDataCuts["Cuts"];
+            raw[3, 2].ValueSI = 5.0;
+            Assert.True(a.Characterize());
+            Assert.Equal(new[] { "A" }, blend.UpdatedAssays.ToArray());
+            Assert.True(blend.Blend());
+            Assert.Equal(s0, Whole(blend, "SulfurByWt"), 9);
+            blend.UpdateAssay("A");
+            Assert.Empty(blend.UpdatedAssays);
+            Assert.True(blend.Blend());
+            Assert.True(Whole(blend, "SulfurByWt") > s0);
+            Assert.True(blend.RemoveAssay(b));
+            b.namedRawDataCuts["Cuts"][3, 2].ValueSI = 1.0;
+            Assert.Empty(blend.UpdatedAssays);
+        }
+
+        // A blend with a member not characterized fails and is marked dirty; a blend is not kept under a taken name.
+        [Fact]
+        public void BlendErrorPaths()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B");
+            Assert.True(a.Characterize());
+            AfamBlend blend = (AfamBlend)theCase.CreateBlend();
+            blend.AddAssay(a, 0.5);
+            blend.AddAssay(b, 0.5);
+            Assert.False(blend.Blend());
+            Assert.Equal(AfamAssayStatus.Dirty, blend.Description.Status);
+            Assert.False(blend.SaveAsAssay("A"));
+            Assert.Same(a, theCase.FindAssay("A"));
+        }
+
+        // With MC on, BlendMC gives the blend MC results mixed from its members' by the fractions.
+        [Fact]
+        public void BlendMCMixesMemberProfiles()
+        {
+            AfamCase theCase = Cases.New();
+            theCase.bMolecularCharacterization = true;
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B", 3.0);
+            Assert.True(a.Characterize() && b.Characterize());
+            AfamBlend blend = (AfamBlend)theCase.CreateBlend();
+            blend.AddAssay(a, 0.25);
+            blend.AddAssay(b, 0.75);
+            Assert.True(blend.BlendMC());
+            double[] ma = a.GetMBComposition("MASS"), mb = b.GetMBComposition("MASS"), m = blend.GetMBComposition("MASS");
+            Assert.Equal(ma.Length, m.Length);
+            for (int i = 0; i < m.Length; i++)
+                Assert.Equal(0.25 * ma[i] + 0.75 * mb[i], m[i], 9);
+        }
     }
 }
