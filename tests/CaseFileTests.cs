@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    public class CaseFileTests
+    {
+        static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
+
+        static string TempFile()
+        {
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
+        }
+
+        // An assay with one raw table: one cut (100-200 C) holding a density.
+        static IAfamAssay Fill(AfamCase c, string name, double density)
+        {
+            AfamAssayTable a = (AfamAssayTable)c.CreateAssay(name);
+            IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
+            IAfamCutDescription cut = t.Cuts.CreateCut();
+            cut.Name = "C1";
+            cut.LowerTemperature.SetValueSI(100.0);
+            cut.UpperTemperature.SetValueSI(200.0);
+            t.Properties.CreatePropertyInstance("StdLiquidDensity");
+            t.CreateAt(0, 0).SetValueSI(density);
+            return a;
+        }
+
+        // Names, cuts, properties and values of every raw table of an assay, as text.
+        static string Dump(IAfamAssay a)
+        {
+            StringBuilder sb = new StringBuilder(a.Name);
+            foreach (KeyValuePair<string, IAfamPropertiesForCutsTable> kv in ((IAfamAssayTable)a).namedRawDataCuts)
+            {
+                IAfamPropertiesForCutsTable t = kv.Value;
+                sb.Append(" [" + kv.Key);
+                foreach (IAfamCutDescription cut in t.Cuts.Cuts)
+                    sb.Append(" " + cut.Name + ":" + cut.LowerTemperature.ValueSI + "-" + cut.UpperTemperature.ValueSI);
+                foreach (IAfamPropertyInstance p in t.Properties.PropertyInstances)
+                    sb.Append(" " + p.Property.Name);
+                for (int i = 0; i < t.Cuts.Length; i++)
+                    for (int j = 0; j < t.Properties.Length; j++)
+                        sb.Append(" " + (t[i, j] == null ? "-" : t[i, j].ValueSI.ToString()));
+                sb.Append("]");
+            }
+            return sb.ToString();
+        }
+
+        static string DumpAll(IAfamCase c)
+        {
+            return string.Join("; ", c.Assays.OrderBy(a => a.Name).Select(Dump));
+        }
+
+        static AfamCase Reopen(string file)
+        {
+            return (AfamCase)M.OpenCaseLicenseCheck(file, false, false);
+        }
+
+        // J2: assays listed, copies independent, names unique.
+        [Fact]
+        public void AssaysCreatedCopiedRenamedRemoved()
+        {
+            AfamCase c = Cases.New();
+            IAfamAssay a = Fill(c, "A", 850.0);
+            Assert.Null(c.CreateAssay("A"));
+            IAfamAssay b = c.CopyAssay(a, "B");
+            Assert.Null(c.CopyAssay(a, "B"));
+            ((IAfamAssayTable)b).namedRawDataCuts["TBP"][0, 0].SetValueSI(900.0);
+            Assert.Equal(850.0, ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            Assert.False(c.RenameAssay(b, "A"));
+            Assert.True(c.RenameAssay(b, "C"));
+            Assert.Same(b, c.FindAssay("C"));
+            Assert.Null(c.FindAssay("B"));
+            Assert.Equal(new[] { "A", "C" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.True(c.RemoveAssay("C"));
+            Assert.True(c.RemoveAssay(a));
+            Assert.False(c.RemoveAssay("A"));
+            Assert.Empty(c.Assays);
+        }
+
+        // J3: saved in the current layout and in "V8.7", reopened from the file, found equal.
+        [Theory]
+        [InlineData("")]
+        [InlineData("V8.7")]
+        public void SavedCaseReopensEqual(string layout)
+        {
+            AfamCase c = Cases.New();
+            Fill(c, "A", 850.0);
+            Fill(c, "B", 920.0);
+            string before = DumpAll(c), f = TempFile();
+            Assert.True(M.SaveCaseAs(c, f, layout));
+            Assert.False(c.IsDirty);
+            M.CloseCase(c);
+            AfamCase r = Reopen(f);
+            Assert.Equal(before, DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J3: a reopened case loads assays on demand; one changed and saved in place, the other kept.
+        [Fact]
+        public void SaveInPlaceKeepsUnloadedAssays()
+        {
+            AfamCase c = Cases.New();
+            Fill(c, "A", 850.0);
+            Fill(c, "B", 920.0);
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(c, f));
+            M.CloseCase(c);
+            AfamCase r = Reopen(f);
+            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["TBP"][0, 0].SetValueSI(870.0);
+            Assert.True(M.SaveCase(r));
+            M.CloseCase(r);
+            Assert.False(M.SaveCase(r));
+            AfamCase r2 = Reopen(f);
+            Assert.Equal(870.0, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            Assert.Equal(920.0, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            M.CloseCase(r2);
+        }
+
+        // Saving onto a file that another open case holds is refused; a missing file can't be opened.
+        [Fact]
+        public void FileConflictsRefused()
+        {
+            AfamCase c = Cases.New(), d = Cases.New();
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(c, f));
+            Assert.Throws<Exception>(() => M.SaveCaseAs(d, f));
+            M.CloseCase(c);
+            Assert.Throws<FileNotFoundException>(() => M.OpenCaseLicenseCheck(TempFile(), false, false));
+        }
+
+        // J3: save-as without keeping the file open; the case keeps its assays.
+        [Fact]
+        public void SaveAsWithoutOpenWritesFile()
+        {
+            AfamCase c = Cases.New();
+            Fill(c, "A", 850.0);
+            string f = TempFile();
+            Assert.True(M.SaveAsWithoutOpen(c, f));
+            AfamCase r = Reopen(f);
+            Assert.Equal(DumpAll(c), DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J4: the exported file holds just the chosen assays, with their tables.
+        [Fact]
+        public void ExportCarriesChosenAssays()
+        {
+            AfamCase c = Cases.New();
+            Fill(c, "A", 850.0);
+            Fill(c, "B", 920.0);
+            Fill(c, "C", 880.0);
+            string f = TempFile();
+            AfamCase e = Cases.New();
+            e.ExportAssays(c, f, new List<string> { "A", "C" });
+            M.CloseCase(e);
+            AfamCase r = Reopen(f);
+            Assert.Equal(Dump(c.FindAssay("A")) + "; " + Dump(c.FindAssay("C")), DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J5: assays and values arrive from another file, names made unique; values import by name.
+        [Fact]
+        public void ImportGivesUniqueNamesAndValues()
+        {
+            AfamCase src = Cases.New();
+            Fill(src, "A", 850.0);
+            Fill(src, "A - 1", 860.0);
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(src, f));
+            M.CloseCase(src);
+            AfamCase c = Cases.New();
+            Fill(c, "A", 800.0);
+            AfamCase other = Reopen(f);
+            c.ImportAssays(other);
+            M.CloseCase(other);
+            Assert.Equal(new[] { "A", "A - 1", "A - 2" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.Equal(850.0, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            Assert.Equal(860.0, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            Assert.NotNull(M.ImportAssayValues(c, "A", f));
+            Assert.Null(c.ImportValues(null));
+        }
+    }
+}
