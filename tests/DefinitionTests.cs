@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    [Collection("Tables")]
+    public class DefinitionTests
+    {
+        static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
+
+        static AfamCase SaveAndReopen(AfamCase c)
+        {
+            string f = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
+            Assert.True(M.SaveCaseAs(c, f));
+            M.CloseCase(c);
+            return (AfamCase)M.OpenCaseLicenseCheck(f, false, false);
+        }
+
+        // J23: temperature and API gravity convert both ways; a unit set falls back to its base;
+        // a case keeps its own unit set after save and reopen.
+        [Fact]
+        public void UnitsConvertBothWays()
+        {
+            Cases.New();
+            AfamUnitTable ut = (AfamUnitTable)M.UnitTable(true);
+            IAfamUnitValue f = ut.FindDimension("temperature").FindValue("f");
+            Assert.Equal(100.0, f.ConvertToSI(212.0), 9);
+            Assert.Equal(212.0, f.ConvertSIToThis(100.0), 9);
+            IAfamUnitValue api = ut.FindDimension("Density").FindValue("API");
+            Assert.Equal(999.01, api.ConvertToSI(10.0), 6);
+            Assert.Equal(10.0, api.ConvertSIToThis(999.01), 6);
+
+            AfamUnitSet mine = (AfamUnitSet)ut.CreateUnitSet("Mine", ut.FindUnitSet("ENG"));
+            Assert.Null(ut.CreateUnitSet("MINE", null));
+            Assert.True(mine.SetUnitValueForDimension("K", "Temperature"));
+            Assert.False(mine.SetUnitValueForDimension("K", "Density"));
+            Assert.Equal("K", mine.GetUnitValueForDimension("Temperature").Name);
+            Assert.Equal("API", mine.GetUnitValueForDimension("Density").Name);
+            Assert.Equal("%", mine.GetUnitValueForDimension("Percent").Name);
+
+            AfamCase c = Cases.New();
+            c.CurrentUnits = mine;
+            AfamPropertyValue v = new AfamPropertyValue(AfamPropertyList.GetTable().Find("StdLiquidDensity"), c);
+            v.SetValueInUnits(10.0, api);
+            Assert.Equal(999.01, v.ValueSI, 6);
+            Assert.Equal(10.0, v.GetValueInUnits(api), 6);
+            Assert.Equal(10.0, v.ValueInCurrentUnits, 6);
+
+            AfamCase r = SaveAndReopen(c);
+            Assert.Equal("Mine", r.CurrentUnits.Name);
+            Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
+            M.CloseCase(r);
+        }
+
+        // J24: a user and a formula property are added to the current case, kept with it, removed.
+        [Fact]
+        public void UserPropertiesKeptAndRemoved()
+        {
+            AfamCase c = Cases.New();
+            AfamPropertyList pt = (AfamPropertyList)M.PropertyTable(true);
+            Assert.NotNull(pt.Find("Temperature"));
+            M.CurrentCase = c;
+            IAfamProperty p = pt.CreateProperty("UserProp");
+            Assert.Null(pt.CreateProperty("UserProp"));
+            pt.CreateFormulaProperty("UserFormula", "Physical", "2*[StdLiquidDensity]", "2*x1",
+                new List<string> { "StdLiquidDensity" });
+            Assert.Same(p, c.CaseProps.Find("UserProp"));
+            AfamCase r = SaveAndReopen(c);
+            M.CurrentCase = r;
+            Assert.NotNull(r.CaseProps.Find("UserProp"));
+            Assert.True(r.CaseProps.Find("UserFormula").IsFormula);
+            Assert.True(r.RemoveUserProperty(r.CaseProps.Find("UserProp")));
+            Assert.Null(r.CaseProps.Find("UserProp"));
+            M.CurrentCase = null;
+            M.CloseCase(r);
+        }
+
+        // J25: a user component is added, kept with the case, and removed; a built-in one is not.
+        [Fact]
+        public void UserComponentAddedAndRemoved()
+        {
+            AfamCase c = Cases.New();
+            M.CurrentCase = c;
+            AfamComponentList cl = (AfamComponentList)M.ComponentTable();
+            Assert.NotNull(cl.FindComponent("n2"));
+            cl.AddComponent("MyComp", "9999-00-1", "C10H22", "User");
+            Assert.NotNull(cl.FindComponent("mycomp"));
+            c.SetPureProp("MolecularWeight", "MYCOMP", 142.0);
+            AfamCase r = SaveAndReopen(c);
+            M.CurrentCase = r;
+            Assert.Equal(142.0, r.PureCaseProps["MolecularWeight"]["MYCOMP"]);
+            Assert.NotNull(((AfamComponentList)r.CaseComps).FindComponent("MyComp"));
+            Assert.False(cl.RemoveComponent("NITROGEN"));
+            Assert.True(cl.RemoveComponent("MyComp"));
+            Assert.Null(cl.FindComponent("MyComp"));
+            M.CurrentCase = null;
+            M.CloseCase(r);
+        }
+    
+        // J26: the assay description, its detail properties and levels are kept after save and reopen.
+        [Fact]
+        public void DescriptionKeptAfterReopen()
+        {
+            AfamCase c = Cases.New();
+            AfamAssay a = (AfamAssay)c.CreateAssay("A");
+            AfamAssayDescription d = (AfamAssayDescription)a.Description;
+            d.Country = "Norway";
+            d.Well = "W1";
+            d.PIMSTag = "NOR";
+            d.SampleDate = new DateTime(2015, 3, 4);
+            d.CharacterizationNotes = "n";
+            d.SulfurLevel = AfamAssaySulfurLevel.High;
+            d.WeightLevel = AfamAssayWeightLevel.Light;
+            d.DetailProperties.CreatePropertyInstance("StdLiquidDensity");
+            d.CCStatus = AfamAssayStatus.Successful;
+            AfamCase r = SaveAndReopen(c);
+            AfamAssayDescription e = (AfamAssayDescription)r.FindAssay("A").Description;
+            Assert.Equal(new object[] { "Norway", "W1", "NOR", new DateTime(2015, 3, 4), "n",
+                    AfamAssaySulfurLevel.High, AfamAssayWeightLevel.Light, AfamAssayStatus.Successful },
+                new object[] { e.Country, e.Well, e.PIMSTag, e.SampleDate, e.CharacterizationNotes,
+                    e.SulfurLevel, e.WeightLevel, e.CCStatus });
+            Assert.Equal("StdLiquidDensity", e.DetailProperties[0].Property.Name);
+            M.CloseCase(r);
+        }
+}
+}
