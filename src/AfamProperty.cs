@@ -481,7 +481,7 @@ namespace BelneLia.TorroRex.AfamData
         }
         int StringCompare(string s1, string s2)
         {
-            if ((s1 == null) && (s2 == null))
+            if (string.IsNullOrEmpty(s1) && string.IsNullOrEmpty(s2))
                 return 0;
             if (s1 == null)
                 return 1;
