@@ -7,15 +7,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
     /// </summary>
     internal static class Cases
     {
-        /// <summary>
-        /// Loads the built-in unit, property and component tables once, as the host does at start.
-        /// </summary>
+        // The host loads the unit table before the property table, whose units it names. The first
+        // property list it builds (ContPropTable) becomes the global table over the built-in one.
         static Cases()
         {
-            AfamCaseManager m = AfamCaseManager.GetCaseManager();
-            m.UnitTable(true);
-            m.ContPropTable();
-            m.ComponentTable();
+            AfamCaseManager.GetCaseManager().UnitTable(true);
+            AfamCaseManager.GetCaseManager().ContPropTable();
+            AfamCaseManager.GetCaseManager().PropertyTable(true);
         }
 
         public static AfamCase New()
