@@ -125,5 +125,40 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal("StdLiquidDensity", e.DetailProperties[0].Property.Name);
             M.CloseCase(r);
         }
+
+        // J26: distillation options reach the engine (a higher IBP percent gives a higher IBP) and
+        // are handed on again from a reopened case when it becomes current.
+        [Fact]
+        public void DistOptionsReachEngine()
+        {
+            AfamCase c = Cases.New();
+            AfamAssayTable a = (AfamAssayTable)c.CreateAssay("A");
+            IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
+            t.Properties.CreatePropertyInstance("CutYieldByWt");
+            for (int i = 0; i < 3; i++)
+            {
+                IAfamCutDescription cut = t.Cuts.CreateCut();
+                cut.LowerTemperature.SetValueSI(100.0 * i);
+                cut.UpperTemperature.SetValueSI(100.0 * i + 100.0);
+                t.CreateAt(i, 0).SetValueSI(20.0 + 10.0 * i);
+            }
+            c.DistOptions.IBP = 1.0;
+            Assert.True(a.Characterize());
+            double ibp1 = a.InitialBoilingPoint.ValueSI;
+            c.DistOptions.IBP = 10.0;
+            c.DistOptions.FBP = 90.0;
+            Assert.True(a.Characterize());
+            double ibp10 = a.InitialBoilingPoint.ValueSI;
+            Assert.True(ibp10 > ibp1);
+            AfamCase r = SaveAndReopen(c);
+            Assert.Equal(new[] { 10.0, 90.0 }, new[] { r.DistOptions.IBP, r.DistOptions.FBP });
+            c.DistOptions.IBP = 1.0;
+            M.CurrentCase = r;
+            AfamAssay ra = (AfamAssay)r.FindAssay("A");
+            Assert.True(ra.Characterize());
+            Assert.Equal(ibp10, ra.InitialBoilingPoint.ValueSI, 6);
+            M.CurrentCase = null;
+            M.CloseCase(r);
+        }
 }
 }
