@@ -18,17 +18,22 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
         }
 
-        // An assay with one raw table: one cut (100-200 C) holding a density.
-        static IAfamAssay Fill(AfamCase c, string name, double density)
+        // An assay with one raw table: three cuts from 0 to 300 C holding yields and densities.
+        internal static AfamAssayTable Fill(AfamCase c, string name, double density)
         {
             AfamAssayTable a = (AfamAssayTable)c.CreateAssay(name);
             IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
-            IAfamCutDescription cut = t.Cuts.CreateCut();
-            cut.Name = "C1";
-            cut.LowerTemperature.SetValueSI(100.0);
-            cut.UpperTemperature.SetValueSI(200.0);
+            t.Properties.CreatePropertyInstance("CutYieldByWt");
             t.Properties.CreatePropertyInstance("StdLiquidDensity");
-            t.CreateAt(0, 0).SetValueSI(density);
+            for (int i = 0; i < 3; i++)
+            {
+                IAfamCutDescription cut = t.Cuts.CreateCut();
+                cut.Name = "C" + i;
+                cut.LowerTemperature.SetValueSI(100.0 * i);
+                cut.UpperTemperature.SetValueSI(100.0 * i + 100.0);
+                t.CreateAt(i, 0).SetValueSI(20.0 + 10.0 * i);
+                t.CreateAt(i, 1).SetValueSI(density + 50.0 * i);
+            }
             return a;
         }
 
@@ -71,8 +76,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Null(c.CreateAssay("A"));
             IAfamAssay b = c.CopyAssay(a, "B");
             Assert.Null(c.CopyAssay(a, "B"));
-            ((IAfamAssayTable)b).namedRawDataCuts["TBP"][0, 0].SetValueSI(900.0);
-            Assert.Equal(850.0, ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            ((IAfamAssayTable)b).namedRawDataCuts["TBP"][0, 1].SetValueSI(900.0);
+            Assert.Equal(850.0, ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 1].ValueSI);
             Assert.False(c.RenameAssay(b, "A"));
             Assert.True(c.RenameAssay(b, "C"));
             Assert.Same(b, c.FindAssay("C"));
@@ -113,13 +118,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(M.SaveCaseAs(c, f));
             M.CloseCase(c);
             AfamCase r = Reopen(f);
-            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["TBP"][0, 0].SetValueSI(870.0);
+            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["TBP"][0, 1].SetValueSI(870.0);
             Assert.True(M.SaveCase(r));
             M.CloseCase(r);
             Assert.False(M.SaveCase(r));
             AfamCase r2 = Reopen(f);
-            Assert.Equal(870.0, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["TBP"][0, 0].ValueSI);
-            Assert.Equal(920.0, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["TBP"][0, 0].ValueSI);
+            Assert.Equal(870.0, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["TBP"][0, 1].ValueSI);
+            Assert.Equal(920.0, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["TBP"][0, 1].ValueSI);
             M.CloseCase(r2);
         }
 
@@ -181,10 +186,27 @@ namespace BelneLia.TorroRex.AfamData.Tests
             c.ImportAssays(other);
             M.CloseCase(other);
             Assert.Equal(new[] { "A", "A - 1", "A - 2" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
-            Assert.Equal(850.0, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["TBP"][0, 0].ValueSI);
-            Assert.Equal(860.0, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["TBP"][0, 0].ValueSI);
-            Assert.NotNull(M.ImportAssayValues(c, "A", f));
+            Assert.Equal(850.0, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["TBP"][0, 1].ValueSI);
+            Assert.Equal(860.0, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["TBP"][0, 1].ValueSI);
             Assert.Null(c.ImportValues(null));
+        }
+
+        // J5: characterized values of an assay in a file are imported into the assay of that name.
+        [Fact]
+        public void ImportValuesCarriesCharacterization()
+        {
+            AfamCase src = Cases.New();
+            AfamAssayTable a = Fill(src, "A", 850.0);
+            Assert.True(a.Characterize());
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(src, f));
+            M.CloseCase(src);
+            AfamCase c = Cases.New();
+            Fill(c, "A", 850.0);
+            AfamAssay imported = (AfamAssay)M.ImportAssayValues(c, "A", f);
+            Assert.Same(c.FindAssay("A"), imported);
+            Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);
+            Assert.Equal(AfamAssayStatus.Successful, imported.Description.CCStatus);
         }
     }
 }

@@ -132,16 +132,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void DistOptionsReachEngine()
         {
             AfamCase c = Cases.New();
-            AfamAssayTable a = (AfamAssayTable)c.CreateAssay("A");
-            IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
-            t.Properties.CreatePropertyInstance("CutYieldByWt");
-            for (int i = 0; i < 3; i++)
-            {
-                IAfamCutDescription cut = t.Cuts.CreateCut();
-                cut.LowerTemperature.SetValueSI(100.0 * i);
-                cut.UpperTemperature.SetValueSI(100.0 * i + 100.0);
-                t.CreateAt(i, 0).SetValueSI(20.0 + 10.0 * i);
-            }
+            AfamAssayTable a = CaseFileTests.Fill(c, "A", 850.0);
             c.DistOptions.IBP = 1.0;
             Assert.True(a.Characterize());
             double ibp1 = a.InitialBoilingPoint.ValueSI;
