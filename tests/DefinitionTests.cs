@@ -100,12 +100,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             M.CloseCase(r);
         }
     
-        // J26: the assay description, its detail properties and levels are kept after save and reopen.
+        // J26: the assay description, its levels and its bulk detail values (filled on
+        // characterization) are kept after save and reopen.
         [Fact]
         public void DescriptionKeptAfterReopen()
         {
             AfamCase c = Cases.New();
-            AfamAssay a = (AfamAssay)c.CreateAssay("A");
+            AfamAssay a = CaseFileTests.Fill(c, "A", 850.0);
             AfamAssayDescription d = (AfamAssayDescription)a.Description;
             d.Country = "Norway";
             d.Well = "W1";
@@ -115,7 +116,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             d.SulfurLevel = AfamAssaySulfurLevel.High;
             d.WeightLevel = AfamAssayWeightLevel.Light;
             d.DetailProperties.CreatePropertyInstance("StdLiquidDensity");
-            d.CCStatus = AfamAssayStatus.Successful;
+            Assert.True(a.Characterize());
+            double bulk = d.DetailBulkValue(0).ValueSI;
             AfamCase r = SaveAndReopen(c);
             AfamAssayDescription e = (AfamAssayDescription)r.FindAssay("A").Description;
             Assert.Equal(new object[] { "Norway", "W1", "NOR", new DateTime(2015, 3, 4), "n",
@@ -123,6 +125,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
                 new object[] { e.Country, e.Well, e.PIMSTag, e.SampleDate, e.CharacterizationNotes,
                     e.SulfurLevel, e.WeightLevel, e.CCStatus });
             Assert.Equal("StdLiquidDensity", e.DetailProperties[0].Property.Name);
+            Assert.Equal(bulk, e.DetailBulkValue(0).ValueSI);
             M.CloseCase(r);
         }
 
