@@ -76,14 +76,17 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Null(c.CreateAssay("A"));
             IAfamAssay b = c.CopyAssay(a, "B");
             Assert.Null(c.CopyAssay(a, "B"));
+            Assert.Equal(Dump(a).Substring(1), Dump(c.CopyAssayParallel(a, "P")).Substring(1));
+            Assert.Null(c.CopyAssayParallel(a, "P"));
             ((IAfamAssayTable)b).namedRawDataCuts["TBP"][0, 1].SetValueSI(900.0);
             Assert.Equal(850.0, ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 1].ValueSI);
             Assert.False(c.RenameAssay(b, "A"));
             Assert.True(c.RenameAssay(b, "C"));
             Assert.Same(b, c.FindAssay("C"));
             Assert.Null(c.FindAssay("B"));
-            Assert.Equal(new[] { "A", "C" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "A", "C", "P" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
             Assert.True(c.RemoveAssay("C"));
+            Assert.True(c.RemoveAssay("P"));
             Assert.True(c.RemoveAssay(a));
             Assert.False(c.RemoveAssay("A"));
             Assert.Empty(c.Assays);
