@@ -72,6 +72,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             M.CurrentCase = r;
             Assert.NotNull(r.CaseProps.Find("UserProp"));
             Assert.True(r.CaseProps.Find("UserFormula").IsFormula);
+            Assert.Contains(r.CaseProps.Find("UserFormula"), ((AfamPropertyList)r.CaseProps).GroupList.Find("Physical").Properties);
             Assert.True(r.RemoveUserProperty(r.CaseProps.Find("UserProp")));
             Assert.Null(r.CaseProps.Find("UserProp"));
             M.CurrentCase = null;
