@@ -18,25 +18,6 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
         }
 
-        // An assay with one raw table: three cuts from 0 to 300 C holding yields and densities.
-        internal static AfamAssayTable Fill(AfamCase c, string name, double density)
-        {
-            AfamAssayTable a = (AfamAssayTable)c.CreateAssay(name);
-            IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
-            t.Properties.CreatePropertyInstance("CutYieldByWt");
-            t.Properties.CreatePropertyInstance("StdLiquidDensity");
-            for (int i = 0; i < 3; i++)
-            {
-                IAfamCutDescription cut = t.Cuts.CreateCut();
-                cut.Name = "C" + i;
-                cut.LowerTemperature.SetValueSI(100.0 * i);
-                cut.UpperTemperature.SetValueSI(100.0 * i + 100.0);
-                t.CreateAt(i, 0).SetValueSI(20.0 + 10.0 * i);
-                t.CreateAt(i, 1).SetValueSI(density + 50.0 * i);
-            }
-            return a;
-        }
-
         // Names, cuts, properties and values of every raw table of an assay, as text.
         static string Dump(IAfamAssay a)
         {
@@ -72,14 +53,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void AssaysCreatedCopiedRenamedRemoved()
         {
             AfamCase c = Cases.New();
-            IAfamAssay a = Fill(c, "A", 850.0);
+            IAfamAssay a = Cases.PlainAssay(c, "A", 1);
             Assert.Null(c.CreateAssay("A"));
             IAfamAssay b = c.CopyAssay(a, "B");
             Assert.Null(c.CopyAssay(a, "B"));
             Assert.Equal(Dump(a).Substring(1), Dump(c.CopyAssayParallel(a, "P")).Substring(1));
             Assert.Null(c.CopyAssayParallel(a, "P"));
-            ((IAfamAssayTable)b).namedRawDataCuts["TBP"][0, 1].SetValueSI(900.0);
-            Assert.Equal(850.0, ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 1].ValueSI);
+            ((IAfamAssayTable)b).namedRawDataCuts["Cuts"][0, 2].SetValueSI(9.0);
+            Assert.Equal(0.02, ((IAfamAssayTable)a).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.False(c.RenameAssay(b, "A"));
             Assert.True(c.RenameAssay(b, "C"));
             Assert.Same(b, c.FindAssay("C"));
@@ -99,8 +80,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void SavedCaseReopensEqual(string layout)
         {
             AfamCase c = Cases.New();
-            Fill(c, "A", 850.0);
-            Fill(c, "B", 920.0);
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
             string before = DumpAll(c), f = TempFile();
             Assert.True(M.SaveCaseAs(c, f, layout));
             Assert.False(c.IsDirty);
@@ -115,19 +96,19 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void SaveInPlaceKeepsUnloadedAssays()
         {
             AfamCase c = Cases.New();
-            Fill(c, "A", 850.0);
-            Fill(c, "B", 920.0);
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
             string f = TempFile();
             Assert.True(M.SaveCaseAs(c, f));
             M.CloseCase(c);
             AfamCase r = Reopen(f);
-            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["TBP"][0, 1].SetValueSI(870.0);
+            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].SetValueSI(0.5);
             Assert.True(M.SaveCase(r));
             M.CloseCase(r);
             Assert.False(M.SaveCase(r));
             AfamCase r2 = Reopen(f);
-            Assert.Equal(870.0, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["TBP"][0, 1].ValueSI);
-            Assert.Equal(920.0, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["TBP"][0, 1].ValueSI);
+            Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             M.CloseCase(r2);
         }
 
@@ -148,7 +129,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void SaveAsWithoutOpenWritesFile()
         {
             AfamCase c = Cases.New();
-            Fill(c, "A", 850.0);
+            Cases.PlainAssay(c, "A", 1);
             string f = TempFile();
             Assert.True(M.SaveAsWithoutOpen(c, f));
             AfamCase r = Reopen(f);
@@ -161,9 +142,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void ExportCarriesChosenAssays()
         {
             AfamCase c = Cases.New();
-            Fill(c, "A", 850.0);
-            Fill(c, "B", 920.0);
-            Fill(c, "C", 880.0);
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
+            Cases.PlainAssay(c, "C", 3);
             string f = TempFile();
             AfamCase e = Cases.New();
             e.ExportAssays(c, f, new List<string> { "A", "C" });
@@ -178,19 +159,19 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void ImportGivesUniqueNamesAndValues()
         {
             AfamCase src = Cases.New();
-            Fill(src, "A", 850.0);
-            Fill(src, "A - 1", 860.0);
+            Cases.PlainAssay(src, "A", 1);
+            Cases.PlainAssay(src, "A - 1", 2);
             string f = TempFile();
             Assert.True(M.SaveCaseAs(src, f));
             M.CloseCase(src);
             AfamCase c = Cases.New();
-            Fill(c, "A", 800.0);
+            Cases.PlainAssay(c, "A", 3);
             AfamCase other = Reopen(f);
             c.ImportAssays(other);
             M.CloseCase(other);
             Assert.Equal(new[] { "A", "A - 1", "A - 2" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
-            Assert.Equal(850.0, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["TBP"][0, 1].ValueSI);
-            Assert.Equal(860.0, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["TBP"][0, 1].ValueSI);
+            Assert.Equal(0.02, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(0.04, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Null(c.ImportValues(null));
         }
 
@@ -199,13 +180,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void ImportValuesCarriesCharacterization()
         {
             AfamCase src = Cases.New();
-            AfamAssayTable a = Fill(src, "A", 850.0);
+            AfamAssayTable a = Cases.PlainAssay(src, "A", 1);
             Assert.True(a.Characterize());
             string f = TempFile();
             Assert.True(M.SaveCaseAs(src, f));
             M.CloseCase(src);
             AfamCase c = Cases.New();
-            Fill(c, "A", 850.0);
+            Cases.PlainAssay(c, "A", 1);
             AfamAssay imported = (AfamAssay)M.ImportAssayValues(c, "A", f);
             Assert.Same(c.FindAssay("A"), imported);
             Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);

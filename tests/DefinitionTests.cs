@@ -107,7 +107,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void DescriptionKeptAfterReopen()
         {
             AfamCase c = Cases.New();
-            AfamAssay a = CaseFileTests.Fill(c, "A", 850.0);
+            AfamAssay a = Cases.PlainAssay(c, "A");
             AfamAssayDescription d = (AfamAssayDescription)a.Description;
             d.Country = "Norway";
             d.Well = "W1";
@@ -136,7 +136,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void DistOptionsReachEngine()
         {
             AfamCase c = Cases.New();
-            AfamAssayTable a = CaseFileTests.Fill(c, "A", 850.0);
+            AfamAssayTable a = Cases.PlainAssay(c, "A");
             c.DistOptions.IBP = 1.0;
             Assert.True(a.Characterize());
             double ibp1 = a.InitialBoilingPoint.ValueSI;
