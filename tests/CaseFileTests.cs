@@ -18,18 +18,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
         }
 
-        // Names, cuts, properties and values of every raw table of an assay, as text.
+        // Names, cuts, properties and values of the raw and distillation input tables, as text.
         static string Dump(IAfamAssay a)
         {
             StringBuilder sb = new StringBuilder(a.Name);
-            foreach (KeyValuePair<string, IAfamPropertiesForCutsTable> kv in ((IAfamAssayTable)a).namedRawDataCuts)
+            var tables = ((IAfamAssayTable)a).namedRawDataCuts.ToList();
+            tables.Add(new KeyValuePair<string, IAfamPropertiesForCutsTable>("Dist", ((AfamAssay)a).DistillationData));
+            foreach (KeyValuePair<string, IAfamPropertiesForCutsTable> kv in tables)
             {
                 IAfamPropertiesForCutsTable t = kv.Value;
                 sb.Append(" [" + kv.Key);
                 foreach (IAfamCutDescription cut in t.Cuts.Cuts)
                     sb.Append(" " + cut.Name + ":" + cut.LowerTemperature.ValueSI + "-" + cut.UpperTemperature.ValueSI);
                 foreach (IAfamPropertyInstance p in t.Properties.PropertyInstances)
-                    sb.Append(" " + p.Property.Name);
+                    sb.Append(" " + p.Property.Name + (p.Parameter == null ? "" : "@" + p.Parameter.ValueSI));
                 for (int i = 0; i < t.Cuts.Length; i++)
                     for (int j = 0; j < t.Properties.Length; j++)
                         sb.Append(" " + (t[i, j] == null ? "-" : t[i, j].ValueSI.ToString()));
@@ -83,6 +85,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Cases.PlainAssay(c, "A", 1);
             Cases.PlainAssay(c, "B", 2);
             string before = DumpAll(c), f = TempFile();
+            Assert.Contains("Distillation Mass @ X Pct@50", before);
             Assert.True(M.SaveCaseAs(c, f, layout));
             Assert.False(c.IsDirty);
             M.CloseCase(c);
