@@ -94,24 +94,29 @@ namespace BelneLia.TorroRex.AfamData.Tests
             M.CloseCase(r);
         }
 
-        // J3: a reopened case loads assays on demand; one changed and saved in place, the other kept.
+        // J3: a reopened case loads assays on demand; saved in place after one is changed, one
+        // renamed and one removed unloaded, the file holds the rest unchanged.
         [Fact]
         public void SaveInPlaceKeepsUnloadedAssays()
         {
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 1);
             Cases.PlainAssay(c, "B", 2);
+            Cases.PlainAssay(c, "C", 3);
             string f = TempFile();
             Assert.True(M.SaveCaseAs(c, f));
             M.CloseCase(c);
             AfamCase r = Reopen(f);
             ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].SetValueSI(0.5);
+            Assert.True(r.RenameAssay(r.FindAssay("B"), "Z"));
+            Assert.True(r.RemoveAssay("C"));
             Assert.True(M.SaveCase(r));
             M.CloseCase(r);
             Assert.False(M.SaveCase(r));
             AfamCase r2 = Reopen(f);
+            Assert.Equal(new[] { "A", "Z" }, r2.Assays.Select(x => x.Name).OrderBy(n => n));
             Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
-            Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("B")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("Z")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             M.CloseCase(r2);
         }
 
