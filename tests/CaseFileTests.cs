@@ -162,7 +162,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             M.CloseCase(r);
         }
 
-        // J5: assays and values arrive from another file, names made unique; values import by name.
+        // J5: assays and values arrive from another file, names made unique, with or without
+        // keeping their Guids.
         [Fact]
         public void ImportGivesUniqueNamesAndValues()
         {
@@ -176,8 +177,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Cases.PlainAssay(c, "A", 3);
             AfamCase other = Reopen(f);
             c.ImportAssays(other);
+            c.ImportAssayGUIDs(other);
+            Assert.NotEqual(other.FindAssay("A").uuid, c.FindAssay("A - 1").uuid);
+            Assert.Equal(other.FindAssay("A").uuid, c.FindAssay("A - 3").uuid);
             M.CloseCase(other);
-            Assert.Equal(new[] { "A", "A - 1", "A - 2" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "A", "A - 1", "A - 2", "A - 3", "A - 4" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
             Assert.Equal(0.02, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Equal(0.04, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Null(c.ImportValues(null));
