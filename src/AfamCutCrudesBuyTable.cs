@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamCutCrudesBuyTable class
     /// </summary>
-    internal class AfamCutCrudesBuyTable : IAfamCutCrudesBuyTable
+    internal class AfamCutCrudesBuyTable : IAfamCutCrudesBuyTable, IAfamObject
     {
         #region Private Members
         /// <summary>

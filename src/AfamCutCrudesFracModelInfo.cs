@@ -13,7 +13,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamCutCrudesFracModelInfo class
     /// </summary>
-    internal class AfamCutCrudesFracModelInfo : IAfamCutCrudesFracModelInfo
+    internal class AfamCutCrudesFracModelInfo : IAfamCutCrudesFracModelInfo, IAfamObject
     {
         #region Private Members
         /// <summary>

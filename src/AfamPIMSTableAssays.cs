@@ -10,7 +10,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     /// Represents a collection of PIMS Table assays.
     /// </summary>
-    class AfamPIMSTableAssays : IAfamPIMSTableAssays
+    class AfamPIMSTableAssays : IAfamPIMSTableAssays, IAfamObject
     {
         public const double FEMPTY = -32767.0;
 

@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamPropertyCutTableInfo class
     /// </summary>
-    internal class AfamPropertyCutTableInfo : IAfamPropertyCutTableInfo
+    internal class AfamPropertyCutTableInfo : IAfamPropertyCutTableInfo, IAfamObject
     {
         #region Constants
         public const double FEMPTY = -32767.0;
