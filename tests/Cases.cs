@@ -7,6 +7,17 @@ namespace BelneLia.TorroRex.AfamData.Tests
     /// </summary>
     internal static class Cases
     {
+        /// <summary>
+        /// Loads the built-in unit, property and component tables once, as the host does at start.
+        /// </summary>
+        static Cases()
+        {
+            AfamCaseManager m = AfamCaseManager.GetCaseManager();
+            m.UnitTable(true);
+            m.ContPropTable();
+            m.ComponentTable();
+        }
+
         public static AfamCase New()
         {
             AfamRandomFile rf = new AfamRandomFile();

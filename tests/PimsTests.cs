@@ -6,6 +6,7 @@ using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
 {
+    [Collection("Tables")]
     public class PimsTests
     {
         internal static AfamCase Reopen(AfamCase c)
