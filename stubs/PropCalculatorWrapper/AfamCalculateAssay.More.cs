@@ -538,7 +538,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             }
             if (ct.Properties.IndexOf(inst) < 0)
                 CopyInstance(ct.Properties, inst);
-            (ct[whole, inst] ?? ct.CreateAt(whole, ct.Properties[ct.Properties.IndexOf(inst)])).SetValueSI(value, false);
+            Write(ct, ct.Cuts.IndexOf(whole), ct.Properties.IndexOf(inst), value);
         }
 
         #endregion
