@@ -56,5 +56,43 @@ namespace BelneLia.TorroRex.AfamData.Tests
             IAfamCutCrudesTowerCut cut = ((AFAMCutCrudesTowerList)bcc.TowerList).Find("CDU").CutList.Cuts.Single();
             Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
         }
+
+        // J21: an SCD calibration of a tower builds its input from the tower configuration, makes
+        // initial guesses from the cut end points and passes tuned parameters to the fractionation models.
+        [Fact]
+        public void ScdCalibrationGuessesAndTransfersTuning()
+        {
+            AfamCase c = Cases.New();
+            AfamCutCrudes cc = (AfamCutCrudes)((AfamPIMSTables)c.PIMSTables).CreatePIMSTableAssay("ARL").CutCrudes;
+            AFAMCutCrudeTowerCutList cuts = (AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList;
+            string[] codes = { "LN1", "HN1" };
+            double[] ibp = { 30, 90 }, fbp = { 90, 180 };
+            for (int i = 0; i < 2; i++)
+            {
+                IAfamCutCrudesCutInfo ci = cc.CreateCutInfo(codes[i]);
+                ci.NewIBP = ibp[i];
+                ci.NewFBP = fbp[i];
+                cc.CreateFracModel(codes[i]).SITop = 20;
+                cuts.Create(codes[i], AFAMCutCrudesTowerCutType.ActivityModel);
+            }
+            Assert.True(cc.InitializeSCDCalib());
+            AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
+            Assert.True(t.IsFirstTower);
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)t.TowerConfiguration).PIMSCutCodes);
+            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)t.TowerInput).HeavyStreamInput;
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, input.Cuts.Cuts.Select(x => x.Name));
+            Assert.Equal(90.0, input.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI);
+
+            Assert.True(t.GenerateCalibInitialGuess());
+            double[] guess = ((AFAMCutCrudesSCDCalibConfg)t.TowerCalibConfiguration).InitialGuess["LN1"];
+            Assert.Equal(new[] { 90.0, 30.0, 180.0 }, guess.Take(3));
+
+            t.TowerCalibResults.TunedParam["LN1"] = new[] { 90.0, 15.0, 25.0 };
+            t.TowerCalibResults.TunedParam["XX"] = new[] { 1.0, 2.0, 3.0 };
+            Assert.True(t.TransferTuningParams());
+            Assert.Equal(15.0, cc.FindFracModelInfo("LN1").SITop);
+            Assert.Equal(25.0, cc.FindFracModelInfo("LN1").SIBottom);
+            Assert.Equal(20.0, cc.FindFracModelInfo("HN1").SITop);
+        }
     }
 }
