@@ -532,6 +532,13 @@ namespace BelneLia.TorroRex.AfamData
 				return false;
 			}
 
+			// The library is opened for writing before the old entry is removed: opening loads the
+			// file again and would bring a removed entry back.
+			if (!OpenLibrary(false))
+			{
+				return false;
+			}
+
 			IEnumerable<IAfamAssayDescription> descs = _assayTable.AssayDescriptions;
 
 			bool replace = false;
@@ -553,12 +560,6 @@ namespace BelneLia.TorroRex.AfamData
 				RemoveAssay(remm);
 			}
 
-
-			// The library is opened for writing only after the old entry has been removed.
-			if (!OpenLibrary(false))
-			{
-				return false;
-			}
 
 			AfamAssay newAssay = CopyAssay(assay, assay.Name, -1) as AfamAssay;
 			if (newAssay == null)

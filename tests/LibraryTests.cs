@@ -123,5 +123,62 @@ namespace BelneLia.TorroRex.AfamData.Tests
                     s += " " + (i == 0 ? st[i, j].StringValue : st[i, j].ValueSI.ToString());
             return s;
         }
+
+        // Library edits reach the file: a same-named assay replaces the old one, rename and remove
+        // are kept; an existing file isn't created over, a missing one isn't loaded; built-ins refuse edits.
+        [Fact]
+        public void LibraryEditsKeptAndRefusals()
+        {
+            AfamCase c = Cases.New(), d = Cases.New();
+            string dir = TempDir(), key = dir + "\\Lib.aal";
+            AfamAssayLibraryManager mgr = Mgr();
+            Assert.True(mgr.CreateUserLibrary(dir, "Lib"));
+            Assert.False(mgr.CreateUserLibrary(dir, "Lib"));
+            Assert.False(mgr.LoadUserLibrary(dir, "Missing"));
+            AfamAssayLibrary lib = (AfamAssayLibrary)mgr.UserLibraries[key];
+            Assert.True(lib.AddToLibrary(Fill(c, "Alpha", 850.0)));
+            Assert.True(lib.AddToLibrary(Fill(d, "Alpha", 860.0)));
+            Assert.True(lib.AddToLibrary(Fill(c, "Beta", 920.0)));
+            Assert.True(lib.RenameAssayInLibrary("Alpha", "Gamma"));
+            Assert.False(lib.RenameAssayInLibrary("Alpha", "Delta"));
+            Assert.True(lib.RemoveFromLibrary("Beta"));
+            Assert.False(lib.RemoveFromLibrary("Beta"));
+
+            AfamAssayLibraryManager mgr2 = Mgr();
+            Assert.True(mgr2.LoadUserLibrary(dir, "Lib"));
+            AfamAssayLibrary back = (AfamAssayLibrary)mgr2.UserLibraries[key];
+            Assert.Equal(new[] { "Gamma" }, back.AssayNames.ToArray());
+            Assert.Equal(860.0, Density(back.CopyToCase(0, Cases.New(), "G")));
+
+            AfamAssayLibrary builtIn = (AfamAssayLibrary)mgr.BuiltInLibrary;
+            Assert.False(builtIn.AddToLibrary(c.FindAssay("Beta")));
+            Assert.False(builtIn.RemoveFromLibrary("Beta"));
+            Assert.False(builtIn.RenameAssayInLibrary("Beta", "X"));
+        }
+
+        // Summary columns follow the case: a copy inserted at an index, a removal and a rename;
+        // a removed row takes its values with it.
+        [Fact]
+        public void SummaryFollowsCaseAssays()
+        {
+            AfamCase c = Cases.New();
+            IAfamAssay a = Characterized(c, "A", "TA", 700, 900);
+            Characterized(c, "B", "TB", 750, 950);
+            AfamSummaryTable st = (AfamSummaryTable)c.AssaySummaryTable;
+            st.AddBulkProperty("StdLiquidDensity", "Whole");
+            st.AddDescriptionItem(AfamDescriptionItemType.PIMSTag);
+            double bulkB = st[0, 1].ValueSI;
+            a.Description.PIMSTag = "TC";
+            c.CopyAssay(a, "C", 1);
+            Assert.Equal(new[] { "TA", "TC", "TB" }, Enumerable.Range(0, 3).Select(j => st[1, j].StringValue));
+            Assert.Equal(bulkB, st[0, 2].ValueSI);
+            Assert.True(c.RemoveAssay("A"));
+            Assert.True(c.RenameAssay(c.FindAssay("B"), "B2"));
+            Assert.Equal(new[] { "C", "B2" }, st.Assays.Select(x => x.Name));
+            Assert.Equal(bulkB, st[0, 1].ValueSI);
+            Assert.True(st.RemoveCutProperty(0));
+            Assert.Equal("TB", st[0, 1].StringValue);
+            Assert.Null(st[1, 0]);
+        }
     }
 }
