@@ -57,12 +57,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
         }
 
-        // J21: an SCD calibration of a tower builds its input from the tower configuration, makes
-        // initial guesses from the cut end points and passes tuned parameters to the fractionation models.
-        [Fact]
-        public void ScdCalibrationGuessesAndTransfersTuning()
+        // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
+        static AfamCutCrudes TowerSetup(AfamCase c)
         {
-            AfamCase c = Cases.New();
             AfamCutCrudes cc = (AfamCutCrudes)((AfamPIMSTables)c.PIMSTables).CreatePIMSTableAssay("ARL").CutCrudes;
             AFAMCutCrudeTowerCutList cuts = (AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList;
             string[] codes = { "LN1", "HN1" };
@@ -75,6 +72,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
                 cc.CreateFracModel(codes[i]).SITop = 20;
                 cuts.Create(codes[i], AFAMCutCrudesTowerCutType.ActivityModel);
             }
+            return cc;
+        }
+
+        // J21: an SCD calibration of a tower builds its input from the tower configuration, makes
+        // initial guesses from the cut end points and passes tuned parameters to the fractionation models.
+        [Fact]
+        public void ScdCalibrationGuessesAndTransfersTuning()
+        {
+            AfamCase c = Cases.New();
+            AfamCutCrudes cc = TowerSetup(c);
             Assert.True(cc.InitializeSCDCalib());
             AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
             Assert.True(t.IsFirstTower);
@@ -93,6 +100,29 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(15.0, cc.FindFracModelInfo("LN1").SITop);
             Assert.Equal(25.0, cc.FindFracModelInfo("LN1").SIBottom);
             Assert.Equal(20.0, cc.FindFracModelInfo("HN1").SITop);
+        }
+
+        // A calibration (guesses, tuning, tower configuration) and swing-cut options are kept
+        // after save and reopen; only known swing-cut tags can be set.
+        [Fact]
+        public void CalibrationAndSwingOptionsKeptAfterReopen()
+        {
+            AfamCase c = Cases.New();
+            AfamCutCrudes cc = TowerSetup(c);
+            AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
+            Assert.True(t.GenerateCalibInitialGuess());
+            t.TowerCalibResults.TunedParam["LN1"] = new[] { 90.0, 15.0, 25.0 };
+            cc.UserPropertySwingCutOption["SPG"] = 1;
+            Assert.True(cc.SetSwingCutOption("SPG", 0));
+            Assert.False(cc.SetSwingCutOption("SUL", 0));
+
+            AfamCase back = Reopen(c);
+            AfamCutCrudes bc = (AfamCutCrudes)((AfamPIMSTables)back.PIMSTables).PIMSTableAssays.Single().CutCrudes;
+            AFAMCutCrudesSCDCalibTower bt = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)bc.SCDCalib).Towers["CDU"];
+            Assert.Equal(new[] { 90.0, 30.0, 180.0 }, ((AFAMCutCrudesSCDCalibConfg)bt.TowerCalibConfiguration).InitialGuess["LN1"].Take(3));
+            Assert.Equal(15.0, bt.TowerCalibResults.TunedParam["LN1"][1]);
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)bt.TowerConfiguration).PIMSCutCodes);
+            Assert.Equal(0, bc.UserPropertySwingCutOption["SPG"]);
         }
     }
 }
