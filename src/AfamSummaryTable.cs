@@ -1031,11 +1031,14 @@ namespace BelneLia.TorroRex.AfamData
 
                     if (cpIdxLookup[i] < 0)
                     {
-                        // Read (AND IGNORE) a property value
-                        if (reader.ReadBoolean()) // value flag
+                        // Read (AND IGNORE) a property value per assay, as Save wrote them
+                        for (int j = 0; j < assayCount; j++)
                         {
-                            pv = new AfamPropertyValue();
-                            pv.Restore(saveStream);
+                            if (reader.ReadBoolean()) // value flag
+                            {
+                                pv = new AfamPropertyValue();
+                                pv.Restore(saveStream);
+                            }
                         }
                     }
                     else
