@@ -8,12 +8,14 @@
 //   shaping the curve between them); grid yields are differences along it, normalised to 100. Volume yields come
 //   from raw CutYieldByVol / volume TBP, else from wt/density; mole yields from wt/MolecularWeight.
 // - Other properties: raw cut values placed at their mid cumulative mass yield and interpolated linearly (flat
-//   beyond the data) at each grid cut's mid yield; a property known only for the whole crude fills every grid cut.
+//   beyond the data) at each grid cut's mid yield, then shifted so each input cut averages back to its input value;
+//   a property known only for the whole crude fills every grid cut.
 //   Compositions sit wholly in the grid cut holding the component's boiling point.
 // - Cut properties (CalculateProperty, ReCut): yields and distillation points from the grid curve; everything else
 //   averaged over the overlapped grid cuts, weighted by the yield on the property's blending basis (mass, volume
 //   or mole); viscosity is averaged as the index ln(ln(v + 0.8)), all other index conversions are identity.
-// - Blends: members' grid yields and values mixed by fraction (volume/mass converted with bulk density).
+// - Blends: members' grid yields and values mixed by fraction (volume/mass converted with bulk density); the blend's
+//   IBP/FBP are its lightest member's IBP and heaviest member's FBP.
 // - Back-blend: heavy cuts spread uniformly, light-stream components placed at their boiling points.
 // - Molecular characterization: each grid cut with yield is one pseudo-component (no molecular model).
 // - Refsys/spiral/chevron/PIMS/SCD/user mixing rules: plain recuts and linear mixing (see the second file).
@@ -251,8 +253,6 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             if (!cut.isHypo)
                 return CalcPure(g, cut, inst);
             double a = Bound(cut.LowerTemperature, false), b = Bound(cut.UpperTemperature, true);
-            if (double.IsInfinity(a) && double.IsInfinity(b) && a > 0)
-                return FEMPTY;
             int basis = BasisOf(name);
             if (name.StartsWith("CutYieldBy"))
                 return g.Has(basis) ? g.Yield(basis, a, b) : FEMPTY;
@@ -478,6 +478,17 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             return 0;
         }
 
+        /// <summary>
+        /// Temperature at which the input curve reaches cumulative c.
+        /// </summary>
+        private static double TOf(List<CPoint> pts, double c)
+        {
+            for (int i = 1; i < pts.Count; i++)
+                if (pts[i].C >= c && pts[i].C > pts[i - 1].C)
+                    return pts[i - 1].T + (pts[i].T - pts[i - 1].T) * Math.Max(0, c - pts[i - 1].C) / (pts[i].C - pts[i - 1].C);
+            return pts[pts.Count - 1].T;
+        }
+
         public bool CharacterizeAssay(IAfamAssay assay)
         {
             AfamAssay a = (AfamAssay)assay;
@@ -522,7 +533,8 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     Write(micro, g.Rows[k], j, double.IsNaN(g.Y[b][k]) ? FEMPTY : g.Y[b][k]);
             }
             FillDerived(g);
-            ResetAssayIBPFBP(a);
+            a.InitialBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _ibpPct / 100);
+            a.FinalBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _fbpPct / 100);
             ReCut(a, a.Characterization);
             ReCut(a, a.CharacterizedComponents);
             ReCut(a, a.CharacterizedDistillation);
@@ -579,7 +591,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     double x = jc < 0 || comps.Cuts.Length == 0 ? FEMPTY : Num(comps[0, jc]);
                     IAfamComponent cp = inst.Parameter == null ? null : AfamComponentList.GetTable().FindComponent(inst.Parameter.StringValue);
                     double bp = cp == null ? FEMPTY : Num(cp.BoilingPoint);
-                    int kb = Array.FindIndex(g.Lo, lo => bp >= lo && bp != FEMPTY) >= 0 ? Enumerable.Range(0, n).Last(k => g.Lo[k] <= bp || k == 0) : 0;
+                    int kb = bp == FEMPTY ? 0 : Math.Max(0, Array.FindLastIndex(g.Lo, lo => lo <= bp));
                     for (int k = 0; k < n; k++)
                         vals[k] = x == FEMPTY ? FEMPTY : (k == kb && g.Y[0][k] > 0 ? Math.Min(100, 100 * x / g.Y[0][k]) : 0);
                 }
@@ -611,9 +623,22 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     {
                         double v = pts.Count == 0 ? bulk : Interp(pts, mid[k]);
                         if (pts.Count > 0 && idx) v = ConvertFromIndex(v, name);
-                        if (v != FEMPTY && ap != null) v = Math.Max(ap.LowerLimit, Math.Min(ap.UpperLimit, v));
                         vals[k] = v;
                     }
+                    // A few passes shift the grid values so that each input cut averages back to its input value.
+                    for (int pass = 0; pass < 20 && pts.Count > 1 && !idx && only == null; pass++)
+                    {
+                        for (int i = 0; i < src.Cuts.Length; i++)
+                        {
+                            double v = Num(src[i, jr]), lo = Bound(src.Cuts[i].LowerTemperature, false), hi = Bound(src.Cuts[i].UpperTemperature, true);
+                            double sw = 0, sv = 0;
+                            for (int k = 0; k < n && v != FEMPTY; k++) { double w = g.Phi(k, lo, hi) * g.Y[0][k]; sw += w; sv += w * vals[k]; }
+                            if (sw <= 0 || (double.IsInfinity(lo) && double.IsInfinity(hi))) continue;
+                            for (int k = 0; k < n; k++) vals[k] += (v - sv / sw) * g.Phi(k, lo, hi);
+                        }
+                    }
+                    for (int k = 0; k < n && ap != null; k++)
+                        if (vals[k] != FEMPTY) vals[k] = Math.Max(ap.LowerLimit, Math.Min(ap.UpperLimit, vals[k]));
                 }
                 for (int k = 0; k < n; k++)
                     Write(g.Table, g.Rows[k], j, vals[k]);
