@@ -34,5 +34,102 @@ namespace BelneLia.TorroRex.AfamData.Tests
             raw[1, Column(raw, "SulfurByWt")].ValueSI = 0.2;
             Assert.Equal(AfamAssayStatus.ChangedInputs, assay.Description.Status);
         }
+
+        // J8: a cut's and the whole crude's property come from the input around them; a parameter of
+        // the wrong type is refused before the engine is asked.
+        [Fact]
+        public void CutAndBulkPropertiesFollowInput()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
+            Assert.True(assay.Characterize());
+            IAfamPropertyInstance sulfur = assay.CreatePropertyInstance("SulfurByWt");
+            double cut = assay.CutProperty(sulfur, 150, 250).ValueSI;
+            Assert.InRange(cut, 0.1, 0.9);
+            double bulk = assay.BulkProperty(sulfur).ValueSI;
+            Assert.Equal(0.18 * 0.02 + 0.27 * 0.1 + 0.3 * 0.9 + 0.25 * 2.5, bulk, 2);
+            Assert.NotNull(assay.PlotCutProperty(sulfur, assay.Characterization.Cuts[1]));
+            IAfamPropertyInstance composition = assay.CreatePropertyInstance("MassComposition");
+            composition.Parameter.ValueSI = 1.0;
+            Assert.Null(assay.BulkProperty(composition));
+        }
+
+        // J9: a new table is recut onto its own cuts from the characterized assay.
+        [Fact]
+        public void RecutFillsNewTable()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable table = assay.CreatePropertiesForCutsTable("Recut");
+            table.Properties.CreatePropertyInstance("CutYieldByWt");
+            table.Properties.CreatePropertyInstance("SulfurByWt");
+            double[] bounds = { -12345, 150, 250, 12345 };
+            for (int i = 0; i < 3; i++)
+            {
+                IAfamCutDescription cut = table.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = bounds[i];
+                cut.UpperTemperature.ValueSI = bounds[i + 1];
+            }
+            assay.ReCut(table);
+            Assert.Equal(100.0, table[0, 0].ValueSI + table[1, 0].ValueSI + table[2, 0].ValueSI, 6);
+            Assert.True(table[0, 1].ValueSI < table[1, 1].ValueSI && table[1, 1].ValueSI < table[2, 1].ValueSI);
+
+            // A cut added to the characterized table is recut by the table's own change event.
+            IAfamPropertiesForCutsTable ch = assay.Characterization;
+            IAfamCutDescription added = ch.Cuts.CreateCut();
+            added.LowerTemperature.ValueSI = 150;
+            added.UpperTemperature.ValueSI = 250;
+            Assert.Equal(table[1, 1].ValueSI, ch[added, ch.Properties.PropertyInstancesForProperty("SulfurByWt").First()].ValueSI, 6);
+        }
+
+        // A cut with a light basis keeps only its yields and the compositions on that basis.
+        [Fact]
+        public void FilterComponentsClearsOtherColumnsOfLightCuts()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable table = assay.CreatePropertiesForCutsTable("Light");
+            table.Properties.CreatePropertyInstance("CutYieldByWt");
+            table.Properties.CreatePropertyInstance("SulfurByWt");
+            for (int i = 0; i < 2; i++)
+            {
+                IAfamCutDescription cut = table.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = i == 0 ? -12345 : 100;
+                cut.UpperTemperature.ValueSI = i == 0 ? 100 : 12345;
+            }
+            table.Cuts[0].LightBasis = "mass";
+            assay.FilterComponents(table);
+            Assert.NotNull(table[0, 0]);
+            Assert.Null(table[0, 1]);
+            Assert.NotNull(table[1, 1]);
+        }
+
+        // J22: the simulator export tables of a characterized assay hold its properties and its curve.
+        [Fact]
+        public void ExportTablesOfCharacterizedAssay()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable properties = assay.GetAspenPlusPropertyTable();
+            Assert.True(properties.Cuts.Length > 0 && properties.Properties.Length > 0);
+            IAfamPropertiesForCutsTable distillation = assay.GetAspenPlusDistillationTable();
+            Assert.True(distillation.Properties.Length > 0);
+            double light = assay.GetCentroidPercent(properties.Cuts[0], false);
+            double heavy = assay.GetCentroidPercent(properties.Cuts[properties.Cuts.Length - 1], false);
+            Assert.True(light < heavy);
+        }
+
+        // An assay without input is refused: characterization fails and says so in its status.
+        [Fact]
+        public void EmptyAssayIsRefused()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssay assay = (AfamAssay)theCase.CreateAssay("Empty");
+            Assert.False(assay.Characterize());
+            Assert.Equal(AfamAssayStatus.Failed, assay.Description.Status);
+        }
     }
 }
