@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamCutCrudesBuyTable class
     /// </summary>
-    internal class AfamCutCrudesBuyTable : IAfamCutCrudesBuyTable, IAfamObject
+    internal class AfamCutCrudesBuyTable : IAfamCutCrudesBuyTable
     {
         #region Private Members
         /// <summary>

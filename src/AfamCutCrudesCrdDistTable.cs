@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamCutCrudesCrdDistTable class
     /// </summary>
-    internal class AfamCutCrudesCrdDistTable : IAfamCutCrudesCrdDistTable, IAfamObject
+    internal class AfamCutCrudesCrdDistTable : IAfamCutCrudesCrdDistTable
     {
         #region Private Members
         /// <summary>

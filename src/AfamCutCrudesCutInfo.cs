@@ -13,7 +13,7 @@ namespace BelneLia.TorroRex.AfamData
     /// This class stores the information needed by ACA to indentify and process PIMS cuts. The description for each attribute 
     /// is in the interface. 
     /// </remarks>
-    internal class AfamCutCrudesCutInfo : IAfamCutCrudesCutInfo, IAfamObject
+    internal class AfamCutCrudesCutInfo : IAfamCutCrudesCutInfo
     {
         /// <summary>
         /// Sentinel used as the "not set" value for the boiling points and loss fractions in the

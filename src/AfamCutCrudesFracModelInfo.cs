@@ -13,7 +13,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamCutCrudesFracModelInfo class
     /// </summary>
-    internal class AfamCutCrudesFracModelInfo : IAfamCutCrudesFracModelInfo, IAfamObject
+    internal class AfamCutCrudesFracModelInfo : IAfamCutCrudesFracModelInfo
     {
         #region Private Members
         /// <summary>

@@ -11,7 +11,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <remarks>
     /// This class stores the information needed by ACA to processs the properties
     /// </remarks>
-    internal class AfamCutCrudesPropertyInfo : IAfamCutCrudesPropertyInfo, IAfamObject
+    internal class AfamCutCrudesPropertyInfo : IAfamCutCrudesPropertyInfo
     {
         /// <summary>
         /// Declared but not read by any code in this class.

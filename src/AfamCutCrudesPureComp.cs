@@ -10,7 +10,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <remarks>
     /// This class stores the information needed by ACA to indentify and process pure components
     /// </remarks>
-    internal class AfamCutCrudesPureComp : IAfamCutCrudesPureComp, IAfamObject
+    internal class AfamCutCrudesPureComp : IAfamCutCrudesPureComp
     {
         /// <summary>
         /// Declared but not read by any code in this class.

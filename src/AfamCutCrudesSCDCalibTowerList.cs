@@ -6,7 +6,7 @@ using System.IO;
 
 namespace BelneLia.TorroRex.AfamData
 {
-    public class AFAMCutCrudesSCDCalibTowerList : IAfamCutCrudesSCDCalibTowerList, IAfamObject
+    public class AFAMCutCrudesSCDCalibTowerList : IAfamCutCrudesSCDCalibTowerList
     {
         #region Constructor
 

@@ -13,7 +13,7 @@ namespace BelneLia.TorroRex.AfamData
     /// This class stores the information needed by ACA to customize how the incoming crude is cut up ready to 
     /// be processed by the PIMS ACA system
     /// </remarks>
-    internal class AfamCutCrudesSetUp : IAfamCutCrudesSetUp, IAfamObject
+    internal class AfamCutCrudesSetUp : IAfamCutCrudesSetUp
     {
         public const double FEMPTY = -32767; //0x8001
         /// <summary>

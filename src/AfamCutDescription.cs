@@ -5,7 +5,7 @@ using System.IO;
 
 namespace BelneLia.TorroRex.AfamData
 {
-    internal partial class AfamCutDescription : IAfamCutDescription, IAfamObject, IEquatable<AfamCutDescription>
+    internal partial class AfamCutDescription : IAfamCutDescription, IEquatable<AfamCutDescription>
     {
         // interal vesion 1 adds the component name
         private const int _internalVersion = 5;

@@ -10,7 +10,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     /// Represents a collection of PIMS Table assays.
     /// </summary>
-    class AfamPIMSTableAssays : IAfamPIMSTableAssays, IAfamObject
+    class AfamPIMSTableAssays : IAfamPIMSTableAssays
     {
         public const double FEMPTY = -32767.0;
 

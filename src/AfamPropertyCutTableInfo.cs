@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData
     /// <summary>
     ///  AfamPropertyCutTableInfo class
     /// </summary>
-    internal class AfamPropertyCutTableInfo : IAfamPropertyCutTableInfo, IAfamObject
+    internal class AfamPropertyCutTableInfo : IAfamPropertyCutTableInfo
     {
         #region Constants
         public const double FEMPTY = -32767.0;

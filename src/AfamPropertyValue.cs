@@ -4,7 +4,7 @@ using BelneLia.TorroRex.Infrastructure;
 
 namespace BelneLia.TorroRex.AfamData
 {
-  internal class AfamPropertyValue : IAfamPropertyValue, IAfamObject
+  internal class AfamPropertyValue : IAfamPropertyValue
   {
     // internal version number of this class
     private const int _internalVersion = 4;

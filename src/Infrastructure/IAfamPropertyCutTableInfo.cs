@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamPropertyCutTableInfo
+    public interface IAfamPropertyCutTableInfo : IAfamObject
     {
     }
 }

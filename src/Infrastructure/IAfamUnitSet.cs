@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BelneLia.TorroRex.Infrastructure
 {
-    public interface IAfamUnitSet
+    public interface IAfamUnitSet : IAfamObject
     {
         IAfamUnitValue GetUnitValueForDimension(string dimensionName);
         string Name { get; }
