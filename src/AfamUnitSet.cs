@@ -10,7 +10,7 @@ namespace BelneLia.TorroRex.AfamData
     /// A named map from dimension to chosen unit; dimensions it lacks are taken from the base set,
     /// if any.
     /// </summary>
-    internal class AfamUnitSet : IAfamUnitSet, IAfamObject
+    internal class AfamUnitSet : IAfamUnitSet
     {
 		const int _internalVersion = 0;
 
