@@ -11,6 +11,21 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return table.Properties.IndexOf(table.Properties.PropertyInstancesForProperty(property).First());
         }
 
+        // A table of yield and sulfur on cuts between the given bounds.
+        private static IAfamPropertiesForCutsTable NewTable(AfamAssayTable assay, params double[] bounds)
+        {
+            IAfamPropertiesForCutsTable table = assay.CreatePropertiesForCutsTable("Recut");
+            table.Properties.CreatePropertyInstance("CutYieldByWt");
+            table.Properties.CreatePropertyInstance("SulfurByWt");
+            for (int i = 0; i + 1 < bounds.Length; i++)
+            {
+                IAfamCutDescription cut = table.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = bounds[i];
+                cut.UpperTemperature.ValueSI = bounds[i + 1];
+            }
+            return table;
+        }
+
         // J6, J7: input is stored and marks the assay changed; characterization fills its tables from it.
         [Fact]
         public void CharacterizeFromPlainInput()
@@ -61,16 +76,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase theCase = Cases.New();
             AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
             Assert.True(assay.Characterize());
-            IAfamPropertiesForCutsTable table = assay.CreatePropertiesForCutsTable("Recut");
-            table.Properties.CreatePropertyInstance("CutYieldByWt");
-            table.Properties.CreatePropertyInstance("SulfurByWt");
-            double[] bounds = { -12345, 150, 250, 12345 };
-            for (int i = 0; i < 3; i++)
-            {
-                IAfamCutDescription cut = table.Cuts.CreateCut();
-                cut.LowerTemperature.ValueSI = bounds[i];
-                cut.UpperTemperature.ValueSI = bounds[i + 1];
-            }
+            IAfamPropertiesForCutsTable table = NewTable(assay, -12345, 150, 250, 12345);
             assay.ReCut(table);
             Assert.Equal(100.0, table[0, 0].ValueSI + table[1, 0].ValueSI + table[2, 0].ValueSI, 6);
             Assert.True(table[0, 1].ValueSI < table[1, 1].ValueSI && table[1, 1].ValueSI < table[2, 1].ValueSI);
@@ -90,15 +96,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase theCase = Cases.New();
             AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
             Assert.True(assay.Characterize());
-            IAfamPropertiesForCutsTable table = assay.CreatePropertiesForCutsTable("Light");
-            table.Properties.CreatePropertyInstance("CutYieldByWt");
-            table.Properties.CreatePropertyInstance("SulfurByWt");
-            for (int i = 0; i < 2; i++)
-            {
-                IAfamCutDescription cut = table.Cuts.CreateCut();
-                cut.LowerTemperature.ValueSI = i == 0 ? -12345 : 100;
-                cut.UpperTemperature.ValueSI = i == 0 ? 100 : 12345;
-            }
+            IAfamPropertiesForCutsTable table = NewTable(assay, -12345, 100, 12345);
             table.Cuts[0].LightBasis = "mass";
             assay.FilterComponents(table);
             Assert.NotNull(table[0, 0]);
