@@ -8,10 +8,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
     /// </summary>
     internal static class Cases
     {
-        // The host loads the unit table before the property table, whose units it names.
+        // The host loads the unit table before the property table, whose units it names. The first
+        // property list it builds (ContPropTable) becomes the global table over the built-in one.
         static Cases()
         {
             AfamCaseManager.GetCaseManager().UnitTable(true);
+            AfamCaseManager.GetCaseManager().ContPropTable();
             AfamCaseManager.GetCaseManager().PropertyTable(true);
         }
 

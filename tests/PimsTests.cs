@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    [Collection("Tables")]
+    public class PimsTests
+    {
+        internal static AfamCase Reopen(AfamCase c)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "afamcase-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = dir + "\\Case.ara";
+            Assert.True(c.StoreAs(file));
+            c.Close();
+            AfamRandomFile rf = new AfamRandomFile();
+            rf.Open(file, FileMode.Open, FileAccess.Read);
+            AfamCase back = new AfamCase(AfamCaseManager.GetCaseManager(), rf);
+            back.Load();
+            return back;
+        }
+
+        // J20: PIMS set-up with a cut-crudes block, towers and fractionation models survives save and reopen.
+        [Fact]
+        public void PimsConfigurationKeptAfterReopen()
+        {
+            AfamCase c = Cases.New();
+            Assert.False(c.hasPIMSTables);
+            AfamPIMSTables pt = (AfamPIMSTables)c.PIMSTables;
+            pt.PIMSTableName = "Plan";
+            ((AfamCutCrudesSetUp)pt.CreateSetup("ARL")).PIMSCrudeName = "Arab Light";
+            ((AfamCutCrudesPropertyInfo)pt.CreatePropertyInfo("SPG", c)).PIMSPropertyDesc = "Gravity";
+            ((AfamCutCrudesBuyTable)pt.CreateBuyTable("ARL")).BuyTableText = "buy";
+            ((AfamCutCrudesCrdDistTable)pt.CreateCrdDistTable("CRDA", false)).CrdDistText = "dist";
+            pt.CreateFracModel("LN1").SITop = 0.5;
+            AfamCutCrudes cc = (AfamCutCrudes)pt.CreatePIMSTableAssay("ARL").CutCrudes;
+            cc.CreateCutInfo("LN1");
+            cc.CreateFracModel("LN1").SIBottom = 0.25;
+            ((AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList).Create("LN1", AFAMCutCrudesTowerCutType.Product);
+
+            AfamCase back = Reopen(c);
+            Assert.True(back.hasPIMSTables);
+            AfamPIMSTables bt = (AfamPIMSTables)back.PIMSTables;
+            Assert.Equal("Plan", bt.PIMSTableName);
+            Assert.Equal("Arab Light", ((AfamCutCrudesSetUp)bt.SetupList.Single()).PIMSCrudeName);
+            Assert.Equal("Gravity", ((AfamCutCrudesPropertyInfo)bt.PropInfoList.Single()).PIMSPropertyDesc);
+            Assert.Equal("buy", ((AfamCutCrudesBuyTable)bt.BuyTable.Single()).BuyTableText);
+            Assert.Equal("dist", ((AfamCutCrudesCrdDistTable)bt.CrdDistTable.Single()).CrdDistText);
+            Assert.Equal(0.5, bt.CrdFractionationList.Single().SITop);
+            AfamCutCrudes bcc = (AfamCutCrudes)bt.PIMSTableAssays.Single().CutCrudes;
+            Assert.Equal("LN1", bcc.CutInfoList.Single().PIMSCutCode);
+            Assert.Equal(0.25, bcc.FindFracModelInfo("LN1").SIBottom);
+            IAfamCutCrudesTowerCut cut = ((AFAMCutCrudesTowerList)bcc.TowerList).Find("CDU").CutList.Cuts.Single();
+            Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
+        }
+
+        // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
+        static AfamCutCrudes TowerSetup(AfamCase c)
+        {
+            AfamCutCrudes cc = (AfamCutCrudes)((AfamPIMSTables)c.PIMSTables).CreatePIMSTableAssay("ARL").CutCrudes;
+            AFAMCutCrudeTowerCutList cuts = (AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList;
+            string[] codes = { "LN1", "HN1" };
+            double[] ibp = { 30, 90 }, fbp = { 90, 180 };
+            for (int i = 0; i < 2; i++)
+            {
+                IAfamCutCrudesCutInfo ci = cc.CreateCutInfo(codes[i]);
+                ci.NewIBP = ibp[i];
+                ci.NewFBP = fbp[i];
+                cc.CreateFracModel(codes[i]).SITop = 20;
+                cuts.Create(codes[i], AFAMCutCrudesTowerCutType.ActivityModel);
+            }
+            return cc;
+        }
+
+        // J21: an SCD calibration of a tower builds its input from the tower configuration, makes
+        // initial guesses from the cut end points and passes tuned parameters to the fractionation models.
+        [Fact]
+        public void ScdCalibrationGuessesAndTransfersTuning()
+        {
+            AfamCase c = Cases.New();
+            AfamCutCrudes cc = TowerSetup(c);
+            Assert.True(cc.InitializeSCDCalib());
+            AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
+            Assert.True(t.IsFirstTower);
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)t.TowerConfiguration).PIMSCutCodes);
+            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)t.TowerInput).HeavyStreamInput;
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, input.Cuts.Cuts.Select(x => x.Name));
+            Assert.Equal(90.0, input.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI);
+
+            Assert.True(t.GenerateCalibInitialGuess());
+            double[] guess = ((AFAMCutCrudesSCDCalibConfg)t.TowerCalibConfiguration).InitialGuess["LN1"];
+            Assert.Equal(new[] { 90.0, 30.0, 180.0 }, guess.Take(3));
+
+            t.TowerCalibResults.TunedParam["LN1"] = new[] { 90.0, 15.0, 25.0 };
+            t.TowerCalibResults.TunedParam["XX"] = new[] { 1.0, 2.0, 3.0 };
+            Assert.True(t.TransferTuningParams());
+            Assert.Equal(15.0, cc.FindFracModelInfo("LN1").SITop);
+            Assert.Equal(25.0, cc.FindFracModelInfo("LN1").SIBottom);
+            Assert.Equal(20.0, cc.FindFracModelInfo("HN1").SITop);
+        }
+
+        // A calibration (guesses, tuning, tower configuration) and swing-cut options are kept
+        // after save and reopen; only known swing-cut tags can be set.
+        [Fact]
+        public void CalibrationAndSwingOptionsKeptAfterReopen()
+        {
+            AfamCase c = Cases.New();
+            AfamCutCrudes cc = TowerSetup(c);
+            AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
+            Assert.True(t.GenerateCalibInitialGuess());
+            t.TowerCalibResults.TunedParam["LN1"] = new[] { 90.0, 15.0, 25.0 };
+            cc.UserPropertySwingCutOption["SPG"] = 1;
+            Assert.True(cc.SetSwingCutOption("SPG", 0));
+            Assert.False(cc.SetSwingCutOption("SUL", 0));
+
+            AfamCase back = Reopen(c);
+            AfamCutCrudes bc = (AfamCutCrudes)((AfamPIMSTables)back.PIMSTables).PIMSTableAssays.Single().CutCrudes;
+            AFAMCutCrudesSCDCalibTower bt = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)bc.SCDCalib).Towers["CDU"];
+            Assert.Equal(new[] { 90.0, 30.0, 180.0 }, ((AFAMCutCrudesSCDCalibConfg)bt.TowerCalibConfiguration).InitialGuess["LN1"].Take(3));
+            Assert.Equal(15.0, bt.TowerCalibResults.TunedParam["LN1"][1]);
+            Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)bt.TowerConfiguration).PIMSCutCodes);
+            Assert.Equal(0, bc.UserPropertySwingCutOption["SPG"]);
+        }
+    }
+}
