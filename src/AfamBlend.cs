@@ -158,6 +158,8 @@ namespace BelneLia.TorroRex.AfamData {
                 _assayInfo theAssayInfo = _assayList[e._oldName];
                 _assayList.Remove(e._oldName);
                 _assayList.Add(e._name, theAssayInfo);
+                // The copy takes the new name too, as UpdatedAssays and Save report members by it.
+                theAssayInfo._assay.Description.Name = e._name;
 
             }
             else if ((e._changeType == AssayChangeType.Modifying) || (e._changeType == AssayChangeType.Characterized))
