@@ -171,5 +171,21 @@ namespace BelneLia.TorroRex.AfamData.Tests
             for (int i = 0; i < m.Length; i++)
                 Assert.Equal(0.25 * ma[i] + 0.75 * mb[i], m[i], 9);
         }
+
+        // Switching MC on for a case profiles its characterized assays from their grid and shows their MC
+        // status (not yet regressed); switching it off shows the conventional status again.
+        [Fact]
+        public void CaseMCSwitchProfilesCharacterizedAssays()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A");
+            Assert.True(a.Characterize());
+            Assert.Null(theCase.GetMBMassComposition(a.uuid, "Mass"));
+            theCase.bMolecularCharacterization = true;
+            Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_REGRESSION, a.Description.Status);
+            Assert.Equal(1.0, theCase.GetMBMassComposition(a.uuid, "Mass").Sum(), 9);
+            theCase.bMolecularCharacterization = false;
+            Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE, a.Description.Status);
+        }
     }
 }
