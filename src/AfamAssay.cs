@@ -1416,10 +1416,6 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public bool RecutRefsysTableCSV(bool useNBP)
         {
-            if (!GenerateRefSYSCuts())
-            {
-                return false;
-            }
             // Save the previous results.
             if (_refsysOutputTableOriginal == null)
             {
@@ -1432,6 +1428,10 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     _refsysPurePropertyCompOriginal.Add(pair.Key, pair.Value);
                 }
+            }
+            if (!GenerateRefSYSCuts())
+            {
+                return false;
             }
 
             // Use original value for readjustment purpose.

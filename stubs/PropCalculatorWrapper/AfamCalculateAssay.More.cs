@@ -445,8 +445,12 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                 if (useNBP && a.CSVBoilingPoint != null && a.CSVBoilingPoint.TryGetValue(oc.Name, out nbp))
                     share[Math.Max(0, Array.FindLastIndex(lo, l => l <= nbp))] = 1;
                 else
+                {
+                    // The old cut's material spreads uniformly over its own range (open ends taken at IBP/FBP).
+                    double ol = Math.Max(ibp, Bound(oc.LowerTemperature, false)), oh = Math.Min(fbp, Bound(oc.UpperTemperature, true));
                     for (int i = 0; i < nn; i++)
-                        share[i] = fbp > ibp ? Math.Max(0, Math.Min(fbp, hi[i]) - Math.Max(ibp, lo[i])) / (fbp - ibp) : 1.0 / nn;
+                        share[i] = oh > ol ? Math.Max(0, Math.Min(oh, hi[i]) - Math.Max(ol, lo[i])) / (oh - ol) : 1.0 / nn;
+                }
                 for (int j = 0; j < refsysTable.Properties.Length; j++)
                 {
                     IAfamPropertyInstance inst = refsysTable.Properties[j];

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Linq;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    public class RefsysTests
+    {
+        private static int Column(IAfamPropertiesForCutsTable table, string property)
+        {
+            return table.Properties.IndexOf(table.Properties.PropertyInstancesForProperty(property).First());
+        }
+
+        // A characterized assay with 2 % propane on the whole crude, tied to a fluid package of propane and two hypos.
+        private static AfamAssayTable WithPackage(AfamCase theCase)
+        {
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "R");
+            IAfamPropertiesForCutsTable ct = assay.ComponentData;
+            IAfamCutDescription whole = ct.Cuts.CreateCut();
+            whole.LowerTemperature.ValueSI = -12345;
+            whole.UpperTemperature.ValueSI = 12345;
+            ct.Properties.CreatePropertyInstance("MassComposition").Parameter.StringValue = "PROPANE";
+            ct.CreateAt(0, 0).SetValueSI(2.0);
+            Assert.True(assay.Characterize());
+            IAfamAssayRefsys fp = theCase.CreateFluidPackage("FP");
+            ((AfamAssayRefsys)fp).IsValid = true;
+            Assert.True(theCase.AddRefsysComponentAt("FP", 0, "PROPANE", -42.1, -42.1, "Propane", false));
+            Assert.True(theCase.AddRefsysComponentAt("FP", 1, "NBP150", 36, 250, "NBP150", true));
+            Assert.True(theCase.AddRefsysComponentAt("FP", 2, "NBP400", 250, 800, "NBP400", true));
+            assay.RefsysFluidPkg = fp;
+            return assay;
+        }
+
+        // J13: the refsys table holds one cut a hypo; hypo mole yields and pure fractions add up to 100.
+        [Fact]
+        public void RefsysTableFromFluidPackage()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            Assert.True(assay.ReCutRefSYSPropertyTable());
+            IAfamPropertiesForCutsTable t = assay.RefSYSPropertyTable;
+            Assert.Equal(new[] { "NBP150", "NBP400" }, t.Cuts.Cuts.Select(c => c.Name).ToArray());
+            int y = Column(t, "CutYieldByMol");
+            double pure = assay.PureRefsysCompProps["PROPANE"];
+            Assert.True(pure > 0);
+            Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI + pure, 6);
+        }
+
+        // J14: a spiral refit fills the table from the package and marks the assay up to date; later recuts refit
+        // from that result, merging a pure dropped from the package back into its hypo cut.
+        [Fact]
+        public void SpiralRefitThenRefitWithoutPure()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            Assert.True(assay.SpiralRefit());
+            Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE, assay.Description.Status);
+            Assert.True(assay.IsFromRawCSV());
+            IAfamPropertiesForCutsTable t = assay.RefSYSPropertyTable;
+            int y = Column(t, "CutYieldByMol");
+            double light = t[0, y].ValueSI;
+            Assert.True(theCase.RemoveRefsysComponent("FP", "Propane"));
+            Assert.True(assay.ReCutRefSYSPropertyTable());
+            t = assay.RefSYSPropertyTable;
+            Assert.Empty(assay.PureRefsysCompProps);
+            Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI, 6);
+            Assert.True(t[0, y].ValueSI > light);
+        }
+    }
+}
