@@ -67,5 +67,33 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI, 6);
             Assert.True(t[0, y].ValueSI > light);
         }
+
+        // Sulfur of the grid cut holding t.
+        private static double SulfurAt(AfamAssayTable assay, double t)
+        {
+            IAfamPropertiesForCutsTable m = assay.MicroCuts;
+            int j = Column(m, "SulfurByWt");
+            int i = Enumerable.Range(0, m.Cuts.Length).First(k => m.Cuts[k].LowerTemperature.ValueSI <= t && t < m.Cuts[k].UpperTemperature.ValueSI);
+            return m[i, j].ValueSI;
+        }
+
+        // J15: setting and then moving a guide point recharacterizes the property through it.
+        [Fact]
+        public void GuidePointRecharacterizes()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "G");
+            Assert.True(assay.Characterize());
+            var gp = (AfamGuidePointTable)assay.GuidePointForProperty(assay.CreatePropertyInstance("SulfurByWt"));
+            double before = SulfurAt(assay, 295);
+            var p = (AfamGuidePoint)gp.CreateGuidePoint();
+            p.Temperature.ValueSI = 300;
+            p.Value.ValueSI = 4.0;
+            double set = SulfurAt(assay, 295);
+            Assert.True(set > before + 0.5);
+            p.Temperature.ValueSI = 150;
+            Assert.True(SulfurAt(assay, 295) < set);
+            Assert.True(SulfurAt(assay, 145) > 1.0);
+        }
     }
 }
