@@ -95,5 +95,53 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(SulfurAt(assay, 295) < set);
             Assert.True(SulfurAt(assay, 145) > 1.0);
         }
+
+        // Sulfur and mass yield of the 200-350 C cut.
+        private static double[] MidCut(AfamAssayTable assay)
+        {
+            IAfamCutDescription cut = assay.CreateCut();
+            cut.LowerTemperature.ValueSI = 200;
+            cut.UpperTemperature.ValueSI = 350;
+            return new[] { assay.CutProperty(assay.CreatePropertyInstance("SulfurByWt"), cut).ValueSI,
+                assay.CutProperty(assay.CreatePropertyInstance("CutYieldByWt"), cut).ValueSI };
+        }
+
+        // J16: raw data hidden as deltas on the library grid characterizes back to the same result.
+        [Fact]
+        public void HiddenRawDataCharacterizesTheSame()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "H");
+            Assert.True(assay.Characterize());
+            double[] before = MidCut(assay);
+            assay.HideRawDataAdjustedTable(assay.MergedRawData, assay.ComponentData, assay.DistillationData);
+            assay.HideRawData();
+            Assert.Equal("Whole Crude", assay.MergedRawData.Cuts[0].Name);
+            assay.IsFromLibrary = true;
+            assay.IsEditInput = false;
+            assay.SetAssayInputChanged();
+            Assert.True(assay.Characterize());
+            double[] after = MidCut(assay);
+            Assert.Equal(before[0], after[0], 3);
+            Assert.Equal(before[1], after[1], 3);
+        }
+
+        // J16: Chevron preparation characterizes the plain input, hides it on the library grid and leaves the
+        // assay up to date with the results a plain characterization gives.
+        [Fact]
+        public void ChevronPreparationHidesRawData()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable plain = Cases.PlainAssay(theCase, "P");
+            Assert.True(plain.Characterize());
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "V");
+            assay.PrepareChevronAssay();
+            Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE, assay.Description.Status);
+            Assert.Equal("Whole Crude", assay.MergedRawData.Cuts[0].Name);
+            Assert.Equal(0, Column(assay.MergedRawData, "CutYieldByWt"));
+            double[] expected = MidCut(plain), got = MidCut(assay);
+            Assert.Equal(expected[0], got[0], 3);
+            Assert.Equal(expected[1], got[1], 3);
+        }
     }
 }
