@@ -143,5 +143,42 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(expected[0], got[0], 3);
             Assert.Equal(expected[1], got[1], 3);
         }
+
+        // Package rules: a name or refsys name already present is refused, the last package of a name is found,
+        // an assay's package missing from the case is added back, and an unvalidated package gives no table.
+        [Fact]
+        public void FluidPackageRules()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            Assert.False(theCase.AddRefsysComponentAt("FP", 0, "PROPANE", -42.1, -42.1, "C3", false));
+            Assert.False(theCase.AddRefsysComponentAt("FP", 0, "X", 0, 10, "NBP150", true));
+            Assert.False(theCase.AddRefsysComponentAt("None", 0, "X", 0, 10, "X", true));
+            IAfamAssayRefsys second = theCase.CreateFluidPackage("FP");
+            Assert.Same(second, theCase.FindFluidPackage("FP"));
+            Assert.True(theCase.RemoveFluidPackage("FP"));
+            Assert.Same(second, theCase.FindFluidPackage("FP"));
+            Assert.True(theCase.RemoveFluidPackage(second));
+            theCase.CheckAssayFPs();
+            Assert.Same(assay.RefsysFluidPkg, theCase.FindFluidPackage("FP"));
+            ((AfamAssayRefsys)assay.RefsysFluidPkg).IsValid = false;
+            Assert.False(assay.ReCutRefSYSPropertyTable());
+            Assert.False(assay.SpiralRefit());
+            Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_OUTDATE, assay.Description.Status);
+        }
+
+        // A pure boiling at or above the heaviest pure temperature keeps 0; its material stays in the hypo cuts.
+        [Fact]
+        public void HeavyPureGetsZero()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            Assert.True(theCase.AddRefsysComponentAt("FP", 1, "N-PENTANE", 36.1, 36.1, "n-Pentane", false));
+            Assert.True(assay.ReCutRefSYSPropertyTable());
+            Assert.Equal(0.0, assay.PureRefsysCompProps["N-PENTANE"]);
+            IAfamPropertiesForCutsTable t = assay.RefSYSPropertyTable;
+            int y = Column(t, "CutYieldByMol");
+            Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI + assay.PureRefsysCompProps["PROPANE"], 6);
+        }
     }
 }

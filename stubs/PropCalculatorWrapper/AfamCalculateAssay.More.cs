@@ -502,7 +502,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         {
             AfamAssay a = (AfamAssay)assay;
             var hypos = (a.RefsysComponentList ?? new List<IRefsysComponent>()).Where(rc => rc.IsHypo).ToList();
-            if (a.RefsysFluidPkg == null || hypos.Count == 0)
+            if (!(a.RefsysFluidPkg is AfamAssayRefsys fp) || !fp.IsValid || hypos.Count == 0)
                 return false;
             Grid g = GridOf(a);
             if (!g.Has(0))
