@@ -187,19 +187,6 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 this._inputValues.Add(propValClone);
 
-                propValClone = new AfamPropertyValue(_propertyInstance.Property, this._case);
-                this._estimatedValues.Add(propValClone);
-
-                propVal = (AfamPropertyValue)_assay.Characterization[cut, this._propertyInstance];
-                if (propVal == null)
-                {
-                    propValClone = new AfamPropertyValue(_propertyInstance.Property, this._case);
-                }
-                else
-                {
-                    propValClone = new AfamPropertyValue(propVal);
-                }
-                this._calculatedValues.Add(propValClone);
 
 
 
@@ -222,6 +209,22 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     ignoreInputFlags.Add(false);
                 }
+            }
+            // Predicted and adjusted rows follow _allCuts, which also holds the guide point cuts.
+            foreach (AfamCutDescription cut in _allCuts.Cuts)
+            {
+                propValClone = new AfamPropertyValue(_propertyInstance.Property, this._case);
+                this._estimatedValues.Add(propValClone);
+                propVal = (AfamPropertyValue)_assay.Characterization[cut, this._propertyInstance];
+                if (propVal == null)
+                {
+                    propValClone = new AfamPropertyValue(_propertyInstance.Property, this._case);
+                }
+                else
+                {
+                    propValClone = new AfamPropertyValue(propVal);
+                }
+                this._calculatedValues.Add(propValClone);
             }
             // The cut set and the flags are swapped in only after the loop, because the lookup
             // above still reads the old _inputCuts and _ignoreInputFlags.

@@ -180,5 +180,48 @@ namespace BelneLia.TorroRex.AfamData.Tests
             int y = Column(t, "CutYieldByMol");
             Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI + assay.PureRefsysCompProps["PROPANE"], 6);
         }
+
+        // An ignored guide point, or a removed one, no longer shapes the property; an update from the raw data
+        // keeps the guide point rows in step.
+        [Fact]
+        public void GuidePointIgnoreRemoveUpdate()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "G");
+            Assert.True(assay.Characterize());
+            var gp = (AfamGuidePointTable)assay.GuidePointForProperty(assay.CreatePropertyInstance("SulfurByWt"));
+            var p = (AfamGuidePoint)gp.CreateGuidePoint();
+            p.Temperature.ValueSI = 300;
+            p.Value.ValueSI = 4.0;
+            double guided = SulfurAt(assay, 295);
+            gp.Update();
+            gp.IgnoreGuideFlags[0] = true;
+            p.Value.ValueSI = 4.0001;
+            double ignored = SulfurAt(assay, 295);
+            Assert.True(ignored < guided - 0.5);
+            Assert.True(gp.RemoveGuidePoint(p));
+            Assert.False(gp.RemoveGuidePoint(p));
+            Assert.Equal(ignored, SulfurAt(assay, 295), 6);
+        }
+
+        // The valid micro-cut grid: 20 equal cuts from the rounded IBP, closed at the given IBP and FBP, with a
+        // 50-degree cut when the FBP lies more than 50 past its rounded value; the values are recut onto it.
+        [Fact]
+        public void ValidMicroCutGrid()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = Cases.PlainAssay(theCase, "M");
+            Assert.True(assay.Characterize());
+            double[] before = MidCut(assay);
+            assay.ShowValidMicroCutData(20, 680);
+            IAfamCutSet cuts = assay.MergedRawData.Cuts;
+            Assert.Equal(23, cuts.Length);
+            Assert.Equal(new[] { 20.0, 40 }, new[] { cuts[0].LowerTemperature.ValueSI, cuts[0].UpperTemperature.ValueSI });
+            Assert.Equal(new[] { 600.0, 650, 650, 680 }, new[] { cuts[21].LowerTemperature.ValueSI, cuts[21].UpperTemperature.ValueSI,
+                cuts[22].LowerTemperature.ValueSI, cuts[22].UpperTemperature.ValueSI });
+            int s = Column(assay.MergedRawData, "SulfurByWt");
+            Assert.True(assay.MergedRawData[22, s].ValueSI > assay.MergedRawData[1, s].ValueSI);
+            Assert.Equal(before[1], MidCut(assay)[1], 3);
+        }
     }
 }
