@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BelneLia.TorroRex.Infrastructure;
+using Xunit;
+
+namespace BelneLia.TorroRex.AfamData.Tests
+{
+    [Collection("Tables")]
+    public class CaseFileTests
+    {
+        static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
+
+        static string TempFile()
+        {
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
+        }
+
+        // Names, cuts, properties and values of the raw and distillation input tables, as text.
+        static string Dump(IAfamAssay a)
+        {
+            StringBuilder sb = new StringBuilder(a.Name);
+            var tables = ((IAfamAssayTable)a).namedRawDataCuts.ToList();
+            tables.Add(new KeyValuePair<string, IAfamPropertiesForCutsTable>("Dist", ((AfamAssay)a).DistillationData));
+            foreach (KeyValuePair<string, IAfamPropertiesForCutsTable> kv in tables)
+            {
+                IAfamPropertiesForCutsTable t = kv.Value;
+                sb.Append(" [" + kv.Key);
+                foreach (IAfamCutDescription cut in t.Cuts.Cuts)
+                    sb.Append(" " + cut.Name + ":" + cut.LowerTemperature.ValueSI + "-" + cut.UpperTemperature.ValueSI);
+                foreach (IAfamPropertyInstance p in t.Properties.PropertyInstances)
+                    sb.Append(" " + p.Property.Name + (p.Parameter == null ? "" : "@" + p.Parameter.ValueSI));
+                for (int i = 0; i < t.Cuts.Length; i++)
+                    for (int j = 0; j < t.Properties.Length; j++)
+                        sb.Append(" " + (t[i, j] == null ? "-" : t[i, j].ValueSI.ToString()));
+                sb.Append("]");
+            }
+            return sb.ToString();
+        }
+
+        static string DumpAll(IAfamCase c)
+        {
+            return string.Join("; ", c.Assays.OrderBy(a => a.Name).Select(Dump));
+        }
+
+        static AfamCase Reopen(string file)
+        {
+            return (AfamCase)M.OpenCaseLicenseCheck(file, false, false);
+        }
+
+        // J2: assays listed, copies independent, names unique.
+        [Fact]
+        public void AssaysCreatedCopiedRenamedRemoved()
+        {
+            AfamCase c = Cases.New();
+            IAfamAssay a = Cases.PlainAssay(c, "A", 1);
+            Assert.Null(c.CreateAssay("A"));
+            IAfamAssay b = c.CopyAssay(a, "B");
+            Assert.Null(c.CopyAssay(a, "B"));
+            Assert.Equal(Dump(a).Substring(1), Dump(c.CopyAssayParallel(a, "P")).Substring(1));
+            Assert.Null(c.CopyAssayParallel(a, "P"));
+            ((IAfamAssayTable)b).namedRawDataCuts["Cuts"][0, 2].SetValueSI(9.0);
+            Assert.Equal(0.02, ((IAfamAssayTable)a).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.False(c.RenameAssay(b, "A"));
+            Assert.True(c.RenameAssay(b, "C"));
+            Assert.Same(b, c.FindAssay("C"));
+            Assert.Null(c.FindAssay("B"));
+            Assert.Equal(new[] { "A", "C", "P" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.True(c.RemoveAssay("C"));
+            Assert.True(c.RemoveAssay("P"));
+            Assert.True(c.RemoveAssay(a));
+            Assert.False(c.RemoveAssay("A"));
+            Assert.Empty(c.Assays);
+        }
+
+        // J3: saved in the current layout and in "V8.7", reopened from the file, found equal.
+        [Theory]
+        [InlineData("")]
+        [InlineData("V8.7")]
+        public void SavedCaseReopensEqual(string layout)
+        {
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
+            string before = DumpAll(c), f = TempFile();
+            Assert.Contains("Distillation Mass @ X Pct@50", before);
+            Assert.True(M.SaveCaseAs(c, f, layout));
+            Assert.False(c.IsDirty);
+            M.CloseCase(c);
+            AfamCase r = Reopen(f);
+            Assert.Equal(before, DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J3: a reopened case loads assays on demand; saved in place after one is changed, one
+        // renamed and one removed unloaded, the file holds the rest unchanged.
+        [Fact]
+        public void SaveInPlaceKeepsUnloadedAssays()
+        {
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
+            Cases.PlainAssay(c, "C", 3);
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(c, f));
+            M.CloseCase(c);
+            AfamCase r = Reopen(f);
+            ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].SetValueSI(0.5);
+            Assert.True(r.RenameAssay(r.FindAssay("B"), "Z"));
+            Assert.True(r.RemoveAssay("C"));
+            Assert.True(M.SaveCase(r));
+            M.CloseCase(r);
+            Assert.False(M.SaveCase(r));
+            AfamCase r2 = Reopen(f);
+            Assert.Equal(new[] { "A", "Z" }, r2.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("Z")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            M.CloseCase(r2);
+        }
+
+        // Saving onto a file that another open case holds is refused; a missing file can't be opened.
+        [Fact]
+        public void FileConflictsRefused()
+        {
+            AfamCase c = Cases.New(), d = Cases.New();
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(c, f));
+            Assert.Throws<Exception>(() => M.SaveCaseAs(d, f));
+            M.CloseCase(c);
+            Assert.Throws<FileNotFoundException>(() => M.OpenCaseLicenseCheck(TempFile(), false, false));
+        }
+
+        // J3: save-as without keeping the file open; the case keeps its assays.
+        [Fact]
+        public void SaveAsWithoutOpenWritesFile()
+        {
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 1);
+            string f = TempFile();
+            Assert.True(M.SaveAsWithoutOpen(c, f));
+            AfamCase r = Reopen(f);
+            Assert.Equal(DumpAll(c), DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J4: the exported file holds just the chosen assays, with their tables.
+        [Fact]
+        public void ExportCarriesChosenAssays()
+        {
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 1);
+            Cases.PlainAssay(c, "B", 2);
+            Cases.PlainAssay(c, "C", 3);
+            string f = TempFile();
+            AfamCase e = Cases.New();
+            e.ExportAssays(c, f, new List<string> { "A", "C" });
+            M.CloseCase(e);
+            AfamCase r = Reopen(f);
+            Assert.Equal(Dump(c.FindAssay("A")) + "; " + Dump(c.FindAssay("C")), DumpAll(r));
+            M.CloseCase(r);
+        }
+
+        // J5: assays and values arrive from another file, names made unique, with or without
+        // keeping their Guids.
+        [Fact]
+        public void ImportGivesUniqueNamesAndValues()
+        {
+            AfamCase src = Cases.New();
+            Cases.PlainAssay(src, "A", 1);
+            Cases.PlainAssay(src, "A - 1", 2);
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(src, f));
+            M.CloseCase(src);
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 3);
+            AfamCase other = Reopen(f);
+            c.ImportAssays(other);
+            c.ImportAssayGUIDs(other);
+            Assert.NotEqual(other.FindAssay("A").uuid, c.FindAssay("A - 1").uuid);
+            Assert.Equal(other.FindAssay("A").uuid, c.FindAssay("A - 3").uuid);
+            M.CloseCase(other);
+            Assert.Equal(new[] { "A", "A - 1", "A - 2", "A - 3", "A - 4" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
+            Assert.Equal(0.02, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(0.04, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Null(c.ImportValues(null));
+        }
+
+        // J5: characterized values of an assay in a file are imported into the assay of that name.
+        [Fact]
+        public void ImportValuesCarriesCharacterization()
+        {
+            AfamCase src = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(src, "A", 1);
+            Assert.True(a.Characterize());
+            string f = TempFile();
+            Assert.True(M.SaveCaseAs(src, f));
+            M.CloseCase(src);
+            AfamCase c = Cases.New();
+            Cases.PlainAssay(c, "A", 1);
+            AfamAssay imported = (AfamAssay)M.ImportAssayValues(c, "A", f);
+            Assert.Same(c.FindAssay("A"), imported);
+            Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);
+            Assert.Equal(AfamAssayStatus.Successful, imported.Description.CCStatus);
+        }
+    }
+}
