@@ -45,9 +45,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
             }
             Assert.Equal(100.0, sum, 6);
             Assert.True(assay.InitialBoilingPoint.ValueSI < assay.FinalBoilingPoint.ValueSI);
+            int inputChanges = 0;
+            assay.AssayChanged += (sender, e) => inputChanges += e._changeType == AssayChangeType.InputChanged ? 1 : 0;
             IAfamPropertiesForCutsTable raw = assay.namedRawDataCuts["Cuts"];
             raw[1, Column(raw, "SulfurByWt")].ValueSI = 0.2;
             Assert.Equal(AfamAssayStatus.ChangedInputs, assay.Description.Status);
+            Assert.True(inputChanges > 0);
         }
 
         // J8: a cut's and the whole crude's property come from the input around them; a parameter of
