@@ -25,6 +25,18 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         /// <summary>
+        /// Saves the case to a new file through the manager, closes it and opens the file again.
+        /// </summary>
+        public static AfamCase SaveAndReopen(AfamCase theCase)
+        {
+            AfamCaseManager manager = AfamCaseManager.GetCaseManager();
+            string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+            Xunit.Assert.True(manager.SaveCaseAs(theCase, file));
+            manager.CloseCase(theCase);
+            return (AfamCase)manager.OpenCaseLicenseCheck(file, false, false);
+        }
+
+        /// <summary>
         /// An assay from plain input: four raw cuts with mass yields, density and sulfur (sulfur times
         /// sulfurScale), and a TBP curve of the whole crude.
         /// </summary>

@@ -11,14 +11,6 @@ namespace BelneLia.TorroRex.AfamData.Tests
     {
         static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
 
-        static AfamCase SaveAndReopen(AfamCase c)
-        {
-            string f = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
-            Assert.True(M.SaveCaseAs(c, f));
-            M.CloseCase(c);
-            return (AfamCase)M.OpenCaseLicenseCheck(f, false, false);
-        }
-
         // J23: temperature and API gravity convert both ways; a unit set falls back to its base;
         // a case keeps its own unit set after save and reopen.
         [Fact]
@@ -49,7 +41,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(10.0, v.GetValueInUnits(api), 6);
             Assert.Equal(10.0, v.ValueInCurrentUnits, 6);
 
-            AfamCase r = SaveAndReopen(c);
+            AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal("Mine", r.CurrentUnits.Name);
             Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
             M.CloseCase(r);
@@ -68,7 +60,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             pt.CreateFormulaProperty("UserFormula", "Physical", "2*[StdLiquidDensity]", "2*x1",
                 new List<string> { "StdLiquidDensity" });
             Assert.Same(p, c.CaseProps.Find("UserProp"));
-            AfamCase r = SaveAndReopen(c);
+            AfamCase r = Cases.SaveAndReopen(c);
             M.CurrentCase = r;
             Assert.NotNull(r.CaseProps.Find("UserProp"));
             Assert.True(r.CaseProps.Find("UserFormula").IsFormula);
@@ -90,7 +82,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             cl.AddComponent("MyComp", "9999-00-1", "C10H22", "User");
             Assert.NotNull(cl.FindComponent("mycomp"));
             c.SetPureProp("MolecularWeight", "MYCOMP", 142.0);
-            AfamCase r = SaveAndReopen(c);
+            AfamCase r = Cases.SaveAndReopen(c);
             M.CurrentCase = r;
             Assert.Equal(142.0, r.PureCaseProps["MolecularWeight"]["MYCOMP"]);
             Assert.NotNull(((AfamComponentList)r.CaseComps).FindComponent("MyComp"));
@@ -119,7 +111,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             d.DetailProperties.CreatePropertyInstance("StdLiquidDensity");
             Assert.True(a.Characterize());
             double bulk = d.DetailBulkValue(0).ValueSI;
-            AfamCase r = SaveAndReopen(c);
+            AfamCase r = Cases.SaveAndReopen(c);
             AfamAssayDescription e = (AfamAssayDescription)r.FindAssay("A").Description;
             Assert.Equal(new object[] { "Norway", "W1", "NOR", new DateTime(2015, 3, 4), "n",
                     AfamAssaySulfurLevel.High, AfamAssayWeightLevel.Light, AfamAssayStatus.Successful },
@@ -145,7 +137,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(a.Characterize());
             double ibp10 = a.InitialBoilingPoint.ValueSI;
             Assert.True(ibp10 > ibp1);
-            AfamCase r = SaveAndReopen(c);
+            AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal(new[] { 10.0, 90.0 }, new[] { r.DistOptions.IBP, r.DistOptions.FBP });
             c.DistOptions.IBP = 1.0;
             M.CurrentCase = r;
