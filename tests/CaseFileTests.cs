@@ -8,7 +8,6 @@ using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
 {
-    [Collection("Tables")]
     public class CaseFileTests
     {
         static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
 {
-    [Collection("Tables")]
     public class DefinitionTests
     {
         static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();

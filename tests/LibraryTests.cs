@@ -6,7 +6,6 @@ using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
 {
-    [Collection("Tables")]
     public class LibraryTests
     {
         static AfamAssayLibraryManager Mgr()

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
 {
-    [Collection("Tables")]
     public class PimsTests
     {
         internal static AfamCase Reopen(AfamCase c)
