@@ -90,8 +90,10 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 if (_file.CanRead) {
                     // Every bead image is loaded into memory before the old file is closed,
-                    // because the old file cannot be read after that.
+                    // because the old file cannot be read after that. The free table starts over
+                    // for the new file, to which Save writes every loaded image.
                     _beadTable.ReadBeads(_file);
+                    _freeTable = new AfamRFreeSpaceTable(_fileBootSize, 1000000000);
                     _file.Close();
                 }
                 _file = File.Open(newfilename, FileMode.OpenOrCreate, FileAccess.ReadWrite);
@@ -254,9 +256,9 @@ namespace BelneLia.TorroRex.AfamData
 
         public void WriteData(Stream outputStream, AfamRFreeSpaceTable ftable)
         {
-            // Length is 0 only after GetWriter has released the bead's space or for a bead that
-            // was never written. So a bead that was only read keeps its place and is not
-            // rewritten.
+            // Length is 0 only after GetWriter has released the bead's space, after ChangeFile has
+            // loaded the bead for a new file, or for a bead that was never written. So a bead that
+            // was only read keeps its place and is not rewritten.
             if (_image != null && Length==0)      // only an image whose file space has been released is written
             {
                 byte[] buffer = new byte[32768];
@@ -481,6 +483,8 @@ namespace BelneLia.TorroRex.AfamData
                 if (_table[i].Location > -1)
                 {
                     _table[i].GetReader(file);
+                    // Length 0 marks the loaded image as not yet written, so WriteData writes it.
+                    SetBeadInfo(i, 0, 0);
                 }
             }
         }

@@ -203,5 +203,19 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);
             Assert.Equal(AfamAssayStatus.Successful, imported.Description.CCStatus);
         }
+
+        // J3: a reopened case with one of three assays loaded is saved as a new file; that file holds all three.
+        [Fact]
+        public void SaveAsOfPartlyLoadedCaseKeepsEveryAssay()
+        {
+            AfamCase theCase = Cases.New();
+            Cases.PlainAssay(theCase, "A", 1);
+            Cases.PlainAssay(theCase, "B", 2);
+            Cases.PlainAssay(theCase, "C", 3);
+            string before = DumpAll(theCase);
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            Assert.Equal(0.02, ((IAfamAssayTable)reopened.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            Assert.Equal(before, DumpAll(Cases.SaveAndReopen(reopened)));
+        }
     }
 }
