@@ -223,5 +223,23 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(assay.MergedRawData[22, s].ValueSI > assay.MergedRawData[1, s].ValueSI);
             Assert.Equal(before[1], MidCut(assay)[1], 3);
         }
+
+        // J13: an overwrite assay recut with its fluid package unchanged gives back the hypo mole yields it was
+        // characterized to, not a refit of them.
+        [Fact]
+        public void UnchangedPackageRecutGivesSavedTable()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            assay.OverWriteType = 1;
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable t = assay.RefSYSPropertyTable;
+            int y = Column(t, "CutYieldByMol");
+            double[] saved = { t[0, y].ValueSI, t[1, y].ValueSI };
+            Assert.True(assay.ReCutRefSYSPropertyTable());
+            t = assay.RefSYSPropertyTable;
+            y = Column(t, "CutYieldByMol");
+            Assert.Equal(saved, new[] { t[0, y].ValueSI, t[1, y].ValueSI });
+        }
     }
 }

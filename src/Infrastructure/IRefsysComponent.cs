@@ -6,6 +6,10 @@ namespace BelneLia.TorroRex.Infrastructure
     public interface IRefsysComponent
     {
         string AfamName { get; set; }
+        /// <summary>
+        /// Hypos match on both boiling points, pures on the refsys name.
+        /// </summary>
+        bool Equals(IRefsysComponent other);
         double FBP { get; set; }
         double IBP { get; set; }
         bool IsHypo { get; set; }
