@@ -241,5 +241,30 @@ namespace BelneLia.TorroRex.AfamData.Tests
             y = Column(t, "CutYieldByMol");
             Assert.Equal(saved, new[] { t[0, y].ValueSI, t[1, y].ValueSI });
         }
+
+        // J13: an assay whose input is a CSV table characterizes, and its refsys table holds that table's values.
+        [Fact]
+        public void CsvInputCharacterizesFromItsOwnTable()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = WithPackage(theCase);
+            IAfamPropertiesForCutsTable csv = assay.CreateRawDataTable("InputByCSV");
+            csv.Properties.CreatePropertyInstance("CutYieldByWt");
+            csv.Properties.CreatePropertyInstance("SulfurByWt");
+            double[] bounds = { 36, 250, 800 }, sulfur = { 0.3, 1.8 };
+            for (int i = 0; i < 2; i++)
+            {
+                IAfamCutDescription cut = csv.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = bounds[i];
+                cut.UpperTemperature.ValueSI = bounds[i + 1];
+                csv.CreateAt(i, 0).SetValueSI(50);
+                csv.CreateAt(i, 1).SetValueSI(sulfur[i]);
+            }
+            assay.OverWriteType = 2;
+            Assert.True(assay.Characterize());
+            IAfamPropertiesForCutsTable t = assay.RefSYSPropertyTable;
+            int s = Column(t, "SulfurByWt");
+            Assert.Equal(sulfur, new[] { t[0, s].ValueSI, t[1, s].ValueSI });
+        }
     }
 }

@@ -378,7 +378,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         {
             AfamAssay a = (AfamAssay)assay;
             var micro = (AfamPropertiesForCutsTable)a.MicroCuts;
-            IAfamPropertiesForCutsTable src = a.IsFromRawCSV() && a.namedRawDataCuts.ContainsKey("InputByCSV") ? a.namedRawDataCuts["InputByCSV"] : a.MergedRawData;
+            IAfamPropertiesForCutsTable src = a.OverWriteType == 2 && a.namedRawDataCuts.ContainsKey("InputByCSV") ? a.namedRawDataCuts["InputByCSV"] : a.MergedRawData;
             for (int i = 0; i < micro.Cuts.Length; i++)
             {
                 int si = src.Cuts.IndexOf(micro.Cuts[i]);
