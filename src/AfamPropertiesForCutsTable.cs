@@ -860,11 +860,11 @@ namespace BelneLia.TorroRex.AfamData
 
             for (int my_cut_i = 0; my_cut_i < my_cut_count; my_cut_i++)
             {
-                // Without overwrite, or for rows not marked as duplicates, no partner is searched
-                // and only this table's value is kept.
+                // For rows not marked as duplicates no partner is searched and only this table's
+                // value is kept.
                 bool found_other_cut = false;
                 int other_cut_i = my_cut_i;
-                if(overwrite && cut_mapping[my_cut_i] == (int)CutSetMergeMapping.BothNonDuplicate)
+                if(cut_mapping[my_cut_i] == (int)CutSetMergeMapping.BothNonDuplicate)
                 {
                     AfamCutDescription my_cut = (AfamCutDescription)_cuts[my_cut_i];
                     for (int idx = 0; idx < other_cut_count; idx++)
@@ -882,7 +882,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     int other_prop_i = my_prop_i;
                     bool found_other_prop = false;
-                    if (overwrite && prop_mapping[my_prop_i] == (int)PropertyInstanceMergeMapping.BothNonDuplicate)
+                    if (prop_mapping[my_prop_i] == (int)PropertyInstanceMergeMapping.BothNonDuplicate)
                     {
                         AfamPropertyInstance my_prop = (AfamPropertyInstance)_properties[my_prop_i];
                         for (int idx = 0; idx < other_prop_count; idx++)

@@ -132,5 +132,33 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.False(assay.Characterize());
             Assert.Equal(AfamAssayStatus.Failed, assay.Description.Status);
         }
+
+        // A raw table with one gas-oil cut: its density set, its nitrogen column left empty.
+        private static IAfamPropertiesForCutsTable GasOilTable(AfamAssayTable assay, string name, double density)
+        {
+            IAfamPropertiesForCutsTable table = assay.CreateRawDataTable(name);
+            table.Properties.CreatePropertyInstance("StdLiquidDensity");
+            table.Properties.CreatePropertyInstance("NitrogenByWt");
+            IAfamCutDescription cut = table.Cuts.CreateCut();
+            cut.Name = "GO";
+            cut.LowerTemperature.ValueSI = 250;
+            cut.UpperTemperature.ValueSI = 350;
+            table.CreateAt(0, 0).SetValueSI(density);
+            return table;
+        }
+
+        // J6: two raw tables of the same cut merge cell by cell: an empty cell takes the other table's value, a
+        // filled one keeps its own.
+        [Fact]
+        public void MergedRawDataFillsEmptyCellFromOtherTable()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable assay = (AfamAssayTable)theCase.CreateAssay("M");
+            GasOilTable(assay, "Lab", 850);
+            GasOilTable(assay, "N2", 900).CreateAt(0, 1).SetValueSI(950);
+            IAfamPropertiesForCutsTable merged = assay.MergedRawData;
+            Assert.Equal(950.0, merged[0, Column(merged, "NitrogenByWt")].ValueSI);
+            Assert.Equal(850.0, merged[0, Column(merged, "StdLiquidDensity")].ValueSI);
+        }
     }
 }
