@@ -186,6 +186,12 @@ namespace BelneLia.TorroRex.AfamData {
         {
             if (_assayList.ContainsKey(name) != true) return false;
             SetInputChanged();
+            // The handler is on the case's assay of that name, not on the copy held here.
+            AfamAssay original = (AfamAssay)_case.FindAssay(name);
+            if (original != null)
+            {
+                original.AssayChanged -= new AssayChangedEventHandler(theAssay_AssayChanged);
+            }
             return _assayList.Remove(name);
         }
 

@@ -177,5 +177,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
             theCase.bMolecularCharacterization = false;
             Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE, a.Description.Status);
         }
+
+        // J10: a member removed by name is no longer tracked; editing it leaves the blend alone.
+        [Fact]
+        public void MemberRemovedByNameNoLongerTracked()
+        {
+            AfamCase theCase = Cases.New();
+            AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B", 3.0);
+            AfamBlend blend = (AfamBlend)theCase.CreateBlend();
+            blend.AddAssay(a, 0.5);
+            blend.AddAssay(b, 0.5);
+            Assert.True(blend.RemoveAssay("B"));
+            b.namedRawDataCuts["Cuts"][3, 2].ValueSI = 1.0;
+            Assert.Equal(new[] { "A" }, blend.Assays.Select(x => x.Name).ToArray());
+            Assert.Empty(blend.UpdatedAssays);
+        }
     }
 }
