@@ -3,6 +3,7 @@
 // PIMS adjustments, SCD initial guesses and user-property mixing rules, each computed plainly from its input.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BelneLia.TorroRex.AfamData;
 using BelneLia.TorroRex.Infrastructure;
@@ -11,8 +12,6 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
 {
     public partial class AfamCalculateAssay
     {
-        private static readonly string[] YieldNames = { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" };
-
         #region Blends
 
         /// <summary>
@@ -22,78 +21,140 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         public int Blend_Calculation(List<IAfamAssay> assays, List<double> fractions, bool isByWeight, string options, IAfamBlend blend)
         {
             if (assays == null || assays.Count == 0 || fractions.Count != assays.Count)
-                return 1;
-            AfamAssay b = (AfamAssay)blend;
-            List<Grid> members = assays.Select(m => GridOf(m)).ToList();
-            if (members.Any(m => !m.Has(0)))
-                return 2;
-            double fs = fractions.Sum();
-            if (fs <= 0)
-                return 3;
-            var whole = b.CreateCut();
-            double[] rho = members.Select(m => Calc(m, whole, b.CreatePropertyInstance("StdLiquidDensity"))).ToArray();
-            double[] mw = members.Select(m => Calc(m, whole, b.CreatePropertyInstance("MolecularWeight"))).ToArray();
-            double[][] F = new double[3][];
-            double[] f = fractions.Select(x => x / fs).ToArray();
-            bool dens = rho.All(r => r != FEMPTY && r > 0);
-            if (!dens)
-                b.AddError("Member densities unknown; volume and mass fractions taken as equal.");
-            F[isByWeight ? 0 : 1] = f;
-            F[isByWeight ? 1 : 0] = Norm(f.Select((x, i) => dens ? (isByWeight ? x / rho[i] : x * rho[i]) : x));
-            F[2] = mw.All(m => m != FEMPTY && m > 0) ? Norm(F[0].Select((x, i) => x / mw[i])) : F[0];
-
-            var micro = (AfamPropertiesForCutsTable)b.MicroCuts;
-            foreach (Grid m in members)
-                foreach (IAfamPropertyInstance inst in m.Table.Properties.PropertyInstances)
-                    if (micro.Properties.IndexOf(inst) < 0 && !IsDerived(inst.Property.Name))
-                        CopyInstance(micro.Properties, inst);
-            foreach (string yn in YieldNames)
-                if (Col(micro, yn) < 0) micro.Properties.CreatePropertyInstance(yn);
-            Grid g = GridOf(b);
-            int n = g.Lo.Length;
-            for (int k = 0; k < n; k++)
             {
-                IAfamCutDescription cut = g.Table.Cuts[g.Rows[k]];
-                for (int bs = 0; bs < 3; bs++)
-                    g.Y[bs][k] = members.All(m => m.Has(bs)) ? members.Select((m, i) => F[bs][i] * m.Yield(bs, g.Lo[k], g.Hi[k])).Sum() : double.NaN;
-                for (int j = 0; j < micro.Properties.Length; j++)
+                return 1;
+            }
+            AfamAssay blendAssay = (AfamAssay)blend;
+            List<Grid> members = assays.Select(member => GridOf(member)).ToList();
+            if (members.Any(member => !member.HasYields(MassBasis)))
+            {
+                return 2;
+            }
+            double fractionSum = fractions.Sum();
+            if (fractionSum <= 0)
+            {
+                return 3;
+            }
+            double[][] basisFractions = BasisFractions(blendAssay, members, fractions.Select(x => x / fractionSum).ToArray(), isByWeight);
+            var micro = (AfamPropertiesForCutsTable)blendAssay.MicroCuts;
+            foreach (Grid member in members)
+            {
+                foreach (IAfamPropertyInstance instance in member.Table.Properties.PropertyInstances)
                 {
-                    IAfamPropertyInstance inst = micro.Properties[j];
-                    string name = inst.Property.Name;
-                    if (IsDerived(name)) continue;
-                    int bb = IsComposition(name) ? BasisOf(name) : BlendBasis(inst.Property);
-                    if (!members.All(m => m.Has(bb))) bb = 0;
-                    bool idx = IndexNames.Contains(name);
-                    double sw = 0, sv = 0;
-                    for (int i = 0; i < members.Count; i++)
+                    if (micro.Properties.IndexOf(instance) < 0 && !IsDerived(instance.Property.Name))
                     {
-                        double w = F[bb][i] * members[i].Yield(bb, g.Lo[k], g.Hi[k]);
-                        double v = Calc(members[i], cut, inst);
-                        if (idx && v != FEMPTY) v = ConvertToIndex(v, name);
-                        if (w <= 0 || v == FEMPTY) continue;
-                        sw += w;
-                        sv += w * v;
+                        CopyInstance(micro.Properties, instance);
                     }
-                    Write(micro, g.Rows[k], j, sw <= 0 ? FEMPTY : (idx ? ConvertFromIndex(sv / sw, name) : sv / sw));
                 }
             }
-            for (int bs = 0; bs < 3; bs++)
-                for (int k = 0; k < n; k++)
-                    Write(micro, g.Rows[k], Col(micro, YieldNames[bs]), double.IsNaN(g.Y[bs][k]) ? FEMPTY : g.Y[bs][k]);
-            FillDerived(g);
+            AddYieldColumns(micro);
+            Grid grid = GridOf(blendAssay);
+            for (int k = 0; k < grid.Count; k++)
+            {
+                for (int basis = 0; basis < 3; basis++)
+                {
+                    grid.Yields[basis][k] = members.All(member => member.HasYields(basis))
+                        ? members.Select((m, i) => basisFractions[basis][i] * m.Yield(basis, grid.Lower[k], grid.Upper[k])).Sum()
+                        : double.NaN;
+                }
+                IAfamCutDescription cut = grid.Table.Cuts[grid.Rows[k]];
+                for (int j = 0; j < micro.Properties.Length; j++)
+                {
+                    IAfamPropertyInstance instance = micro.Properties[j];
+                    if (!IsDerived(instance.Property.Name))
+                    {
+                        WriteCell(micro, grid.Rows[k], j, MixedValue(members, basisFractions, grid, k, cut, instance));
+                    }
+                }
+            }
+            WriteYields(grid, MassBasis);
+            FillDerived(grid);
             // The grid's first cut runs from absolute zero, so the blend boils from its lightest to its heaviest member.
-            b.InitialBoilingPoint.ValueSI = assays.Min(m => Num(m.InitialBoilingPoint) == FEMPTY ? double.PositiveInfinity : m.InitialBoilingPoint.ValueSI);
-            b.FinalBoilingPoint.ValueSI = assays.Max(m => Num(m.FinalBoilingPoint) == FEMPTY ? double.NegativeInfinity : m.FinalBoilingPoint.ValueSI);
-            if (double.IsInfinity(b.InitialBoilingPoint.ValueSI) || double.IsInfinity(b.FinalBoilingPoint.ValueSI))
-                ResetAssayIBPFBP(b);
-            ReCut(b, b.Characterization);
+            blendAssay.InitialBoilingPoint.ValueSI = assays.Min(
+                member => NumberOf(member.InitialBoilingPoint) == FEMPTY ? double.PositiveInfinity : member.InitialBoilingPoint.ValueSI);
+            blendAssay.FinalBoilingPoint.ValueSI = assays.Max(
+                member => NumberOf(member.FinalBoilingPoint) == FEMPTY ? double.NegativeInfinity : member.FinalBoilingPoint.ValueSI);
+            if (double.IsInfinity(blendAssay.InitialBoilingPoint.ValueSI) || double.IsInfinity(blendAssay.FinalBoilingPoint.ValueSI))
+            {
+                ResetAssayIBPFBP(blendAssay);
+            }
+            ReCut(blendAssay, blendAssay.Characterization);
             return 0;
         }
 
-        private static double[] Norm(IEnumerable<double> x)
+        /// <summary>
+        /// The members' fractions on each basis (mass, volume, mole) from the normalized given ones, converted with
+        /// the members' bulk density and molecular weight; without densities volume and mass fractions are equal.
+        /// </summary>
+        private double[][] BasisFractions(AfamAssay blendAssay, List<Grid> members, double[] given, bool isByWeight)
         {
-            double s = x.Sum();
-            return x.Select(v => s > 0 ? v / s : 0).ToArray();
+            IAfamCutDescription whole = blendAssay.CreateCut();
+            double[] densities = members
+                .Select(member => Calculate(member, whole, blendAssay.CreatePropertyInstance("StdLiquidDensity")))
+                .ToArray();
+            double[] molecularWeights = members
+                .Select(member => Calculate(member, whole, blendAssay.CreatePropertyInstance("MolecularWeight")))
+                .ToArray();
+            var basisFractions = new double[3][];
+            bool hasDensities = densities.All(density => density != FEMPTY && density > 0);
+            if (!hasDensities)
+            {
+                blendAssay.AddError("Member densities unknown; volume and mass fractions taken as equal.");
+            }
+            basisFractions[isByWeight ? MassBasis : VolumeBasis] = given;
+            basisFractions[isByWeight ? VolumeBasis : MassBasis] = Normalize(given.Select(
+                (x, i) => hasDensities ? (isByWeight ? x / densities[i] : x * densities[i]) : x));
+            basisFractions[MoleBasis] = molecularWeights.All(weight => weight != FEMPTY && weight > 0)
+                ? Normalize(basisFractions[MassBasis].Select((x, i) => x / molecularWeights[i]))
+                : basisFractions[MassBasis];
+            return basisFractions;
+        }
+
+        /// <summary>
+        /// A property of blend grid cut k mixed from the members' values, weighted by their yields there on the
+        /// property's blending basis (viscosity as its index).
+        /// </summary>
+        private double MixedValue(List<Grid> members, double[][] basisFractions, Grid grid, int k, IAfamCutDescription cut,
+            IAfamPropertyInstance instance)
+        {
+            string name = instance.Property.Name;
+            int basis = IsComposition(name) ? BasisOf(name) : BlendBasis(instance.Property);
+            if (!members.All(member => member.HasYields(basis)))
+            {
+                basis = MassBasis;
+            }
+            bool isIndexed = _indexedPropertyNames.Contains(name);
+            double weightSum = 0;
+            double valueSum = 0;
+            for (int i = 0; i < members.Count; i++)
+            {
+                double weight = basisFractions[basis][i] * members[i].Yield(basis, grid.Lower[k], grid.Upper[k]);
+                double value = Calculate(members[i], cut, instance);
+                if (isIndexed && value != FEMPTY)
+                {
+                    value = ConvertToIndex(value, name);
+                }
+                if (weight <= 0 || value == FEMPTY)
+                {
+                    continue;
+                }
+                weightSum += weight;
+                valueSum += weight * value;
+            }
+            if (weightSum <= 0)
+            {
+                return FEMPTY;
+            }
+            return isIndexed ? ConvertFromIndex(valueSum / weightSum, name) : valueSum / weightSum;
+        }
+
+        /// <summary>
+        /// The values scaled to add up to 1 (all 0 when they add up to 0 or less).
+        /// </summary>
+        private static double[] Normalize(IEnumerable<double> values)
+        {
+            double sum = values.Sum();
+            return values.Select(v => sum > 0 ? v / sum : 0).ToArray();
         }
 
         /// <summary>
@@ -102,110 +163,203 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public bool SolveBlend(IAfamAssay assay)
         {
-            AfamAssay a = (AfamAssay)assay;
-            Backblend bb = (Backblend)a.BackBlend;
-            IAfamPropertiesForCutsTable heavy = bb.HeavyStreamRaw, light = bb.LightStreamRaw;
-            var micro = (AfamPropertiesForCutsTable)a.MicroCuts;
-            foreach (IAfamPropertiesForCutsTable src in new[] { heavy, light })
-                foreach (IAfamPropertyInstance inst in src.Properties.PropertyInstances)
-                    if (micro.Properties.IndexOf(inst) < 0 && !IsDerived(inst.Property.Name) && inst.Property.Name != "MassFlow")
-                        CopyInstance(micro.Properties, inst);
-            foreach (string yn in YieldNames)
-                if (Col(micro, yn) < 0) micro.Properties.CreatePropertyInstance(yn);
-            Grid g = GridOf(a);
-            int n = g.Lo.Length;
-            double[] wt = new double[n], vol = new double[n];
-            var comp = new Dictionary<string, double[]>();
-            int hv = Col(heavy, "CutYieldByVol"), hw = Col(heavy, "CutYieldByWt"), hd = Col(heavy, "StdLiquidDensity");
-            var props = Enumerable.Range(0, micro.Properties.Length).ToDictionary(j => j, j => new double[2 * n]);
-            for (int i = 0; i < heavy.Cuts.Length; i++)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            Backblend backBlend = (Backblend)afamAssay.BackBlend;
+            IAfamPropertiesForCutsTable heavy = backBlend.HeavyStreamRaw;
+            IAfamPropertiesForCutsTable light = backBlend.LightStreamRaw;
+            var micro = (AfamPropertiesForCutsTable)afamAssay.MicroCuts;
+            foreach (IAfamPropertiesForCutsTable source in new[] { heavy, light })
             {
-                double lo = Math.Max(TMIN, Bound(heavy.Cuts[i].LowerTemperature, false)), hi = Math.Min(TMAX, Bound(heavy.Cuts[i].UpperTemperature, true));
-                double yv = hv < 0 ? FEMPTY : Num(heavy[i, hv]), yw = hw < 0 ? FEMPTY : Num(heavy[i, hw]), d = hd < 0 ? FEMPTY : Num(heavy[i, hd]);
-                if (yw == FEMPTY && yv != FEMPTY) yw = d != FEMPTY && d > 0 ? yv * d / 1000 : yv;
-                if (yv == FEMPTY) yv = yw;
-                if (yw == FEMPTY || yw <= 0 || hi <= lo) continue;
-                for (int k = 0; k < n; k++)
+                foreach (IAfamPropertyInstance instance in source.Properties.PropertyInstances)
                 {
-                    double ov = Math.Max(0, Math.Min(hi, g.Hi[k]) - Math.Max(lo, g.Lo[k])) / (hi - lo);
-                    if (ov <= 0) continue;
-                    wt[k] += ov * yw;
-                    vol[k] += ov * yv;
-                    foreach (var p in props)
+                    string name = instance.Property.Name;
+                    if (micro.Properties.IndexOf(instance) < 0 && !IsDerived(name) && name != "MassFlow")
                     {
-                        int jh = heavy.Properties.IndexOf(micro.Properties[p.Key]);
-                        double v = jh < 0 ? FEMPTY : Num(heavy[i, jh]);
-                        if (v == FEMPTY) continue;
-                        p.Value[k] += ov * yw * v;
-                        p.Value[n + k] += ov * yw;
+                        CopyInstance(micro.Properties, instance);
                     }
                 }
             }
-            int lv = Col(light, "CutYieldByVol");
-            for (int i = 0; lv >= 0 && i < light.Cuts.Length; i++)
+            AddYieldColumns(micro);
+            Grid grid = GridOf(afamAssay);
+            var massYields = new double[grid.Count];
+            var volumeYields = new double[grid.Count];
+            var compositions = new Dictionary<string, double[]>();
+            var valueSums = new double[micro.Properties.Length][];
+            var weightSums = new double[micro.Properties.Length][];
+            for (int j = 0; j < micro.Properties.Length; j++)
             {
-                double ys = Num(light[i, lv]);
-                string basis = light.Cuts[i].LightBasis;
-                string cname = basis == "mole" ? "MoleComposition" : (basis == "volume" ? "VolumeComposition" : "MassComposition");
-                if (ys == FEMPTY || ys <= 0) continue;
-                var shares = new List<KeyValuePair<IAfamPropertyInstance, double>>();
-                foreach (IAfamPropertyInstance inst in light.Properties.PropertyInstancesForProperty(cname))
-                {
-                    double x = Num(light[i, light.Properties.IndexOf(inst)]);
-                    if (x != FEMPTY && x > 0) shares.Add(new KeyValuePair<IAfamPropertyInstance, double>(inst, x));
-                }
-                double xs = shares.Sum(s => s.Value);
-                foreach (var s in shares)
-                {
-                    IAfamComponent c = AfamComponentList.GetTable().FindComponent(s.Key.Parameter.StringValue);
-                    double bp = c == null ? FEMPTY : Num(c.BoilingPoint);
-                    if (bp == FEMPTY) continue;
-                    int k = Math.Max(0, Array.FindLastIndex(g.Lo, lo => lo <= bp));
-                    double m = ys * s.Value / xs;
-                    wt[k] += m;
-                    vol[k] += m;
-                    // Keyed by the name as the columns give it, which is how the results are read below.
-                    string key = s.Key.Parameter.StringValue;
-                    if (!comp.ContainsKey(key)) comp[key] = new double[n];
-                    comp[key][k] += m;
-                }
+                valueSums[j] = new double[grid.Count];
+                weightSums[j] = new double[grid.Count];
             }
-            double tw = wt.Sum(), tv = vol.Sum();
-            if (tw <= 0)
+            SpreadHeavyStream(heavy, grid, massYields, volumeYields, valueSums, weightSums);
+            PlaceLightStream(light, grid, massYields, volumeYields, compositions);
+            double massTotal = massYields.Sum();
+            double volumeTotal = volumeYields.Sum();
+            if (massTotal <= 0)
+            {
                 return false;
-            g.Y[0] = wt.Select(v => 100 * v / tw).ToArray();
-            g.Y[1] = vol.Select(v => 100 * v / tv).ToArray();
-            foreach (var p in props)
+            }
+            grid.Yields[MassBasis] = massYields.Select(v => 100 * v / massTotal).ToArray();
+            grid.Yields[VolumeBasis] = volumeYields.Select(v => 100 * v / volumeTotal).ToArray();
+            for (int j = 0; j < micro.Properties.Length; j++)
             {
-                IAfamPropertyInstance inst = micro.Properties[p.Key];
-                string name = inst.Property.Name;
-                if (IsDerived(name)) continue;
-                for (int k = 0; k < n; k++)
+                IAfamPropertyInstance instance = micro.Properties[j];
+                string name = instance.Property.Name;
+                if (IsDerived(name))
                 {
-                    double v = p.Value[n + k] > 0 ? p.Value[k] / p.Value[n + k] : FEMPTY;
-                    if (IsComposition(name) && inst.Parameter != null)
-                        v = comp.ContainsKey(inst.Parameter.StringValue) && wt[k] > 0 ? 100 * comp[inst.Parameter.StringValue][k] / wt[k] : 0;
-                    Write(micro, g.Rows[k], p.Key, v);
+                    continue;
+                }
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    double value = weightSums[j][k] > 0 ? valueSums[j][k] / weightSums[j][k] : FEMPTY;
+                    if (IsComposition(name) && instance.Parameter != null)
+                    {
+                        string component = instance.Parameter.StringValue;
+                        value = compositions.ContainsKey(component) && massYields[k] > 0
+                            ? 100 * compositions[component][k] / massYields[k]
+                            : 0;
+                    }
+                    WriteCell(micro, grid.Rows[k], j, value);
                 }
             }
-            g.Y[2] = Divide(g, Col(micro, "MolecularWeight"));
-            for (int bs = 0; bs < 3; bs++)
-                for (int k = 0; k < n; k++)
-                    Write(micro, g.Rows[k], Col(micro, YieldNames[bs]), double.IsNaN(g.Y[bs][k]) ? FEMPTY : g.Y[bs][k]);
-            FillDerived(g);
-            ResetAssayIBPFBP(a);
-            ReCut(a, bb.HeavyStreamTable);
-            ReCut(a, bb.LightStreamTable);
+            grid.Yields[MoleBasis] = YieldsOverColumn(grid, ColumnOf(micro, "MolecularWeight"));
+            WriteYields(grid, MassBasis);
+            FillDerived(grid);
+            ResetAssayIBPFBP(afamAssay);
+            ReCut(afamAssay, backBlend.HeavyStreamTable);
+            ReCut(afamAssay, backBlend.LightStreamTable);
             return true;
+        }
+
+        /// <summary>
+        /// Spreads each heavy cut's yields uniformly over its range on the grid, and sums its values weighted by
+        /// mass per grid column (valueSums / weightSums, indexed like the grid table's columns).
+        /// </summary>
+        private static void SpreadHeavyStream(IAfamPropertiesForCutsTable heavy, Grid grid, double[] massYields, double[] volumeYields,
+            double[][] valueSums, double[][] weightSums)
+        {
+            int volumeColumn = ColumnOf(heavy, "CutYieldByVol");
+            int massColumn = ColumnOf(heavy, "CutYieldByWt");
+            int densityColumn = ColumnOf(heavy, "StdLiquidDensity");
+            for (int i = 0; i < heavy.Cuts.Length; i++)
+            {
+                double lower = Math.Max(LowestTemperature, BoundOf(heavy.Cuts[i].LowerTemperature, false));
+                double upper = Math.Min(HighestTemperature, BoundOf(heavy.Cuts[i].UpperTemperature, true));
+                double volumeYield = volumeColumn < 0 ? FEMPTY : NumberOf(heavy[i, volumeColumn]);
+                double massYield = massColumn < 0 ? FEMPTY : NumberOf(heavy[i, massColumn]);
+                double density = densityColumn < 0 ? FEMPTY : NumberOf(heavy[i, densityColumn]);
+                if (massYield == FEMPTY && volumeYield != FEMPTY)
+                {
+                    massYield = density != FEMPTY && density > 0 ? volumeYield * density / 1000 : volumeYield;
+                }
+                if (volumeYield == FEMPTY)
+                {
+                    volumeYield = massYield;
+                }
+                if (massYield == FEMPTY || massYield <= 0 || upper <= lower)
+                {
+                    continue;
+                }
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    double share = Math.Max(0, Math.Min(upper, grid.Upper[k]) - Math.Max(lower, grid.Lower[k])) / (upper - lower);
+                    if (share <= 0)
+                    {
+                        continue;
+                    }
+                    massYields[k] += share * massYield;
+                    volumeYields[k] += share * volumeYield;
+                    for (int j = 0; j < valueSums.Length; j++)
+                    {
+                        int heavyColumn = heavy.Properties.IndexOf(grid.Table.Properties[j]);
+                        double value = heavyColumn < 0 ? FEMPTY : NumberOf(heavy[i, heavyColumn]);
+                        if (value == FEMPTY)
+                        {
+                            continue;
+                        }
+                        valueSums[j][k] += share * massYield * value;
+                        weightSums[j][k] += share * massYield;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Places each light-stream cut's components at their boiling points, sharing its volume yield by their
+        /// compositions; compositions gets the mass placed per component and grid cut.
+        /// </summary>
+        private static void PlaceLightStream(IAfamPropertiesForCutsTable light, Grid grid, double[] massYields, double[] volumeYields,
+            Dictionary<string, double[]> compositions)
+        {
+            int volumeColumn = ColumnOf(light, "CutYieldByVol");
+            for (int i = 0; volumeColumn >= 0 && i < light.Cuts.Length; i++)
+            {
+                double streamYield = NumberOf(light[i, volumeColumn]);
+                string basis = light.Cuts[i].LightBasis;
+                string compositionName = basis == "mole"
+                    ? "MoleComposition"
+                    : (basis == "volume" ? "VolumeComposition" : "MassComposition");
+                if (streamYield == FEMPTY || streamYield <= 0)
+                {
+                    continue;
+                }
+                var shares = new List<KeyValuePair<IAfamPropertyInstance, double>>();
+                foreach (IAfamPropertyInstance instance in light.Properties.PropertyInstancesForProperty(compositionName))
+                {
+                    double share = NumberOf(light[i, light.Properties.IndexOf(instance)]);
+                    if (share != FEMPTY && share > 0)
+                    {
+                        shares.Add(new KeyValuePair<IAfamPropertyInstance, double>(instance, share));
+                    }
+                }
+                double shareSum = shares.Sum(share => share.Value);
+                foreach (KeyValuePair<IAfamPropertyInstance, double> share in shares)
+                {
+                    IAfamComponent component = AfamComponentList.GetTable().FindComponent(share.Key.Parameter.StringValue);
+                    double boilingPoint = component == null ? FEMPTY : NumberOf(component.BoilingPoint);
+                    if (boilingPoint == FEMPTY)
+                    {
+                        continue;
+                    }
+                    int k = grid.CutHolding(boilingPoint);
+                    double mass = streamYield * share.Value / shareSum;
+                    massYields[k] += mass;
+                    volumeYields[k] += mass;
+                    // Keyed by the name as the columns give it, which is how the results are read back.
+                    string key = share.Key.Parameter.StringValue;
+                    if (!compositions.ContainsKey(key))
+                    {
+                        compositions[key] = new double[grid.Count];
+                    }
+                    compositions[key][k] += mass;
+                }
+            }
         }
 
         #endregion
 
         #region Molecular characterization on grid pseudo-components
 
-        private static List<int> Pseudo(Grid g)
+        /// <summary>
+        /// The grid cuts with a mass yield: the pseudo-components.
+        /// </summary>
+        private static List<int> PseudoComponents(Grid grid)
         {
-            return Enumerable.Range(0, g.Lo.Length).Where(k => !double.IsNaN(g.Y[0][k]) && g.Y[0][k] > 0).ToList();
+            return Enumerable.Range(0, grid.Count)
+                .Where(k => !double.IsNaN(grid.Yields[MassBasis][k]) && grid.Yields[MassBasis][k] > 0)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Fractions of the pseudo-components on a basis, null when the grid has no yields on it.
+        /// </summary>
+        private static double[] PseudoFractions(Grid grid, List<int> pseudoComponents, int basis)
+        {
+            if (!grid.HasYields(basis))
+            {
+                return null;
+            }
+            return pseudoComponents.Select(k => grid.Yields[basis][k] / 100).ToArray();
         }
 
         /// <summary>
@@ -214,14 +368,21 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public void FindProfforAssay(IAfamAssay assay)
         {
-            Grid g = GridOf(assay);
-            List<int> pc = Pseudo(g);
-            var mc = (AfamAssayMolecularCharacterization)((AfamAssay)assay).MolChar;
-            mc.MassFrac = pc.Select(k => g.Y[0][k] / 100).ToArray();
-            string[] names = pc.Select(k => g.Table.Cuts[g.Rows[k]].Name).ToArray();
-            Func<int, double[]> frac = bs => g.Has(bs) ? pc.Select(k => g.Y[bs][k] / 100).ToArray() : null;
-            mc.MBReactorResults = new MCToMBReactorData { NumberOfComponents = pc.Count, MBComponentName = names, SPCComponentName = names,
-                MBMassFractionComposition = frac(0), MBVolumeFractionComposition = frac(1), MBMolFractionComposition = frac(2), MBMassFractionTotal = mc.MassFrac.Sum() };
+            Grid grid = GridOf(assay);
+            List<int> pseudoComponents = PseudoComponents(grid);
+            var molecular = (AfamAssayMolecularCharacterization)((AfamAssay)assay).MolChar;
+            molecular.MassFrac = pseudoComponents.Select(k => grid.Yields[MassBasis][k] / 100).ToArray();
+            string[] names = pseudoComponents.Select(k => grid.Table.Cuts[grid.Rows[k]].Name).ToArray();
+            molecular.MBReactorResults = new MCToMBReactorData
+            {
+                NumberOfComponents = pseudoComponents.Count,
+                MBComponentName = names,
+                SPCComponentName = names,
+                MBMassFractionComposition = PseudoFractions(grid, pseudoComponents, MassBasis),
+                MBVolumeFractionComposition = PseudoFractions(grid, pseudoComponents, VolumeBasis),
+                MBMolFractionComposition = PseudoFractions(grid, pseudoComponents, MoleBasis),
+                MBMassFractionTotal = molecular.MassFrac.Sum()
+            };
         }
 
         /// <summary>
@@ -230,45 +391,61 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public Dictionary<int, double> PlotSegmentProbability(IAfamAssay assay, int index)
         {
-            Grid g = GridOf(assay);
-            List<int> pc = Pseudo(g);
-            double s = pc.Sum(k => g.Y[0][k]);
-            return pc.Select((k, i) => new { i, p = g.Y[0][k] / s }).ToDictionary(x => x.i, x => x.p);
+            Grid grid = GridOf(assay);
+            List<int> pseudoComponents = PseudoComponents(grid);
+            double sum = pseudoComponents.Sum(k => grid.Yields[MassBasis][k]);
+            var probabilities = new Dictionary<int, double>();
+            for (int i = 0; i < pseudoComponents.Count; i++)
+            {
+                probabilities[i] = grid.Yields[MassBasis][pseudoComponents[i]] / sum;
+            }
+            return probabilities;
         }
 
         public int GetMCTotalNumberComp(IAfamAssay assay)
         {
-            return Pseudo(GridOf(assay)).Count;
+            return PseudoComponents(GridOf(assay)).Count;
         }
 
+        /// <summary>
+        /// Fills the pseudo-components' names and fractions on the basis; those whose mid temperature lies outside
+        /// tLow..tHigh get 0. True when any fraction is above 0.
+        /// </summary>
         public bool GetMCComp(IAfamAssay assay, IAfamAssayMCCompInfo compInfo, string baseType, double tLow, double tHigh, string tempUnit)
         {
-            Grid g = GridOf(assay);
+            Grid grid = GridOf(assay);
             var info = (AfamAssayMCCompInfo)compInfo;
             IAfamUnitValue unit = AfamUnitTable.GetTable().FindDimension("Temperature").FindValue(tempUnit);
-            double lo = unit == null ? tLow : AfamPropertyValueIn(tLow, unit), hi = unit == null ? tHigh : AfamPropertyValueIn(tHigh, unit);
-            int bs = BasisOf(baseType ?? "");
-            if (!g.Has(bs)) bs = 0;
-            List<int> pc = Pseudo(g);
-            bool any = false;
-            for (int i = 0; i < pc.Count && i < info.CompID.Length; i++)
+            double lower = unit == null ? tLow : TemperatureInSI(tLow, unit);
+            double upper = unit == null ? tHigh : TemperatureInSI(tHigh, unit);
+            int basis = BasisOf(baseType ?? "");
+            if (!grid.HasYields(basis))
             {
-                int k = pc[i];
-                double mid = (g.Lo[k] + g.Hi[k]) / 2;
-                info.CompID[i] = g.Table.Cuts[g.Rows[k]].Name;
+                basis = MassBasis;
+            }
+            List<int> pseudoComponents = PseudoComponents(grid);
+            bool any = false;
+            for (int i = 0; i < pseudoComponents.Count && i < info.CompID.Length; i++)
+            {
+                int k = pseudoComponents[i];
+                double middle = (grid.Lower[k] + grid.Upper[k]) / 2;
+                info.CompID[i] = grid.Table.Cuts[grid.Rows[k]].Name;
                 info.MolFormula[i] = "";
                 info.MolType[i] = 0;
-                info.MassFrac[i] = mid >= lo && mid <= hi ? g.Y[bs][k] / 100 : 0;
+                info.MassFrac[i] = middle >= lower && middle <= upper ? grid.Yields[basis][k] / 100 : 0;
                 any |= info.MassFrac[i] > 0;
             }
             return any;
         }
 
-        private static double AfamPropertyValueIn(double value, IAfamUnitValue unit)
+        /// <summary>
+        /// A temperature given in a unit, in SI.
+        /// </summary>
+        private static double TemperatureInSI(double value, IAfamUnitValue unit)
         {
-            var v = new AfamPropertyValue(AfamPropertyList.GetTable().Find("Temperature"));
-            v.SetValueInUnits(value, unit);
-            return v.ValueSI;
+            var temperature = new AfamPropertyValue(AfamPropertyList.GetTable().Find("Temperature"));
+            temperature.SetValueInUnits(value, unit);
+            return temperature.ValueSI;
         }
 
         /// <summary>
@@ -276,7 +453,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public bool RefreshMCSegmentProfile(IAfamAssay assay, Dictionary<string, string> advClassesUserSelected)
         {
-            return Pseudo(GridOf(assay)).Count > 0;
+            return PseudoComponents(GridOf(assay)).Count > 0;
         }
 
         /// <summary>
@@ -284,9 +461,12 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public bool IDMCSegmentProfile(IAfamAssay assay, Dictionary<string, string> advClassesFound)
         {
-            Grid g = GridOf(assay);
-            foreach (int k in Pseudo(g))
-                advClassesFound[g.Table.Cuts[g.Rows[k]].Name] = (g.Y[0][k] / 100).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            Grid grid = GridOf(assay);
+            foreach (int k in PseudoComponents(grid))
+            {
+                string fraction = (grid.Yields[MassBasis][k] / 100).ToString("R", CultureInfo.InvariantCulture);
+                advClassesFound[grid.Table.Cuts[grid.Rows[k]].Name] = fraction;
+            }
             return advClassesFound.Count > 0;
         }
 
@@ -298,14 +478,21 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             return false;
         }
 
+        /// <summary>
+        /// The plain blend, then the blend's pseudo-components.
+        /// </summary>
         public int Blend_CalculationMC(List<IAfamAssay> assays, List<double> fractions, bool isByWeight, string options, IAfamBlend blend)
         {
-            int r = Blend_Calculation(assays, fractions, isByWeight, options, blend);
-            if (r == 0) FindProfforAssay((IAfamAssay)blend);
-            return r;
+            int result = Blend_Calculation(assays, fractions, isByWeight, options, blend);
+            if (result == 0)
+            {
+                FindProfforAssay((IAfamAssay)blend);
+            }
+            return result;
         }
 
-        public int RegressCaseParametersMC(List<IAfamAssay> assays, List<double> fractions, bool isByWeight, string options, IAfamBlend blend)
+        public int RegressCaseParametersMC(List<IAfamAssay> assays, List<double> fractions, bool isByWeight, string options,
+            IAfamBlend blend)
         {
             return Blend_CalculationMC(assays, fractions, isByWeight, options, blend);
         }
@@ -315,38 +502,59 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         #region Refsys, overwrite, spiral, chevron
 
         /// <summary>
-        /// Fills the refsys table (cuts already made by the caller) from grid g: yield/MW columns, every grid
+        /// Fills the refsys table (cuts already made by the caller) from the grid: yield/MW columns, every grid
         /// column and properties with a refsys name; every cell gets a number, FEMPTY when unknown.
         /// </summary>
-        private void FillRefsys(AfamAssay a, Grid g)
+        private void FillRefsys(AfamAssay assay, Grid grid)
         {
-            var t = a.RefSYSPropertyTable;
-            foreach (string nm in new[] { "CutYieldByMol", "MolecularWeight" })
-                if (Col(t, nm) < 0) t.Properties.CreatePropertyInstance(nm);
-            foreach (IAfamPropertyInstance inst in g.Table.Properties.PropertyInstances)
-                if (t.Properties.IndexOf(inst) < 0 && !IsComposition(inst.Property.Name) && !IsDerived(inst.Property.Name))
-                    CopyInstance(t.Properties, inst);
-            foreach (IAfamProperty p in ((IAfamPropertyList)AfamPropertyList.GetTable()).Properties)
-                if (!string.IsNullOrEmpty(((AfamProperty)p).RefsysName) && p.ParameterName == null && Col(t, p.Name) < 0)
-                    t.Properties.CreatePropertyInstance(p.Name);
-            if (!g.Has(2))
-                a.AddError("Mole yields unknown (no molecular weight); refsys CutYieldByMol holds mass yields.");
+            IAfamPropertiesForCutsTable table = assay.RefSYSPropertyTable;
+            foreach (string name in new[] { "CutYieldByMol", "MolecularWeight" })
+            {
+                if (ColumnOf(table, name) < 0)
+                {
+                    table.Properties.CreatePropertyInstance(name);
+                }
+            }
+            foreach (IAfamPropertyInstance instance in grid.Table.Properties.PropertyInstances)
+            {
+                string name = instance.Property.Name;
+                if (table.Properties.IndexOf(instance) < 0 && !IsComposition(name) && !IsDerived(name))
+                {
+                    CopyInstance(table.Properties, instance);
+                }
+            }
+            foreach (IAfamProperty property in ((IAfamPropertyList)AfamPropertyList.GetTable()).Properties)
+            {
+                bool hasRefsysName = !string.IsNullOrEmpty(((AfamProperty)property).RefsysName);
+                if (hasRefsysName && property.ParameterName == null && ColumnOf(table, property.Name) < 0)
+                {
+                    table.Properties.CreatePropertyInstance(property.Name);
+                }
+            }
+            if (!grid.HasYields(MoleBasis))
+            {
+                assay.AddError("Mole yields unknown (no molecular weight); refsys CutYieldByMol holds mass yields.");
+            }
             var ids = new Dictionary<int, IAfamPropertyInstance>();
             var names = new Dictionary<string, IAfamPropertyInstance>();
-            for (int j = 0; j < t.Properties.Length; j++)
+            for (int j = 0; j < table.Properties.Length; j++)
             {
-                IAfamPropertyInstance inst = t.Properties[j];
-                bool molAsWt = inst.Property.Name == "CutYieldByMol" && !g.Has(2);
-                IAfamPropertyInstance q = molAsWt ? a.CreatePropertyInstance("CutYieldByWt") : inst;
-                for (int i = 0; i < t.Cuts.Length; i++)
-                    Write(t, i, j, Calc(g, t.Cuts[i], q));
-                string rn = ((AfamProperty)inst.Property).RefsysName;
-                string key = (string.IsNullOrEmpty(rn) ? inst.Property.Name : rn) + (inst.Parameter != null && inst.Parameter.VType == AfamValueType.Real ? "@" + inst.Parameter.ValueSI : "");
-                ids[j] = inst;
-                names[key] = inst;
+                IAfamPropertyInstance instance = table.Properties[j];
+                bool moleAsMass = instance.Property.Name == "CutYieldByMol" && !grid.HasYields(MoleBasis);
+                IAfamPropertyInstance calculated = moleAsMass ? assay.CreatePropertyInstance("CutYieldByWt") : instance;
+                for (int i = 0; i < table.Cuts.Length; i++)
+                {
+                    WriteCell(table, i, j, Calculate(grid, table.Cuts[i], calculated));
+                }
+                string refsysName = ((AfamProperty)instance.Property).RefsysName;
+                bool hasNumber = instance.Parameter != null && instance.Parameter.VType == AfamValueType.Real;
+                string key = (string.IsNullOrEmpty(refsysName) ? instance.Property.Name : refsysName)
+                    + (hasNumber ? "@" + instance.Parameter.ValueSI : "");
+                ids[j] = instance;
+                names[key] = instance;
             }
-            a.RefsysPropIDs = ids;
-            a.RefsysPropNames = names;
+            assay.RefsysPropIDs = ids;
+            assay.RefsysPropNames = names;
         }
 
         public void ReCutRefSYSTable(IAfamAssay assay)
@@ -366,8 +574,15 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         public void PopulateRefsysIDs(IAfamPropertiesForCutsTable refsysTable)
         {
             for (int j = 0; j < refsysTable.Properties.Length; j++)
+            {
                 for (int i = 0; i < refsysTable.Cuts.Length; i++)
-                    if (refsysTable[i, j] == null) Write(refsysTable, i, j, FEMPTY);
+                {
+                    if (refsysTable[i, j] == null)
+                    {
+                        WriteCell(refsysTable, i, j, FEMPTY);
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -376,114 +591,188 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public bool CharacterizeAssayOverWrite(IAfamAssay assay)
         {
-            AfamAssay a = (AfamAssay)assay;
-            var micro = (AfamPropertiesForCutsTable)a.MicroCuts;
-            IAfamPropertiesForCutsTable src = a.IsFromRawCSV() && a.namedRawDataCuts.ContainsKey("InputByCSV") ? a.namedRawDataCuts["InputByCSV"] : a.MergedRawData;
+            AfamAssay afamAssay = (AfamAssay)assay;
+            var micro = (AfamPropertiesForCutsTable)afamAssay.MicroCuts;
+            IAfamPropertiesForCutsTable source = afamAssay.IsFromRawCSV() && afamAssay.namedRawDataCuts.ContainsKey("InputByCSV")
+                ? afamAssay.namedRawDataCuts["InputByCSV"]
+                : afamAssay.MergedRawData;
             for (int i = 0; i < micro.Cuts.Length; i++)
             {
-                int si = src.Cuts.IndexOf(micro.Cuts[i]);
+                int sourceRow = source.Cuts.IndexOf(micro.Cuts[i]);
                 for (int j = 0; j < micro.Properties.Length; j++)
                 {
-                    int sj = src.Properties.IndexOf(micro.Properties[j]);
-                    Write(micro, i, j, si < 0 || sj < 0 ? FEMPTY : Num(src[si, sj]));
+                    int sourceColumn = source.Properties.IndexOf(micro.Properties[j]);
+                    WriteCell(micro, i, j, sourceRow < 0 || sourceColumn < 0 ? FEMPTY : NumberOf(source[sourceRow, sourceColumn]));
                 }
             }
-            foreach (string yn in YieldNames)
-                if (Col(micro, yn) < 0) micro.Properties.CreatePropertyInstance(yn);
-            Grid g = GridOf(a);
-            if (!g.Has(0))
+            AddYieldColumns(micro);
+            Grid grid = GridOf(afamAssay);
+            if (!grid.HasYields(MassBasis))
             {
-                a.AddError("No yield data to characterize.");
+                afamAssay.AddError("No yield data to characterize.");
                 return false;
             }
-            for (int k = 0; k < g.Lo.Length; k++) if (double.IsNaN(g.Y[0][k])) g.Y[0][k] = 0;
-            if (!g.Has(1)) g.Y[1] = Divide(g, Col(micro, "StdLiquidDensity"));
-            if (!g.Has(2)) g.Y[2] = Divide(g, Col(micro, "MolecularWeight"));
-            for (int bs = 1; bs < 3; bs++)
-                for (int k = 0; k < g.Lo.Length; k++)
-                    Write(micro, g.Rows[k], Col(micro, YieldNames[bs]), double.IsNaN(g.Y[bs][k]) ? FEMPTY : g.Y[bs][k]);
-            ResetAssayIBPFBP(a);
-            FillRefsys(a, g);
-            FillPures(a, g);
-            ReCut(a, a.Characterization);
+            for (int k = 0; k < grid.Count; k++)
+            {
+                if (double.IsNaN(grid.Yields[MassBasis][k]))
+                {
+                    grid.Yields[MassBasis][k] = 0;
+                }
+            }
+            if (!grid.HasYields(VolumeBasis))
+            {
+                grid.Yields[VolumeBasis] = YieldsOverColumn(grid, ColumnOf(micro, "StdLiquidDensity"));
+            }
+            if (!grid.HasYields(MoleBasis))
+            {
+                grid.Yields[MoleBasis] = YieldsOverColumn(grid, ColumnOf(micro, "MolecularWeight"));
+            }
+            WriteYields(grid, VolumeBasis);
+            ResetAssayIBPFBP(afamAssay);
+            FillRefsys(afamAssay, grid);
+            FillPures(afamAssay, grid);
+            ReCut(afamAssay, afamAssay.Characterization);
             return true;
         }
 
         /// <summary>
         /// Whole-crude mole % of each refsys pure component, from the CSV fractions or else the grid.
         /// </summary>
-        private void FillPures(AfamAssay a, Grid g)
+        private void FillPures(AfamAssay assay, Grid grid)
         {
             var pures = new Dictionary<string, double>();
-            var whole = a.CreateCut();
-            foreach (IRefsysComponent rc in a.RefsysComponentList ?? new List<IRefsysComponent>())
+            IAfamCutDescription whole = assay.CreateCut();
+            foreach (IRefsysComponent component in assay.RefsysComponentList ?? new List<IRefsysComponent>())
             {
-                if (rc.IsHypo) continue;
-                double x;
-                if (a.CSVMolFraction != null && a.CSVMolFraction.TryGetValue(rc.AfamName, out x))
-                    x *= 100;
+                if (component.IsHypo)
+                {
+                    continue;
+                }
+                double percent;
+                if (assay.CSVMolFraction != null && assay.CSVMolFraction.TryGetValue(component.AfamName, out percent))
+                {
+                    percent *= 100;
+                }
                 else
                 {
-                    var ci = a.CreatePropertyInstance("MoleComposition");
-                    ci.Parameter.StringValue = rc.AfamName;
-                    x = Calc(g, whole, ci);
+                    IAfamPropertyInstance composition = assay.CreatePropertyInstance("MoleComposition");
+                    composition.Parameter.StringValue = component.AfamName;
+                    percent = Calculate(grid, whole, composition);
                 }
-                pures[rc.AfamName] = x == FEMPTY ? 0 : x;
+                pures[component.AfamName] = percent == FEMPTY ? 0 : percent;
             }
-            a.PureRefsysCompProps = pures;
+            assay.PureRefsysCompProps = pures;
         }
 
-        public bool RefitPropertyTableCSV(IAfamAssay assay, IAfamPropertiesForCutsTable pureRecutTable, IAfamPropertiesForCutsTable refsysTable, double totalPureMolePercent, bool useNBP)
+        /// <summary>
+        /// Spreads each cut of the pure recut table over the refsys cuts (at its boiling point from the CSV when
+        /// useNBP, else uniformly over its range) and mixes the values mole-weighted; yields add up.
+        /// </summary>
+        public bool RefitPropertyTableCSV(IAfamAssay assay, IAfamPropertiesForCutsTable pureRecutTable,
+            IAfamPropertiesForCutsTable refsysTable, double totalPureMolePercent, bool useNBP)
         {
             if (pureRecutTable == null || pureRecutTable.Cuts.Length == 0)
-                return false;
-            AfamAssay a = (AfamAssay)assay;
-            foreach (IAfamPropertyInstance inst in pureRecutTable.Properties.PropertyInstances)
-                if (refsysTable.Properties.IndexOf(inst) < 0) CopyInstance(refsysTable.Properties, inst);
-            int ym = Col(pureRecutTable, "CutYieldByMol");
-            if (ym < 0) return false;
-            double ibp = Num(a.InitialBoilingPoint), fbp = Num(a.FinalBoilingPoint);
-            int nn = refsysTable.Cuts.Length;
-            double[] lo = new double[nn], hi = new double[nn];
-            for (int i = 0; i < nn; i++) { lo[i] = Bound(refsysTable.Cuts[i].LowerTemperature, false); hi[i] = Bound(refsysTable.Cuts[i].UpperTemperature, true); }
-            var sums = new double[nn, refsysTable.Properties.Length * 2];
-            for (int o = 0; o < pureRecutTable.Cuts.Length; o++)
             {
-                IAfamCutDescription oc = pureRecutTable.Cuts[o];
-                double y = Num(pureRecutTable[o, ym]);
-                if (y == FEMPTY || y <= 0) continue;
-                var share = new double[nn];
-                double nbp;
-                if (useNBP && a.CSVBoilingPoint != null && a.CSVBoilingPoint.TryGetValue(oc.Name, out nbp))
-                    share[Math.Max(0, Array.FindLastIndex(lo, l => l <= nbp))] = 1;
+                return false;
+            }
+            AfamAssay afamAssay = (AfamAssay)assay;
+            foreach (IAfamPropertyInstance instance in pureRecutTable.Properties.PropertyInstances)
+            {
+                if (refsysTable.Properties.IndexOf(instance) < 0)
+                {
+                    CopyInstance(refsysTable.Properties, instance);
+                }
+            }
+            int yieldColumn = ColumnOf(pureRecutTable, "CutYieldByMol");
+            if (yieldColumn < 0)
+            {
+                return false;
+            }
+            double initialBoilingPoint = NumberOf(afamAssay.InitialBoilingPoint);
+            double finalBoilingPoint = NumberOf(afamAssay.FinalBoilingPoint);
+            Dictionary<string, double> csvBoilingPoints = useNBP ? afamAssay.CSVBoilingPoint : null;
+            int count = refsysTable.Cuts.Length;
+            int columns = refsysTable.Properties.Length;
+            var lowerBounds = new double[count];
+            var upperBounds = new double[count];
+            for (int i = 0; i < count; i++)
+            {
+                lowerBounds[i] = BoundOf(refsysTable.Cuts[i].LowerTemperature, false);
+                upperBounds[i] = BoundOf(refsysTable.Cuts[i].UpperTemperature, true);
+            }
+            var valueSums = new double[count, columns];
+            var yieldSums = new double[count, columns];
+            for (int row = 0; row < pureRecutTable.Cuts.Length; row++)
+            {
+                double yield = NumberOf(pureRecutTable[row, yieldColumn]);
+                if (yield == FEMPTY || yield <= 0)
+                {
+                    continue;
+                }
+                IAfamCutDescription oldCut = pureRecutTable.Cuts[row];
+                double boilingPoint;
+                double[] shares;
+                if (csvBoilingPoints != null && csvBoilingPoints.TryGetValue(oldCut.Name, out boilingPoint))
+                {
+                    shares = new double[count];
+                    shares[LastStartingAtOrBelow(lowerBounds, boilingPoint)] = 1;
+                }
                 else
                 {
                     // The old cut's material spreads uniformly over its own range (open ends taken at IBP/FBP).
-                    double ol = Math.Max(ibp, Bound(oc.LowerTemperature, false)), oh = Math.Min(fbp, Bound(oc.UpperTemperature, true));
-                    for (int i = 0; i < nn; i++)
-                        share[i] = oh > ol ? Math.Max(0, Math.Min(oh, hi[i]) - Math.Max(ol, lo[i])) / (oh - ol) : 1.0 / nn;
+                    double lower = Math.Max(initialBoilingPoint, BoundOf(oldCut.LowerTemperature, false));
+                    double upper = Math.Min(finalBoilingPoint, BoundOf(oldCut.UpperTemperature, true));
+                    shares = UniformShares(lower, upper, lowerBounds, upperBounds);
                 }
-                for (int j = 0; j < refsysTable.Properties.Length; j++)
+                for (int j = 0; j < columns; j++)
                 {
-                    IAfamPropertyInstance inst = refsysTable.Properties[j];
-                    int oj = pureRecutTable.Properties.IndexOf(inst);
-                    double v = oj < 0 ? FEMPTY : Num(pureRecutTable[o, oj]);
-                    if (v == FEMPTY) continue;
-                    for (int i = 0; i < nn; i++)
+                    IAfamPropertyInstance instance = refsysTable.Properties[j];
+                    int column = pureRecutTable.Properties.IndexOf(instance);
+                    double value = column < 0 ? FEMPTY : NumberOf(pureRecutTable[row, column]);
+                    if (value == FEMPTY)
                     {
-                        bool isYield = inst.Property.Name.StartsWith("CutYieldBy");
-                        sums[i, 2 * j] += share[i] * (isYield ? v : y * v);
-                        sums[i, 2 * j + 1] += share[i] * y;
+                        continue;
+                    }
+                    bool isYield = instance.Property.Name.StartsWith("CutYieldBy");
+                    for (int i = 0; i < count; i++)
+                    {
+                        valueSums[i, j] += shares[i] * (isYield ? value : yield * value);
+                        yieldSums[i, j] += shares[i] * yield;
                     }
                 }
             }
-            for (int i = 0; i < nn; i++)
-                for (int j = 0; j < refsysTable.Properties.Length; j++)
+            for (int i = 0; i < count; i++)
+            {
+                for (int j = 0; j < columns; j++)
                 {
                     bool isYield = refsysTable.Properties[j].Property.Name.StartsWith("CutYieldBy");
-                    Write(refsysTable, i, j, isYield ? sums[i, 2 * j] : (sums[i, 2 * j + 1] > 0 ? sums[i, 2 * j] / sums[i, 2 * j + 1] : FEMPTY));
+                    double mixed = yieldSums[i, j] > 0 ? valueSums[i, j] / yieldSums[i, j] : FEMPTY;
+                    WriteCell(refsysTable, i, j, isYield ? valueSums[i, j] : mixed);
                 }
+            }
             return true;
+        }
+
+        /// <summary>
+        /// Shares of material spread uniformly from lower to upper in each of the cuts; equal shares when the range
+        /// is empty.
+        /// </summary>
+        private static double[] UniformShares(double lower, double upper, double[] lowerBounds, double[] upperBounds)
+        {
+            int count = lowerBounds.Length;
+            var shares = new double[count];
+            for (int i = 0; i < count; i++)
+            {
+                if (upper > lower)
+                {
+                    shares[i] = Math.Max(0, Math.Min(upper, upperBounds[i]) - Math.Max(lower, lowerBounds[i])) / (upper - lower);
+                }
+                else
+                {
+                    shares[i] = 1.0 / count;
+                }
+            }
+            return shares;
         }
 
         /// <summary>
@@ -492,45 +781,73 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public void ReMergePureComponent(string componentName, double molePercent, IAfamPropertiesForCutsTable table)
         {
-            IAfamComponent c = AfamComponentList.GetTable().FindComponent(componentName);
-            int ym = Col(table, "CutYieldByMol");
-            if (c == null || ym < 0 || table.Cuts.Length == 0) return;
-            double bp = Num(c.BoilingPoint);
-            int k = 0;
+            IAfamComponent component = AfamComponentList.GetTable().FindComponent(componentName);
+            int yieldColumn = ColumnOf(table, "CutYieldByMol");
+            if (component == null || yieldColumn < 0 || table.Cuts.Length == 0)
+            {
+                return;
+            }
+            double boilingPoint = NumberOf(component.BoilingPoint);
+            int row = 0;
             for (int i = 0; i < table.Cuts.Length; i++)
-                if (Bound(table.Cuts[i].LowerTemperature, false) <= bp) k = i;
-            double y0 = Math.Max(0, Num(table[k, ym]));
+            {
+                if (BoundOf(table.Cuts[i].LowerTemperature, false) <= boilingPoint)
+                {
+                    row = i;
+                }
+            }
+            double yield = Math.Max(0, NumberOf(table[row, yieldColumn]));
             for (int j = 0; j < table.Properties.Length; j++)
             {
-                if (j == ym) continue;
-                double v0 = Num(table[k, j]), vc = Num(c.GetPropertyByName(table.Properties[j].Property.Name));
-                if (vc == FEMPTY) continue;
-                Write(table, k, j, v0 == FEMPTY ? vc : (y0 * v0 + molePercent * vc) / (y0 + molePercent));
+                if (j == yieldColumn)
+                {
+                    continue;
+                }
+                double value = NumberOf(table[row, j]);
+                double componentValue = NumberOf(component.GetPropertyByName(table.Properties[j].Property.Name));
+                if (componentValue == FEMPTY)
+                {
+                    continue;
+                }
+                double merged = value == FEMPTY ? componentValue : (yield * value + molePercent * componentValue) / (yield + molePercent);
+                WriteCell(table, row, j, merged);
             }
-            Write(table, k, ym, y0 + molePercent);
+            WriteCell(table, row, yieldColumn, yield + molePercent);
         }
 
+        /// <summary>
+        /// One refsys cut per hypo of the valid fluid package, filled from the grid (or the raw cuts when the
+        /// grid has no yields), with the pure fractions.
+        /// </summary>
         public bool PopulateSpiralTables(IAfamAssay assay)
         {
-            AfamAssay a = (AfamAssay)assay;
-            var hypos = (a.RefsysComponentList ?? new List<IRefsysComponent>()).Where(rc => rc.IsHypo).ToList();
-            if (!(a.RefsysFluidPkg is AfamAssayRefsys fp) || !fp.IsValid || hypos.Count == 0)
-                return false;
-            Grid g = GridOf(a);
-            if (!g.Has(0))
-                g = GridOf(a, a.MergedRawData);
-            if (!g.Has(0))
-                return false;
-            a.RefSYSPropertyTable.Reset();
-            foreach (IRefsysComponent rc in hypos)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            List<IRefsysComponent> hypos = (afamAssay.RefsysComponentList ?? new List<IRefsysComponent>())
+                .Where(component => component.IsHypo)
+                .ToList();
+            if (!(afamAssay.RefsysFluidPkg is AfamAssayRefsys package) || !package.IsValid || hypos.Count == 0)
             {
-                var cut = a.RefSYSPropertyTable.Cuts.CreateCut();
-                cut.Name = rc.RefsysName;
-                cut.LowerTemperature.ValueSI = rc.IBP;
-                cut.UpperTemperature.ValueSI = rc.FBP;
+                return false;
             }
-            FillRefsys(a, g);
-            FillPures(a, g);
+            Grid grid = GridOf(afamAssay);
+            if (!grid.HasYields(MassBasis))
+            {
+                grid = GridOf(afamAssay, afamAssay.MergedRawData);
+            }
+            if (!grid.HasYields(MassBasis))
+            {
+                return false;
+            }
+            afamAssay.RefSYSPropertyTable.Reset();
+            foreach (IRefsysComponent hypo in hypos)
+            {
+                IAfamCutDescription cut = afamAssay.RefSYSPropertyTable.Cuts.CreateCut();
+                cut.Name = hypo.RefsysName;
+                cut.LowerTemperature.ValueSI = hypo.IBP;
+                cut.UpperTemperature.ValueSI = hypo.FBP;
+            }
+            FillRefsys(afamAssay, grid);
+            FillPures(afamAssay, grid);
             return true;
         }
 
@@ -539,26 +856,33 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             CharacterizeAssay(assay);
         }
 
-        public void ChevronSetPureComponents(IAfamAssay assay, IAfamPropertyInstance instance, IAfamComponent component, double value, bool byWt)
+        /// <summary>
+        /// Sets a component's whole-crude composition in ComponentData, adding the whole-crude cut and the
+        /// component's column when missing.
+        /// </summary>
+        public void ChevronSetPureComponents(IAfamAssay assay, IAfamPropertyInstance instance, IAfamComponent component, double value,
+            bool byWt)
         {
-            IAfamPropertiesForCutsTable ct = assay.ComponentData;
-            IAfamCutDescription whole = ct.Cuts.Cuts.FirstOrDefault(cu => double.IsInfinity(Bound(cu.LowerTemperature, false)) && double.IsInfinity(Bound(cu.UpperTemperature, true)));
+            IAfamPropertiesForCutsTable components = assay.ComponentData;
+            IAfamCutDescription whole = components.Cuts.Cuts.FirstOrDefault(cut => IsWholeCrude(cut));
             if (whole == null)
             {
-                whole = ct.Cuts.CreateCut();
+                whole = components.Cuts.CreateCut();
                 whole.Name = "Whole Crude";
-                whole.LowerTemperature.ValueSI = -OPEN;
-                whole.UpperTemperature.ValueSI = OPEN;
+                whole.LowerTemperature.ValueSI = -OpenBound;
+                whole.UpperTemperature.ValueSI = OpenBound;
             }
-            IAfamPropertyInstance inst = instance;
-            if (inst == null || !IsComposition(inst.Property.Name) || inst.Parameter.StringValue != component.Name)
+            IAfamPropertyInstance composition = instance;
+            if (composition == null || !IsComposition(composition.Property.Name) || composition.Parameter.StringValue != component.Name)
             {
-                inst = assay.CreatePropertyInstance(byWt ? "MassComposition" : "VolumeComposition");
-                inst.Parameter.StringValue = component.Name;
+                composition = assay.CreatePropertyInstance(byWt ? "MassComposition" : "VolumeComposition");
+                composition.Parameter.StringValue = component.Name;
             }
-            if (ct.Properties.IndexOf(inst) < 0)
-                CopyInstance(ct.Properties, inst);
-            Write(ct, ct.Cuts.IndexOf(whole), ct.Properties.IndexOf(inst), value);
+            if (components.Properties.IndexOf(composition) < 0)
+            {
+                CopyInstance(components.Properties, composition);
+            }
+            WriteCell(components, components.Cuts.IndexOf(whole), components.Properties.IndexOf(composition), value);
         }
 
         #endregion
@@ -570,50 +894,96 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// additive; formulas are not evaluated). An SCD product composition per grid cut, when given for a cut,
         /// replaces its temperature window with those inclusion fractions.
         /// </summary>
-        public void PropertyAdjustment(IAfamAssay assay, IAfamPropertiesForCutsTable target, IAfamPIMSTables pimsTables, int pimsTableAssayIndex, Dictionary<string, double[]> scdProductComposition)
+        public void PropertyAdjustment(IAfamAssay assay, IAfamPropertiesForCutsTable target, IAfamPIMSTables pimsTables,
+            int pimsTableAssayIndex, Dictionary<string, double[]> scdProductComposition)
         {
-            Grid g = GridOf(assay);
+            Grid grid = GridOf(assay);
             for (int i = 0; i < target.Cuts.Length; i++)
             {
-                double[] frac;
-                bool scd = scdProductComposition != null && scdProductComposition.TryGetValue(target.Cuts[i].Name ?? "", out frac) && frac.Length == g.Lo.Length;
+                double[] inclusion;
+                bool hasScd = scdProductComposition != null && scdProductComposition.TryGetValue(target.Cuts[i].Name ?? "", out inclusion)
+                    && inclusion.Length == grid.Count;
                 for (int j = 0; j < target.Properties.Length; j++)
-                    Write(target, i, j, scd ? ScdValue(g, scdProductComposition[target.Cuts[i].Name], target.Properties[j]) : Calc(g, target.Cuts[i], target.Properties[j]));
-            }
-            var cc = (AfamCutCrudes)pimsTables.PIMSTableAssays[pimsTableAssayIndex].CutCrudes;
-            if (cc == null || cc.PropertyCutTableInfoDic == null) return;
-            foreach (AfamCutCrudesPropertyInfo pi in cc.PropInfoList.OfType<AfamCutCrudesPropertyInfo>())
-            {
-                int j = pi.AssayManagerPropInstance == null ? -1 : target.Properties.IndexOf(pi.AssayManagerPropInstance);
-                for (int i = 0; j >= 0 && i < target.Cuts.Length; i++)
                 {
-                    Dictionary<string, IAfamPropertyCutTableInfo> row;
-                    IAfamPropertyCutTableInfo info;
-                    if (!cc.PropertyCutTableInfoDic.TryGetValue(target.Cuts[i].Name ?? "", out row) || !row.TryGetValue(pi.PIMSPropertyCode, out info)) continue;
-                    var ci = (AfamPropertyCutTableInfo)info;
-                    double v = Num(target[i, j]);
-                    if (ci.IsChecked && ci.AdjustmentValue.HasValue && v != FEMPTY)
-                        Write(target, i, j, v + ci.AdjustmentValue.Value);
+                    double value = hasScd
+                        ? ScdValue(grid, scdProductComposition[target.Cuts[i].Name], target.Properties[j])
+                        : Calculate(grid, target.Cuts[i], target.Properties[j]);
+                    WriteCell(target, i, j, value);
+                }
+            }
+            var cutCrudes = (AfamCutCrudes)pimsTables.PIMSTableAssays[pimsTableAssayIndex].CutCrudes;
+            if (cutCrudes == null || cutCrudes.PropertyCutTableInfoDic == null)
+            {
+                return;
+            }
+            foreach (AfamCutCrudesPropertyInfo propertyInfo in cutCrudes.PropInfoList.OfType<AfamCutCrudesPropertyInfo>())
+            {
+                AddAdjustments(target, cutCrudes, propertyInfo);
+            }
+        }
+
+        /// <summary>
+        /// Adds the checked adjustments of one PIMS property to the target's cells.
+        /// </summary>
+        private static void AddAdjustments(IAfamPropertiesForCutsTable target, AfamCutCrudes cutCrudes,
+            AfamCutCrudesPropertyInfo propertyInfo)
+        {
+            IAfamPropertyInstance instance = propertyInfo.AssayManagerPropInstance;
+            int column = instance == null ? -1 : target.Properties.IndexOf(instance);
+            for (int i = 0; column >= 0 && i < target.Cuts.Length; i++)
+            {
+                Dictionary<string, IAfamPropertyCutTableInfo> row;
+                IAfamPropertyCutTableInfo info;
+                if (!cutCrudes.PropertyCutTableInfoDic.TryGetValue(target.Cuts[i].Name ?? "", out row)
+                    || !row.TryGetValue(propertyInfo.PIMSPropertyCode, out info))
+                {
+                    continue;
+                }
+                var cutInfo = (AfamPropertyCutTableInfo)info;
+                double value = NumberOf(target[i, column]);
+                if (cutInfo.IsChecked && cutInfo.AdjustmentValue.HasValue && value != FEMPTY)
+                {
+                    WriteCell(target, i, column, value + cutInfo.AdjustmentValue.Value);
                 }
             }
         }
 
-        private double ScdValue(Grid g, double[] frac, IAfamPropertyInstance inst)
+        /// <summary>
+        /// A property of the product whose grid cuts are included by the given fractions: yields add up, other
+        /// values are averaged on the blending basis.
+        /// </summary>
+        private double ScdValue(Grid grid, double[] inclusion, IAfamPropertyInstance instance)
         {
-            string name = inst.Property.Name;
-            int bb = name.StartsWith("CutYieldBy") ? BasisOf(name) : BlendBasis(inst.Property);
-            if (!g.Has(bb)) return FEMPTY;
-            double sw = 0, sv = 0;
-            for (int k = 0; k < g.Lo.Length; k++)
+            string name = instance.Property.Name;
+            bool isYield = name.StartsWith("CutYieldBy");
+            int basis = isYield ? BasisOf(name) : BlendBasis(instance.Property);
+            if (!grid.HasYields(basis))
             {
-                double w = frac[k] * g.Y[bb][k];
-                if (name.StartsWith("CutYieldBy")) { sv += w; continue; }
-                double v = Calc(g, g.Table.Cuts[g.Rows[k]], inst);
-                if (w <= 0 || v == FEMPTY) continue;
-                sw += w;
-                sv += w * v;
+                return FEMPTY;
             }
-            return name.StartsWith("CutYieldBy") ? sv : (sw > 0 ? sv / sw : FEMPTY);
+            double weightSum = 0;
+            double valueSum = 0;
+            for (int k = 0; k < grid.Count; k++)
+            {
+                double weight = inclusion[k] * grid.Yields[basis][k];
+                if (isYield)
+                {
+                    valueSum += weight;
+                    continue;
+                }
+                double value = Calculate(grid, grid.Table.Cuts[grid.Rows[k]], instance);
+                if (weight <= 0 || value == FEMPTY)
+                {
+                    continue;
+                }
+                weightSum += weight;
+                valueSum += weight * value;
+            }
+            if (isYield)
+            {
+                return valueSum;
+            }
+            return weightSum > 0 ? valueSum / weightSum : FEMPTY;
         }
 
         /// <summary>
@@ -623,46 +993,89 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public bool GenerateSCDCalibInitialGuess(IAfamCase afamCase, IAfamCutCrudesSCDCalibTower tower, int method)
         {
-            var t = (AFAMCutCrudesSCDCalibTower)tower;
-            var conf = (AFAMCutCrudesSCDCalibTowerConfg)t.TowerConfiguration;
-            Dictionary<string, double[]> guess = ((AFAMCutCrudesSCDCalibConfg)t.TowerCalibConfiguration).InitialGuess;
-            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)t.TowerInput).HeavyStreamInput;
-            if (guess == null || input == null) return false;
-            List<string> names = input.Cuts.Cuts.Select(c => c.Name).Where(guess.ContainsKey).ToList();
-            double d;
-            Func<Dictionary<string, double>, string, double> get = (dic, key) => dic != null && key != null && dic.TryGetValue(key, out d) && d != FEMPTY ? d : FEMPTY;
-            Func<string, double, double> tdist = (cut, pct) =>
+            var calibrationTower = (AFAMCutCrudesSCDCalibTower)tower;
+            var configuration = (AFAMCutCrudesSCDCalibTowerConfg)calibrationTower.TowerConfiguration;
+            Dictionary<string, double[]> guess = ((AFAMCutCrudesSCDCalibConfg)calibrationTower.TowerCalibConfiguration).InitialGuess;
+            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)calibrationTower.TowerInput).HeavyStreamInput;
+            if (guess == null || input == null)
             {
-                int i = input.Cuts.IndexOf(input.Cuts.Cuts.First(c => c.Name == cut));
-                foreach (IAfamPropertyInstance p in input.Properties.PropertyInstancesForProperty("Distillation Mass @ X Pct"))
-                    if (Num(p.Parameter) == pct) return Num(input[i, input.Properties.IndexOf(p)]);
-                return FEMPTY;
-            };
+                return false;
+            }
+            List<string> names = input.Cuts.Cuts.Select(cut => cut.Name).Where(guess.ContainsKey).ToList();
             bool any = false;
-            for (int n = 0; n < names.Count; n++)
+            for (int i = 0; i < names.Count; i++)
             {
-                IAfamCutDescription cut = input.Cuts.Cuts.First(c => c.Name == names[n]);
-                string next = n + 1 < names.Count ? names[n + 1] : null;
-                double ecp = get(conf.CutNewFBP, names[n]);
-                if (ecp == FEMPTY && !double.IsInfinity(Bound(cut.UpperTemperature, true))) ecp = Bound(cut.UpperTemperature, true);
-                if (method != 0 && next != null && tdist(names[n], 95) != FEMPTY && tdist(next, 5) != FEMPTY)
-                    ecp = (tdist(names[n], 95) + tdist(next, 5)) / 2;
-                double[] arr = guess[names[n]];
-                if (ecp != FEMPTY)
+                IAfamCutDescription cut = input.Cuts.Cuts.First(other => other.Name == names[i]);
+                string next = i + 1 < names.Count ? names[i + 1] : null;
+                double endPoint = GuessValue(configuration.CutNewFBP, names[i]);
+                if (endPoint == FEMPTY && !double.IsInfinity(BoundOf(cut.UpperTemperature, true)))
                 {
-                    double lo = get(conf.CutNewIBP, names[n]);
-                    if (lo == FEMPTY && !double.IsInfinity(Bound(cut.LowerTemperature, false))) lo = Bound(cut.LowerTemperature, false);
-                    double hi = next == null ? FEMPTY : get(conf.CutNewFBP, next);
-                    arr[0] = ecp;
-                    arr[1] = lo == FEMPTY ? ecp : Math.Min(lo, ecp);
-                    arr[2] = hi == FEMPTY ? ecp : Math.Max(hi, ecp);
+                    endPoint = BoundOf(cut.UpperTemperature, true);
+                }
+                if (method != 0 && next != null)
+                {
+                    double t95 = InputDistillation(input, names[i], 95);
+                    double nextT5 = InputDistillation(input, next, 5);
+                    if (t95 != FEMPTY && nextT5 != FEMPTY)
+                    {
+                        endPoint = (t95 + nextT5) / 2;
+                    }
+                }
+                double[] values = guess[names[i]];
+                if (endPoint != FEMPTY)
+                {
+                    double lower = GuessValue(configuration.CutNewIBP, names[i]);
+                    if (lower == FEMPTY && !double.IsInfinity(BoundOf(cut.LowerTemperature, false)))
+                    {
+                        lower = BoundOf(cut.LowerTemperature, false);
+                    }
+                    double upper = next == null ? FEMPTY : GuessValue(configuration.CutNewFBP, next);
+                    values[0] = endPoint;
+                    values[1] = lower == FEMPTY ? endPoint : Math.Min(lower, endPoint);
+                    values[2] = upper == FEMPTY ? endPoint : Math.Max(upper, endPoint);
                     any = true;
                 }
-                double st = get(conf.CutCurrentSITop, names[n]), sb = get(conf.CutCurrentSIBottom, names[n]);
-                if (st != FEMPTY) arr[3] = st;
-                if (sb != FEMPTY) arr[6] = sb;
+                double top = GuessValue(configuration.CutCurrentSITop, names[i]);
+                double bottom = GuessValue(configuration.CutCurrentSIBottom, names[i]);
+                if (top != FEMPTY)
+                {
+                    values[3] = top;
+                }
+                if (bottom != FEMPTY)
+                {
+                    values[6] = bottom;
+                }
             }
             return any;
+        }
+
+        /// <summary>
+        /// A cut's value in one of the tower configuration's dictionaries, FEMPTY when missing.
+        /// </summary>
+        private static double GuessValue(Dictionary<string, double> values, string cutName)
+        {
+            double value;
+            if (values != null && cutName != null && values.TryGetValue(cutName, out value) && value != FEMPTY)
+            {
+                return value;
+            }
+            return FEMPTY;
+        }
+
+        /// <summary>
+        /// The input's mass distillation temperature of a cut at a percent, FEMPTY when not given.
+        /// </summary>
+        private static double InputDistillation(IAfamPropertiesForCutsTable input, string cutName, double percent)
+        {
+            int row = input.Cuts.IndexOf(input.Cuts.Cuts.First(cut => cut.Name == cutName));
+            foreach (IAfamPropertyInstance instance in input.Properties.PropertyInstancesForProperty("Distillation Mass @ X Pct"))
+            {
+                if (NumberOf(instance.Parameter) == percent)
+                {
+                    return NumberOf(input[row, input.Properties.IndexOf(instance)]);
+                }
+            }
+            return FEMPTY;
         }
 
         #endregion
@@ -675,35 +1088,66 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public double BlendUserRuleA(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty)
         {
-            double sw = 0, sv = 0;
+            double fractionSum = 0;
+            double valueSum = 0;
             for (int i = 0; i < values.Length && i < fractions.Length; i++)
             {
-                if (values[i] == FEMPTY && !useEmpty) continue;
-                sw += fractions[i];
-                sv += fractions[i] * (values[i] == FEMPTY ? 0 : values[i]);
+                if (values[i] == FEMPTY && !useEmpty)
+                {
+                    continue;
+                }
+                fractionSum += fractions[i];
+                valueSum += fractions[i] * (values[i] == FEMPTY ? 0 : values[i]);
             }
-            return sw > 0 ? sv / sw : FEMPTY;
+            return fractionSum > 0 ? valueSum / fractionSum : FEMPTY;
         }
 
-        // Rules 2-5 have no equation in the tree; they mix linearly like rule 1 and leave F1..F5 unused.
-        public double BlendUserRuleB(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty) { return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty); }
-        public double BlendUserRuleC(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty) { return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty); }
-        public double BlendUserRuleD(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty) { return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty); }
-        public double BlendUserRuleE(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty) { return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty); }
+        /// <summary>
+        /// Rules 2-5 have no equation in the tree; they mix linearly like rule 1 and leave F1..F5 unused.
+        /// </summary>
+        public double BlendUserRuleB(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty)
+        {
+            return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty);
+        }
+
+        public double BlendUserRuleC(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty)
+        {
+            return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty);
+        }
+
+        public double BlendUserRuleD(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty)
+        {
+            return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty);
+        }
+
+        public double BlendUserRuleE(double[] values, double[] fractions, int reserved, List<double> mixingParams, bool useEmpty)
+        {
+            return BlendUserRuleA(values, fractions, reserved, mixingParams, useEmpty);
+        }
 
         /// <summary>
         /// Value of the non-pure part of a cut: (V - k P) / (1 - k), with k the pure fraction carrying a value (all
         /// pures when empties count as 0); FEMPTY outside the property's limits or when the cut is all pure.
         /// </summary>
-        public double AdjustUserProperty(IAfamProperty property, double cutValue, double pureBlendValue, double knownPureFraction, double totalPureFraction)
+        public double AdjustUserProperty(IAfamProperty property, double cutValue, double pureBlendValue, double knownPureFraction,
+            double totalPureFraction)
         {
-            if (cutValue == FEMPTY) return FEMPTY;
-            double k = property.UseEmpty == 1 ? totalPureFraction : knownPureFraction;
-            if (k <= 0 || pureBlendValue == FEMPTY) return cutValue;
-            if (k >= 0.999) return FEMPTY;
-            double h = (cutValue - k * pureBlendValue) / (1 - k);
-            AfamProperty ap = property as AfamProperty;
-            return ap != null && (h < ap.LowerLimit || h > ap.UpperLimit) ? FEMPTY : h;
+            if (cutValue == FEMPTY)
+            {
+                return FEMPTY;
+            }
+            double pureFraction = property.UseEmpty == 1 ? totalPureFraction : knownPureFraction;
+            if (pureFraction <= 0 || pureBlendValue == FEMPTY)
+            {
+                return cutValue;
+            }
+            if (pureFraction >= 0.999)
+            {
+                return FEMPTY;
+            }
+            double rest = (cutValue - pureFraction * pureBlendValue) / (1 - pureFraction);
+            AfamProperty afamProperty = property as AfamProperty;
+            return afamProperty != null && (rest < afamProperty.LowerLimit || rest > afamProperty.UpperLimit) ? FEMPTY : rest;
         }
 
         /// <summary>
@@ -714,13 +1158,16 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         public double GetCompViscIdx(IAfamComponent component, double temperatureC)
         {
-            double[] p = (component as AfamComponent)?.ViscParams();
-            double rho = Num(component?.GetPropertyByName("StdLiquidDensity"));
-            double tk = temperatureC + 273.15;
-            if (p == null || rho == FEMPTY || rho <= 0 || tk <= 0 || tk < p[5] || tk > p[6])
+            double[] parameters = (component as AfamComponent)?.ViscParams();
+            double density = NumberOf(component?.GetPropertyByName("StdLiquidDensity"));
+            double kelvin = temperatureC + 273.15;
+            if (parameters == null || density == FEMPTY || density <= 0 || kelvin <= 0 || kelvin < parameters[5] || kelvin > parameters[6])
+            {
                 return FEMPTY;
-            double mu = Math.Exp(p[0] + p[1] / tk + p[2] * Math.Log(tk) + p[3] * Math.Pow(tk, p[4]));
-            return ConvertToIndex(mu / rho * 1e6, "KinematicViscosity");
+            }
+            double dynamic = Math.Exp(parameters[0] + parameters[1] / kelvin + parameters[2] * Math.Log(kelvin)
+                + parameters[3] * Math.Pow(kelvin, parameters[4]));
+            return ConvertToIndex(dynamic / density * 1e6, "KinematicViscosity");
         }
 
         #endregion

@@ -19,7 +19,7 @@
 // - Back-blend: heavy cuts spread uniformly, light-stream components placed at their boiling points.
 // - Molecular characterization: each grid cut with yield is one pseudo-component (no molecular model).
 // - Refsys/spiral/chevron/PIMS/SCD/user mixing rules: plain recuts and linear mixing (see the second file).
-// Only TBP curves are modelled; D86/D2887 options and curve fitting are stored but not used.
+// Only TBP curves are modelled; of the distillation options only the IBP and FBP percents are used.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,20 +33,31 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
     /// </summary>
     public class AfamEnginePlot : IAfamPlot
     {
-        public List<KeyValuePair<double, double>> Points = new List<KeyValuePair<double, double>>();
+        public List<KeyValuePair<double, double>> Points { get; } = new List<KeyValuePair<double, double>>();
     }
 
     public partial class AfamCalculateAssay : IAfamCalculateAssay
     {
         internal const double FEMPTY = -32767d;
-        private const double TMIN = -273.15;
-        private const double TMAX = 1350;
-        private const double OPEN = 12345;
-        private static readonly string[] IndexNames = { "CloudPoint", "FlashPoint", "PourPoint", "RVP", "SmokePt", "KinematicViscosity" };
+        private const double LowestTemperature = -273.15;
+        private const double HighestTemperature = 1350;
+        private const double OpenBound = 12345;
+        private const int MassBasis = 0;
+        private const int VolumeBasis = 1;
+        private const int MoleBasis = 2;
+        private static readonly string[] _indexedPropertyNames =
+        {
+            "CloudPoint", "FlashPoint", "PourPoint", "RVP", "SmokePt", "KinematicViscosity"
+        };
+        private static readonly string[] _yieldNames = { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" };
+        private static readonly string[] _compositionNames = { "MassComposition", "VolumeComposition", "MoleComposition" };
+        private static readonly string[] _distillationNames =
+        {
+            "Distillation Mass @ X Pct", "Distillation Vol @ X Pct", "Distillation Mole @ X Pct"
+        };
 
-        private double _ibpPct = 1.0;
-        private double _fbpPct = 99.999;
-        private int _d2887Option, _curveFitOption, _d86Method;
+        private double _ibpPercent = 1.0;
+        private double _fbpPercent = 99.999;
 
         public static IAfamCalculateAssay PropWrapper(AfamCaseManager manager)
         {
@@ -60,293 +71,526 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// </summary>
         internal class Grid
         {
-            public AfamAssay Assay;
-            public AfamPropertiesForCutsTable Table;
-            public int[] Rows;
-            public double[] Lo, Hi;
-            public double[][] Y = new double[3][];   // 0 wt, 1 vol, 2 mol
-
-            public double Phi(int k, double a, double b)
+            public Grid(AfamAssay assay, AfamPropertiesForCutsTable table, int[] rows)
             {
-                if (Hi[k] <= Lo[k])
-                    return (Lo[k] >= a && Lo[k] <= b) ? 1 : 0;
-                double ov = Math.Min(b, Hi[k]) - Math.Max(a, Lo[k]);
-                return ov <= 0 ? 0 : Math.Min(1, ov / (Hi[k] - Lo[k]));
+                Assay = assay;
+                Table = table;
+                Rows = rows;
+                Lower = new double[rows.Length];
+                Upper = new double[rows.Length];
+                Yields = new double[3][];
             }
 
-            public bool Has(int basis)
+            public AfamAssay Assay { get; }
+
+            public AfamPropertiesForCutsTable Table { get; }
+
+            /// <summary>
+            /// The table row of each grid cut.
+            /// </summary>
+            public int[] Rows { get; }
+
+            /// <summary>
+            /// Lower and upper temperature (C) of each grid cut.
+            /// </summary>
+            public double[] Lower { get; }
+
+            public double[] Upper { get; }
+
+            /// <summary>
+            /// Yield (%) of each grid cut per basis: 0 mass, 1 volume, 2 mole.
+            /// </summary>
+            public double[][] Yields { get; }
+
+            public int Count
             {
-                return Y[basis] != null && Y[basis].Any(v => !double.IsNaN(v)) && Y[basis].Sum(v => double.IsNaN(v) ? 0 : v) > 0;
+                get { return Rows.Length; }
             }
 
-            public double Yield(int basis, double a, double b)
+            /// <summary>
+            /// Share of grid cut k that lies between lower and upper; a zero-width cut counts whole when inside.
+            /// </summary>
+            public double Share(int k, double lower, double upper)
             {
-                double s = 0;
-                for (int k = 0; k < Lo.Length; k++)
-                    if (!double.IsNaN(Y[basis][k])) s += Phi(k, a, b) * Y[basis][k];
-                return s;
+                if (Upper[k] <= Lower[k])
+                {
+                    return (Lower[k] >= lower && Lower[k] <= upper) ? 1 : 0;
+                }
+                double overlap = Math.Min(upper, Upper[k]) - Math.Max(lower, Lower[k]);
+                return overlap <= 0 ? 0 : Math.Min(1, overlap / (Upper[k] - Lower[k]));
+            }
+
+            /// <summary>
+            /// True when the basis has some known yields adding up to more than 0.
+            /// </summary>
+            public bool HasYields(int basis)
+            {
+                double[] yields = Yields[basis];
+                return yields != null && yields.Any(v => !double.IsNaN(v)) && yields.Sum(v => double.IsNaN(v) ? 0 : v) > 0;
+            }
+
+            /// <summary>
+            /// Yield of the basis between lower and upper.
+            /// </summary>
+            public double Yield(int basis, double lower, double upper)
+            {
+                double sum = 0;
+                for (int k = 0; k < Lower.Length; k++)
+                {
+                    if (!double.IsNaN(Yields[basis][k]))
+                    {
+                        sum += Share(k, lower, upper) * Yields[basis][k];
+                    }
+                }
+                return sum;
             }
 
             /// <summary>
             /// Temperature at which the cumulative yield reaches target (linear inside a grid cut).
             /// </summary>
-            public double TAt(int basis, double target)
+            public double TemperatureAt(int basis, double target)
             {
-                double c = 0;
-                for (int k = 0; k < Lo.Length; k++)
+                double cumulative = 0;
+                for (int k = 0; k < Lower.Length; k++)
                 {
-                    double y = double.IsNaN(Y[basis][k]) ? 0 : Y[basis][k];
-                    if (y > 0 && c + y >= target)
-                        return Lo[k] + (Hi[k] - Lo[k]) * Math.Max(0, target - c) / y;
-                    c += y;
+                    double yield = double.IsNaN(Yields[basis][k]) ? 0 : Yields[basis][k];
+                    if (yield > 0 && cumulative + yield >= target)
+                    {
+                        return Lower[k] + (Upper[k] - Lower[k]) * Math.Max(0, target - cumulative) / yield;
+                    }
+                    cumulative += yield;
                 }
-                return Hi[Hi.Length - 1];
+                return Upper[Upper.Length - 1];
+            }
+
+            /// <summary>
+            /// The grid cut holding a temperature: the last one starting at or below it, else the first.
+            /// </summary>
+            public int CutHolding(double temperature)
+            {
+                return LastStartingAtOrBelow(Lower, temperature);
             }
         }
 
-        internal static double Num(IAfamPropertyValue v)
+        /// <summary>
+        /// Index of the last of the lower bounds at or below the temperature, else 0.
+        /// </summary>
+        private static int LastStartingAtOrBelow(double[] lowerBounds, double temperature)
         {
-            return (v != null && v.VType == AfamValueType.Real) ? v.ValueSI : FEMPTY;
+            return Math.Max(0, Array.FindLastIndex(lowerBounds, lower => lower <= temperature));
+        }
+
+        /// <summary>
+        /// The number in a value, FEMPTY when there is none.
+        /// </summary>
+        internal static double NumberOf(IAfamPropertyValue value)
+        {
+            return (value != null && value.VType == AfamValueType.Real) ? value.ValueSI : FEMPTY;
         }
 
         /// <summary>
         /// Cut bound in C; missing or open bounds give -inf (lower) or +inf (upper).
         /// </summary>
-        internal static double Bound(IAfamPropertyValue v, bool upper)
+        internal static double BoundOf(IAfamPropertyValue value, bool upper)
         {
-            double t = double.NaN;
-            if (v != null && v.VType == AfamValueType.Real) t = v.ValueSI;
-            else if (v != null && v.VType == AfamValueType.Relative) t = v.RelativeValueSI;
-            if (double.IsNaN(t) || t <= -OPEN || t >= OPEN)
-                return double.IsNaN(t) ? (upper ? double.PositiveInfinity : double.NegativeInfinity) : (t <= -OPEN ? double.NegativeInfinity : double.PositiveInfinity);
-            return t;
+            double temperature = double.NaN;
+            if (value != null && value.VType == AfamValueType.Real)
+            {
+                temperature = value.ValueSI;
+            }
+            else if (value != null && value.VType == AfamValueType.Relative)
+            {
+                temperature = value.RelativeValueSI;
+            }
+            if (double.IsNaN(temperature))
+            {
+                return upper ? double.PositiveInfinity : double.NegativeInfinity;
+            }
+            if (temperature <= -OpenBound)
+            {
+                return double.NegativeInfinity;
+            }
+            if (temperature >= OpenBound)
+            {
+                return double.PositiveInfinity;
+            }
+            return temperature;
         }
 
-        internal static int Col(IAfamPropertiesForCutsTable t, string name)
+        /// <summary>
+        /// True for a cut open at both ends: the whole crude.
+        /// </summary>
+        internal static bool IsWholeCrude(IAfamCutDescription cut)
         {
-            var inst = t.Properties.PropertyInstancesForProperty(name).FirstOrDefault();
-            return inst == null ? -1 : t.Properties.IndexOf(inst);
+            return double.IsInfinity(BoundOf(cut.LowerTemperature, false)) && double.IsInfinity(BoundOf(cut.UpperTemperature, true));
         }
 
-        internal static int BasisOf(string name)
+        /// <summary>
+        /// Column of the first instance of a property in a table, -1 when there is none.
+        /// </summary>
+        internal static int ColumnOf(IAfamPropertiesForCutsTable table, string propertyName)
         {
-            return name.EndsWith("Vol") || name.StartsWith("Volume") || name.Contains(" Vol ") ? 1 : (name.EndsWith("Mol") || name.StartsWith("Mole") || name.Contains(" Mole ") ? 2 : 0);
+            IAfamPropertyInstance instance = table.Properties.PropertyInstancesForProperty(propertyName).FirstOrDefault();
+            return instance == null ? -1 : table.Properties.IndexOf(instance);
         }
 
-        internal static int BlendBasis(IAfamProperty p)
+        /// <summary>
+        /// The yield basis a property name speaks of: 1 volume, 2 mole, else 0 mass.
+        /// </summary>
+        internal static int BasisOf(string propertyName)
         {
-            string bm = (p as AfamProperty) != null ? ((AfamProperty)p).BlendingMethod : null;
-            return bm == "VolumeBlend" ? 1 : (bm == "MoleBlend" ? 2 : 0);
+            if (propertyName.EndsWith("Vol") || propertyName.StartsWith("Volume") || propertyName.Contains(" Vol "))
+            {
+                return VolumeBasis;
+            }
+            if (propertyName.EndsWith("Mol") || propertyName.StartsWith("Mole") || propertyName.Contains(" Mole "))
+            {
+                return MoleBasis;
+            }
+            return MassBasis;
         }
 
-        internal static bool IsComposition(string name)
+        /// <summary>
+        /// The yield basis a property blends on: 1 volume, 2 mole, else 0 mass.
+        /// </summary>
+        internal static int BlendBasis(IAfamProperty property)
         {
-            return name == "MassComposition" || name == "VolumeComposition" || name == "MoleComposition";
+            AfamProperty afamProperty = property as AfamProperty;
+            string blendingMethod = afamProperty != null ? afamProperty.BlendingMethod : null;
+            if (blendingMethod == "VolumeBlend")
+            {
+                return VolumeBasis;
+            }
+            return blendingMethod == "MoleBlend" ? MoleBasis : MassBasis;
+        }
+
+        internal static bool IsComposition(string propertyName)
+        {
+            return _compositionNames.Contains(propertyName);
         }
 
         /// <summary>
         /// Properties computed from the yield curve rather than stored per grid cut.
         /// </summary>
-        internal static bool IsDerived(string name)
+        internal static bool IsDerived(string propertyName)
         {
-            return name.StartsWith("CutYieldBy") || name.StartsWith("CumulativeYieldBy") || name.StartsWith("Distillation ") || name == "CentroidBoilTemp";
+            return propertyName.StartsWith("CutYieldBy") || propertyName.StartsWith("CumulativeYieldBy")
+                || propertyName.StartsWith("Distillation ") || propertyName == "CentroidBoilTemp";
         }
 
         /// <summary>
         /// Indexes of a table's cuts forming a non-overlapping chain in temperature order; the whole crude and cuts
         /// overlapping an earlier one are skipped, as are pure-component cuts.
         /// </summary>
-        internal static List<int> Chain(IAfamPropertiesForCutsTable t)
+        internal static List<int> ChainOf(IAfamPropertiesForCutsTable table)
         {
-            var order = Enumerable.Range(0, t.Cuts.Length).Where(i => t.Cuts[i].isHypo)
-                .Select(i => new { i, lo = Bound(t.Cuts[i].LowerTemperature, false), hi = Bound(t.Cuts[i].UpperTemperature, true) })
-                .Where(c => !(double.IsInfinity(c.lo) && double.IsInfinity(c.hi)) && c.hi >= c.lo)
-                .OrderBy(c => c.lo).ThenBy(c => c.hi).ToList();
+            var ordered = Enumerable.Range(0, table.Cuts.Length)
+                .Where(i => table.Cuts[i].isHypo)
+                .Select(i => new
+                {
+                    Index = i,
+                    Lower = BoundOf(table.Cuts[i].LowerTemperature, false),
+                    Upper = BoundOf(table.Cuts[i].UpperTemperature, true)
+                })
+                .Where(cut => !(double.IsInfinity(cut.Lower) && double.IsInfinity(cut.Upper)) && cut.Upper >= cut.Lower)
+                .OrderBy(cut => cut.Lower)
+                .ThenBy(cut => cut.Upper)
+                .ToList();
             var chain = new List<int>();
             double end = double.NegativeInfinity;
-            foreach (var c in order)
+            foreach (var cut in ordered)
             {
-                if (c.lo >= end || (chain.Count == 0))
+                if (cut.Lower >= end || chain.Count == 0)
                 {
-                    chain.Add(c.i);
-                    end = c.hi;
+                    chain.Add(cut.Index);
+                    end = cut.Upper;
                 }
             }
             return chain;
         }
 
+        /// <summary>
+        /// The grid of an assay: its micro cuts, or the given table, with the yields stored there.
+        /// </summary>
         internal static Grid GridOf(IAfamAssay assay, IAfamPropertiesForCutsTable table = null)
         {
-            var g = new Grid();
-            g.Assay = (AfamAssay)assay;
-            g.Table = (AfamPropertiesForCutsTable)(table ?? g.Assay.MicroCuts);
-            g.Rows = Chain(g.Table).ToArray();
-            int n = g.Rows.Length;
-            g.Lo = new double[n];
-            g.Hi = new double[n];
-            for (int k = 0; k < n; k++)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            var gridTable = (AfamPropertiesForCutsTable)(table ?? afamAssay.MicroCuts);
+            var grid = new Grid(afamAssay, gridTable, ChainOf(gridTable).ToArray());
+            for (int k = 0; k < grid.Count; k++)
             {
-                IAfamCutDescription c = g.Table.Cuts[g.Rows[k]];
-                g.Lo[k] = Math.Max(TMIN, Bound(c.LowerTemperature, false));
-                g.Hi[k] = Math.Min(Math.Max(TMAX, g.Lo[k]), Bound(c.UpperTemperature, true));
+                IAfamCutDescription cut = gridTable.Cuts[grid.Rows[k]];
+                grid.Lower[k] = Math.Max(LowestTemperature, BoundOf(cut.LowerTemperature, false));
+                grid.Upper[k] = Math.Min(Math.Max(HighestTemperature, grid.Lower[k]), BoundOf(cut.UpperTemperature, true));
             }
-            string[] yn = { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" };
-            for (int b = 0; b < 3; b++)
+            for (int basis = 0; basis < 3; basis++)
             {
-                int j = Col(g.Table, yn[b]);
-                g.Y[b] = new double[n];
-                for (int k = 0; k < n; k++)
+                int column = ColumnOf(gridTable, _yieldNames[basis]);
+                grid.Yields[basis] = new double[grid.Count];
+                for (int k = 0; k < grid.Count; k++)
                 {
-                    double v = j < 0 ? FEMPTY : Num(g.Table[g.Rows[k], j]);
-                    g.Y[b][k] = v == FEMPTY ? double.NaN : v;
+                    double value = column < 0 ? FEMPTY : NumberOf(gridTable[grid.Rows[k], column]);
+                    grid.Yields[basis][k] = value == FEMPTY ? double.NaN : value;
                 }
             }
-            return g;
+            return grid;
         }
 
         /// <summary>
         /// Column of the grid table holding this instance; for a composition any basis of the same component.
         /// </summary>
-        internal static int ColumnFor(AfamPropertiesForCutsTable t, IAfamPropertyInstance inst)
+        internal static int ColumnFor(AfamPropertiesForCutsTable table, IAfamPropertyInstance instance)
         {
-            int j = t.Properties.IndexOf(inst);
-            if (j >= 0 || !IsComposition(inst.Property.Name) || inst.Parameter == null)
-                return j;
-            string comp = inst.Parameter.StringValue;
-            for (int i = 0; i < t.Properties.Length; i++)
+            int column = table.Properties.IndexOf(instance);
+            if (column >= 0 || !IsComposition(instance.Property.Name) || instance.Parameter == null)
             {
-                var p = t.Properties[i];
-                if (IsComposition(p.Property.Name) && p.Parameter != null && p.Parameter.StringValue == comp)
-                    return i;
+                return column;
+            }
+            string component = instance.Parameter.StringValue;
+            for (int j = 0; j < table.Properties.Length; j++)
+            {
+                IAfamPropertyInstance other = table.Properties[j];
+                if (IsComposition(other.Property.Name) && other.Parameter != null && other.Parameter.StringValue == component)
+                {
+                    return j;
+                }
             }
             return -1;
+        }
+
+        /// <summary>
+        /// Makes sure the grid table has the three yield columns.
+        /// </summary>
+        private static void AddYieldColumns(IAfamPropertiesForCutsTable table)
+        {
+            foreach (string yieldName in _yieldNames)
+            {
+                if (ColumnOf(table, yieldName) < 0)
+                {
+                    table.Properties.CreatePropertyInstance(yieldName);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the grid's yields of the bases from firstBasis on into its table (NaN as FEMPTY).
+        /// </summary>
+        private static void WriteYields(Grid grid, int firstBasis)
+        {
+            for (int basis = firstBasis; basis < 3; basis++)
+            {
+                int column = ColumnOf(grid.Table, _yieldNames[basis]);
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    double yield = grid.Yields[basis][k];
+                    WriteCell(grid.Table, grid.Rows[k], column, double.IsNaN(yield) ? FEMPTY : yield);
+                }
+            }
         }
 
         #endregion
 
         #region Core calculation
 
+        /// <summary>
+        /// Keeps the cumulative percents that define IBP and FBP; the D2887, curve-fit and D86 options are not modelled.
+        /// </summary>
         public void SetPCOptions(double ibpPercent, double fbpPercent, int d2887Option, int curveFitOption, int d86Method)
         {
-            _ibpPct = ibpPercent;
-            _fbpPct = fbpPercent;
-            _d2887Option = d2887Option;
-            _curveFitOption = curveFitOption;
-            _d86Method = d86Method;
+            _ibpPercent = ibpPercent;
+            _fbpPercent = fbpPercent;
         }
 
         public bool CalculateProperty(IAfamAssay assay, IAfamCutDescription cut, IAfamPropertyInstance property, IAfamPropertyValue result)
         {
-            double v = Calc(GridOf(assay), cut, property);
-            result.ValueSI = v;
-            return v != FEMPTY;
+            double value = Calculate(GridOf(assay), cut, property);
+            result.ValueSI = value;
+            return value != FEMPTY;
         }
 
         /// <summary>
         /// The value of one property on one cut from the grid model; FEMPTY when it cannot be computed.
         /// </summary>
-        internal double Calc(Grid g, IAfamCutDescription cut, IAfamPropertyInstance inst)
+        internal double Calculate(Grid grid, IAfamCutDescription cut, IAfamPropertyInstance instance)
         {
-            string name = inst.Property.Name;
-            if (g.Lo.Length == 0)
+            string name = instance.Property.Name;
+            if (grid.Count == 0)
+            {
                 return FEMPTY;
+            }
             if (!cut.isHypo)
-                return CalcPure(g, cut, inst);
-            double a = Bound(cut.LowerTemperature, false), b = Bound(cut.UpperTemperature, true);
+            {
+                return CalculatePure(grid, cut, instance);
+            }
+            double lower = BoundOf(cut.LowerTemperature, false);
+            double upper = BoundOf(cut.UpperTemperature, true);
             int basis = BasisOf(name);
             if (name.StartsWith("CutYieldBy"))
-                return g.Has(basis) ? g.Yield(basis, a, b) : FEMPTY;
+            {
+                return grid.HasYields(basis) ? grid.Yield(basis, lower, upper) : FEMPTY;
+            }
             if (name.StartsWith("CumulativeYieldBy"))
-                return g.Has(basis) ? g.Yield(basis, double.NegativeInfinity, b) : FEMPTY;
+            {
+                return grid.HasYields(basis) ? grid.Yield(basis, double.NegativeInfinity, upper) : FEMPTY;
+            }
             if (name.StartsWith("Distillation ") || name == "CentroidBoilTemp")
             {
-                if (name == "CentroidBoilTemp") basis = 0;
-                if (!g.Has(basis) || (inst.Method != null && inst.Method != "" && inst.Method != "TBP"))
-                    return FEMPTY;
-                double c0 = g.Yield(basis, double.NegativeInfinity, a), cy = g.Yield(basis, a, b);
-                if (cy <= 0)
-                    return FEMPTY;
-                if (name.EndsWith("@ Temp"))
-                {
-                    double t = Num(inst.Parameter);
-                    return t == FEMPTY ? FEMPTY : 100 * g.Yield(basis, a, Math.Min(t, b)) / cy;
-                }
-                double pct = name == "CentroidBoilTemp" ? 50 : Num(inst.Parameter);
-                return pct == FEMPTY ? FEMPTY : g.TAt(basis, c0 + cy * Math.Max(0, Math.Min(100, pct)) / 100);
+                return Distillation(grid, instance, lower, upper);
             }
-            int j = ColumnFor(g.Table, inst);
-            if (j < 0)
-                return IsComposition(name) ? 0 : FEMPTY;
-            if (a == b)
+            int column = ColumnFor(grid.Table, instance);
+            if (column < 0)
             {
-                for (int k = 0; k < g.Lo.Length; k++)
-                    if (a >= g.Lo[k] && a <= g.Hi[k]) return Num(g.Table[g.Rows[k], j]);
+                return IsComposition(name) ? 0 : FEMPTY;
+            }
+            if (lower == upper)
+            {
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    if (lower >= grid.Lower[k] && lower <= grid.Upper[k])
+                    {
+                        return NumberOf(grid.Table[grid.Rows[k], column]);
+                    }
+                }
                 return FEMPTY;
             }
-            int bb = IsComposition(name) ? basis : BlendBasis(inst.Property);
-            if (!g.Has(bb)) bb = 0;
-            bool idx = IndexNames.Contains(name);
-            double sw = 0, sv = 0;
-            for (int k = 0; k < g.Lo.Length; k++)
+            return GridAverage(grid, instance, column, lower, upper);
+        }
+
+        /// <summary>
+        /// A distillation point or the centroid of the cut from lower to upper: the temperature at a percent of the
+        /// cut's yield, or the percent distilled at a temperature. Only TBP is modelled.
+        /// </summary>
+        private static double Distillation(Grid grid, IAfamPropertyInstance instance, double lower, double upper)
+        {
+            string name = instance.Property.Name;
+            int basis = name == "CentroidBoilTemp" ? MassBasis : BasisOf(name);
+            if (!grid.HasYields(basis) || (instance.Method != null && instance.Method != "" && instance.Method != "TBP"))
             {
-                double w = g.Phi(k, a, b) * (double.IsNaN(g.Y[bb][k]) ? 0 : g.Y[bb][k]);
-                double v = Num(g.Table[g.Rows[k], j]);
-                if (w <= 0 || v == FEMPTY) continue;
-                if (idx) v = ConvertToIndex(v, name);
-                if (v == FEMPTY) continue;
-                sw += w;
-                sv += w * v;
+                return FEMPTY;
             }
-            if (sw <= 0)
-                return IsComposition(name) && g.Has(bb) ? 0 : FEMPTY;
-            return idx ? ConvertFromIndex(sv / sw, name) : sv / sw;
+            double before = grid.Yield(basis, double.NegativeInfinity, lower);
+            double cutYield = grid.Yield(basis, lower, upper);
+            if (cutYield <= 0)
+            {
+                return FEMPTY;
+            }
+            if (name.EndsWith("@ Temp"))
+            {
+                double temperature = NumberOf(instance.Parameter);
+                return temperature == FEMPTY ? FEMPTY : 100 * grid.Yield(basis, lower, Math.Min(temperature, upper)) / cutYield;
+            }
+            double percent = name == "CentroidBoilTemp" ? 50 : NumberOf(instance.Parameter);
+            if (percent == FEMPTY)
+            {
+                return FEMPTY;
+            }
+            return grid.TemperatureAt(basis, before + cutYield * Math.Max(0, Math.Min(100, percent)) / 100);
+        }
+
+        /// <summary>
+        /// Average of a stored column over the grid cuts between lower and upper, weighted by the yield on the
+        /// property's blending basis (on the component's basis for a composition).
+        /// </summary>
+        private double GridAverage(Grid grid, IAfamPropertyInstance instance, int column, double lower, double upper)
+        {
+            string name = instance.Property.Name;
+            int basis = IsComposition(name) ? BasisOf(name) : BlendBasis(instance.Property);
+            if (!grid.HasYields(basis))
+            {
+                basis = MassBasis;
+            }
+            bool isIndexed = _indexedPropertyNames.Contains(name);
+            double weightSum = 0;
+            double valueSum = 0;
+            for (int k = 0; k < grid.Count; k++)
+            {
+                double weight = grid.Share(k, lower, upper) * (double.IsNaN(grid.Yields[basis][k]) ? 0 : grid.Yields[basis][k]);
+                double value = NumberOf(grid.Table[grid.Rows[k], column]);
+                if (weight <= 0 || value == FEMPTY)
+                {
+                    continue;
+                }
+                if (isIndexed)
+                {
+                    value = ConvertToIndex(value, name);
+                }
+                if (value == FEMPTY)
+                {
+                    continue;
+                }
+                weightSum += weight;
+                valueSum += weight * value;
+            }
+            if (weightSum <= 0)
+            {
+                return IsComposition(name) && grid.HasYields(basis) ? 0 : FEMPTY;
+            }
+            return isIndexed ? ConvertFromIndex(valueSum / weightSum, name) : valueSum / weightSum;
         }
 
         /// <summary>
         /// A pure-component cut: its yield is the component's share of the crude, its composition 100 % of
         /// itself, other properties come from the component table.
         /// </summary>
-        private double CalcPure(Grid g, IAfamCutDescription cut, IAfamPropertyInstance inst)
+        private double CalculatePure(Grid grid, IAfamCutDescription cut, IAfamPropertyInstance instance)
         {
-            string name = inst.Property.Name, comp = cut.ComponentName;
+            string name = instance.Property.Name;
+            string component = cut.ComponentName;
             if (IsComposition(name))
-                return inst.Parameter != null && inst.Parameter.StringValue == comp ? 100 : 0;
+            {
+                return instance.Parameter != null && instance.Parameter.StringValue == component ? 100 : 0;
+            }
             if (name.StartsWith("CutYieldBy"))
             {
-                var ci = g.Assay.CreatePropertyInstance(new[] { "MassComposition", "VolumeComposition", "MoleComposition" }[BasisOf(name)]);
-                ci.Parameter.StringValue = comp;
-                var whole = g.Assay.CreateCut();
-                double x = Calc(g, whole, ci), y = g.Yield(BasisOf(name), double.NegativeInfinity, double.PositiveInfinity);
-                return x == FEMPTY ? FEMPTY : x * y / 100;
+                IAfamPropertyInstance composition = grid.Assay.CreatePropertyInstance(_compositionNames[BasisOf(name)]);
+                composition.Parameter.StringValue = component;
+                IAfamCutDescription whole = grid.Assay.CreateCut();
+                double share = Calculate(grid, whole, composition);
+                double total = grid.Yield(BasisOf(name), double.NegativeInfinity, double.PositiveInfinity);
+                return share == FEMPTY ? FEMPTY : share * total / 100;
             }
-            IAfamComponent c = AfamComponentList.GetTable().FindComponent(comp);
-            return c == null ? FEMPTY : Num(c.GetPropertyByName(name));
+            IAfamComponent found = AfamComponentList.GetTable().FindComponent(component);
+            return found == null ? FEMPTY : NumberOf(found.GetPropertyByName(name));
         }
 
         public void ReCut(IAfamAssay assay, IAfamPropertiesForCutsTable table)
         {
-            Grid g = GridOf(assay);
+            Grid grid = GridOf(assay);
             for (int i = 0; i < table.Cuts.Length; i++)
+            {
                 for (int j = 0; j < table.Properties.Length; j++)
-                    Write(table, i, j, Calc(g, table.Cuts[i], table.Properties[j]));
+                {
+                    WriteCell(table, i, j, Calculate(grid, table.Cuts[i], table.Properties[j]));
+                }
+            }
         }
 
-        internal static void Write(IAfamPropertiesForCutsTable t, int i, int j, double v)
+        /// <summary>
+        /// Writes a number into a cell, creating the cell when missing; raises no change event.
+        /// </summary>
+        internal static void WriteCell(IAfamPropertiesForCutsTable table, int row, int column, double value)
         {
-            IAfamPropertyValue cell = t[i, j] ?? t.CreateAt(i, j);
-            cell.SetValueSI(v, false);
+            IAfamPropertyValue cell = table[row, column] ?? table.CreateAt(row, column);
+            cell.SetValueSI(value, false);
         }
 
         public IAfamPlot PlotProperty(IAfamAssay assay, IAfamCutDescription cut, IAfamPropertyInstance property)
         {
-            Grid g = GridOf(assay);
-            double a = Bound(cut.LowerTemperature, false), b = Bound(cut.UpperTemperature, true);
+            Grid grid = GridOf(assay);
+            double lower = BoundOf(cut.LowerTemperature, false);
+            double upper = BoundOf(cut.UpperTemperature, true);
             var plot = new AfamEnginePlot();
-            for (int k = 0; k < g.Lo.Length; k++)
+            for (int k = 0; k < grid.Count; k++)
             {
-                if (g.Phi(k, a, b) <= 0) continue;
-                double v = Calc(g, g.Table.Cuts[g.Rows[k]], property);
-                if (v != FEMPTY) plot.Points.Add(new KeyValuePair<double, double>((g.Lo[k] + g.Hi[k]) / 2, v));
+                if (grid.Share(k, lower, upper) <= 0)
+                {
+                    continue;
+                }
+                double value = Calculate(grid, grid.Table.Cuts[grid.Rows[k]], property);
+                if (value != FEMPTY)
+                {
+                    plot.Points.Add(new KeyValuePair<double, double>((grid.Lower[k] + grid.Upper[k]) / 2, value));
+                }
             }
             return plot.Points.Count > 0 ? plot : null;
         }
@@ -354,14 +598,18 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         public double ConvertToIndex(double value, string propertyName)
         {
             if (value == FEMPTY || propertyName != "KinematicViscosity")
+            {
                 return value;
+            }
             return value <= 0.2 ? FEMPTY : Math.Log(Math.Log(value + 0.8));
         }
 
         public double ConvertFromIndex(double index, string propertyName)
         {
             if (index == FEMPTY || propertyName != "KinematicViscosity")
+            {
                 return index;
+            }
             return Math.Exp(Math.Exp(index)) - 0.8;
         }
 
@@ -372,361 +620,606 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
         /// <summary>
         /// Point on the cumulative curve; fixed points come from raw cut yields, soft ones (TBP) only shape it.
         /// </summary>
-        private struct CPoint
+        private struct CurvePoint
         {
-            public double T, C;
-            public bool Fixed;
-            public CPoint(double t, double c, bool f) { T = t; C = c; Fixed = f; }
+            public CurvePoint(double temperature, double cumulative, bool isFixed)
+            {
+                Temperature = temperature;
+                Cumulative = cumulative;
+                IsFixed = isFixed;
+            }
+
+            public double Temperature { get; }
+
+            public double Cumulative { get; }
+
+            public bool IsFixed { get; }
         }
 
         /// <summary>
         /// Cumulative curve of one basis from raw cut yields, light-end components and TBP points.
         /// </summary>
-        private static List<CPoint> Curve(AfamAssay a, int basis, bool withComponents)
+        private static List<CurvePoint> Curve(AfamAssay assay, int basis, bool withComponents)
         {
-            string[] yn = { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" };
-            string[] dn = { "Distillation Mass @ X Pct", "Distillation Vol @ X Pct", "Distillation Mole @ X Pct" };
-            var pts = new List<CPoint>();
-            IAfamPropertiesForCutsTable raw = a.MergedRawData;
-            int jy = raw == null ? -1 : Col(raw, yn[basis]);
-            var chain = jy < 0 ? new List<int>() : Chain(raw).Where(i => Num(raw[i, jy]) != FEMPTY).ToList();
-            double start = chain.Count > 0 ? Bound(raw.Cuts[chain[0]].LowerTemperature, false) : double.PositiveInfinity;
-            double cum = 0;
+            var points = new List<CurvePoint>();
+            IAfamPropertiesForCutsTable raw = assay.MergedRawData;
+            int yieldColumn = raw == null ? -1 : ColumnOf(raw, _yieldNames[basis]);
+            List<int> chain = yieldColumn < 0 ? new List<int>() : ChainOf(raw).Where(i => NumberOf(raw[i, yieldColumn]) != FEMPTY).ToList();
+            double start = chain.Count > 0 ? BoundOf(raw.Cuts[chain[0]].LowerTemperature, false) : double.PositiveInfinity;
+            double cumulative = 0;
             if (withComponents)
             {
-                foreach (var lc in Components(a).Where(x => x.Key < start).OrderBy(x => x.Key))
+                foreach (KeyValuePair<double, double> lightEnd in LightEnds(assay).Where(end => end.Key < start).OrderBy(end => end.Key))
                 {
-                    pts.Add(new CPoint(lc.Key, cum, chain.Count > 0));
-                    cum += lc.Value;
-                    pts.Add(new CPoint(lc.Key, cum, chain.Count > 0));
+                    points.Add(new CurvePoint(lightEnd.Key, cumulative, chain.Count > 0));
+                    cumulative += lightEnd.Value;
+                    points.Add(new CurvePoint(lightEnd.Key, cumulative, chain.Count > 0));
                 }
             }
             foreach (int i in chain)
             {
-                double lo = Math.Max(TMIN, Bound(raw.Cuts[i].LowerTemperature, false));
-                double hi = Math.Min(TMAX, Bound(raw.Cuts[i].UpperTemperature, true));
-                pts.Add(new CPoint(lo, cum, true));
-                cum += Math.Max(0, Num(raw[i, jy]));
-                pts.Add(new CPoint(Math.Max(lo, hi), cum, true));
+                double lower = Math.Max(LowestTemperature, BoundOf(raw.Cuts[i].LowerTemperature, false));
+                double upper = Math.Min(HighestTemperature, BoundOf(raw.Cuts[i].UpperTemperature, true));
+                points.Add(new CurvePoint(lower, cumulative, true));
+                cumulative += Math.Max(0, NumberOf(raw[i, yieldColumn]));
+                points.Add(new CurvePoint(Math.Max(lower, upper), cumulative, true));
             }
-            IAfamPropertiesForCutsTable dist = a.DistillationData;
-            if (dist != null)
+            AddTbpPoints(assay.DistillationData, basis, points);
+            if (points.Count == 0)
             {
-                foreach (IAfamPropertyInstance inst in dist.Properties.PropertyInstancesForProperty(dn[basis]))
+                return points;
+            }
+            return Shaped(points.OrderBy(p => p.Temperature).ThenBy(p => p.Cumulative).ToList());
+        }
+
+        /// <summary>
+        /// Soft points of the basis's TBP curves in the distillation table.
+        /// </summary>
+        private static void AddTbpPoints(IAfamPropertiesForCutsTable distillation, int basis, List<CurvePoint> points)
+        {
+            if (distillation == null)
+            {
+                return;
+            }
+            foreach (IAfamPropertyInstance instance in distillation.Properties.PropertyInstancesForProperty(_distillationNames[basis]))
+            {
+                if (instance.Method != null && instance.Method != "" && instance.Method != "TBP")
                 {
-                    if (inst.Method != null && inst.Method != "" && inst.Method != "TBP") continue;
-                    double pct = Num(inst.Parameter);
-                    int j = dist.Properties.IndexOf(inst);
-                    for (int i = 0; i < dist.Cuts.Length; i++)
+                    continue;
+                }
+                double percent = NumberOf(instance.Parameter);
+                int column = distillation.Properties.IndexOf(instance);
+                for (int i = 0; i < distillation.Cuts.Length; i++)
+                {
+                    double temperature = NumberOf(distillation[i, column]);
+                    if (percent != FEMPTY && temperature != FEMPTY)
                     {
-                        double t = Num(dist[i, j]);
-                        if (pct != FEMPTY && t != FEMPTY) pts.Add(new CPoint(t, pct, false));
+                        points.Add(new CurvePoint(temperature, percent, false));
                     }
                 }
             }
-            if (pts.Count == 0)
-                return pts;
-            pts = pts.OrderBy(p => p.T).ThenBy(p => p.C).ToList();
-            // Soft points stay between the fixed points around them; the whole curve is made monotone.
-            for (int i = 0; i < pts.Count; i++)
+        }
+
+        /// <summary>
+        /// The sorted points made a curve: soft points stay between the fixed points around them, the whole curve
+        /// is made monotone, and it starts from 0 and (when it ends on a soft point) ends at 100.
+        /// </summary>
+        private static List<CurvePoint> Shaped(List<CurvePoint> points)
+        {
+            for (int i = 0; i < points.Count; i++)
             {
-                if (pts[i].Fixed) continue;
-                double lo = pts.Take(i).Where(p => p.Fixed).Select(p => p.C).DefaultIfEmpty(double.NegativeInfinity).Max();
-                double hi = pts.Skip(i + 1).Where(p => p.Fixed).Select(p => p.C).DefaultIfEmpty(double.PositiveInfinity).Min();
-                pts[i] = new CPoint(pts[i].T, Math.Max(lo, Math.Min(hi, pts[i].C)), false);
+                if (points[i].IsFixed)
+                {
+                    continue;
+                }
+                double lowest = points.Take(i).Where(p => p.IsFixed).Select(p => p.Cumulative)
+                    .DefaultIfEmpty(double.NegativeInfinity).Max();
+                double highest = points.Skip(i + 1).Where(p => p.IsFixed).Select(p => p.Cumulative)
+                    .DefaultIfEmpty(double.PositiveInfinity).Min();
+                points[i] = new CurvePoint(points[i].Temperature, Math.Max(lowest, Math.Min(highest, points[i].Cumulative)), false);
             }
-            for (int i = 1; i < pts.Count; i++)
-                if (pts[i].C < pts[i - 1].C) pts[i] = new CPoint(pts[i].T, pts[i - 1].C, pts[i].Fixed);
-            if (pts[0].C > 0)
-                pts.Insert(0, new CPoint(TMIN, 0, false));
-            CPoint last = pts[pts.Count - 1];
-            if (!last.Fixed && last.C < 100 && last.T < TMAX)
-                pts.Add(new CPoint(TMAX, 100, false));
-            return pts;
+            for (int i = 1; i < points.Count; i++)
+            {
+                if (points[i].Cumulative < points[i - 1].Cumulative)
+                {
+                    points[i] = new CurvePoint(points[i].Temperature, points[i - 1].Cumulative, points[i].IsFixed);
+                }
+            }
+            if (points[0].Cumulative > 0)
+            {
+                points.Insert(0, new CurvePoint(LowestTemperature, 0, false));
+            }
+            CurvePoint last = points[points.Count - 1];
+            if (!last.IsFixed && last.Cumulative < 100 && last.Temperature < HighestTemperature)
+            {
+                points.Add(new CurvePoint(HighestTemperature, 100, false));
+            }
+            return points;
         }
 
         /// <summary>
         /// Light-end components of ComponentData (whole-crude row): boiling point (C) and mass % of crude.
         /// </summary>
-        private static List<KeyValuePair<double, double>> Components(AfamAssay a)
+        private static List<KeyValuePair<double, double>> LightEnds(AfamAssay assay)
         {
-            var list = new List<KeyValuePair<double, double>>();
-            IAfamPropertiesForCutsTable ct = a.ComponentData;
-            if (ct == null || ct.Cuts.Length == 0) return list;
-            foreach (IAfamPropertyInstance inst in ct.Properties.PropertyInstancesForProperty("MassComposition"))
+            var lightEnds = new List<KeyValuePair<double, double>>();
+            IAfamPropertiesForCutsTable components = assay.ComponentData;
+            if (components == null || components.Cuts.Length == 0)
             {
-                IAfamComponent c = inst.Parameter == null ? null : AfamComponentList.GetTable().FindComponent(inst.Parameter.StringValue);
-                double x = Num(ct[0, ct.Properties.IndexOf(inst)]);
-                if (c != null && x != FEMPTY && x > 0 && Num(c.BoilingPoint) != FEMPTY)
-                    list.Add(new KeyValuePair<double, double>(Num(c.BoilingPoint), x));
+                return lightEnds;
             }
-            return list;
+            foreach (IAfamPropertyInstance instance in components.Properties.PropertyInstancesForProperty("MassComposition"))
+            {
+                IAfamComponent component = FindComponent(instance);
+                double share = NumberOf(components[0, components.Properties.IndexOf(instance)]);
+                if (component != null && share != FEMPTY && share > 0 && NumberOf(component.BoilingPoint) != FEMPTY)
+                {
+                    lightEnds.Add(new KeyValuePair<double, double>(NumberOf(component.BoilingPoint), share));
+                }
+            }
+            return lightEnds;
         }
 
-        private static double At(List<CPoint> pts, double t)
+        /// <summary>
+        /// The component named by a composition instance's parameter, null when none.
+        /// </summary>
+        private static IAfamComponent FindComponent(IAfamPropertyInstance instance)
         {
-            if (t <= pts[0].T) return t < pts[0].T ? 0 : pts.Where(p => p.T == t).Max(p => p.C);
-            for (int i = pts.Count - 1; i >= 0; i--)
+            return instance.Parameter == null ? null : AfamComponentList.GetTable().FindComponent(instance.Parameter.StringValue);
+        }
+
+        /// <summary>
+        /// Cumulative value of the curve at a temperature (linear between points).
+        /// </summary>
+        private static double CumulativeAt(List<CurvePoint> points, double temperature)
+        {
+            if (temperature <= points[0].Temperature)
             {
-                if (pts[i].T <= t)
+                if (temperature < points[0].Temperature)
                 {
-                    if (i == pts.Count - 1) return pts[i].C;
-                    CPoint n = pts[i + 1];
-                    return n.T == pts[i].T ? n.C : pts[i].C + (n.C - pts[i].C) * (t - pts[i].T) / (n.T - pts[i].T);
+                    return 0;
+                }
+                return points.Where(p => p.Temperature == temperature).Max(p => p.Cumulative);
+            }
+            for (int i = points.Count - 1; i >= 0; i--)
+            {
+                if (points[i].Temperature <= temperature)
+                {
+                    if (i == points.Count - 1)
+                    {
+                        return points[i].Cumulative;
+                    }
+                    CurvePoint next = points[i + 1];
+                    if (next.Temperature == points[i].Temperature)
+                    {
+                        return next.Cumulative;
+                    }
+                    return points[i].Cumulative + (next.Cumulative - points[i].Cumulative) * (temperature - points[i].Temperature)
+                        / (next.Temperature - points[i].Temperature);
                 }
             }
             return 0;
         }
 
         /// <summary>
-        /// Temperature at which the input curve reaches cumulative c.
+        /// Temperature at which the input curve reaches the cumulative value.
         /// </summary>
-        private static double TOf(List<CPoint> pts, double c)
+        private static double TemperatureOnCurve(List<CurvePoint> points, double cumulative)
         {
-            for (int i = 1; i < pts.Count; i++)
-                if (pts[i].C >= c && pts[i].C > pts[i - 1].C)
-                    return pts[i - 1].T + (pts[i].T - pts[i - 1].T) * Math.Max(0, c - pts[i - 1].C) / (pts[i].C - pts[i - 1].C);
-            return pts[pts.Count - 1].T;
+            for (int i = 1; i < points.Count; i++)
+            {
+                CurvePoint previous = points[i - 1];
+                if (points[i].Cumulative >= cumulative && points[i].Cumulative > previous.Cumulative)
+                {
+                    double width = points[i].Temperature - previous.Temperature;
+                    double rise = points[i].Cumulative - previous.Cumulative;
+                    return previous.Temperature + width * Math.Max(0, cumulative - previous.Cumulative) / rise;
+                }
+            }
+            return points[points.Count - 1].Temperature;
         }
 
         public bool CharacterizeAssay(IAfamAssay assay)
         {
-            AfamAssay a = (AfamAssay)assay;
-            if (a.MolecularCharacterization)
-                a.AddError("Molecular characterization is modelled as the conventional one with grid cuts as pseudo-components.");
-            List<CPoint> wt = Curve(a, 0, true);
-            if (wt.Count == 0)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            List<CurvePoint> massCurve = Curve(afamAssay, MassBasis, true);
+            if (massCurve.Count == 0)
             {
-                a.AddError("No yield or distillation data to characterize.");
+                afamAssay.AddError("No yield or distillation data to characterize.");
                 return false;
             }
-            var micro = (AfamPropertiesForCutsTable)a.MicroCuts;
+            var micro = (AfamPropertiesForCutsTable)afamAssay.MicroCuts;
             // Every input column gets a grid column, so any raw property can be recut.
-            foreach (IAfamPropertiesForCutsTable src in new[] { a.MergedRawData, a.ComponentData })
-                foreach (IAfamPropertyInstance inst in src.Properties.PropertyInstances)
-                    if (!IsDerived(inst.Property.Name) && micro.Properties.IndexOf(inst) < 0)
-                        CopyInstance(micro.Properties, inst);
-            foreach (string yn in new[] { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" })
-                if (Col(micro, yn) < 0) micro.Properties.CreatePropertyInstance(yn);
-            Grid g = GridOf(a);
-            int n = g.Lo.Length;
-            double total = At(wt, TMAX) - At(wt, TMIN);
-            if (Math.Abs(total - 100) > 1)
-                a.AddError(string.Format("Input yields total {0:F2} %; normalized to 100 %.", total));
-            for (int k = 0; k < n; k++)
-                g.Y[0][k] = total > 0 ? 100 * (At(wt, g.Hi[k]) - At(wt, g.Lo[k])) / total : 0;
-            FillProperties(a, g);
-            List<CPoint> vol = Curve(a, 1, false);
-            int jd = Col(micro, "StdLiquidDensity"), jm = Col(micro, "MolecularWeight");
-            if (vol.Count > 0 && vol.Any(p => p.Fixed))
+            foreach (IAfamPropertiesForCutsTable source in new[] { afamAssay.MergedRawData, afamAssay.ComponentData })
             {
-                double tv = At(vol, TMAX) - At(vol, TMIN);
-                for (int k = 0; k < n; k++) g.Y[1][k] = tv > 0 ? 100 * (At(vol, g.Hi[k]) - At(vol, g.Lo[k])) / tv : double.NaN;
+                foreach (IAfamPropertyInstance instance in source.Properties.PropertyInstances)
+                {
+                    if (!IsDerived(instance.Property.Name) && micro.Properties.IndexOf(instance) < 0)
+                    {
+                        CopyInstance(micro.Properties, instance);
+                    }
+                }
+            }
+            AddYieldColumns(micro);
+            Grid grid = GridOf(afamAssay);
+            double first = CumulativeAt(massCurve, LowestTemperature);
+            double total = CumulativeAt(massCurve, HighestTemperature) - first;
+            if (Math.Abs(total - 100) > 1)
+            {
+                afamAssay.AddError(string.Format("Input yields total {0:F2} %; normalized to 100 %.", total));
+            }
+            for (int k = 0; k < grid.Count; k++)
+            {
+                grid.Yields[MassBasis][k] = total > 0
+                    ? 100 * (CumulativeAt(massCurve, grid.Upper[k]) - CumulativeAt(massCurve, grid.Lower[k])) / total
+                    : 0;
+            }
+            FillProperties(afamAssay, grid);
+            List<CurvePoint> volumeCurve = Curve(afamAssay, VolumeBasis, false);
+            if (volumeCurve.Count > 0 && volumeCurve.Any(p => p.IsFixed))
+            {
+                double volumeTotal = CumulativeAt(volumeCurve, HighestTemperature) - CumulativeAt(volumeCurve, LowestTemperature);
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    grid.Yields[VolumeBasis][k] = volumeTotal > 0
+                        ? 100 * (CumulativeAt(volumeCurve, grid.Upper[k]) - CumulativeAt(volumeCurve, grid.Lower[k])) / volumeTotal
+                        : double.NaN;
+                }
             }
             else
-                g.Y[1] = Divide(g, jd);
-            g.Y[2] = Divide(g, jm);
-            for (int b = 0; b < 3; b++)
             {
-                int j = Col(micro, new[] { "CutYieldByWt", "CutYieldByVol", "CutYieldByMol" }[b]);
-                for (int k = 0; k < n; k++)
-                    Write(micro, g.Rows[k], j, double.IsNaN(g.Y[b][k]) ? FEMPTY : g.Y[b][k]);
+                grid.Yields[VolumeBasis] = YieldsOverColumn(grid, ColumnOf(micro, "StdLiquidDensity"));
             }
-            FillDerived(g);
-            a.InitialBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _ibpPct / 100);
-            a.FinalBoilingPoint.ValueSI = TOf(wt, At(wt, TMIN) + total * _fbpPct / 100);
-            ReCut(a, a.Characterization);
-            ReCut(a, a.CharacterizedComponents);
-            ReCut(a, a.CharacterizedDistillation);
-            if (a.MolecularCharacterization)
-                FindProfforAssay(a);
+            grid.Yields[MoleBasis] = YieldsOverColumn(grid, ColumnOf(micro, "MolecularWeight"));
+            WriteYields(grid, MassBasis);
+            FillDerived(grid);
+            afamAssay.InitialBoilingPoint.ValueSI = TemperatureOnCurve(massCurve, first + total * _ibpPercent / 100);
+            afamAssay.FinalBoilingPoint.ValueSI = TemperatureOnCurve(massCurve, first + total * _fbpPercent / 100);
+            ReCut(afamAssay, afamAssay.Characterization);
+            ReCut(afamAssay, afamAssay.CharacterizedComponents);
+            ReCut(afamAssay, afamAssay.CharacterizedDistillation);
+            if (afamAssay.MolecularCharacterization)
+            {
+                FindProfforAssay(afamAssay);
+            }
             return true;
         }
 
         /// <summary>
-        /// Yields on another basis from the weight yields and a per-cut divisor column (density or MW).
+        /// Yields on another basis from the mass yields and a per-cut divisor column (density or MW); all NaN when
+        /// a divisor is missing.
         /// </summary>
-        private static double[] Divide(Grid g, int j)
+        private static double[] YieldsOverColumn(Grid grid, int column)
         {
-            var y = new double[g.Lo.Length];
-            double s = 0;
-            for (int k = 0; k < y.Length; k++)
+            var yields = new double[grid.Count];
+            double sum = 0;
+            for (int k = 0; k < yields.Length; k++)
             {
-                double d = j < 0 ? FEMPTY : Num(g.Table[g.Rows[k], j]);
-                y[k] = g.Y[0][k] <= 0 ? 0 : (d == FEMPTY || d <= 0 ? double.NaN : g.Y[0][k] / d);
-                s += double.IsNaN(y[k]) ? 0 : y[k];
-            }
-            if (y.Any(double.IsNaN) || s <= 0)
-                return y.Select(v => double.NaN).ToArray();
-            return y.Select(v => 100 * v / s).ToArray();
-        }
-
-        internal static void CopyInstance(IAfamPropertyInstanceList list, IAfamPropertyInstance src)
-        {
-            IAfamPropertyInstance p = list.CreatePropertyInstance(src.Property.Name);
-            p.Method = src.Method;
-            if (src.Parameter == null || p.Parameter == null) return;
-            if (src.Parameter.VType == AfamValueType.Real) p.Parameter.ValueSI = src.Parameter.ValueSI;
-            else if (src.Parameter.VType == AfamValueType.String) p.Parameter.StringValue = src.Parameter.StringValue;
-        }
-
-        /// <summary>
-        /// Grid values of the stored (non-derived) columns: compositions at boiling points, the rest interpolated on
-        /// mid cumulative mass yield from the raw cuts, or the whole-crude value when no cut has one.
-        /// </summary>
-        private void FillProperties(AfamAssay a, Grid g, IAfamPropertyInstance only = null)
-        {
-            int n = g.Lo.Length;
-            var mid = new double[n];
-            double c = 0;
-            for (int k = 0; k < n; k++) { mid[k] = c + g.Y[0][k] / 2; c += g.Y[0][k]; }
-            IAfamPropertiesForCutsTable raw = a.MergedRawData, comps = a.ComponentData;
-            for (int j = 0; j < g.Table.Properties.Length; j++)
-            {
-                IAfamPropertyInstance inst = g.Table.Properties[j];
-                string name = inst.Property.Name;
-                if (IsDerived(name) || (only != null && g.Table.Properties.IndexOf(only) != j)) continue;
-                var vals = new double[n];
-                if (IsComposition(name))
+                double divisor = column < 0 ? FEMPTY : NumberOf(grid.Table[grid.Rows[k], column]);
+                double massYield = grid.Yields[MassBasis][k];
+                if (massYield <= 0)
                 {
-                    int jc = comps.Properties.IndexOf(inst);
-                    double x = jc < 0 || comps.Cuts.Length == 0 ? FEMPTY : Num(comps[0, jc]);
-                    IAfamComponent cp = inst.Parameter == null ? null : AfamComponentList.GetTable().FindComponent(inst.Parameter.StringValue);
-                    double bp = cp == null ? FEMPTY : Num(cp.BoilingPoint);
-                    int kb = bp == FEMPTY ? 0 : Math.Max(0, Array.FindLastIndex(g.Lo, lo => lo <= bp));
-                    for (int k = 0; k < n; k++)
-                        vals[k] = x == FEMPTY ? FEMPTY : (k == kb && g.Y[0][k] > 0 ? Math.Min(100, 100 * x / g.Y[0][k]) : 0);
+                    yields[k] = 0;
                 }
                 else
                 {
-                    var pts = new List<KeyValuePair<double, double>>();
-                    double bulk = FEMPTY;
-                    int jr = raw.Properties.IndexOf(inst);
-                    if (jr < 0) jr = comps.Properties.IndexOf(inst);
-                    IAfamPropertiesForCutsTable src = raw.Properties.IndexOf(inst) >= 0 ? raw : comps;
-                    bool idx = IndexNames.Contains(name);
-                    if (only != null && a.GuidePointForProperty(only) is AfamGuidePointTable gp)
-                    {
-                        foreach (var s in gp.Specifications)
-                            AddPoint(g, pts, s.Key, Num(s.Value), idx, name);
-                    }
-                    for (int i = 0; jr >= 0 && i < src.Cuts.Length; i++)
-                    {
-                        double v = Num(src[i, jr]);
-                        IAfamCutDescription cut = src.Cuts[i];
-                        if (double.IsInfinity(Bound(cut.LowerTemperature, false)) && double.IsInfinity(Bound(cut.UpperTemperature, true)))
-                            bulk = v;
-                        else if (only == null)
-                            AddPoint(g, pts, cut, v, idx, name);
-                    }
-                    pts = pts.OrderBy(p => p.Key).ToList();
-                    AfamProperty ap = inst.Property as AfamProperty;
-                    for (int k = 0; k < n; k++)
-                    {
-                        double v = pts.Count == 0 ? bulk : Interp(pts, mid[k]);
-                        if (pts.Count > 0 && idx) v = ConvertFromIndex(v, name);
-                        vals[k] = v;
-                    }
-                    // A few passes shift the grid values so that each input cut averages back to its input value.
-                    for (int pass = 0; pass < 20 && pts.Count > 1 && !idx && only == null; pass++)
-                    {
-                        for (int i = 0; i < src.Cuts.Length; i++)
-                        {
-                            double v = Num(src[i, jr]), lo = Bound(src.Cuts[i].LowerTemperature, false), hi = Bound(src.Cuts[i].UpperTemperature, true);
-                            double sw = 0, sv = 0;
-                            for (int k = 0; k < n && v != FEMPTY; k++) { double w = g.Phi(k, lo, hi) * g.Y[0][k]; sw += w; sv += w * vals[k]; }
-                            if (sw <= 0 || (double.IsInfinity(lo) && double.IsInfinity(hi))) continue;
-                            for (int k = 0; k < n; k++) vals[k] += (v - sv / sw) * g.Phi(k, lo, hi);
-                        }
-                    }
-                    for (int k = 0; k < n && ap != null; k++)
-                        if (vals[k] != FEMPTY) vals[k] = Math.Max(ap.LowerLimit, Math.Min(ap.UpperLimit, vals[k]));
+                    yields[k] = divisor == FEMPTY || divisor <= 0 ? double.NaN : massYield / divisor;
                 }
-                for (int k = 0; k < n; k++)
-                    Write(g.Table, g.Rows[k], j, vals[k]);
+                sum += double.IsNaN(yields[k]) ? 0 : yields[k];
             }
-        }
-
-        private void AddPoint(Grid g, List<KeyValuePair<double, double>> pts, IAfamCutDescription cut, double v, bool idx, string name)
-        {
-            if (v == FEMPTY) return;
-            if (idx) v = ConvertToIndex(v, name);
-            if (v == FEMPTY) return;
-            double lo = Bound(cut.LowerTemperature, false), hi = Bound(cut.UpperTemperature, true);
-            double x = g.Yield(0, double.NegativeInfinity, lo) + g.Yield(0, lo, hi) / 2;
-            pts.Add(new KeyValuePair<double, double>(x, v));
-        }
-
-        private static double Interp(List<KeyValuePair<double, double>> pts, double x)
-        {
-            if (x <= pts[0].Key) return pts[0].Value;
-            for (int i = 1; i < pts.Count; i++)
+            if (yields.Any(double.IsNaN) || sum <= 0)
             {
-                if (x <= pts[i].Key)
+                return yields.Select(v => double.NaN).ToArray();
+            }
+            return yields.Select(v => 100 * v / sum).ToArray();
+        }
+
+        /// <summary>
+        /// Adds a copy of an instance (name, method and parameter) to a list.
+        /// </summary>
+        internal static void CopyInstance(IAfamPropertyInstanceList list, IAfamPropertyInstance source)
+        {
+            IAfamPropertyInstance copy = list.CreatePropertyInstance(source.Property.Name);
+            copy.Method = source.Method;
+            if (source.Parameter == null || copy.Parameter == null)
+            {
+                return;
+            }
+            if (source.Parameter.VType == AfamValueType.Real)
+            {
+                copy.Parameter.ValueSI = source.Parameter.ValueSI;
+            }
+            else if (source.Parameter.VType == AfamValueType.String)
+            {
+                copy.Parameter.StringValue = source.Parameter.StringValue;
+            }
+        }
+
+        /// <summary>
+        /// Grid values of the stored (non-derived) columns, or of the one column given: compositions at boiling
+        /// points, the rest interpolated on mid cumulative mass yield.
+        /// </summary>
+        private void FillProperties(AfamAssay assay, Grid grid, IAfamPropertyInstance only = null)
+        {
+            var midYields = new double[grid.Count];
+            double cumulative = 0;
+            for (int k = 0; k < grid.Count; k++)
+            {
+                midYields[k] = cumulative + grid.Yields[MassBasis][k] / 2;
+                cumulative += grid.Yields[MassBasis][k];
+            }
+            IAfamPropertiesForCutsTable raw = assay.MergedRawData;
+            IAfamPropertiesForCutsTable components = assay.ComponentData;
+            for (int j = 0; j < grid.Table.Properties.Length; j++)
+            {
+                IAfamPropertyInstance instance = grid.Table.Properties[j];
+                if (IsDerived(instance.Property.Name) || (only != null && grid.Table.Properties.IndexOf(only) != j))
                 {
-                    double dx = pts[i].Key - pts[i - 1].Key;
-                    return dx <= 0 ? pts[i].Value : pts[i - 1].Value + (pts[i].Value - pts[i - 1].Value) * (x - pts[i - 1].Key) / dx;
+                    continue;
+                }
+                double[] values = IsComposition(instance.Property.Name)
+                    ? CompositionValues(grid, components, instance)
+                    : InterpolatedValues(assay, grid, raw, components, instance, midYields, only);
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    WriteCell(grid.Table, grid.Rows[k], j, values[k]);
                 }
             }
-            return pts[pts.Count - 1].Value;
+        }
+
+        /// <summary>
+        /// A component's whole-crude composition put wholly in the grid cut holding its boiling point.
+        /// </summary>
+        private static double[] CompositionValues(Grid grid, IAfamPropertiesForCutsTable components, IAfamPropertyInstance instance)
+        {
+            var values = new double[grid.Count];
+            int column = components.Properties.IndexOf(instance);
+            double share = column < 0 || components.Cuts.Length == 0 ? FEMPTY : NumberOf(components[0, column]);
+            IAfamComponent component = FindComponent(instance);
+            double boilingPoint = component == null ? FEMPTY : NumberOf(component.BoilingPoint);
+            int holding = boilingPoint == FEMPTY ? 0 : grid.CutHolding(boilingPoint);
+            for (int k = 0; k < grid.Count; k++)
+            {
+                double massYield = grid.Yields[MassBasis][k];
+                if (share == FEMPTY)
+                {
+                    values[k] = FEMPTY;
+                }
+                else
+                {
+                    values[k] = k == holding && massYield > 0 ? Math.Min(100, 100 * share / massYield) : 0;
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// Grid values of a property from the input cuts (or, for one property, from its guide points) placed at
+        /// their mid cumulative mass yield and interpolated at the grid cuts' mid yields; the whole-crude value when
+        /// no cut has one. Kept within the property's limits.
+        /// </summary>
+        private double[] InterpolatedValues(AfamAssay assay, Grid grid, IAfamPropertiesForCutsTable raw,
+            IAfamPropertiesForCutsTable components, IAfamPropertyInstance instance, double[] midYields, IAfamPropertyInstance only)
+        {
+            string name = instance.Property.Name;
+            var points = new List<KeyValuePair<double, double>>();
+            double bulk = FEMPTY;
+            int column = raw.Properties.IndexOf(instance);
+            if (column < 0)
+            {
+                column = components.Properties.IndexOf(instance);
+            }
+            IAfamPropertiesForCutsTable source = raw.Properties.IndexOf(instance) >= 0 ? raw : components;
+            bool isIndexed = _indexedPropertyNames.Contains(name);
+            if (only != null && assay.GuidePointForProperty(only) is AfamGuidePointTable guidePoints)
+            {
+                foreach (KeyValuePair<IAfamCutDescription, IAfamPropertyValue> specification in guidePoints.Specifications)
+                {
+                    AddPoint(grid, points, specification.Key, NumberOf(specification.Value), isIndexed, name);
+                }
+            }
+            for (int i = 0; column >= 0 && i < source.Cuts.Length; i++)
+            {
+                double value = NumberOf(source[i, column]);
+                IAfamCutDescription cut = source.Cuts[i];
+                if (IsWholeCrude(cut))
+                {
+                    bulk = value;
+                }
+                else if (only == null)
+                {
+                    AddPoint(grid, points, cut, value, isIndexed, name);
+                }
+            }
+            points = points.OrderBy(p => p.Key).ToList();
+            var values = new double[grid.Count];
+            for (int k = 0; k < grid.Count; k++)
+            {
+                double value = points.Count == 0 ? bulk : Interpolate(points, midYields[k]);
+                if (points.Count > 0 && isIndexed)
+                {
+                    value = ConvertFromIndex(value, name);
+                }
+                values[k] = value;
+            }
+            if (points.Count > 1 && !isIndexed && only == null)
+            {
+                MatchInputAverages(grid, source, column, values);
+            }
+            AfamProperty property = instance.Property as AfamProperty;
+            for (int k = 0; property != null && k < grid.Count; k++)
+            {
+                if (values[k] != FEMPTY)
+                {
+                    values[k] = Math.Max(property.LowerLimit, Math.Min(property.UpperLimit, values[k]));
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// A few passes shift the grid values so that each input cut averages back to its input value.
+        /// </summary>
+        private static void MatchInputAverages(Grid grid, IAfamPropertiesForCutsTable source, int column, double[] values)
+        {
+            for (int pass = 0; pass < 20; pass++)
+            {
+                for (int i = 0; i < source.Cuts.Length; i++)
+                {
+                    double input = NumberOf(source[i, column]);
+                    double lower = BoundOf(source.Cuts[i].LowerTemperature, false);
+                    double upper = BoundOf(source.Cuts[i].UpperTemperature, true);
+                    double weightSum = 0;
+                    double valueSum = 0;
+                    for (int k = 0; k < grid.Count && input != FEMPTY; k++)
+                    {
+                        double weight = grid.Share(k, lower, upper) * grid.Yields[MassBasis][k];
+                        weightSum += weight;
+                        valueSum += weight * values[k];
+                    }
+                    if (weightSum <= 0 || (double.IsInfinity(lower) && double.IsInfinity(upper)))
+                    {
+                        continue;
+                    }
+                    for (int k = 0; k < grid.Count; k++)
+                    {
+                        values[k] += (input - valueSum / weightSum) * grid.Share(k, lower, upper);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a cut's value (as an index where the property has one) at the cut's mid cumulative mass yield.
+        /// </summary>
+        private void AddPoint(Grid grid, List<KeyValuePair<double, double>> points, IAfamCutDescription cut, double value,
+            bool isIndexed, string name)
+        {
+            if (value == FEMPTY)
+            {
+                return;
+            }
+            if (isIndexed)
+            {
+                value = ConvertToIndex(value, name);
+            }
+            if (value == FEMPTY)
+            {
+                return;
+            }
+            double lower = BoundOf(cut.LowerTemperature, false);
+            double upper = BoundOf(cut.UpperTemperature, true);
+            double midYield = grid.Yield(MassBasis, double.NegativeInfinity, lower) + grid.Yield(MassBasis, lower, upper) / 2;
+            points.Add(new KeyValuePair<double, double>(midYield, value));
+        }
+
+        /// <summary>
+        /// Linear interpolation in points sorted by key, flat beyond them.
+        /// </summary>
+        private static double Interpolate(List<KeyValuePair<double, double>> points, double x)
+        {
+            if (x <= points[0].Key)
+            {
+                return points[0].Value;
+            }
+            for (int i = 1; i < points.Count; i++)
+            {
+                if (x <= points[i].Key)
+                {
+                    double width = points[i].Key - points[i - 1].Key;
+                    if (width <= 0)
+                    {
+                        return points[i].Value;
+                    }
+                    return points[i - 1].Value + (points[i].Value - points[i - 1].Value) * (x - points[i - 1].Key) / width;
+                }
+            }
+            return points[points.Count - 1].Value;
         }
 
         /// <summary>
         /// Grid columns computed from the yields (cumulative yields, distillation points) get their values.
         /// </summary>
-        private void FillDerived(Grid g)
+        private void FillDerived(Grid grid)
         {
-            for (int j = 0; j < g.Table.Properties.Length; j++)
+            for (int j = 0; j < grid.Table.Properties.Length; j++)
             {
-                IAfamPropertyInstance inst = g.Table.Properties[j];
-                if (!IsDerived(inst.Property.Name) || inst.Property.Name.StartsWith("CutYieldBy")) continue;
-                for (int k = 0; k < g.Lo.Length; k++)
-                    Write(g.Table, g.Rows[k], j, Calc(g, g.Table.Cuts[g.Rows[k]], inst));
+                IAfamPropertyInstance instance = grid.Table.Properties[j];
+                if (!IsDerived(instance.Property.Name) || instance.Property.Name.StartsWith("CutYieldBy"))
+                {
+                    continue;
+                }
+                for (int k = 0; k < grid.Count; k++)
+                {
+                    WriteCell(grid.Table, grid.Rows[k], j, Calculate(grid, grid.Table.Cuts[grid.Rows[k]], instance));
+                }
             }
         }
 
         public void ResetAssayIBPFBP(IAfamAssay assay)
         {
-            Grid g = GridOf(assay);
-            if (!g.Has(0)) return;
-            double total = g.Yield(0, double.NegativeInfinity, double.PositiveInfinity);
-            assay.InitialBoilingPoint.ValueSI = g.TAt(0, total * _ibpPct / 100);
-            assay.FinalBoilingPoint.ValueSI = g.TAt(0, total * _fbpPct / 100);
+            Grid grid = GridOf(assay);
+            if (!grid.HasYields(MassBasis))
+            {
+                return;
+            }
+            double total = grid.Yield(MassBasis, double.NegativeInfinity, double.PositiveInfinity);
+            assay.InitialBoilingPoint.ValueSI = grid.TemperatureAt(MassBasis, total * _ibpPercent / 100);
+            assay.FinalBoilingPoint.ValueSI = grid.TemperatureAt(MassBasis, total * _fbpPercent / 100);
         }
 
         public void ReCharacterizeProperty(IAfamAssay assay, IAfamPropertyInstance property)
         {
-            AfamAssay a = (AfamAssay)assay;
-            Grid g = GridOf(a);
-            if (!g.Has(0) || g.Table.Properties.IndexOf(property) < 0) return;
-            FillProperties(a, g, property);
-            if (a.GuidePointForProperty(property) is AfamGuidePointTable gp)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            Grid grid = GridOf(afamAssay);
+            if (!grid.HasYields(MassBasis) || grid.Table.Properties.IndexOf(property) < 0)
             {
-                foreach (IAfamCutDescription cut in gp.AllCuts.ToList())
+                return;
+            }
+            FillProperties(afamAssay, grid, property);
+            if (afamAssay.GuidePointForProperty(property) is AfamGuidePointTable guidePoints)
+            {
+                foreach (IAfamCutDescription cut in guidePoints.AllCuts.ToList())
                 {
-                    IAfamPropertyValue pv = gp[cut, AfamGuidePointTableColumns.AdjustedPredictedValue];
-                    double v = Calc(g, cut, property);
-                    if (pv != null) pv.SetValueSI(v, false);
+                    IAfamPropertyValue predicted = guidePoints[cut, AfamGuidePointTableColumns.AdjustedPredictedValue];
+                    double value = Calculate(grid, cut, property);
+                    if (predicted != null)
+                    {
+                        predicted.SetValueSI(value, false);
+                    }
                 }
             }
-            ReCut(a, a.Characterization);
+            ReCut(afamAssay, afamAssay.Characterization);
         }
 
         public bool IsInputDataValid(IAfamAssay assay)
         {
-            AfamAssay a = (AfamAssay)assay;
-            if (!a.IsBackBlend)
-                return Curve(a, 0, true).Count > 0;
-            IAfamPropertiesForCutsTable heavy = ((Backblend)a.BackBlend).HeavyStreamRaw;
-            int jy = Col(heavy, "CutYieldByVol");
-            if (jy < 0) jy = Col(heavy, "CutYieldByWt");
-            bool any = false;
-            for (int i = 0; jy >= 0 && i < heavy.Cuts.Length; i++)
+            AfamAssay afamAssay = (AfamAssay)assay;
+            if (!afamAssay.IsBackBlend)
             {
-                double y = Num(heavy[i, jy]);
-                if (y != FEMPTY && y < 0) return false;
-                if (y > 0 && !double.IsInfinity(Bound(heavy.Cuts[i].LowerTemperature, false)) && !double.IsInfinity(Bound(heavy.Cuts[i].UpperTemperature, true)))
+                return Curve(afamAssay, MassBasis, true).Count > 0;
+            }
+            IAfamPropertiesForCutsTable heavy = ((Backblend)afamAssay.BackBlend).HeavyStreamRaw;
+            int yieldColumn = ColumnOf(heavy, "CutYieldByVol");
+            if (yieldColumn < 0)
+            {
+                yieldColumn = ColumnOf(heavy, "CutYieldByWt");
+            }
+            bool any = false;
+            for (int i = 0; yieldColumn >= 0 && i < heavy.Cuts.Length; i++)
+            {
+                double yield = NumberOf(heavy[i, yieldColumn]);
+                if (yield != FEMPTY && yield < 0)
+                {
+                    return false;
+                }
+                IAfamCutDescription cut = heavy.Cuts[i];
+                bool isClosed = !double.IsInfinity(BoundOf(cut.LowerTemperature, false))
+                    && !double.IsInfinity(BoundOf(cut.UpperTemperature, true));
+                if (yield > 0 && isClosed)
+                {
                     any = true;
+                }
             }
             return any;
         }
