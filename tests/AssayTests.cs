@@ -115,9 +115,21 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
             Assert.True(assay.Characterize());
             IAfamPropertiesForCutsTable properties = assay.GetAspenPlusPropertyTable();
-            Assert.True(properties.Cuts.Length > 0 && properties.Properties.Length > 0);
             IAfamPropertiesForCutsTable distillation = assay.GetAspenPlusDistillationTable();
-            Assert.True(distillation.Properties.Length > 0);
+            // By volume the input puts 18 / 700 of its sum of yield / density below 100 C.
+            double[] yields = { 18, 27, 30, 25 }, density = { 700, 780, 850, 960 };
+            double below100 = 100 * (yields[0] / density[0]) / Enumerable.Range(0, 4).Sum(i => yields[i] / density[i]);
+            int volumeYield = Column(properties, "CutYieldByVol");
+            double previous = 0;
+            for (int j = 0; j < distillation.Properties.Length; j++)
+            {
+                // Each point closes a cut of the property table, which holds the volume between it and the last point.
+                double percent = distillation.Properties[j].Parameter.ValueSI;
+                Assert.Equal(percent < below100, distillation[0, j].ValueSI < 100);
+                Assert.Equal(percent - previous, properties[j, volumeYield].ValueSI, 6);
+                previous = percent;
+            }
+            Assert.Equal(750.0, distillation[0, distillation.Properties.Length - 1].ValueSI, 6);
             double light = assay.GetCentroidPercent(properties.Cuts[0], false);
             double heavy = assay.GetCentroidPercent(properties.Cuts[properties.Cuts.Length - 1], false);
             Assert.True(light < heavy);

@@ -65,8 +65,17 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(assay.Characterize());
             IAfamPropertiesForCutsTable ht = bb.HeavyStreamTable, lt = bb.LightStreamTable;
             int s = ht.Properties.IndexOf(ht.Properties.PropertyInstancesForProperty("SulfurByWt").First());
-            Assert.InRange(ht[0, s].ValueSI, 0.1, 2.0);
-            Assert.Equal(40.0 / 60.0, lt[0, 1].ValueSI / lt[0, 2].ValueSI, 6);
+            // The heavy cuts' volumes weigh by their densities; the light stream's 5 is mass beside the heavy mass.
+            double heavyMass = 0, heavySulfur = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                heavyMass += yv[i] * rho[i] / 1000;
+                heavySulfur += yv[i] * rho[i] / 1000 * sul[i];
+            }
+            double lightShare = 5 / (5 + heavyMass);
+            Assert.Equal(40 * lightShare, lt[0, 1].ValueSI, 6);
+            Assert.Equal(60 * lightShare, lt[0, 2].ValueSI, 6);
+            Assert.Equal(heavySulfur / heavyMass, ht[0, s].ValueSI, 6);
             Backblend back = (Backblend)((AfamAssay)Cases.SaveAndReopen(theCase).FindAssay("BB")).BackBlend;
             Assert.Equal(lt[0, 1].ValueSI, back.LightStreamTable[0, 1].ValueSI);
             Assert.Equal(ht[0, s].ValueSI, back.HeavyStreamTable[0, s].ValueSI);
@@ -151,15 +160,22 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase theCase = Cases.New();
             theCase.bMolecularCharacterization = true;
             AfamAssayTable a = Cases.PlainAssay(theCase, "A"), b = Cases.PlainAssay(theCase, "B", 3.0);
+            double[] bounds = { -300, 100, 200, 350, 1400 }, yieldsA = { 18, 27, 30, 25 }, yieldsB = { 30, 30, 25, 15 };
+            for (int i = 0; i < 4; i++)
+            {
+                b.namedRawDataCuts["Cuts"][i, 0].ValueSI = yieldsB[i];
+            }
             Assert.True(a.Characterize() && b.Characterize());
             AfamBlend blend = (AfamBlend)theCase.CreateBlend();
             blend.AddAssay(a, 0.25);
             blend.AddAssay(b, 0.75);
             Assert.True(blend.BlendMC());
-            double[] ma = a.GetMBComposition("MASS"), mb = b.GetMBComposition("MASS"), m = blend.GetMBComposition("MASS");
-            Assert.Equal(ma.Length, m.Length);
-            for (int i = 0; i < m.Length; i++)
-                Assert.Equal(0.25 * ma[i] + 0.75 * mb[i], m[i], 9);
+            // Each input cut's share of the blend's MC mass profile mixes the members' cut yields by the fractions.
+            for (int i = 0; i < 4; i++)
+            {
+                var cut = (AfamAssayMCCompInfo)blend.GetMCCompInfo("Mass", bounds[i], bounds[i + 1], "C");
+                Assert.Equal((0.25 * yieldsA[i] + 0.75 * yieldsB[i]) / 100, cut.MassFrac.Sum(), 6);
+            }
         }
 
         // Switching MC on for a case profiles its characterized assays from their grid and shows their MC

@@ -194,7 +194,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
             p.Temperature.ValueSI = 300;
             p.Value.ValueSI = 4.0;
             double guided = SulfurAt(assay, 295);
+            IAfamPropertiesForCutsTable raw = assay.namedRawDataCuts["Cuts"];
+            raw[0, Column(raw, "SulfurByWt")].ValueSI = 0.03;
+            gp.IgnoreInputFlags[1] = true;
             gp.Update();
+            // Input rows and their flags follow the raw cuts; adjusted rows follow them and the guide point's cut.
+            IAfamCutDescription[] cuts = gp.AllCuts.ToArray();
+            Assert.Equal(new[] { 0.03, 0.1, 0.9, 2.5 }, cuts.Take(4).Select(c => gp[c, AfamGuidePointTableColumns.Input].ValueSI));
+            Assert.Equal(new[] { false, true, false, false }, gp.IgnoreInputFlags);
+            Assert.Equal(5, gp.CalculatedValues.Count());
+            for (int i = 0; i < 4; i++)
+            {
+                double characterized = assay.Characterization[cuts[i], gp.Property].ValueSI;
+                Assert.Equal(characterized, gp[cuts[i], AfamGuidePointTableColumns.AdjustedPredictedValue].ValueSI);
+            }
             gp.IgnoreGuideFlags[0] = true;
             p.Value.ValueSI = 4.0001;
             double ignored = SulfurAt(assay, 295);
