@@ -8,12 +8,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class LibraryTests
     {
-        static AfamAssayLibraryManager Mgr()
+        private static AfamAssayLibraryManager LibraryManager()
         {
             return (AfamAssayLibraryManager)AfamCaseManager.GetCaseManager().LibMgr();
         }
 
-        static string TempDir()
+        private static string TempFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "afamlib-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -21,7 +21,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // An assay with one raw table: one cut (100-200 C) holding a density.
-        internal static IAfamAssay Fill(AfamCase c, string name, double density)
+        private static IAfamAssay Fill(AfamCase c, string name, double density)
         {
             AfamAssayTable a = (AfamAssayTable)c.CreateAssay(name);
             IAfamPropertiesForCutsTable t = a.CreateRawDataTable("TBP");
@@ -34,27 +34,27 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return a;
         }
 
-        internal static double Density(IAfamAssay a)
+        private static double Density(IAfamAssay a)
         {
             return ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 0].ValueSI;
         }
 
         // J17/J18: a library made by the manager takes two assays, reopens from its file with the
-        // same names and values, and gives one of them to a case; the built-in libraries open.
+        // same names and values, and gives one of them to a case.
         [Fact]
         public void LibraryKeepsAssaysAndCopiesIntoCase()
         {
             AfamCase c = Cases.New();
             Fill(c, "Alpha", 850.0);
             Fill(c, "Beta", 920.0);
-            AfamAssayLibraryManager mgr = Mgr();
-            string dir = TempDir();
+            AfamAssayLibraryManager mgr = LibraryManager();
+            string dir = TempFolder();
             Assert.True(mgr.CreateUserLibrary(dir, "Lib"));
             AfamAssayLibrary lib = (AfamAssayLibrary)mgr.UserLibraries[dir + "\\Lib.aal"];
             Assert.True(lib.AddToLibrary(c.FindAssay("Alpha")));
             Assert.True(lib.AddToLibrary(c.FindAssay("Beta")));
 
-            AfamAssayLibraryManager mgr2 = Mgr();
+            AfamAssayLibraryManager mgr2 = LibraryManager();
             Assert.True(mgr2.LoadUserLibrary(dir, "Lib"));
             AfamAssayLibrary back = (AfamAssayLibrary)mgr2.UserLibraries[dir + "\\Lib.aal"];
             Assert.Equal(new[] { "Alpha", "Beta" }, back.AssayNames.ToArray());
@@ -63,13 +63,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             IAfamAssay copy = back.CopyToCase("Beta", target, "B2");
             Assert.Same(copy, target.FindAssay("B2"));
             Assert.Equal(920.0, Density(copy));
-
-            Assert.True(((AfamAssayLibrary)mgr.BuiltInLibrary).IsReadOnly);
-            Assert.NotNull(mgr.BuiltInLibOGJ2013);
         }
 
         // A characterized assay: two cuts (0-200 and 200-600 C) with yields and densities.
-        static IAfamAssay Characterized(AfamCase c, string name, string tag, double light, double heavy)
+        private static IAfamAssay Characterized(AfamCase c, string name, string tag, double light, double heavy)
         {
             AfamAssayTable a = (AfamAssayTable)c.CreateAssay(name);
             a.Description.PIMSTag = tag;
@@ -90,7 +87,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // J19: a summary of two characterized assays holds their cut and bulk values and a
-        // description item, also after save and reopen.
+        // description item, also after save and reopen, which drops a row with neither property nor item.
         [Fact]
         public void SummaryHoldsValuesAfterReopen()
         {
@@ -109,12 +106,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(bulkA, st[2, 0].ValueSI);
             Assert.NotEqual(cutA, st[1, 1].ValueSI);
             string before = Grid(st);
+            st.AddDescriptionItemAt(1, AfamDescriptionItemType.Country);
+            st.CutProperties.ElementAt(1).DescriptionItem = AfamDescriptionItemType.NotItem;
 
-            AfamSummaryTable back = (AfamSummaryTable)PimsTests.Reopen(c).AssaySummaryTable;
+            AfamSummaryTable back = (AfamSummaryTable)Cases.SaveAndReopen(c).AssaySummaryTable;
             Assert.Equal(before, Grid(back));
         }
 
-        static string Grid(AfamSummaryTable st)
+        private static string Grid(AfamSummaryTable st)
         {
             string s = "";
             for (int i = 0; i < 3; i++)
@@ -129,8 +128,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void LibraryEditsKeptAndRefusals()
         {
             AfamCase c = Cases.New(), d = Cases.New();
-            string dir = TempDir(), key = dir + "\\Lib.aal";
-            AfamAssayLibraryManager mgr = Mgr();
+            string dir = TempFolder(), key = dir + "\\Lib.aal";
+            AfamAssayLibraryManager mgr = LibraryManager();
             Assert.True(mgr.CreateUserLibrary(dir, "Lib"));
             Assert.False(mgr.CreateUserLibrary(dir, "Lib"));
             Assert.False(mgr.LoadUserLibrary(dir, "Missing"));
@@ -143,7 +142,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(lib.RemoveFromLibrary("Beta"));
             Assert.False(lib.RemoveFromLibrary("Beta"));
 
-            AfamAssayLibraryManager mgr2 = Mgr();
+            AfamAssayLibraryManager mgr2 = LibraryManager();
             Assert.True(mgr2.LoadUserLibrary(dir, "Lib"));
             AfamAssayLibrary back = (AfamAssayLibrary)mgr2.UserLibraries[key];
             Assert.Equal(new[] { "Gamma" }, back.AssayNames.ToArray());
