@@ -10,15 +10,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class CaseFileTests
     {
-        static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
+        private static readonly AfamCaseManager _manager = AfamCaseManager.GetCaseManager();
 
-        static string TempFile()
+        private static string TempFile()
         {
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
         }
 
         // Names, cuts, properties and values of the raw and distillation input tables, as text.
-        static string Dump(IAfamAssay a)
+        private static string Dump(IAfamAssay a)
         {
             StringBuilder sb = new StringBuilder(a.Name);
             var tables = ((IAfamAssayTable)a).namedRawDataCuts.ToList();
@@ -39,14 +39,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return sb.ToString();
         }
 
-        static string DumpAll(IAfamCase c)
+        private static string DumpAll(IAfamCase c)
         {
             return string.Join("; ", c.Assays.OrderBy(a => a.Name).Select(Dump));
-        }
-
-        static AfamCase Reopen(string file)
-        {
-            return (AfamCase)M.OpenCaseLicenseCheck(file, false, false);
         }
 
         // J2: assays listed, copies independent, names unique.
@@ -85,12 +80,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Cases.PlainAssay(c, "B", 2);
             string before = DumpAll(c), f = TempFile();
             Assert.Contains("Distillation Mass @ X Pct@50", before);
-            Assert.True(M.SaveCaseAs(c, f, layout));
+            Assert.True(_manager.SaveCaseAs(c, f, layout));
             Assert.False(c.IsDirty);
-            M.CloseCase(c);
-            AfamCase r = Reopen(f);
+            _manager.CloseCase(c);
+            AfamCase r = Cases.Open(f);
             Assert.Equal(before, DumpAll(r));
-            M.CloseCase(r);
+            _manager.CloseCase(r);
         }
 
         // J3: a reopened case loads assays on demand; saved in place after one is changed, one
@@ -103,20 +98,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Cases.PlainAssay(c, "B", 2);
             Cases.PlainAssay(c, "C", 3);
             string f = TempFile();
-            Assert.True(M.SaveCaseAs(c, f));
-            M.CloseCase(c);
-            AfamCase r = Reopen(f);
+            Assert.True(_manager.SaveCaseAs(c, f));
+            _manager.CloseCase(c);
+            AfamCase r = Cases.Open(f);
             ((IAfamAssayTable)r.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].SetValueSI(0.5);
             Assert.True(r.RenameAssay(r.FindAssay("B"), "Z"));
             Assert.True(r.RemoveAssay("C"));
-            Assert.True(M.SaveCase(r));
-            M.CloseCase(r);
-            Assert.False(M.SaveCase(r));
-            AfamCase r2 = Reopen(f);
+            Assert.True(_manager.SaveCase(r));
+            _manager.CloseCase(r);
+            Assert.False(_manager.SaveCase(r));
+            AfamCase r2 = Cases.Open(f);
             Assert.Equal(new[] { "A", "Z" }, r2.Assays.Select(x => x.Name).OrderBy(n => n));
             Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("Z")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
-            M.CloseCase(r2);
+            _manager.CloseCase(r2);
         }
 
         // Saving onto a file that another open case holds is refused; a missing file can't be opened.
@@ -125,10 +120,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
         {
             AfamCase c = Cases.New(), d = Cases.New();
             string f = TempFile();
-            Assert.True(M.SaveCaseAs(c, f));
-            Assert.Throws<Exception>(() => M.SaveCaseAs(d, f));
-            M.CloseCase(c);
-            Assert.Throws<FileNotFoundException>(() => M.OpenCaseLicenseCheck(TempFile(), false, false));
+            Assert.True(_manager.SaveCaseAs(c, f));
+            Assert.Throws<Exception>(() => _manager.SaveCaseAs(d, f));
+            _manager.CloseCase(c);
+            Assert.Throws<FileNotFoundException>(() => _manager.OpenCaseLicenseCheck(TempFile(), false, false));
         }
 
         // J3: save-as without keeping the file open; the case keeps its assays.
@@ -138,10 +133,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 1);
             string f = TempFile();
-            Assert.True(M.SaveAsWithoutOpen(c, f));
-            AfamCase r = Reopen(f);
+            Assert.True(_manager.SaveAsWithoutOpen(c, f));
+            AfamCase r = Cases.Open(f);
             Assert.Equal(DumpAll(c), DumpAll(r));
-            M.CloseCase(r);
+            _manager.CloseCase(r);
         }
 
         // J4: the exported file holds just the chosen assays, with their tables.
@@ -155,10 +150,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             string f = TempFile();
             AfamCase e = Cases.New();
             e.ExportAssays(c, f, new List<string> { "A", "C" });
-            M.CloseCase(e);
-            AfamCase r = Reopen(f);
+            _manager.CloseCase(e);
+            AfamCase r = Cases.Open(f);
             Assert.Equal(Dump(c.FindAssay("A")) + "; " + Dump(c.FindAssay("C")), DumpAll(r));
-            M.CloseCase(r);
+            _manager.CloseCase(r);
         }
 
         // J5: assays and values arrive from another file, names made unique, with or without
@@ -170,16 +165,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Cases.PlainAssay(src, "A", 1);
             Cases.PlainAssay(src, "A - 1", 2);
             string f = TempFile();
-            Assert.True(M.SaveCaseAs(src, f));
-            M.CloseCase(src);
+            Assert.True(_manager.SaveCaseAs(src, f));
+            _manager.CloseCase(src);
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 3);
-            AfamCase other = Reopen(f);
+            AfamCase other = Cases.Open(f);
             c.ImportAssays(other);
             c.ImportAssayGUIDs(other);
             Assert.NotEqual(other.FindAssay("A").uuid, c.FindAssay("A - 1").uuid);
             Assert.Equal(other.FindAssay("A").uuid, c.FindAssay("A - 3").uuid);
-            M.CloseCase(other);
+            _manager.CloseCase(other);
             Assert.Equal(new[] { "A", "A - 1", "A - 2", "A - 3", "A - 4" }, c.Assays.Select(x => x.Name).OrderBy(n => n));
             Assert.Equal(0.02, ((IAfamAssayTable)c.FindAssay("A - 1")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Equal(0.04, ((IAfamAssayTable)c.FindAssay("A - 2")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
@@ -194,11 +189,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssayTable a = Cases.PlainAssay(src, "A", 1);
             Assert.True(a.Characterize());
             string f = TempFile();
-            Assert.True(M.SaveCaseAs(src, f));
-            M.CloseCase(src);
+            Assert.True(_manager.SaveCaseAs(src, f));
+            _manager.CloseCase(src);
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 1);
-            AfamAssay imported = (AfamAssay)M.ImportAssayValues(c, "A", f);
+            AfamAssay imported = (AfamAssay)_manager.ImportAssayValues(c, "A", f);
             Assert.Same(c.FindAssay("A"), imported);
             Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);
             Assert.Equal(AfamAssayStatus.Successful, imported.Description.CCStatus);

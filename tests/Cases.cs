@@ -33,7 +33,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
             Xunit.Assert.True(manager.SaveCaseAs(theCase, file));
             manager.CloseCase(theCase);
-            return (AfamCase)manager.OpenCaseLicenseCheck(file, false, false);
+            return Open(file);
+        }
+
+        /// <summary>
+        /// Opens a case file through the manager, behind the licence check as New() starts.
+        /// </summary>
+        public static AfamCase Open(string file)
+        {
+            return (AfamCase)AfamCaseManager.GetCaseManager().OpenCaseLicenseCheck(file, false, false);
         }
 
         /// <summary>

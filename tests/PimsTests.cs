@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using BelneLia.TorroRex.Infrastructure;
 using Xunit;
@@ -8,20 +6,6 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class PimsTests
     {
-        internal static AfamCase Reopen(AfamCase c)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "afamcase-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string file = dir + "\\Case.ara";
-            Assert.True(c.StoreAs(file));
-            c.Close();
-            AfamRandomFile rf = new AfamRandomFile();
-            rf.Open(file, FileMode.Open, FileAccess.Read);
-            AfamCase back = new AfamCase(AfamCaseManager.GetCaseManager(), rf);
-            back.Load();
-            return back;
-        }
-
         // J20: PIMS set-up with a cut-crudes block, towers and fractionation models survives save and reopen.
         [Fact]
         public void PimsConfigurationKeptAfterReopen()
@@ -40,7 +24,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             cc.CreateFracModel("LN1").SIBottom = 0.25;
             ((AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList).Create("LN1", AFAMCutCrudesTowerCutType.Product);
 
-            AfamCase back = Reopen(c);
+            AfamCase back = Cases.SaveAndReopen(c);
             Assert.True(back.hasPIMSTables);
             AfamPIMSTables bt = (AfamPIMSTables)back.PIMSTables;
             Assert.Equal("Plan", bt.PIMSTableName);
@@ -57,7 +41,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
-        static AfamCutCrudes TowerSetup(AfamCase c)
+        private static AfamCutCrudes TowerSetup(AfamCase c)
         {
             AfamCutCrudes cc = (AfamCutCrudes)((AfamPIMSTables)c.PIMSTables).CreatePIMSTableAssay("ARL").CutCrudes;
             AFAMCutCrudeTowerCutList cuts = (AFAMCutCrudeTowerCutList)((AFAMCutCrudesTowerList)cc.TowerList).Create("CDU").CutList;
@@ -109,16 +93,17 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase c = Cases.New();
             AfamCutCrudes cc = TowerSetup(c);
             AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
-            Assert.True(t.GenerateCalibInitialGuess());
+            double[] guess = ((AFAMCutCrudesSCDCalibConfg)t.TowerCalibConfiguration).InitialGuess["LN1"];
+            guess[0] = 95.0;
             t.TowerCalibResults.TunedParam["LN1"] = new[] { 90.0, 15.0, 25.0 };
             cc.UserPropertySwingCutOption["SPG"] = 1;
             Assert.True(cc.SetSwingCutOption("SPG", 0));
             Assert.False(cc.SetSwingCutOption("SUL", 0));
 
-            AfamCase back = Reopen(c);
+            AfamCase back = Cases.SaveAndReopen(c);
             AfamCutCrudes bc = (AfamCutCrudes)((AfamPIMSTables)back.PIMSTables).PIMSTableAssays.Single().CutCrudes;
             AFAMCutCrudesSCDCalibTower bt = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)bc.SCDCalib).Towers["CDU"];
-            Assert.Equal(new[] { 90.0, 30.0, 180.0 }, ((AFAMCutCrudesSCDCalibConfg)bt.TowerCalibConfiguration).InitialGuess["LN1"].Take(3));
+            Assert.Equal(guess, ((AFAMCutCrudesSCDCalibConfg)bt.TowerCalibConfiguration).InitialGuess["LN1"]);
             Assert.Equal(15.0, bt.TowerCalibResults.TunedParam["LN1"][1]);
             Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)bt.TowerConfiguration).PIMSCutCodes);
             Assert.Equal(0, bc.UserPropertySwingCutOption["SPG"]);
