@@ -1,4 +1,3 @@
-using System.Linq;
 using BelneLia.TorroRex.Infrastructure;
 using Xunit;
 
@@ -6,15 +5,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class DataTests
     {
-        // The shipped tables and built-in libraries load through the manager, and a cut on a new
-        // case finds its Temperature property.
+        // The shipped property and component tables and the two built-in library files load through the
+        // manager, and a cut on a new case finds its Temperature property.
         [Fact]
         public void ShippedTablesAndLibrariesLoad()
         {
             AfamCase theCase = Cases.New();
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
-            IAfamUnitValue f = manager.UnitTable(true).FindDimension("Temperature").FindValue("F");
-            Assert.Equal(100.0, f.ConvertToSI(212.0), 6);
             IAfamPropertyList props = manager.PropertyTable(true);
             Assert.Equal("Temperature", props.Find("KinematicViscosity").ParameterName);
             Assert.Equal(-60.3, ((AfamComponentList)manager.ComponentTable()).FindComponent("H2S").BoilingPoint.ValueSI, 1);

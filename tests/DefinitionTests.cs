@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using BelneLia.TorroRex.Infrastructure;
 using Xunit;
 
@@ -8,7 +7,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class DefinitionTests
     {
-        static readonly AfamCaseManager M = AfamCaseManager.GetCaseManager();
+        private static readonly AfamCaseManager _manager = AfamCaseManager.GetCaseManager();
 
         // J23: temperature and API gravity convert both ways; a unit set falls back to its base;
         // a case keeps its own unit set after save and reopen.
@@ -16,7 +15,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void UnitsConvertBothWays()
         {
             Cases.New();
-            AfamUnitTable ut = (AfamUnitTable)M.UnitTable(true);
+            AfamUnitTable ut = (AfamUnitTable)_manager.UnitTable(true);
             IAfamUnitValue f = ut.FindDimension("temperature").FindValue("f");
             Assert.Equal(100.0, f.ConvertToSI(212.0), 9);
             Assert.Equal(212.0, f.ConvertSIToThis(100.0), 9);
@@ -43,7 +42,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal("Mine", r.CurrentUnits.Name);
             Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
-            M.CloseCase(r);
+            _manager.CloseCase(r);
         }
 
         // J24: a user and a formula property are added to the current case, kept with it, removed.
@@ -51,23 +50,23 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void UserPropertiesKeptAndRemoved()
         {
             AfamCase c = Cases.New();
-            AfamPropertyList pt = (AfamPropertyList)M.PropertyTable(true);
+            AfamPropertyList pt = (AfamPropertyList)_manager.PropertyTable(true);
             Assert.NotNull(pt.Find("Temperature"));
-            M.CurrentCase = c;
+            _manager.CurrentCase = c;
             IAfamProperty p = pt.CreateProperty("UserProp");
             Assert.Null(pt.CreateProperty("UserProp"));
             pt.CreateFormulaProperty("UserFormula", "Physical", "2*[StdLiquidDensity]", "2*x1",
                 new List<string> { "StdLiquidDensity" });
             Assert.Same(p, c.CaseProps.Find("UserProp"));
             AfamCase r = Cases.SaveAndReopen(c);
-            M.CurrentCase = r;
+            _manager.CurrentCase = r;
             Assert.NotNull(r.CaseProps.Find("UserProp"));
             Assert.True(r.CaseProps.Find("UserFormula").IsFormula);
             Assert.Contains(r.CaseProps.Find("UserFormula"), ((AfamPropertyList)r.CaseProps).GroupList.Find("Physical").Properties);
             Assert.True(r.RemoveUserProperty(r.CaseProps.Find("UserProp")));
             Assert.Null(r.CaseProps.Find("UserProp"));
-            M.CurrentCase = null;
-            M.CloseCase(r);
+            _manager.CurrentCase = null;
+            _manager.CloseCase(r);
         }
 
         // J25: a user component is added, kept with the case, and removed; a built-in one is not.
@@ -75,23 +74,23 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void UserComponentAddedAndRemoved()
         {
             AfamCase c = Cases.New();
-            M.CurrentCase = c;
-            AfamComponentList cl = (AfamComponentList)M.ComponentTable();
+            _manager.CurrentCase = c;
+            AfamComponentList cl = (AfamComponentList)_manager.ComponentTable();
             Assert.NotNull(cl.FindComponent("n2"));
             cl.AddComponent("MyComp", "9999-00-1", "C10H22", "User");
             Assert.NotNull(cl.FindComponent("mycomp"));
             c.SetPureProp("MolecularWeight", "MYCOMP", 142.0);
             AfamCase r = Cases.SaveAndReopen(c);
-            M.CurrentCase = r;
+            _manager.CurrentCase = r;
             Assert.Equal(142.0, r.PureCaseProps["MolecularWeight"]["MYCOMP"]);
             Assert.NotNull(((AfamComponentList)r.CaseComps).FindComponent("MyComp"));
             Assert.False(cl.RemoveComponent("NITROGEN"));
             Assert.True(cl.RemoveComponent("MyComp"));
             Assert.Null(cl.FindComponent("MyComp"));
-            M.CurrentCase = null;
-            M.CloseCase(r);
+            _manager.CurrentCase = null;
+            _manager.CloseCase(r);
         }
-    
+
         // J26: the assay description, its levels and its bulk detail values (filled on
         // characterization) are kept after save and reopen.
         [Fact]
@@ -118,7 +117,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
                     e.SulfurLevel, e.WeightLevel, e.CCStatus });
             Assert.Equal("StdLiquidDensity", e.DetailProperties[0].Property.Name);
             Assert.Equal(bulk, e.DetailBulkValue(0).ValueSI);
-            M.CloseCase(r);
+            _manager.CloseCase(r);
         }
 
         // J26: distillation options reach the engine (a higher IBP percent gives a higher IBP) and
@@ -128,23 +127,31 @@ namespace BelneLia.TorroRex.AfamData.Tests
         {
             AfamCase c = Cases.New();
             AfamAssayTable a = Cases.PlainAssay(c, "A");
-            c.DistOptions.IBP = 1.0;
-            Assert.True(a.Characterize());
-            double ibp1 = a.InitialBoilingPoint.ValueSI;
-            c.DistOptions.IBP = 10.0;
-            c.DistOptions.FBP = 90.0;
-            Assert.True(a.Characterize());
-            double ibp10 = a.InitialBoilingPoint.ValueSI;
-            Assert.True(ibp10 > ibp1);
-            AfamCase r = Cases.SaveAndReopen(c);
-            Assert.Equal(new[] { 10.0, 90.0 }, new[] { r.DistOptions.IBP, r.DistOptions.FBP });
-            c.DistOptions.IBP = 1.0;
-            M.CurrentCase = r;
-            AfamAssay ra = (AfamAssay)r.FindAssay("A");
-            Assert.True(ra.Characterize());
-            Assert.Equal(ibp10, ra.InitialBoilingPoint.ValueSI, 6);
-            M.CurrentCase = null;
-            M.CloseCase(r);
+            try
+            {
+                c.DistOptions.IBP = 1.0;
+                Assert.True(a.Characterize());
+                double ibp1 = a.InitialBoilingPoint.ValueSI;
+                c.DistOptions.IBP = 10.0;
+                c.DistOptions.FBP = 90.0;
+                Assert.True(a.Characterize());
+                double ibp10 = a.InitialBoilingPoint.ValueSI;
+                Assert.True(ibp10 > ibp1);
+                AfamCase r = Cases.SaveAndReopen(c);
+                Assert.Equal(new[] { 10.0, 90.0 }, new[] { r.DistOptions.IBP, r.DistOptions.FBP });
+                c.DistOptions.IBP = 1.0;
+                _manager.CurrentCase = r;
+                AfamAssay ra = (AfamAssay)r.FindAssay("A");
+                Assert.True(ra.Characterize());
+                Assert.Equal(ibp10, ra.InitialBoilingPoint.ValueSI, 6);
+                _manager.CurrentCase = null;
+                _manager.CloseCase(r);
+            }
+            finally
+            {
+                // The engine is the manager's, shared by all cases: it gets back the options a new case has.
+                Cases.New().DistOptions.SetPropCalculator();
+            }
         }
-}
+    }
 }

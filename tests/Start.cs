@@ -1,5 +1,3 @@
-using System.IO;
-using BelneLia.TorroRex.AfamData;
 using Xunit;
 
 namespace BelneLia.TorroRex.AfamData.Tests
