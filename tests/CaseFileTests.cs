@@ -44,6 +44,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return string.Join("; ", c.Assays.OrderBy(a => a.Name).Select(Dump));
         }
 
+        // A new case with three plain assays, A, B and C, whose sulfur is scaled 1, 2 and 3.
+        private static AfamCase CaseOfThreeAssays()
+        {
+            AfamCase theCase = Cases.New();
+            Cases.PlainAssay(theCase, "A", 1);
+            Cases.PlainAssay(theCase, "B", 2);
+            Cases.PlainAssay(theCase, "C", 3);
+            return theCase;
+        }
+
         // J2: assays listed, copies independent, names unique.
         [Fact]
         public void AssaysCreatedCopiedRenamedRemoved()
@@ -93,10 +103,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         [Fact]
         public void SaveInPlaceKeepsUnloadedAssays()
         {
-            AfamCase c = Cases.New();
-            Cases.PlainAssay(c, "A", 1);
-            Cases.PlainAssay(c, "B", 2);
-            Cases.PlainAssay(c, "C", 3);
+            AfamCase c = CaseOfThreeAssays();
             string f = TempFile();
             Assert.True(_manager.SaveCaseAs(c, f));
             _manager.CloseCase(c);
@@ -143,10 +150,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         [Fact]
         public void ExportCarriesChosenAssays()
         {
-            AfamCase c = Cases.New();
-            Cases.PlainAssay(c, "A", 1);
-            Cases.PlainAssay(c, "B", 2);
-            Cases.PlainAssay(c, "C", 3);
+            AfamCase c = CaseOfThreeAssays();
             string f = TempFile();
             AfamCase e = Cases.New();
             e.ExportAssays(c, f, new List<string> { "A", "C" });
@@ -203,10 +207,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         [Fact]
         public void SaveAsOfPartlyLoadedCaseKeepsEveryAssay()
         {
-            AfamCase theCase = Cases.New();
-            Cases.PlainAssay(theCase, "A", 1);
-            Cases.PlainAssay(theCase, "B", 2);
-            Cases.PlainAssay(theCase, "C", 3);
+            AfamCase theCase = CaseOfThreeAssays();
             string before = DumpAll(theCase);
             AfamCase reopened = Cases.SaveAndReopen(theCase);
             Assert.Equal(0.02, ((IAfamAssayTable)reopened.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
