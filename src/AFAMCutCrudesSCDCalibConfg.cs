@@ -353,7 +353,7 @@ namespace BelneLia.TorroRex.AfamData
             bool rbool = true;
             // Position in this list is the index into each cut's guess array and must match the
             // layout GetInitialGuess builds.
-            string[] paramnames = new string[] { "ECP", "ECP MIN", "ECP MAX", "SITOP", "SITOP MIN", "SITOP MAX", "SIBOT", "SIBOT MIN", "SIBOT MAX", "ECPOffSET", "ECPOffSET MIN", "ECPOffSET MAX" };
+            string[] paramnames = new string[] { "ECP", "ECP MIN", "ECP MAX", "SITOP", "SITOP MIN", "SITOP MAX", "SIBOT", "SIBOT MIN", "SIBOT MAX", "ECPOFFSET", "ECPOFFSET MIN", "ECPOFFSET MAX" };
             if (_initialGuess == null)
             {
                 return false;
