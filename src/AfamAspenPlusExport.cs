@@ -83,10 +83,17 @@ namespace BelneLia.TorroRex.AfamData
 
             // Each distillation value becomes an upper cut boundary, sorted ascending so each cut
             // starts where the previous one ended. The first cut starts at the open light
-            // boundary.
+            // boundary. Points the engine could not calculate are left out.
             var prop = distTable.ValuesForCut(cut)
+                .Where(distResult => distResult.Value.VType == AfamValueType.Defined && distResult.Value.ValueSI != FEMPTY)
                 .Select(distResult => distResult.Value.ValueSI)
-                .OrderBy(x => x);
+                .OrderBy(x => x)
+                .ToList();
+
+            if (prop.Count == 0)
+            {
+                return false;
+            }
 
             var ibp = _IBP;
             foreach (var point in prop)

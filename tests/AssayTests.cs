@@ -133,6 +133,27 @@ namespace BelneLia.TorroRex.AfamData.Tests
             double light = assay.GetCentroidPercent(properties.Cuts[0], false);
             double heavy = assay.GetCentroidPercent(properties.Cuts[properties.Cuts.Length - 1], false);
             Assert.True(light < heavy);
+
+            // Without densities there is no volume curve: the cuts follow the boiling range, open at both ends.
+            AfamAssayTable noDensity = (AfamAssayTable)theCase.CreateAssay("B");
+            IAfamPropertiesForCutsTable raw = noDensity.CreateRawDataTable("Cuts");
+            raw.Properties.CreatePropertyInstance("CutYieldByWt");
+            double[] bounds = { -12345, 100, 200, 350, 12345 };
+            for (int i = 0; i < 4; i++)
+            {
+                IAfamCutDescription cut = raw.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = bounds[i];
+                cut.UpperTemperature.ValueSI = bounds[i + 1];
+                raw.CreateAt(i, 0).SetValueSI(yields[i]);
+            }
+            Assert.True(noDensity.Characterize());
+            IAfamCutSet cuts = noDensity.GetAspenPlusPropertyTable().Cuts;
+            Assert.Equal(-12345, cuts[0].LowerTemperature.ValueSI);
+            Assert.Equal(12345, cuts[cuts.Length - 1].UpperTemperature.ValueSI);
+            for (int i = 0; i < cuts.Length; i++)
+            {
+                Assert.True(cuts[i].LowerTemperature.ValueSI < cuts[i].UpperTemperature.ValueSI);
+            }
         }
 
         // An assay without input is refused: characterization fails and says so in its status.
