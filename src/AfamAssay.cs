@@ -481,9 +481,8 @@ namespace BelneLia.TorroRex.AfamData
             _isBackBlend = other._isBackBlend;
             if (_isBackBlend)
             {
-                // This passes myCase rather than _case, so it can be null when the source case is
-                // reused.
-                _backblend = new Backblend(other._backblend, this, myCase);
+                // This passes the resolved case, which is the source case when myCase is null.
+                _backblend = new Backblend(other._backblend, this, _case);
             }
 
             _overWriteType = other._overWriteType;
@@ -536,7 +535,7 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                _flashAssay = new AfamAssayFlashAssay(other._flashAssay, _case, other);
+                _flashAssay = new AfamAssayFlashAssay(other._flashAssay, _case, this);
             }
 
             _isSingleStream = other._isSingleStream;
@@ -3041,7 +3040,7 @@ namespace BelneLia.TorroRex.AfamData
                     }
                 }
                 _refsysPropNames.Add(pair.Key, propInst);
-                _refsysPropIDs.Add(other._refsysPropIDs.ElementAt(i++).Key, propInst);
+                _refsysPropIDs.Add(other._refsysPropIDs.ElementAt(i).Key, propInst);
                 for (int j = 0; j < _refsysOutputTable.Cuts.Cuts.Count(); j++)
                 {
                     if (other._refsysOutputTable[j, i] != null)
@@ -3058,6 +3057,7 @@ namespace BelneLia.TorroRex.AfamData
                         }
                     }
                 }
+                i++;
             }
 
             // Copy remaining value.
