@@ -375,7 +375,7 @@ namespace BelneLia.TorroRex.AfamData
         #region IPersistStream Members
         /// <summary>
         /// Maps a target file version to the internal version written for it. A target not listed
-        /// here is labelled with the current internal version.
+        /// here is labelled version 1 when below 35, otherwise with the current internal version.
         /// </summary>
         static private Dictionary<double, int> _versionMap = new Dictionary<double, int>() {
                                                                                                    { 33, 1}
@@ -393,6 +393,8 @@ namespace BelneLia.TorroRex.AfamData
             {
                 if (_versionMap.ContainsKey(dver))
                     bw.Write(_versionMap[dver]);
+                else if (dver < 35)
+                    bw.Write(1);
                 else
                     bw.Write(_internalVersion);
             }
