@@ -201,6 +201,8 @@ namespace BelneLia.TorroRex.AfamData {
             }
             _name = other._name;
             _status = other._status;
+            _ccstatus = other._ccstatus;
+            _mcstatus = other._mcstatus;
             _sampleid = other._sampleid;
             _country = other._country;
             _region = other._region;
@@ -495,7 +497,7 @@ namespace BelneLia.TorroRex.AfamData {
             }
             set {
                 _region = value;
-                if (_country != null && _country.Length > 0) {
+                if (_region != null && _country != null && _country.Length > 0) {
                     int regionListCount = _countryRegionList.Length;
                     for (int i = 0; i < regionListCount; i++) {
                         if (_country.CompareTo(_countryRegionList[i]._country) == 0) {
@@ -799,7 +801,7 @@ namespace BelneLia.TorroRex.AfamData {
                 _properties.Save(saveStream,dver);
             }
             // The count written is the property list length, not _values.Length. Each slot then
-            // holds a flag and a point count, followed by a flag and, when set, the saved value.
+            // holds a flag and, when set, a point count, followed by a flag and, when set, the saved value.
             if (_values == null) {
                 binaryWriter.Write((Int32)0);
             } else {
@@ -1080,7 +1082,7 @@ namespace BelneLia.TorroRex.AfamData {
                         _dataPointCounts[i] = binaryReader.ReadInt32();
                     } else {
                         Boolean flag = binaryReader.ReadBoolean();
-                        _dataPointCounts[i] = binaryReader.ReadInt32();
+                        _dataPointCounts[i] = flag ? binaryReader.ReadInt32() : 0;
                     }
 
                     // Each value is created for the property at the same index, then reads its own

@@ -100,6 +100,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssay a = Cases.PlainAssay(c, "A");
             AfamAssayDescription d = (AfamAssayDescription)a.Description;
             d.Country = "Norway";
+            d.Region = null;
             d.Well = "W1";
             d.PIMSTag = "NOR";
             d.SampleDate = new DateTime(2015, 3, 4);
