@@ -310,7 +310,7 @@ namespace BelneLia.TorroRex.AfamData
 				newAssay.RefSYSPropertyTable.Reset();
 			}
 			
-			if (_manager != null && (_manager.RunMode == RunMode.XLBuilder) && _isReadOnly)
+			if (_manager != null && (_manager.RunMode != RunMode.XLBuilder) && _isReadOnly)
 			{
 				newAssay.AdvSetting.IsColdPropertyConsistency = true;
 			}
@@ -357,10 +357,11 @@ namespace BelneLia.TorroRex.AfamData
 
 			OpenLibrary(true); // Keep the library open while coping, clode later 
 			
-			// Returning here leaves the library open, because CloseLibrary is not reached.
+			// The library is closed before returning when the assay is not found.
 			AfamAssay assay = FindAssay(libraryName) as AfamAssay;
 			if (assay == null)
 			{
+				CloseLibrary();
 				return null;
 			}
 			
@@ -454,6 +455,7 @@ namespace BelneLia.TorroRex.AfamData
 			AfamAssay assay = FindAssay(libraryName) as AfamAssay;
 			if (assay == null)
 			{
+				CloseLibrary();
 				return false;
 			}
 
@@ -477,6 +479,7 @@ namespace BelneLia.TorroRex.AfamData
 			AfamAssay assay = FindAssay(libraryName) as AfamAssay;
 			if (assay == null)
 			{
+				CloseLibrary();
 				return null;
 			}
 			
@@ -485,6 +488,7 @@ namespace BelneLia.TorroRex.AfamData
 
             if (newAssayIAfamAssay == null || assayToCase == null)
 			{
+				CloseLibrary();
 				return null;
 			}
 			
@@ -874,10 +878,9 @@ namespace BelneLia.TorroRex.AfamData
 			if (kvis.Any())
 			{
 				//check for existing instances, that 100 is defined in C and 210 in C or F.
-				bool param_kvisFound = false;
+				bool[] param_kvisFound = new bool[param_viscosities.Count()];
 				foreach (IAfamPropertyInstance pi in kvis)
 				{
-					int kvisInd = -1;
 					for (int i = 0; i < param_viscosities.Count(); i++)
 					{
 						// A parameter counts as matching a standard point when it is within 0.1 of
@@ -886,17 +889,17 @@ namespace BelneLia.TorroRex.AfamData
 							pi.Parameter.VType == AfamValueType.Defined &&
 							Math.Abs(pi.Parameter.ValueSI - param_viscosities[i]) < 0.1)
 						{
-							param_kvisFound = true;
-							kvisInd = i;
+							param_kvisFound[i] = true;
 						}
 					}
+				}
 
-					// A missing viscosity point is added only when this flag is still false and
-					// the instance matched one of the points; the flag is shared across all
-					// existing instances.
-					if (!param_kvisFound && kvisInd >= 0)
+				// A missing viscosity point is added once all existing instances have been checked.
+				for (int i = 0; i < param_viscosities.Count(); i++)
+				{
+					if (!param_kvisFound[i])
 					{
-						pil.CreatePropertyInstance("KinematicViscosity").Parameter.ValueSI = param_viscosities[kvisInd];
+						pil.CreatePropertyInstance("KinematicViscosity").Parameter.ValueSI = param_viscosities[i];
 					}
 				}
 			}
@@ -914,29 +917,28 @@ namespace BelneLia.TorroRex.AfamData
 			if (distmass.Any())
 			{
 				//check for existing instances, that all 9 cutpoints are defined, if not create
-				bool distfound = false;
+				bool[] distfound = new bool[cutpoints.Count()];
 				foreach (IAfamPropertyInstance pi in distmass)
 				{
-					int cutind = -1;
 					for (int i = 0; i < cutpoints.Count(); i++)
 					{
 						if (pi.Parameter != null &&
 							pi.Parameter.VType == AfamValueType.Defined &&
 							Math.Abs(pi.Parameter.ValueSI - cutpoints[i]) < 0.1)
 						{
-							distfound = true;
-							cutind = i;
+							distfound[i] = true;
 						}
 					}
-					
-					// A missing cut point is added only when this flag is still false and the
-					// instance matched a cut point; the flag is shared across all existing
-					// instances.
-					if (!distfound && cutind >= 0)
+				}
+
+				// A missing cut point is added once all existing instances have been checked.
+				for (int i = 0; i < cutpoints.Count(); i++)
+				{
+					if (!distfound[i])
 					{
 						IAfamPropertyInstance newpi = pil.CreatePropertyInstance("Distillation Mass @ X Pct");
 						newpi.Method = "TBP";
-						newpi.Parameter.ValueSI = cutpoints[cutind];
+						newpi.Parameter.ValueSI = cutpoints[i];
 					}
 				}
 			}
@@ -956,26 +958,27 @@ namespace BelneLia.TorroRex.AfamData
 			if (distvol.Any())
 			{
 				//check for existing instances, that all 9 cutpoints are defined, if not create
-				bool distfound = false;
+				bool[] distfound = new bool[cutpoints.Count()];
 				foreach (IAfamPropertyInstance pi in distvol)
 				{
-					int cutind = -1;
 					for (int i = 0; i < cutpoints.Count(); i++)
 					{
 						if (pi.Parameter != null &&
 							pi.Parameter.VType == AfamValueType.Defined &&
 							Math.Abs(pi.Parameter.ValueSI - cutpoints[i]) < 0.1)
 						{
-							distfound = true;
-							cutind = i;
+							distfound[i] = true;
 						}
 					}
+				}
 
-					if (!distfound && cutind >= 0)
+				for (int i = 0; i < cutpoints.Count(); i++)
+				{
+					if (!distfound[i])
 					{
 						IAfamPropertyInstance newpi = pil.CreatePropertyInstance("Distillation Vol @ X Pct");
 						newpi.Method = "TBP";
-						newpi.Parameter.ValueSI = cutpoints[cutind];
+						newpi.Parameter.ValueSI = cutpoints[i];
 					}
 				}
 			}

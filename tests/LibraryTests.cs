@@ -40,13 +40,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // J17/J18: a library made by the manager takes two assays, reopens from its file with the
-        // same names and values, and gives one of them to a case.
+        // same names and values, and gives one of them to a case; opened read-only, it turns on
+        // cold property consistency in a copy by index as by name.
         [Fact]
         public void LibraryKeepsAssaysAndCopiesIntoCase()
         {
             AfamCase c = Cases.New();
             Fill(c, "Alpha", 850.0);
-            Fill(c, "Beta", 920.0);
+            Fill(c, "Beta", 920.0).AdvSetting.IsColdPropertyConsistency = false;
             AfamAssayLibraryManager mgr = LibraryManager();
             string dir = TempFolder();
             Assert.True(mgr.CreateUserLibrary(dir, "Lib"));
@@ -63,6 +64,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
             IAfamAssay copy = back.CopyToCase("Beta", target, "B2");
             Assert.Same(copy, target.FindAssay("B2"));
             Assert.Equal(920.0, Density(copy));
+
+            AfamAssayLibraryManager mgr3 = LibraryManager();
+            Assert.True(mgr3.LoadUserLibraryReadOnly(dir, "Lib"));
+            AfamAssayLibrary readOnly = (AfamAssayLibrary)mgr3.UserLibraries[dir + "\\Lib.aal"];
+            Assert.True(readOnly.CopyToCase("Beta", Cases.New(), "B3").AdvSetting.IsColdPropertyConsistency);
+            Assert.True(readOnly.CopyToCase(1, Cases.New(), "B4").AdvSetting.IsColdPropertyConsistency);
         }
 
         // A characterized assay: two cuts (0-200 and 200-600 C) with yields and densities.
@@ -123,7 +130,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // Library edits reach the file: a same-named assay replaces the old one, rename and remove
-        // are kept; an existing file isn't created over, a missing one isn't loaded; built-ins refuse edits.
+        // are kept, also after a copy of a missing name; an existing file isn't created over, a missing
+        // one isn't loaded; built-ins refuse edits.
         [Fact]
         public void LibraryEditsKeptAndRefusals()
         {
@@ -136,6 +144,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssayLibrary lib = (AfamAssayLibrary)mgr.UserLibraries[key];
             Assert.True(lib.AddToLibrary(Fill(c, "Alpha", 850.0)));
             Assert.True(lib.AddToLibrary(Fill(d, "Alpha", 860.0)));
+            Assert.Null(lib.CopyToCase("Missing", Cases.New(), "M"));
             Assert.True(lib.AddToLibrary(Fill(c, "Beta", 920.0)));
             Assert.True(lib.RenameAssayInLibrary("Alpha", "Gamma"));
             Assert.False(lib.RenameAssayInLibrary("Alpha", "Delta"));
