@@ -340,9 +340,8 @@ namespace BelneLia.TorroRex.AfamData
             }
             String fileName = _newlibrary.LastFileName;
             AfamRandomFile file = new AfamRandomFile();
-            // A fresh copy is loaded from disk, changed and stored. The cached entry is not
-            // updated, so GetUserLibraryPrivilege keeps returning the old value until the library
-            // is loaded again.
+            // A fresh copy is loaded from disk, changed and stored. The cached entry is then
+            // given the same value, so GetUserLibraryPrivilege returns it.
             file.Open(fileName, FileMode.Open, FileAccess.ReadWrite);
             AfamAssayLibrary library = new AfamAssayLibrary(_manager, file, false);
             library.Load();
@@ -350,6 +349,7 @@ namespace BelneLia.TorroRex.AfamData
             library.SetDirty();
             library.Store();
             library.Close();
+            _newlibrary.XmlPrivilege = xmlPrivilege;
             return true;
         }
         /// <summary>
