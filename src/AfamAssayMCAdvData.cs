@@ -175,17 +175,9 @@ namespace BelneLia.TorroRex.AfamData
 
             // This block holds isUseData. It only exists in internal version 1 and above, and
             // Restore skips it for version 0 streams.
-            if (FileName != String.Empty)
-            {
-                bw.Write(true);
-                bw.Write(isUseData);
-                bw.Flush();
-            }
-            else
-            {
-                bw.Write(false);
-                bw.Flush();
-            }
+            bw.Write(true);
+            bw.Write(isUseData);
+            bw.Flush();
 
             if (FilePath != String.Empty)
             {
