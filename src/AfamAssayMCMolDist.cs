@@ -79,6 +79,11 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     bw.Write(_versionMap[dver]);
                 }
+                else if (dver < 34)
+                {
+                    // Any other target below 34 gets the same older layout as 33.0.
+                    bw.Write(_versionMap[33.0]);
+                }
                 else
                 {
                     //We might be asked for a version we don't know about because this is backwards compatable data
@@ -252,7 +257,7 @@ namespace BelneLia.TorroRex.AfamData
 
         /// <summary>
         /// Maps a requested file version to the internal version written for it. Requested versions
-        /// not listed here fall back to _internalVersion.
+        /// not listed here fall back to the 33.0 entry below 34, otherwise to _internalVersion.
         /// </summary>
         private static Dictionary<double, int> _versionMap = new Dictionary<double, int>()
         {
