@@ -242,8 +242,8 @@ namespace BelneLia.TorroRex.AfamData
         public void AddComponent(string CompName, double IBP, double FBP)
         {
             // Components added through this overload get an empty refsys name and are flagged as
-            // non-hypo.
-            RefsysComponent comp = new RefsysComponent(CompName, IBP, FBP, "", false);
+            // hypo.
+            RefsysComponent comp = new RefsysComponent(CompName, IBP, FBP, "", true);
             _complist.Add(comp);
         }
 
