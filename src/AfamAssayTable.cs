@@ -512,8 +512,9 @@ namespace BelneLia.TorroRex.AfamData
             base.Save(saveStream, dver);
 
             // dver is the target file version. -1 means current. A dver found in _versionMap
-            // writes the mapped version (33 maps to 0), and any other dver writes
-            // _internalVersion. Restore reads bulk options only when this number is above 0.
+            // writes the mapped version (33 maps to 0), any other dver below 34 writes 0, and
+            // any other dver writes _internalVersion. Restore reads bulk options only when this
+            // number is above 0.
             if(dver > -1)
             {
                 if(_versionMap.ContainsKey(dver))
@@ -522,7 +523,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 else
                 {
-                    sw.Write(_internalVersion);
+                    sw.Write(dver < 34 ? 0 : _internalVersion);
                 }
             }
             else
@@ -594,8 +595,7 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Targets below version 34 stop here with no bulk options block. They are written with
-            // version 0 (for 33) or _internalVersion (for other dver), and Restore only reads the
-            // flag when the version is above 0.
+            // version 0, and Restore only reads the flag when the version is above 0.
             if (dver > -1 && dver < 34)
                 return;
 
