@@ -57,6 +57,9 @@ namespace BelneLia.TorroRex.AfamData
 
         private string _xmlPrivilege = String.Empty;
 
+        // set when the user declines to open a file from a newer version
+        private bool _restoreDeclined = false;
+
         private Dictionary<string, List<double>> _refsysCompMap;
 
         private AfamPropertyList _caseProps;
@@ -151,8 +154,14 @@ namespace BelneLia.TorroRex.AfamData
         {
             _isRestoring = true;
             BinaryReader reader = _rfile.Reader(1);
+            _restoreDeclined = false;
             Restore(reader.BaseStream);
-            LastFileName = _rfile.FileName;
+            // A declined newer file is not recorded, so Store cannot overwrite it with the partly
+            // restored case; the case is still left clean, as the user changed nothing.
+            if (!_restoreDeclined)
+            {
+                LastFileName = _rfile.FileName;
+            }
             _dirtyFlag = false;
             _isRestoring = false;
         }
@@ -1366,7 +1375,10 @@ namespace BelneLia.TorroRex.AfamData
                          // Answering No leaves the case partly restored: only the version fields
                          // have been read and the assay table from the constructor is kept.
                          if (dgresult == DialogResult.No)
+                         {
+                            _restoreDeclined = true;
                             return;
+                         }
                     }
                 }
             }
@@ -1602,9 +1614,9 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     string tempName = assay.RefsysFluidPkg.FluidPackageName;
                     bool already = false;
-                    // Assumes the fluid package list exists; a case restored with a false
-                    // fluid-package flag has it null and throws here.
-                    foreach (IAfamAssayRefsys fp in _fluidPackages)
+                    // The property creates the fluid package list if a case restored with a
+                    // false fluid-package flag has it null.
+                    foreach (IAfamAssayRefsys fp in FluidPackages)
                     {
                         if (fp.FluidPackageName == tempName)
                         {
@@ -1613,7 +1625,7 @@ namespace BelneLia.TorroRex.AfamData
                         }
                     }
                     if (!already)
-                        _fluidPackages.Add(assay.RefsysFluidPkg);
+                        FluidPackages.Add(assay.RefsysFluidPkg);
                 }
             }
             // Do not need set dirty in the restoring process.

@@ -144,7 +144,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // Package rules: a name or refsys name already present is refused, the last package of a name is found,
-        // an assay's package missing from the case is added back, and an unvalidated package gives no table.
+        // an assay's package missing from the case is added back (also to a case that has no package list yet),
+        // and an unvalidated package gives no table.
         [Fact]
         public void FluidPackageRules()
         {
@@ -160,6 +161,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(theCase.RemoveFluidPackage(second));
             theCase.CheckAssayFPs();
             Assert.Same(assay.RefsysFluidPkg, theCase.FindFluidPackage("FP"));
+            AfamCase bare = Cases.New();
+            AfamAssayTable linked = Cases.PlainAssay(bare, "L");
+            linked.RefsysFluidPkg = assay.RefsysFluidPkg;
+            bare.CheckAssayFPs();
+            Assert.Same(assay.RefsysFluidPkg, bare.FindFluidPackage("FP"));
             ((AfamAssayRefsys)assay.RefsysFluidPkg).IsValid = false;
             Assert.False(assay.ReCutRefSYSPropertyTable());
             Assert.False(assay.SpiralRefit());
