@@ -266,6 +266,17 @@ namespace BelneLia.TorroRex.AfamData
             {
                 _openCases[openCase] = cs;
             }
+            else
+            {
+                if (openKey != null)
+                {
+                    _openCases[openKey] = cs;
+                }
+                if (readOnlyKey != null)
+                {
+                    _readOnlyCases[readOnlyKey] = cs;
+                }
+            }
             return success;
         }
 
@@ -294,6 +305,7 @@ namespace BelneLia.TorroRex.AfamData
         
         public bool ImportCase(IAfamCase current, string filename)
         {
+            bool wasOpen = _openCases.ContainsKey(Path.GetFullPath(filename));
             IAfamCase af2 = OpenCase(filename, false);
             if (af2 == null)
             {
@@ -305,12 +317,16 @@ namespace BelneLia.TorroRex.AfamData
             caseProps.MergeUserInto(currentProps);
             AfamComponentList.GetTable().MergeComponentList((AfamComponentList)af2.CaseComps, false);
             ((AfamComponentList)current.CaseComps).MergeComponentList((AfamComponentList)af2.CaseComps, false);
-            CloseCase(af2);
+            if (!wasOpen)
+            {
+                CloseCase(af2);
+            }
             return true;
         }
         
         public bool ImportCaseWithGuids(IAfamCase current, string filename)
         {
+            bool wasOpen = _openCases.ContainsKey(Path.GetFullPath(filename));
             IAfamCase af2 = OpenCase(filename, false);
             if (af2 == null)
             {
@@ -322,7 +338,10 @@ namespace BelneLia.TorroRex.AfamData
             caseProps.MergeUserInto(currentProps);
             AfamComponentList.GetTable().MergeComponentList((AfamComponentList)af2.CaseComps, false);
             ((AfamComponentList)current.CaseComps).MergeComponentList((AfamComponentList)af2.CaseComps, false);
-            CloseCase(af2);
+            if (!wasOpen)
+            {
+                CloseCase(af2);
+            }
             return true;
         }
         
@@ -334,6 +353,7 @@ namespace BelneLia.TorroRex.AfamData
                 currentCase.RemoveAssay(assayname);
                 return ImportCaseGuid(currentCase, assayname, filename, assayIndex);
             }
+            bool wasOpen = _openCases.ContainsKey(Path.GetFullPath(filename));
             AfamCase af2 = (AfamCase)OpenCaseLicenseCheck(filename, false, false);
             if (af2 == null)
             {
@@ -343,12 +363,16 @@ namespace BelneLia.TorroRex.AfamData
             IAfamAssay ia = af2.FindAssay(assayname);
             IAfamAssay ra = currentCase.ImportValues(ia);
 
-            CloseCase(af2);
+            if (!wasOpen)
+            {
+                CloseCase(af2);
+            }
             return ra;
         }
 
         public IAfamAssay ImportCaseGuid(IAfamCase currentCase, string assayname, string filename, int assayIndex = -1, bool importOptions = false)
         {
+            bool wasOpen = _openCases.ContainsKey(Path.GetFullPath(filename));
             AfamCase af2 = (AfamCase)OpenCase(filename, false);
             if (af2 == null)
             {
@@ -444,7 +468,10 @@ namespace BelneLia.TorroRex.AfamData
                 currentCase.DistOptions.IBP = af2.DistOptions.IBP; 
             }
 
-            CloseCase(af2);
+            if (!wasOpen)
+            {
+                CloseCase(af2);
+            }
             return ra;
         }
 
@@ -771,12 +798,13 @@ namespace BelneLia.TorroRex.AfamData
             {
                 assayNameList.Add(ia.Name);
             }
-            af2.Close();
+            CloseCase(af2);
             return assayNameList;
         }
 
         public IAfamAssay ImportAssayFromFile(IAfamCase currentCase, string assayname, string filename, int assayIndex = -1)
         {
+            bool wasOpen = _openCases.ContainsKey(Path.GetFullPath(filename));
             AfamCase af2 = (AfamCase)OpenCase(filename, false);
             if (af2 == null)
             {
@@ -821,7 +849,10 @@ namespace BelneLia.TorroRex.AfamData
                     break;
                 }
             }
-            af2.Close();
+            if (!wasOpen)
+            {
+                CloseCase(af2);
+            }
             return ra;
         }
 

@@ -185,7 +185,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Null(c.ImportValues(null));
         }
 
-        // J5: characterized values of an assay in a file are imported into the assay of that name.
+        // J5: characterized values of an assay in a file are imported into the assay of that name; a case
+        // that has the file open stays open.
         [Fact]
         public void ImportValuesCarriesCharacterization()
         {
@@ -201,6 +202,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Same(c.FindAssay("A"), imported);
             Assert.Equal(a.InitialBoilingPoint.ValueSI, imported.InitialBoilingPoint.ValueSI);
             Assert.Equal(AfamAssayStatus.Successful, imported.Description.CCStatus);
+            AfamCase openElsewhere = Cases.Open(f);
+            Assert.Same(imported, _manager.ImportAssayValues(c, "A", f));
+            Assert.True(_manager.SaveCase(openElsewhere));
+            _manager.CloseCase(openElsewhere);
         }
 
         // J3: a reopened case with one of three assays loaded is saved as a new file; that file holds all three.
