@@ -23,9 +23,9 @@ namespace BelneLia.TorroRex.AfamData
             _casNumber = null;
             _hysysID = -1;
             _compTable = table;
-            // Read here before the null check below, so a null table throws at this line and
-            // _tableIndex is never set to -1 by that branch.
-            _bp = _compTable.RealMissing;
+            // Taken from the table when there is one; without a table it keeps its default.
+            if (_compTable != null)
+                _bp = _compTable.RealMissing;
             _parentList = parent;
             // _degK is static, so the unit lookup runs once per process and later components reuse
             // it.
@@ -157,14 +157,15 @@ namespace BelneLia.TorroRex.AfamData
             set
             {
                 // Renaming goes through the parent list with the old and new names so it can
-                // re-key the component; built-in names are fixed to their table row.
+                // re-key the component; built-in names are fixed to their table row. The name
+                // changes only after the list accepts it, so a refused name leaves it as it was.
                 if (_source != AfamComponentSource.User)
                     throw new NotSupportedException("Unable to set Name for a Built-in component");
                 else
                 {
                     string tempStr = _name;
+                    _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.Name, this, tempStr, value);
                     _name = value;
-                    _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.Name, this, tempStr, _name);
                 }
             }
         }
@@ -447,7 +448,6 @@ namespace BelneLia.TorroRex.AfamData
                     return;
                 }
             }
-            else
             {
                 // The first accepted edit turns Built-in into Modified, so Save records the
                 // component as "Modified".
@@ -455,11 +455,13 @@ namespace BelneLia.TorroRex.AfamData
                     _source = AfamComponentSource.Modified;
                 if (!_propertyValues.ContainsKey(property.Name))
                 {
-                    // Stores a copy built from the edited value rather than the sender, so later
-                    // edits to the sender do not reach the stored value.
+                    // Stores a copy built from the edited value rather than the sender; later
+                    // edits to the sender are copied into it below.
                     AfamPropertyValue apv = new AfamPropertyValue(property, null) { ValueSI = val.ValueSI };
                     _propertyValues.Add(property.Name, apv);
                 }
+                else if (!ReferenceEquals(_propertyValues[property.Name], val))
+                    _propertyValues[property.Name].ValueSI = val.ValueSI;
 
                 _parentList.ComponentModified(this);
             }
@@ -732,6 +734,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 _source = AfamComponentSource.Built_in;
             }
+            bool bpSaved = (_source == AfamComponentSource.User);
             // Built-in or Modified components refill identity fields from the table. If the name
             // is no longer in the table, the component becomes User, but its group and formula
             // stay unset because they were not saved for non-User components.
@@ -740,9 +743,9 @@ namespace BelneLia.TorroRex.AfamData
                 _tableIndex = _compTable.Components.IndexOf(_name);
                 if (_tableIndex < 0)
                 {
-                    // Becomes User after the source tag was read, so the User-only boiling point
-                    // read further down now applies to this component although Save did not write
-                    // it for a non-User source.
+                    // Becomes User after the source tag was read; the boiling point read further
+                    // down still follows the saved tag, since Save did not write it for a
+                    // non-User source.
                     _source = AfamComponentSource.User;
                 }
                 else
@@ -821,7 +824,7 @@ namespace BelneLia.TorroRex.AfamData
             if (internalVer > 1)
                 _stdDeviation = saveFile.ReadDouble();
 
-            if (internalVer > 2 && _source == AfamComponentSource.User)
+            if (internalVer > 2 && bpSaved)
                 _bp = saveFile.ReadDouble();
 
             if (internalVer > 3)

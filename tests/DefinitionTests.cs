@@ -80,9 +80,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             cl.AddComponent("MyComp", "9999-00-1", "C10H22", "User");
             Assert.NotNull(cl.FindComponent("mycomp"));
             c.SetPureProp("MolecularWeight", "MYCOMP", 142.0);
+            // Each edit of a built-in component's value is kept with the case, not only the first.
+            IAfamPropertyValue density = cl.FindComponent("WATER").GetPropertyByName("StdLiquidDensity");
+            density.ValueSI = 990.0;
+            density.ValueSI = 995.0;
             AfamCase r = Cases.SaveAndReopen(c);
             _manager.CurrentCase = r;
             Assert.Equal(142.0, r.PureCaseProps["MolecularWeight"]["MYCOMP"]);
+            IAfamComponent water = ((AfamComponentList)r.CaseComps).FindComponent("WATER");
+            Assert.Equal(995.0, water.GetPropertyByName("StdLiquidDensity").ValueSI);
             Assert.NotNull(((AfamComponentList)r.CaseComps).FindComponent("MyComp"));
             Assert.False(cl.RemoveComponent("NITROGEN"));
             Assert.True(cl.RemoveComponent("MyComp"));
