@@ -357,10 +357,14 @@ namespace BelneLia.TorroRex.AfamData
         }
         /// <summary>
         /// Adds a user component, stored upper-cased, with the given name used as both display and
-        /// Hysys name. A name that already exists throws from the dictionary Add.
+        /// Hysys name. A name that already exists throws before anything is changed.
         /// </summary>
         public IAfamComponent AddComponent(string name, string casNumber, string formula, string groupName)
         {
+            if (_componentDirectory.ContainsKey(name.ToUpperInvariant()) || _internalComponents.ContainsKey(name.ToUpperInvariant()))
+            {
+                throw new ArgumentException("A component with this name already exists.", "name");
+            }
             if (!_groupNames.ContainsKey(groupName))
             {
                 List<string> nl = new List<string>();
@@ -403,6 +407,10 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public IAfamComponent AddComponent(string name, string casNumber, string formula, string groupName, int hysysID)
         {
+            if (_componentDirectory.ContainsKey(name.ToUpperInvariant()) || _internalComponents.ContainsKey(name.ToUpperInvariant()))
+            {
+                throw new ArgumentException("A component with this name already exists.", "name");
+            }
             if (!_groupNames.ContainsKey(groupName))
             {
                 List<string> nl = new List<string>();
@@ -594,6 +602,10 @@ namespace BelneLia.TorroRex.AfamData
                 // Directory and dictionary keys use the upper-cased new name, while the group list
                 // stores newValue as given.
                 string cname = newValue.ToUpperInvariant();
+                if (cname != oldValue && (_internalComponents.ContainsKey(cname) || _componentDirectory.ContainsKey(cname)))
+                {
+                    throw new ArgumentException("A component with this name already exists.", "newValue");
+                }
                 _internalComponents.Remove(oldValue);
                 _internalComponents.Add(cname, c);
                 _componentDirectory.Remove(oldValue);
@@ -612,12 +624,12 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     _groupNames[oldValue].Remove(c.Name);
                 }
-                // Moving into a group that does not exist yet leaves the component in no group
-                // list.
-                if (_groupNames.ContainsKey(newValue))
+                // Moving into a group that does not exist yet creates that group list.
+                if (!_groupNames.ContainsKey(newValue))
                 {
-                    _groupNames[newValue].Add(c.Name);
+                    _groupNames.Add(newValue, new List<string>());
                 }
+                _groupNames[newValue].Add(c.Name);
             }
             else if (item == 2)
             {

@@ -93,6 +93,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.False(cl.RemoveComponent("NITROGEN"));
             Assert.True(cl.RemoveComponent("MyComp"));
             Assert.Null(cl.FindComponent("MyComp"));
+            // A user component moved into a new group is listed there; a rename onto a taken name is
+            // refused and leaves the component as it was.
+            AfamComponent other = (AfamComponent)cl.AddComponent("Other", "9999-00-2", "C12H26", "User");
+            other.GroupName = "Mine";
+            Assert.Contains("OTHER", cl.ComponentNamesByGroup("Mine"));
+            Assert.Throws<ArgumentException>(() => { other.Name = "NITROGEN"; });
+            Assert.Equal("OTHER", other.Name);
+            Assert.True(cl.RemoveComponent("Other"));
+            Assert.NotNull(cl.FindComponent("NITROGEN"));
             _manager.CurrentCase = null;
             _manager.CloseCase(r);
         }
