@@ -37,15 +37,16 @@ namespace BelneLia.TorroRex.AfamData
         }
 		
 		/// <summary>
-		/// Unlike FromSIToCurrent, a dimension missing from the current set is not caught here, so
-		/// the lookup result must be non-null.
+		/// Like FromSIToCurrent, a dimension missing from the current set leaves the value
+		/// unconverted.
 		/// </summary>
 		public static double FromCurrentToSI(double currentValue, IAfamProperty property, AfamCase acamCase)
         {
             if (property.Units != null && acamCase.CurrentUnits != null) 
             {
                 IAfamUnitValue unitval = acamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
-                return unitval.ConvertToSI(currentValue);
+                if (unitval != null)
+                    return unitval.ConvertToSI(currentValue);
             }
             return currentValue;
         }

@@ -42,6 +42,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal("Mine", r.CurrentUnits.Name);
             Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
+            // A unit set without the property's dimension leaves a value in current units as it is.
+            r.CurrentUnits = ut.CreateUnitSet("Bare", null);
+            AfamPropertyValue w = new AfamPropertyValue(AfamPropertyList.GetTable().Find("StdLiquidDensity"), r);
+            w.ValueInCurrentUnits = 900.0;
+            Assert.Equal(900.0, w.ValueSI, 6);
             _manager.CloseCase(r);
         }
 
