@@ -35,7 +35,9 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         private static Dictionary<double, int> _versionMap = new Dictionary<double, int>
         {
-            { 33.0d, 2 }
+            { 33.0d, 2 },
+            { 34.0d, 5 },
+            { 35.0d, 5 }
         };
         /// <summary>
         /// Current block version. It is written whenever dver is negative or not in the map, and
