@@ -106,7 +106,12 @@ namespace BelneLia.TorroRex.AfamData
         public void SaveWithOption(Stream saveStream, bool skipParentChild, double dver = -1.0)
         {
             BinaryWriter binaryWriter = new BinaryWriter(saveStream);
-            binaryWriter.Write(_internalVersion);
+            int headerVersion = _internalVersion;
+            if (dver >= 0 && dver < 35f)
+                headerVersion = 5;
+            if (dver >= 0 && dver < 34f)
+                headerVersion = 4;
+            binaryWriter.Write(headerVersion);
             if (!String.IsNullOrEmpty(_pIMSCutCode))
             {
                 binaryWriter.Write(_pIMSCutCode);
@@ -183,7 +188,7 @@ namespace BelneLia.TorroRex.AfamData
 
             binaryWriter.Write(_lossFrac);
             // Fields are left out when a target dver is below 34 or 35. This leaves those fields
-            // out of the bytes, while the version header written above still says 6.
+            // out of the bytes, and the version header written above is lowered to match.
             if (dver >= 34f || dver < 0)
             {
                 binaryWriter.Write(_isStarIFVT);

@@ -38,6 +38,19 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(0.25, bcc.FindFracModelInfo("LN1").SIBottom);
             IAfamCutCrudesTowerCut cut = ((AFAMCutCrudesTowerList)bcc.TowerList).Find("CDU").CutList.Cuts.Single();
             Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
+
+            // Saved again in the "V8.7" layout, which has no towers, the cut and what follows it are kept.
+            AfamCaseManager manager = AfamCaseManager.GetCaseManager();
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+            Assert.True(manager.SaveCaseAs(back, file, "V8.7"));
+            manager.CloseCase(back);
+            AfamCase oldCase = Cases.Open(file);
+            AfamPIMSTables oldTables = (AfamPIMSTables)oldCase.PIMSTables;
+            Assert.Equal("buy", ((AfamCutCrudesBuyTable)oldTables.BuyTable.Single()).BuyTableText);
+            AfamCutCrudes oldCutCrudes = (AfamCutCrudes)oldTables.PIMSTableAssays.Single().CutCrudes;
+            Assert.Equal("LN1", oldCutCrudes.CutInfoList.Single().PIMSCutCode);
+            Assert.Equal(0.25, oldCutCrudes.FindFracModelInfo("LN1").SIBottom);
+            manager.CloseCase(oldCase);
         }
 
         // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
