@@ -75,6 +75,20 @@ namespace BelneLia.TorroRex.AfamData
         private static double FEMPTY = -32767.0;
 
         /// <summary>
+        /// Converts a temperature in the configuration's CutTempUnit to SI (degrees C) through the
+        /// unit table. FEMPTY is kept as it is, and a unit the table does not know is taken as C.
+        /// </summary>
+        private double ToSITemperature(double value)
+        {
+            IAfamUnitValue unit = AfamUnitTable.GetTable().FindDimension("Temperature").FindValue(_towerconfg.CutTempUnit);
+            if ((value == FEMPTY) || (unit == null))
+            {
+                return value;
+            }
+            return unit.ConvertToSI(value);
+        }
+
+        /// <summary>
         /// Class to store input data values and associated info.
         /// </summary>
         public AFAMCutCrudesSCDCalibTowerInput()
@@ -186,10 +200,10 @@ namespace BelneLia.TorroRex.AfamData
                     }
                     IAfamCutDescription dummcut1 = dataset.CreateCut();
                     dummcut1.Name = thecutname;
-                    // The values are passed to SetValueSI as stored, with no conversion from the
-                    // configuration's CutTempUnit.
-                    dummcut1.LowerTemperature.SetValueSI(lowertemppoint);
-                    dummcut1.UpperTemperature.SetValueSI(uppertemppoint);
+                    // The values are converted from the configuration's CutTempUnit to SI before
+                    // they are set.
+                    dummcut1.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
+                    dummcut1.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
                 }
             }
             return status;
@@ -262,8 +276,8 @@ namespace BelneLia.TorroRex.AfamData
 
                     IAfamCutDescription dummcut1 = dataset.CreateCut();
                     dummcut1.Name = thecutname;
-                    dummcut1.LowerTemperature.SetValueSI(lowertemppoint);
-                    dummcut1.UpperTemperature.SetValueSI(uppertemppoint);
+                    dummcut1.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
+                    dummcut1.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
                 }
             }
             return status;

@@ -96,6 +96,18 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(15.0, cc.FindFracModelInfo("LN1").SITop);
             Assert.Equal(25.0, cc.FindFracModelInfo("LN1").SIBottom);
             Assert.Equal(20.0, cc.FindFracModelInfo("HN1").SITop);
+
+            // Cut end points given in F are set on the input cuts in SI (C).
+            AfamCase fahrenheitCase = Cases.New();
+            AfamCutCrudes fahrenheitCutCrudes = TowerSetup(fahrenheitCase);
+            foreach (IAfamCutCrudesCutInfo info in fahrenheitCutCrudes.CutInfoList)
+            {
+                info.TemperatureUnit = "F";
+            }
+            AFAMCutCrudesSCDCalibTowerList fahrenheitList = (AFAMCutCrudesSCDCalibTowerList)fahrenheitCutCrudes.SCDCalib;
+            AFAMCutCrudesSCDCalibTower fahrenheitTower = (AFAMCutCrudesSCDCalibTower)fahrenheitList.Towers["CDU"];
+            IAfamPropertiesForCutsTable fahrenheitInput = ((AFAMCutCrudesSCDCalibTowerInput)fahrenheitTower.TowerInput).HeavyStreamInput;
+            Assert.Equal((90.0 - 32.0) / 1.8, fahrenheitInput.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI, 9);
         }
 
         // A calibration (guesses, tuning, tower configuration) and swing-cut options are kept
