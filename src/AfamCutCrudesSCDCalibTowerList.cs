@@ -158,14 +158,17 @@ namespace BelneLia.TorroRex.AfamData
             for (int i = 0; i < count; i++)
             {
                 string name = saveReader.ReadString();
-                // The source tower is taken by position i in the cut-crudes tower list, not looked
-                // up by the saved name, so the stored order has to match that list's order.
-                IAfamCutCrudesTower tower = _theCutCrudes.TowerList.Towers.ElementAt(i);
+                // The source tower is looked up by the saved name in the cut-crudes tower list.
+                IAfamCutCrudesTower tower = _theCutCrudes.TowerList.Towers.FirstOrDefault(t => t.Name == name);
                 // A new tower is built from the case and cut-crudes given to this list, so both
-                // must be set before Restore is called.
+                // must be set before Restore is called. A saved tower no longer in that list is
+                // read through a stand-in tower of the same name, so the stream stays in step,
+                // and is then left out.
                 IAfamCutCrudesSCDCalibTower calibtower = new AFAMCutCrudesSCDCalibTower(_thecase, _theCutCrudes,
-                     tower);
+                     tower ?? new AFAMCutCrudesTower(name));
                 calibtower.Restore(saveStream);
+                if (tower == null)
+                    continue;
                 // A restored tower replaces any entry already stored under the same name.
                 if (_towers.ContainsKey(name))
                 {

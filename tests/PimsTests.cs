@@ -132,6 +132,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(15.0, bt.TowerCalibResults.TunedParam["LN1"][1]);
             Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)bt.TowerConfiguration).PIMSCutCodes);
             Assert.Equal(0, bc.UserPropertySwingCutOption["SPG"]);
+
+            // The calibration of a tower since removed from the tower list is left out on reopen.
+            AFAMCutCrudesTowerList towers = (AFAMCutCrudesTowerList)bc.TowerList;
+            ((AFAMCutCrudesSCDCalibTowerList)bc.SCDCalib).CreateTower(towers.Create("VDU"));
+            towers.Remove(towers.Find("CDU"));
+            AfamCase again = Cases.SaveAndReopen(back);
+            AfamCutCrudes againCutCrudes = (AfamCutCrudes)((AfamPIMSTables)again.PIMSTables).PIMSTableAssays.Single().CutCrudes;
+            Assert.Equal(new[] { "VDU" }, ((AFAMCutCrudesSCDCalibTowerList)againCutCrudes.SCDCalib).Towers.Keys);
         }
     }
 }
