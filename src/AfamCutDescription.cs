@@ -80,6 +80,8 @@ namespace BelneLia.TorroRex.AfamData
             _tlower = new AfamPropertyValue(other._tlower);
             _tupper = new AfamPropertyValue(other._tupper);
             _name = other._name;
+            _class = other._class;
+            StreamType = other.StreamType;
             _component = other._component;
             _tlower.PropertyValueChanged += _t_PropertyValueChanged;
             _tupper.PropertyValueChanged += _t_PropertyValueChanged;
@@ -233,6 +235,8 @@ namespace BelneLia.TorroRex.AfamData
             // so older readers skip fields they do not know.
             if (dver > -1 && _versionMap.ContainsKey(dver))
                 bin.Write(_versionMap[dver]);
+            else if (dver > -1 && dver < 34)
+                bin.Write(_versionMap[33d]);
             else
                 bin.Write(_internalVersion);
             bin.Flush();
