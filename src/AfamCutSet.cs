@@ -278,9 +278,8 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 if (i == -1)
                 {
-                    // The other set's cut object is added as is, not copied, so it still reports
-                    // to its original set.
-                    newCuts.Add(ocut);
+                    // The other set's cut is copied, so the copy reports to this set.
+                    newCuts.Add(new AfamCutDescription(this, ocut));
                     results[ir++] = 2;
                 }
                 else
