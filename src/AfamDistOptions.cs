@@ -150,6 +150,10 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public void SetPropCalculator()
         {
+            if (_manager == null)
+            {
+                return;
+            }
             _manager.Calculator.SetPCOptions(_ibp, _fbp, _D2887option, _curveFitOption, _D86method);
         }
 
