@@ -78,7 +78,7 @@ namespace BelneLia.TorroRex.AfamData
         }
         /// <summary>
         /// Copy constructor for another case or assay. A copied row is kept only where the source
-        /// table has one at the same index, so a shorter source table gives shorter lists here.
+        /// table has one at the same index; other rows get an empty value and a cleared flag.
         /// </summary>
         public AfamGuidePointTable(AfamCase theCase, AfamAssayTable assay, AfamGuidePointTable other)
         {
@@ -101,6 +101,11 @@ namespace BelneLia.TorroRex.AfamData
                     propValClone = new AfamPropertyValue(other._inputValues[i]);
                     _inputValues.Add(propValClone);
                     _ignoreInputFlags.Add(other._ignoreInputFlags[i]);
+                }
+                else
+                {
+                    _inputValues.Add(new AfamPropertyValue(_propertyInstance.Property, this._case));
+                    _ignoreInputFlags.Add(false);
                 }
 
 
@@ -209,6 +214,18 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     ignoreInputFlags.Add(false);
                 }
+            }
+            // All cuts are rebuilt from the new input cuts, and each guide point cut is added back,
+            // so the predicted and adjusted rows below follow the new cuts and the guide points.
+            _allCuts = new AfamCutSet("GuidePointAllCuts", _case, _assay);
+            _allCuts.Merge(allCuts);
+            foreach (AfamGuidePoint pnt in _guidePoints)
+            {
+                AfamCutDescription gpCut = (AfamCutDescription)_allCuts.CreateCut();
+                pnt.AttachedCut = gpCut;
+                gpCut.LowerTemperature.ValueSI = pnt.Temperature.ValueSI;
+                gpCut.UpperTemperature.ValueSI = pnt.Temperature.ValueSI;
+                gpCut.Name = string.Format("GuidePoint @ {0}", pnt.Temperature.ValueSI);
             }
             // Predicted and adjusted rows follow _allCuts, which also holds the guide point cuts.
             foreach (AfamCutDescription cut in _allCuts.Cuts)

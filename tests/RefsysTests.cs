@@ -226,6 +226,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(gp.RemoveGuidePoint(p));
             Assert.False(gp.RemoveGuidePoint(p));
             Assert.Equal(ignored, SulfurAt(assay, 295), 6);
+            // A raw cut added after the table was built shapes the property once the table is updated.
+            IAfamCutDescription added = raw.Cuts.CreateCut();
+            added.LowerTemperature.ValueSI = 300;
+            added.UpperTemperature.ValueSI = 350;
+            raw.CreateAt(4, Column(raw, "SulfurByWt")).SetValueSI(6.0);
+            gp.Update();
+            var q = (AfamGuidePoint)gp.CreateGuidePoint();
+            q.Temperature.ValueSI = 150;
+            q.Value.ValueSI = 0.5;
+            Assert.True(SulfurAt(assay, 325) > 5.0);
         }
 
         // The valid micro-cut grid: 20 equal cuts from the rounded IBP, closed at the given IBP and FBP, with a
