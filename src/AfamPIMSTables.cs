@@ -505,16 +505,17 @@ namespace BelneLia.TorroRex.AfamData
                     _crdDistTable.Add(retVal);
                 else
                 {
-                    // The name must have at least three characters here, and so must every
-                    // existing table name compared below, or Substring throws.
-                    string keystring = CrdDistName.Substring(0, 3).ToUpperInvariant();
+                    // A name shorter than three characters is compared whole, and so is every
+                    // shorter existing table name compared below.
+                    string keystring = CrdDistName.Substring(0, System.Math.Min(3, CrdDistName.Length)).ToUpperInvariant();
 
                     int insertIndex = -1;
                     for (int i = 0; i < _crdDistTable.Count(); i++)
                     {
                         // The loop keeps going after a match so the insert lands after the last
                         // table in the group, not the first.
-                        if (_crdDistTable.ElementAt(i).CrdDistName.Substring(0, 3).ToUpperInvariant() == keystring)
+                        string existingName = _crdDistTable.ElementAt(i).CrdDistName;
+                        if (existingName.Substring(0, System.Math.Min(3, existingName.Length)).ToUpperInvariant() == keystring)
                         {
                             insertIndex = i;
                         }

@@ -39,6 +39,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             IAfamCutCrudesTowerCut cut = ((AFAMCutCrudesTowerList)bcc.TowerList).Find("CDU").CutList.Cuts.Single();
             Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
 
+            // A sorted distribution table with a name of fewer than three letters is added.
+            bt.CreateCrdDistTable("CR", true);
+            Assert.Equal(new[] { "CRDA", "CR" }, bt.CrdDistTable.Select(x => x.CrdDistName));
+
             // Saved again in the "V8.7" layout, which has no towers, the cut and what follows it are kept.
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
             string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
