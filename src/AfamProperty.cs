@@ -750,7 +750,7 @@ namespace BelneLia.TorroRex.AfamData
         private const int _internalVersion = 18;
         /// <summary>
         /// Maps a target release number to the record version that release can read. A dver not
-        /// listed here falls back to _internalVersion.
+        /// listed here falls back to the 33.0 entry when below 34.0, otherwise to _internalVersion.
         /// </summary>
         private static Dictionary<double, int> _versionMap = new Dictionary<double, int>() { { 33.0, 17 } };
 
@@ -770,6 +770,10 @@ namespace BelneLia.TorroRex.AfamData
                 if (_versionMap.ContainsKey(dver))
                 {
                     writer.Write(_versionMap[dver]);
+                }
+                else if (dver < 34.0)
+                {
+                    writer.Write(_versionMap[33.0]);
                 }
                 else
                 {
