@@ -292,6 +292,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     propList = _assay.ReferencedProperties;
                 }
+                _property = null;
                 if (propList != null)
                 {
                     _property = (AfamProperty)propList.Find(prop.Name);
@@ -645,6 +646,7 @@ namespace BelneLia.TorroRex.AfamData
                 if (tableProp != null && propList != null)
                 {
                     _property = (AfamProperty)propList.CreateProperty(propertyName);
+                    _property.Duplicate((AfamProperty)tableProp);
                     _property.Description = tableProp.Description;
                     _property.OutputFormat = tableProp.OutputFormat;
                     _property.Units = tableProp.Units;
@@ -695,7 +697,15 @@ namespace BelneLia.TorroRex.AfamData
             if (Ver < 1)
             {
                 // Version 0 streams always hold a parameter value with no leading flag.
-                _parameterValue.Restore(saveStream);
+                if (_parameterValue == null)
+                {
+                    AfamPropertyValue tempValue = new AfamPropertyValue();
+                    tempValue.Restore(saveStream);
+                }
+                else
+                {
+                    _parameterValue.Restore(saveStream);
+                }
             }
             else
             {
@@ -720,8 +730,8 @@ namespace BelneLia.TorroRex.AfamData
             }
             if (Ver > 1 && reader.ReadBoolean())
             {
-                // The new unit value is built against this instance's own unit dimension.
-                _parameterUnitValue = new AfamUnitValue(null, (AfamUnitDimension) UnitDimension);
+                // The new unit value is built against the property's parameter unit dimension.
+                _parameterUnitValue = new AfamUnitValue(null, (AfamUnitDimension) _property.ParameterUnits);
                 ((IAfamObject)_parameterUnitValue).Restore(saveStream);
             }
             if (Ver > 2)

@@ -53,8 +53,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(inputChanges > 0);
         }
 
-        // J8: a cut's and the whole crude's property come from the input around them; a parameter of
-        // the wrong type is refused before the engine is asked.
+        // J8: a cut's and the whole crude's property come from the input around them; an instance moved
+        // to a property that takes a parameter gets one; a parameter of the wrong type is refused before
+        // the engine is asked.
         [Fact]
         public void CutAndBulkPropertiesFollowInput()
         {
@@ -67,6 +68,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             double bulk = assay.BulkProperty(sulfur).ValueSI;
             Assert.Equal(0.18 * 0.02 + 0.27 * 0.1 + 0.3 * 0.9 + 0.25 * 2.5, bulk, 2);
             Assert.NotNull(assay.PlotCutProperty(sulfur, assay.Characterization.Cuts[1]));
+            sulfur.Property = AfamPropertyList.GetTable().Find("Distillation Mass @ X Pct");
+            sulfur.Parameter.ValueSI = 50.0;
+            Assert.Equal(270.0, assay.BulkProperty(sulfur).ValueSI, 6);
             IAfamPropertyInstance composition = assay.CreatePropertyInstance("MassComposition");
             composition.Parameter.ValueSI = 1.0;
             Assert.Null(assay.BulkProperty(composition));
