@@ -549,7 +549,15 @@ namespace BelneLia.TorroRex.AfamData
                 if (ij == -1)
                 {
                     // set doesn't have this - make it have it
-                    res.Add(thisproperty);
+                    AfamPropertyInstance copy = _assay == null
+                        ? new AfamPropertyInstance(thisproperty, this, _case)
+                        : new AfamPropertyInstance(thisproperty, this, _assay, _case);
+                    if (_propertyInstanceChanged == null)
+                    {
+                        _propertyInstanceChanged = new PropertyInstanceChangedEventHandler(list_PropertyInstanceChanged);
+                    }
+                    copy.PropertyInstanceChanged += _propertyInstanceChanged;
+                    res.Add(copy);
                     actions[actionsize++] = 2;
                 }
                 else
