@@ -43,12 +43,12 @@ namespace BelneLia.TorroRex.AfamData
             _case = null;
             _suspendSave = false;
             _groupList = new AfamPropertyGroupList(this);
-            // A list made with the default constructor can become the table without baseTable
-            // being set. The global removal and save paths then dereference a null baseTable.
+            // A list made with the default constructor that becomes the table also builds the
+            // built-in base table, which the global removal and save paths compare against.
             if (theTable == null)
             {
                 theTable = this;
-                baseTable = null;
+                baseTable = new AfamPropertyList(true);
             }
             _listType = PropertyListType.Global;
         }
@@ -85,9 +85,9 @@ namespace BelneLia.TorroRex.AfamData
         {
             if (theTable == null)
             {
-                // GetTable passes a null case, so with no table yet it builds an unregistered
-                // Local list and returns it without storing it in theTable.
-                theTable = new AfamPropertyList(null);
+                // With no table yet, GetTable builds the global list, which registers itself as
+                // the table and builds the built-in base table.
+                theTable = new AfamPropertyList(false);
             }
             return theTable;
         }
