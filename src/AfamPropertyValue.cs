@@ -325,9 +325,9 @@ namespace BelneLia.TorroRex.AfamData
               return 1;
 
             case AfamValueType.DateTime:
-              // Equal dates return -1, never 0, so two equal DateTime values each compare as less
-              // than the other.
-              if (_dateTimeBinary <= p._dateTimeBinary)      return -1;
+              // Equal dates return 0; otherwise the smaller stored value compares as less.
+              if (_dateTimeBinary == p._dateTimeBinary)      return 0;
+              if (_dateTimeBinary < p._dateTimeBinary)       return -1;
               return 1;
           }
           break;
