@@ -294,7 +294,7 @@ namespace BelneLia.TorroRex.AfamData
             BinaryWriter bw = new BinaryWriter(saveStream);
             bw.Write(_internalVersion);
             bw.Write(_name);
-            bw.Write(_description);
+            bw.Write(_description ?? string.Empty);
             bw.Write(_toSIA);
             bw.Write(_toSIB);
             bw.Write(_convType);
