@@ -112,7 +112,7 @@ namespace BelneLia.TorroRex.AfamData
             if (_values == null) { return false; }
             if (iComp < _numberOfComponents && iProp < _numberOfProperties)
             {
-                return true;
+                return _values[iComp, iProp] != null;
             } else {
                 return false;
             }
