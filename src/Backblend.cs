@@ -346,12 +346,14 @@ namespace BelneLia.TorroRex.AfamData
             BinaryWriter writer = new BinaryWriter(saveStream);
 
             // A non-negative dver asks for an older file layout; a version found in _versionMap
-            // writes that mapped internal version, and any other dver, or the default -1, writes
-            // _internalVersion.
+            // writes that mapped internal version, any other dver below 34 writes the 33.0 one, and
+            // any other dver, or the default -1, writes _internalVersion.
             if (dver > -1)
             {
                 if (_versionMap.ContainsKey(dver))
                     writer.Write(_versionMap[dver]);
+                else if (dver < 34)
+                    writer.Write(_versionMap[33.0]);
                 else
                     writer.Write(_internalVersion);
             }
