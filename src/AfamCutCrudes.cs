@@ -907,8 +907,7 @@ for(int i=0;i<nCFL;i++)
         /// When isSorted is set, tables are grouped by the first three letters of their names,
         /// compared case-insensitively. The new table goes right after the last one with the same
         /// prefix, or at the end if there is none. For example, with ABC1, XYZ1 and abc2, a new
-        /// Abc3 is inserted at index 3. Every name compared here must be at least three characters
-        /// long, or Substring throws.
+        /// Abc3 is inserted at index 3. A name shorter than three characters is compared whole.
         /// </summary>
         public IAfamCutCrudesCrdDistTable CreateCrdDistTable(string CrdDistName, bool isSorted)
         {
@@ -920,11 +919,12 @@ for(int i=0;i<nCFL;i++)
                     _crdDistTable.Add(crdDistTable);
                 else
                 {
-                    string tag = CrdDistName.Substring(0, 3).ToUpperInvariant();
+                    string tag = CrdDistName.Substring(0, Math.Min(3, CrdDistName.Length)).ToUpperInvariant();
                     int last = -1;
                     for (int i = 0; i < _crdDistTable.Count; i++)
                     {
-                        if (_crdDistTable.ElementAt(i).CrdDistName.Substring(0, 3).ToUpperInvariant() == tag)
+                        string name = _crdDistTable.ElementAt(i).CrdDistName;
+                        if (name.Substring(0, Math.Min(3, name.Length)).ToUpperInvariant() == tag)
                             last = i;
                     }
                     if (last >= 0)

@@ -42,6 +42,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             // A sorted distribution table with a name of fewer than three letters is added.
             bt.CreateCrdDistTable("CR", true);
             Assert.Equal(new[] { "CRDA", "CR" }, bt.CrdDistTable.Select(x => x.CrdDistName));
+            bcc.CreateCrdDistTable("CR", true);
+            Assert.Equal("CR", bcc.CrdDistTable.Single().CrdDistName);
 
             // Saved again in the "V8.7" layout, which has no towers, the cut and what follows it are kept.
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
