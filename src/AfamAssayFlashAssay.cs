@@ -58,7 +58,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 // Tables are deep-copied so that edits to the copy do not reach the source. The
                 // case and assay come from the arguments, not from the other object.
-                _bulkTable = new AfamPropertiesForCutsTable(other._bulkTable);
+                _bulkTable = new AfamPropertiesForCutsTable(other._bulkTable, _assay, _case);
             }
             if (other._distTable == null)
             {
@@ -66,7 +66,7 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                _distTable = new AfamPropertiesForCutsTable(other._distTable);
+                _distTable = new AfamPropertiesForCutsTable(other._distTable, _assay, _case);
             }
             // Copied as is, because the flag describes the input data and not the owner.
             _bFlashAssayInputExist = other._bFlashAssayInputExist;

@@ -61,7 +61,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase c = Cases.New();
             IAfamAssay a = Cases.PlainAssay(c, "A", 1);
             Assert.Null(c.CreateAssay("A"));
+            ((AfamAssayFlashAssay)((AfamAssay)a).FlashAssay).BulkTable.CreateAt(0, 0).SetValueSI(850.0);
             IAfamAssay b = c.CopyAssay(a, "B");
+            Assert.Equal(850.0, ((AfamAssayFlashAssay)((AfamAssay)b).FlashAssay).BulkTable[0, 0].ValueSI);
             Assert.Null(c.CopyAssay(a, "B"));
             Assert.Equal(Dump(a).Substring(1), Dump(c.CopyAssayParallel(a, "P")).Substring(1));
             Assert.Null(c.CopyAssayParallel(a, "P"));
