@@ -92,7 +92,12 @@ namespace BelneLia.TorroRex.AfamData
         public void Save(Stream saveStream, double dver = -1.0)
         {
             BinaryWriter binaryWriter = new BinaryWriter(saveStream);
-            binaryWriter.Write(_internalVersion);
+            int headerVersion = _internalVersion;
+            if (dver >= 0 && dver < 35f)
+                headerVersion = 4;
+            if (dver >= 0 && dver < 34f)
+                headerVersion = 3;
+            binaryWriter.Write(headerVersion);
             if (!String.IsNullOrEmpty(_pIMSPropertyCode))
             {
                 binaryWriter.Write(_pIMSPropertyCode);

@@ -45,7 +45,10 @@ namespace BelneLia.TorroRex.AfamData.Tests
             bcc.CreateCrdDistTable("CR", true);
             Assert.Equal("CR", bcc.CrdDistTable.Single().CrdDistName);
 
-            // Saved again in the "V8.7" layout, which has no towers, the cut and what follows it are kept.
+            // Saved again in the "V8.7" layout, which has no towers, the cut, the property link and what follows them are kept.
+            AfamCutCrudesPropertyInfo sulfur = (AfamCutCrudesPropertyInfo)bt.CreatePropertyInfo("SUL", back);
+            sulfur.AssayManagerPropName = "SulfurByWt";
+            sulfur.AssayManagerPropInstance = new AfamPropertyInstance(back, "SulfurByWt");
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
             string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
             Assert.True(manager.SaveCaseAs(back, file, "V8.7"));
@@ -53,6 +56,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase oldCase = Cases.Open(file);
             AfamPIMSTables oldTables = (AfamPIMSTables)oldCase.PIMSTables;
             Assert.Equal("buy", ((AfamCutCrudesBuyTable)oldTables.BuyTable.Single()).BuyTableText);
+            Assert.Equal("SulfurByWt", oldTables.PropInfoList.Last().AssayManagerPropInstance.Property.Name);
             AfamCutCrudes oldCutCrudes = (AfamCutCrudes)oldTables.PIMSTableAssays.Single().CutCrudes;
             Assert.Equal("LN1", oldCutCrudes.CutInfoList.Single().PIMSCutCode);
             Assert.Equal(0.25, oldCutCrudes.FindFracModelInfo("LN1").SIBottom);
