@@ -53,8 +53,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(inputChanges > 0);
         }
 
-        // J8: a cut's and the whole crude's property come from the input around them; a parameter of
-        // the wrong type is refused before the engine is asked.
+        // J8: a cut's and the whole crude's property come from the input around them; an instance moved
+        // to a property that takes a parameter gets one; a parameter of the wrong type is refused before
+        // the engine is asked.
         [Fact]
         public void CutAndBulkPropertiesFollowInput()
         {
@@ -67,6 +68,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             double bulk = assay.BulkProperty(sulfur).ValueSI;
             Assert.Equal(0.18 * 0.02 + 0.27 * 0.1 + 0.3 * 0.9 + 0.25 * 2.5, bulk, 2);
             Assert.NotNull(assay.PlotCutProperty(sulfur, assay.Characterization.Cuts[1]));
+            sulfur.Property = AfamPropertyList.GetTable().Find("Distillation Mass @ X Pct");
+            sulfur.Parameter.ValueSI = 50.0;
+            Assert.Equal(270.0, assay.BulkProperty(sulfur).ValueSI, 6);
             IAfamPropertyInstance composition = assay.CreatePropertyInstance("MassComposition");
             composition.Parameter.ValueSI = 1.0;
             Assert.Null(assay.BulkProperty(composition));
@@ -133,6 +137,27 @@ namespace BelneLia.TorroRex.AfamData.Tests
             double light = assay.GetCentroidPercent(properties.Cuts[0], false);
             double heavy = assay.GetCentroidPercent(properties.Cuts[properties.Cuts.Length - 1], false);
             Assert.True(light < heavy);
+
+            // Without densities there is no volume curve: the cuts follow the boiling range, open at both ends.
+            AfamAssayTable noDensity = (AfamAssayTable)theCase.CreateAssay("B");
+            IAfamPropertiesForCutsTable raw = noDensity.CreateRawDataTable("Cuts");
+            raw.Properties.CreatePropertyInstance("CutYieldByWt");
+            double[] bounds = { -12345, 100, 200, 350, 12345 };
+            for (int i = 0; i < 4; i++)
+            {
+                IAfamCutDescription cut = raw.Cuts.CreateCut();
+                cut.LowerTemperature.ValueSI = bounds[i];
+                cut.UpperTemperature.ValueSI = bounds[i + 1];
+                raw.CreateAt(i, 0).SetValueSI(yields[i]);
+            }
+            Assert.True(noDensity.Characterize());
+            IAfamCutSet cuts = noDensity.GetAspenPlusPropertyTable().Cuts;
+            Assert.Equal(-12345, cuts[0].LowerTemperature.ValueSI);
+            Assert.Equal(12345, cuts[cuts.Length - 1].UpperTemperature.ValueSI);
+            for (int i = 0; i < cuts.Length; i++)
+            {
+                Assert.True(cuts[i].LowerTemperature.ValueSI < cuts[i].UpperTemperature.ValueSI);
+            }
         }
 
         // An assay without input is refused: characterization fails and says so in its status.

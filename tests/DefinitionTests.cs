@@ -42,6 +42,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal("Mine", r.CurrentUnits.Name);
             Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
+            // A unit set without the property's dimension leaves a value in current units as it is.
+            r.CurrentUnits = ut.CreateUnitSet("Bare", null);
+            AfamPropertyValue w = new AfamPropertyValue(AfamPropertyList.GetTable().Find("StdLiquidDensity"), r);
+            w.ValueInCurrentUnits = 900.0;
+            Assert.Equal(900.0, w.ValueSI, 6);
             _manager.CloseCase(r);
         }
 
@@ -80,13 +85,28 @@ namespace BelneLia.TorroRex.AfamData.Tests
             cl.AddComponent("MyComp", "9999-00-1", "C10H22", "User");
             Assert.NotNull(cl.FindComponent("mycomp"));
             c.SetPureProp("MolecularWeight", "MYCOMP", 142.0);
+            // Each edit of a built-in component's value is kept with the case, not only the first.
+            IAfamPropertyValue density = cl.FindComponent("WATER").GetPropertyByName("StdLiquidDensity");
+            density.ValueSI = 990.0;
+            density.ValueSI = 995.0;
             AfamCase r = Cases.SaveAndReopen(c);
             _manager.CurrentCase = r;
             Assert.Equal(142.0, r.PureCaseProps["MolecularWeight"]["MYCOMP"]);
+            IAfamComponent water = ((AfamComponentList)r.CaseComps).FindComponent("WATER");
+            Assert.Equal(995.0, water.GetPropertyByName("StdLiquidDensity").ValueSI);
             Assert.NotNull(((AfamComponentList)r.CaseComps).FindComponent("MyComp"));
             Assert.False(cl.RemoveComponent("NITROGEN"));
             Assert.True(cl.RemoveComponent("MyComp"));
             Assert.Null(cl.FindComponent("MyComp"));
+            // A user component moved into a new group is listed there; a rename onto a taken name is
+            // refused and leaves the component as it was.
+            AfamComponent other = (AfamComponent)cl.AddComponent("Other", "9999-00-2", "C12H26", "User");
+            other.GroupName = "Mine";
+            Assert.Contains("OTHER", cl.ComponentNamesByGroup("Mine"));
+            Assert.Throws<ArgumentException>(() => { other.Name = "NITROGEN"; });
+            Assert.Equal("OTHER", other.Name);
+            Assert.True(cl.RemoveComponent("Other"));
+            Assert.NotNull(cl.FindComponent("NITROGEN"));
             _manager.CurrentCase = null;
             _manager.CloseCase(r);
         }
@@ -100,6 +120,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssay a = Cases.PlainAssay(c, "A");
             AfamAssayDescription d = (AfamAssayDescription)a.Description;
             d.Country = "Norway";
+            d.Region = null;
             d.Well = "W1";
             d.PIMSTag = "NOR";
             d.SampleDate = new DateTime(2015, 3, 4);

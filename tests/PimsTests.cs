@@ -38,6 +38,29 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(0.25, bcc.FindFracModelInfo("LN1").SIBottom);
             IAfamCutCrudesTowerCut cut = ((AFAMCutCrudesTowerList)bcc.TowerList).Find("CDU").CutList.Cuts.Single();
             Assert.Equal(AFAMCutCrudesTowerCutType.Product, cut.Type);
+
+            // A sorted distribution table with a name of fewer than three letters is added.
+            bt.CreateCrdDistTable("CR", true);
+            Assert.Equal(new[] { "CRDA", "CR" }, bt.CrdDistTable.Select(x => x.CrdDistName));
+            bcc.CreateCrdDistTable("CR", true);
+            Assert.Equal("CR", bcc.CrdDistTable.Single().CrdDistName);
+
+            // Saved again in the "V8.7" layout, which has no towers, the cut, the property link and what follows them are kept.
+            AfamCutCrudesPropertyInfo sulfur = (AfamCutCrudesPropertyInfo)bt.CreatePropertyInfo("SUL", back);
+            sulfur.AssayManagerPropName = "SulfurByWt";
+            sulfur.AssayManagerPropInstance = new AfamPropertyInstance(back, "SulfurByWt");
+            AfamCaseManager manager = AfamCaseManager.GetCaseManager();
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+            Assert.True(manager.SaveCaseAs(back, file, "V8.7"));
+            manager.CloseCase(back);
+            AfamCase oldCase = Cases.Open(file);
+            AfamPIMSTables oldTables = (AfamPIMSTables)oldCase.PIMSTables;
+            Assert.Equal("buy", ((AfamCutCrudesBuyTable)oldTables.BuyTable.Single()).BuyTableText);
+            Assert.Equal("SulfurByWt", oldTables.PropInfoList.Last().AssayManagerPropInstance.Property.Name);
+            AfamCutCrudes oldCutCrudes = (AfamCutCrudes)oldTables.PIMSTableAssays.Single().CutCrudes;
+            Assert.Equal("LN1", oldCutCrudes.CutInfoList.Single().PIMSCutCode);
+            Assert.Equal(0.25, oldCutCrudes.FindFracModelInfo("LN1").SIBottom);
+            manager.CloseCase(oldCase);
         }
 
         // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
@@ -83,6 +106,18 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(15.0, cc.FindFracModelInfo("LN1").SITop);
             Assert.Equal(25.0, cc.FindFracModelInfo("LN1").SIBottom);
             Assert.Equal(20.0, cc.FindFracModelInfo("HN1").SITop);
+
+            // Cut end points given in F are set on the input cuts in SI (C).
+            AfamCase fahrenheitCase = Cases.New();
+            AfamCutCrudes fahrenheitCutCrudes = TowerSetup(fahrenheitCase);
+            foreach (IAfamCutCrudesCutInfo info in fahrenheitCutCrudes.CutInfoList)
+            {
+                info.TemperatureUnit = "F";
+            }
+            AFAMCutCrudesSCDCalibTowerList fahrenheitList = (AFAMCutCrudesSCDCalibTowerList)fahrenheitCutCrudes.SCDCalib;
+            AFAMCutCrudesSCDCalibTower fahrenheitTower = (AFAMCutCrudesSCDCalibTower)fahrenheitList.Towers["CDU"];
+            IAfamPropertiesForCutsTable fahrenheitInput = ((AFAMCutCrudesSCDCalibTowerInput)fahrenheitTower.TowerInput).HeavyStreamInput;
+            Assert.Equal((90.0 - 32.0) / 1.8, fahrenheitInput.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI, 9);
         }
 
         // A calibration (guesses, tuning, tower configuration) and swing-cut options are kept
@@ -107,6 +142,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(15.0, bt.TowerCalibResults.TunedParam["LN1"][1]);
             Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)bt.TowerConfiguration).PIMSCutCodes);
             Assert.Equal(0, bc.UserPropertySwingCutOption["SPG"]);
+
+            // The calibration of a tower since removed from the tower list is left out on reopen.
+            AFAMCutCrudesTowerList towers = (AFAMCutCrudesTowerList)bc.TowerList;
+            ((AFAMCutCrudesSCDCalibTowerList)bc.SCDCalib).CreateTower(towers.Create("VDU"));
+            towers.Remove(towers.Find("CDU"));
+            AfamCase again = Cases.SaveAndReopen(back);
+            AfamCutCrudes againCutCrudes = (AfamCutCrudes)((AfamPIMSTables)again.PIMSTables).PIMSTableAssays.Single().CutCrudes;
+            Assert.Equal(new[] { "VDU" }, ((AFAMCutCrudesSCDCalibTowerList)againCutCrudes.SCDCalib).Towers.Keys);
         }
     }
 }

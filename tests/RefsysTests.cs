@@ -93,6 +93,12 @@ namespace BelneLia.TorroRex.AfamData.Tests
             p.Temperature.ValueSI = 150;
             Assert.True(SulfurAt(assay, 295) < set);
             Assert.True(SulfurAt(assay, 145) > 1.0);
+            // Moving the guide point of a copy leaves the source's guide point where it was.
+            var copy = (AfamAssayTable)theCase.CopyAssay(assay, "G2");
+            var copied = (AfamGuidePoint)((AfamGuidePointTable)copy.GuidePointForProperty(gp.Property)).GuidePoints.First();
+            copied.Temperature.ValueSI = 300;
+            p.Value.ValueSI = 3.9;
+            Assert.True(SulfurAt(assay, 145) > 1.0);
         }
 
         // Sulfur and mass yield of the 200-350 C cut.
@@ -144,7 +150,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         // Package rules: a name or refsys name already present is refused, the last package of a name is found,
-        // an assay's package missing from the case is added back, and an unvalidated package gives no table.
+        // an assay's package missing from the case is added back (also to a case that has no package list yet),
+        // and an unvalidated package gives no table.
         [Fact]
         public void FluidPackageRules()
         {
@@ -160,6 +167,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(theCase.RemoveFluidPackage(second));
             theCase.CheckAssayFPs();
             Assert.Same(assay.RefsysFluidPkg, theCase.FindFluidPackage("FP"));
+            AfamCase bare = Cases.New();
+            AfamAssayTable linked = Cases.PlainAssay(bare, "L");
+            linked.RefsysFluidPkg = assay.RefsysFluidPkg;
+            bare.CheckAssayFPs();
+            Assert.Same(assay.RefsysFluidPkg, bare.FindFluidPackage("FP"));
             ((AfamAssayRefsys)assay.RefsysFluidPkg).IsValid = false;
             Assert.False(assay.ReCutRefSYSPropertyTable());
             Assert.False(assay.SpiralRefit());
@@ -214,6 +226,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(gp.RemoveGuidePoint(p));
             Assert.False(gp.RemoveGuidePoint(p));
             Assert.Equal(ignored, SulfurAt(assay, 295), 6);
+            // A raw cut added after the table was built shapes the property once the table is updated.
+            IAfamCutDescription added = raw.Cuts.CreateCut();
+            added.LowerTemperature.ValueSI = 300;
+            added.UpperTemperature.ValueSI = 350;
+            raw.CreateAt(4, Column(raw, "SulfurByWt")).SetValueSI(6.0);
+            gp.Update();
+            var q = (AfamGuidePoint)gp.CreateGuidePoint();
+            q.Temperature.ValueSI = 150;
+            q.Value.ValueSI = 0.5;
+            Assert.True(SulfurAt(assay, 325) > 5.0);
         }
 
         // The valid micro-cut grid: 20 equal cuts from the rounded IBP, closed at the given IBP and FBP, with a
