@@ -10,7 +10,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         private static readonly AfamCaseManager _manager = AfamCaseManager.GetCaseManager();
 
         // J23: temperature and API gravity convert both ways; a unit set falls back to its base;
-        // a case keeps its own unit set after save and reopen.
+        // a case keeps its own unit set, and a column its own unit, after save and reopen.
         [Fact]
         public void UnitsConvertBothWays()
         {
@@ -38,10 +38,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(999.01, v.ValueSI, 6);
             Assert.Equal(10.0, v.GetValueInUnits(api), 6);
             Assert.Equal(10.0, v.ValueInCurrentUnits, 6);
+            IAfamPropertiesForCutsTable raw = ((AfamAssayTable)c.CreateAssay("A")).CreateRawDataTable("Cuts");
+            raw.Properties.CreatePropertyInstance("StdLiquidDensity").UnitValue = ut.FindDimension("Density").FindValue("kg/m3");
 
             AfamCase r = Cases.SaveAndReopen(c);
             Assert.Equal("Mine", r.CurrentUnits.Name);
             Assert.Equal("K", r.CurrentUnits.GetUnitValueForDimension("Temperature").Name);
+            // A column's own unit comes back with the case.
+            IAfamPropertiesForCutsTable reopenedRaw = ((AfamAssayTable)r.FindAssay("A")).namedRawDataCuts["Cuts"];
+            Assert.Equal("kg/m3", reopenedRaw.Properties[0].UnitValue.Name);
             // A unit set without the property's dimension leaves a value in current units as it is.
             r.CurrentUnits = ut.CreateUnitSet("Bare", null);
             AfamPropertyValue w = new AfamPropertyValue(AfamPropertyList.GetTable().Find("StdLiquidDensity"), r);
