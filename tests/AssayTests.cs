@@ -26,7 +26,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return table;
         }
 
-        // J6, J7: input is stored and marks the assay changed; characterization fills its tables from it.
+        // Input is stored and marks the assay changed; characterization fills its tables from it.
         [Fact]
         public void CharacterizeFromPlainInput()
         {
@@ -53,7 +53,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(inputChanges > 0);
         }
 
-        // J8: a cut's and the whole crude's property come from the input around them; an instance moved
+        // A cut's and the whole crude's property come from the input around them; an instance moved
         // to a property that takes a parameter gets one; a parameter of the wrong type is refused before
         // the engine is asked.
         [Fact]
@@ -76,7 +76,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Null(assay.BulkProperty(composition));
         }
 
-        // J9: a new table is recut onto its own cuts from the characterized assay.
+        // A new table is recut onto its own cuts from the characterized assay.
         [Fact]
         public void RecutFillsNewTable()
         {
@@ -111,7 +111,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.NotNull(table[1, 1]);
         }
 
-        // J22: the simulator export tables of a characterized assay hold its properties and its curve.
+        // The simulator export tables of a characterized assay hold its properties and its curve.
         [Fact]
         public void ExportTablesOfCharacterizedAssay()
         {
@@ -184,7 +184,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return table;
         }
 
-        // J6: two raw tables of the same cut merge cell by cell: an empty cell takes the other table's value, a
+        // Two raw tables of the same cut merge cell by cell: an empty cell takes the other table's value, a
         // filled one keeps its own.
         [Fact]
         public void MergedRawDataFillsEmptyCellFromOtherTable()

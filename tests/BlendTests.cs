@@ -12,7 +12,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return ((AfamAssay)assay).BulkProperty(inst).ValueSI;
         }
 
-        // J10: a blend of two characterized assays lies between them, moves with the fractions, is kept as an assay.
+        // A blend of two characterized assays lies between them, moves with the fractions, is kept as an assay.
         [Fact]
         public void BlendTwoAssaysAndSaveAsAssay()
         {
@@ -37,7 +37,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(s2, Whole(Cases.SaveAndReopen(theCase).FindAssay("AB"), "SulfurByWt"), 6);
         }
 
-        // J11: a back-blend of a light stream (components) and a heavy stream (cuts) fills both result tables.
+        // A back-blend of a light stream (components) and a heavy stream (cuts) fills both result tables.
         [Fact]
         public void BackBlendFillsStreamTables()
         {
@@ -81,7 +81,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(ht[0, s].ValueSI, back.HeavyStreamTable[0, s].ValueSI);
         }
 
-        // J12, issue 5: an assay characterized with MC on gives MC results from its own data; they come back
+        // An assay characterized with MC on gives MC results from its own data; they come back
         // after save and reopen.
         [Fact]
         public void MolecularCharacterizationKeptAfterReopen()
@@ -194,7 +194,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE, a.Description.Status);
         }
 
-        // J10: a member removed by name is no longer tracked; editing it leaves the blend alone.
+        // A member removed by name is no longer tracked; editing it leaves the blend alone.
         [Fact]
         public void MemberRemovedByNameNoLongerTracked()
         {

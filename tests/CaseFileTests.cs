@@ -54,7 +54,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return theCase;
         }
 
-        // J2: assays listed, copies independent, names unique.
+        // Assays listed, copies independent, names unique.
         [Fact]
         public void AssaysCreatedCopiedRenamedRemoved()
         {
@@ -81,7 +81,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Empty(c.Assays);
         }
 
-        // J3: saved in the current layout and in "V8.7", reopened from the file, found equal.
+        // Saved in the current layout and in "V8.7", reopened from the file, found equal.
         [Theory]
         [InlineData("")]
         [InlineData("V8.7")]
@@ -100,7 +100,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J3: a reopened case loads assays on demand; saved in place after one is changed, one
+        // A reopened case loads assays on demand; saved in place after one is changed, one
         // renamed and one removed unloaded, the file holds the rest unchanged.
         [Fact]
         public void SaveInPlaceKeepsUnloadedAssays()
@@ -135,7 +135,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Throws<FileNotFoundException>(() => _manager.OpenCaseLicenseCheck(TempFile(), false, false));
         }
 
-        // J3: save-as without keeping the file open; the case keeps its assays.
+        // Save-as without keeping the file open; the case keeps its assays.
         [Fact]
         public void SaveAsWithoutOpenWritesFile()
         {
@@ -148,7 +148,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J4: the exported file holds just the chosen assays, with their tables.
+        // The exported file holds just the chosen assays, with their tables.
         [Fact]
         public void ExportCarriesChosenAssays()
         {
@@ -162,7 +162,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J5: assays and values arrive from another file, names made unique, with or without
+        // Assays and values arrive from another file, names made unique, with or without
         // keeping their Guids.
         [Fact]
         public void ImportGivesUniqueNamesAndValues()
@@ -187,7 +187,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Null(c.ImportValues(null));
         }
 
-        // J5: characterized values of an assay in a file are imported into the assay of that name; a case
+        // Characterized values of an assay in a file are imported into the assay of that name; a case
         // that has the file open stays open.
         [Fact]
         public void ImportValuesCarriesCharacterization()
@@ -210,7 +210,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(openElsewhere);
         }
 
-        // J3: a reopened case with one of three assays loaded is saved as a new file; that file holds all three.
+        // A reopened case with one of three assays loaded is saved as a new file; that file holds all three.
         [Fact]
         public void SaveAsOfPartlyLoadedCaseKeepsEveryAssay()
         {

@@ -9,7 +9,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
     {
         private static readonly AfamCaseManager _manager = AfamCaseManager.GetCaseManager();
 
-        // J23: temperature and API gravity convert both ways; a unit set falls back to its base;
+        // Temperature and API gravity convert both ways; a unit set falls back to its base;
         // a case keeps its own unit set, and a column its own unit, after save and reopen.
         [Fact]
         public void UnitsConvertBothWays()
@@ -55,7 +55,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J24: a user and a formula property are added to the current case, kept with it, removed.
+        // A user and a formula property are added to the current case, kept with it, removed.
         [Fact]
         public void UserPropertiesKeptAndRemoved()
         {
@@ -79,7 +79,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J25: a user component is added, kept with the case, and removed; a built-in one is not.
+        // A user component is added, kept with the case, and removed; a built-in one is not.
         [Fact]
         public void UserComponentAddedAndRemoved()
         {
@@ -116,7 +116,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J26: the assay description, its levels and its bulk detail values (filled on
+        // The assay description, its levels and its bulk detail values (filled on
         // characterization) are kept after save and reopen.
         [Fact]
         public void DescriptionKeptAfterReopen()
@@ -146,7 +146,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             _manager.CloseCase(r);
         }
 
-        // J26: distillation options reach the engine (a higher IBP percent gives a higher IBP) and
+        // Distillation options reach the engine (a higher IBP percent gives a higher IBP) and
         // are handed on again from a reopened case when it becomes current.
         [Fact]
         public void DistOptionsReachEngine()

@@ -39,7 +39,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return ((IAfamAssayTable)a).namedRawDataCuts["TBP"][0, 0].ValueSI;
         }
 
-        // J17/J18: a library made by the manager takes two assays, reopens from its file with the
+        // A library made by the manager takes two assays, reopens from its file with the
         // same names and values, and gives one of them to a case; opened read-only, it turns on
         // cold property consistency in a copy by index as by name.
         [Fact]
@@ -93,7 +93,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return a;
         }
 
-        // J19: a summary of two characterized assays holds their cut and bulk values and a
+        // A summary of two characterized assays holds their cut and bulk values and a
         // description item, also after save and reopen, which drops a row with neither property nor item.
         [Fact]
         public void SummaryHoldsValuesAfterReopen()

@@ -6,7 +6,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class PimsTests
     {
-        // J20: PIMS set-up with a cut-crudes block, towers and fractionation models survives save and reopen.
+        // PIMS set-up with a cut-crudes block, towers and fractionation models survives save and reopen.
         [Fact]
         public void PimsConfigurationKeptAfterReopen()
         {
@@ -81,7 +81,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return cc;
         }
 
-        // J21: an SCD calibration of a tower builds its input from the tower configuration, makes
+        // An SCD calibration of a tower builds its input from the tower configuration, makes
         // initial guesses from the cut end points and passes tuned parameters to the fractionation models.
         [Fact]
         public void ScdCalibrationGuessesAndTransfersTuning()

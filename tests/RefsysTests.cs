@@ -31,7 +31,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return assay;
         }
 
-        // J13: the refsys table holds one cut a hypo; hypo mole yields and pure fractions add up to 100.
+        // The refsys table holds one cut a hypo; hypo mole yields and pure fractions add up to 100.
         [Fact]
         public void RefsysTableFromFluidPackage()
         {
@@ -46,7 +46,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(100.0, t[0, y].ValueSI + t[1, y].ValueSI + pure, 6);
         }
 
-        // J14: a spiral refit fills the table from the package and marks the assay up to date; later recuts refit
+        // A spiral refit fills the table from the package and marks the assay up to date; later recuts refit
         // from that result, merging a pure dropped from the package back into its hypo cut.
         [Fact]
         public void SpiralRefitThenRefitWithoutPure()
@@ -76,7 +76,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             return m[i, j].ValueSI;
         }
 
-        // J15: setting and then moving a guide point recharacterizes the property through it.
+        // Setting and then moving a guide point recharacterizes the property through it.
         [Fact]
         public void GuidePointRecharacterizes()
         {
@@ -111,7 +111,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
                 assay.CutProperty(assay.CreatePropertyInstance("CutYieldByWt"), cut).ValueSI };
         }
 
-        // J16: raw data hidden as deltas on the library grid characterizes back to the same result.
+        // Raw data hidden as deltas on the library grid characterizes back to the same result.
         [Fact]
         public void HiddenRawDataCharacterizesTheSame()
         {
@@ -131,7 +131,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(before[1], after[1], 3);
         }
 
-        // J16: Chevron preparation characterizes the plain input, hides it on the library grid and leaves the
+        // Chevron preparation characterizes the plain input, hides it on the library grid and leaves the
         // assay up to date with the results a plain characterization gives.
         [Fact]
         public void ChevronPreparationHidesRawData()
@@ -258,7 +258,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(before[1], MidCut(assay)[1], 3);
         }
 
-        // J13: an overwrite assay recut with its fluid package unchanged gives back the hypo mole yields it was
+        // An overwrite assay recut with its fluid package unchanged gives back the hypo mole yields it was
         // characterized to, not a refit of them.
         [Fact]
         public void UnchangedPackageRecutGivesSavedTable()
@@ -276,7 +276,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(saved, new[] { t[0, y].ValueSI, t[1, y].ValueSI });
         }
 
-        // J13: an assay whose input is a CSV table characterizes, and its refsys table holds that table's values.
+        // An assay whose input is a CSV table characterizes, and its refsys table holds that table's values.
         [Fact]
         public void CsvInputCharacterizesFromItsOwnTable()
         {

@@ -4,7 +4,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
 {
     public class StartTests
     {
-        // J1: here the licence server can't be reached, so the tracking licence is refused.
+        // Here the licence server can't be reached, so the tracking licence is refused.
         [Fact]
         public void LicenceCheckRefusesWithoutServer()
         {
