@@ -9,7 +9,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         private static double Whole(IAfamAssay assay, string property)
         {
             IAfamPropertyInstance inst = assay.Characterization.Properties.PropertyInstancesForProperty(property).First();
-            return ((AfamAssay)assay).BulkProperty(inst).ValueSI;
+            return assay.BulkProperty(inst).ValueSI;
         }
 
         // A blend of two characterized assays lies between them, moves with the fractions, is kept as an assay.

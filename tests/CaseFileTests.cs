@@ -22,7 +22,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         {
             StringBuilder sb = new StringBuilder(a.Name);
             var tables = ((IAfamAssayTable)a).namedRawDataCuts.ToList();
-            tables.Add(new KeyValuePair<string, IAfamPropertiesForCutsTable>("Dist", ((AfamAssay)a).DistillationData));
+            tables.Add(new KeyValuePair<string, IAfamPropertiesForCutsTable>("Dist", a.DistillationData));
             foreach (KeyValuePair<string, IAfamPropertiesForCutsTable> kv in tables)
             {
                 IAfamPropertiesForCutsTable t = kv.Value;

@@ -92,7 +92,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AFAMCutCrudesSCDCalibTower t = (AFAMCutCrudesSCDCalibTower)((AFAMCutCrudesSCDCalibTowerList)cc.SCDCalib).Towers["CDU"];
             Assert.True(t.IsFirstTower);
             Assert.Equal(new[] { "OGS", "LN1", "HN1" }, ((AFAMCutCrudesSCDCalibTowerConfg)t.TowerConfiguration).PIMSCutCodes);
-            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)t.TowerInput).HeavyStreamInput;
+            IAfamPropertiesForCutsTable input = t.TowerInput.HeavyStreamInput;
             Assert.Equal(new[] { "OGS", "LN1", "HN1" }, input.Cuts.Cuts.Select(x => x.Name));
             Assert.Equal(90.0, input.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI);
 
@@ -116,7 +116,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             }
             AFAMCutCrudesSCDCalibTowerList fahrenheitList = (AFAMCutCrudesSCDCalibTowerList)fahrenheitCutCrudes.SCDCalib;
             AFAMCutCrudesSCDCalibTower fahrenheitTower = (AFAMCutCrudesSCDCalibTower)fahrenheitList.Towers["CDU"];
-            IAfamPropertiesForCutsTable fahrenheitInput = ((AFAMCutCrudesSCDCalibTowerInput)fahrenheitTower.TowerInput).HeavyStreamInput;
+            IAfamPropertiesForCutsTable fahrenheitInput = fahrenheitTower.TowerInput.HeavyStreamInput;
             Assert.Equal((90.0 - 32.0) / 1.8, fahrenheitInput.Cuts.Cuts.ElementAt(1).UpperTemperature.ValueSI, 9);
         }
 

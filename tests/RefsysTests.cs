@@ -95,7 +95,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(SulfurAt(assay, 145) > 1.0);
             // Moving the guide point of a copy leaves the source's guide point where it was.
             var copy = (AfamAssayTable)theCase.CopyAssay(assay, "G2");
-            var copied = (AfamGuidePoint)((AfamGuidePointTable)copy.GuidePointForProperty(gp.Property)).GuidePoints.First();
+            var copied = ((AfamGuidePointTable)copy.GuidePointForProperty(gp.Property)).GuidePoints.First();
             copied.Temperature.ValueSI = 300;
             p.Value.ValueSI = 3.9;
             Assert.True(SulfurAt(assay, 145) > 1.0);
