@@ -63,8 +63,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamAssayTable assay = Cases.PlainAssay(theCase, "A");
             Assert.True(assay.Characterize());
             IAfamPropertyInstance sulfur = assay.CreatePropertyInstance("SulfurByWt");
-            double cut = assay.CutProperty(sulfur, 150, 250).ValueSI;
-            Assert.InRange(cut, 0.1, 0.9);
+            double cutValue = assay.CutProperty(sulfur, 150, 250).ValueSI;
+            Assert.InRange(cutValue, 0.1, 0.9);
             double bulk = assay.BulkProperty(sulfur).ValueSI;
             Assert.Equal(0.18 * 0.02 + 0.27 * 0.1 + 0.3 * 0.9 + 0.25 * 2.5, bulk, 2);
             Assert.NotNull(assay.PlotCutProperty(sulfur, assay.Characterization.Cuts[1]));

@@ -173,8 +173,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             // Each input cut's share of the blend's MC mass profile mixes the members' cut yields by the fractions.
             for (int i = 0; i < 4; i++)
             {
-                var cut = (AfamAssayMCCompInfo)blend.GetMCCompInfo("Mass", bounds[i], bounds[i + 1], "C");
-                Assert.Equal((0.25 * yieldsA[i] + 0.75 * yieldsB[i]) / 100, cut.MassFrac.Sum(), 6);
+                var cutInfo = (AfamAssayMCCompInfo)blend.GetMCCompInfo("Mass", bounds[i], bounds[i + 1], "C");
+                Assert.Equal((0.25 * yieldsA[i] + 0.75 * yieldsB[i]) / 100, cutInfo.MassFrac.Sum(), 6);
             }
         }
 
