@@ -18,7 +18,7 @@
 //   IBP/FBP are its lightest member's IBP and heaviest member's FBP.
 // - Back-blend: heavy cuts spread uniformly, light-stream components placed at their boiling points.
 // - Molecular characterization: each grid cut with yield is one pseudo-component (no molecular model).
-// - Refsys/spiral/chevron/PIMS/SCD/user mixing rules: plain recuts and linear mixing (see the second file).
+// - Refsys/spiral/chevron/PIMS/SCD/user mixing rules: plain recuts and linear mixing (see AfamCalculateAssay.BlendsRefsysPims.cs).
 // Only TBP curves are modelled; of the distillation options only the IBP and FBP percents are used.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the native calculation engine, second part (see AfamCalculateAssay.cs for the model): blends,
+// Stand-in for the native calculation engine, blends, refsys and PIMS part (see AfamCalculateAssay.cs for the model): blends,
 // back-blend, molecular characterization on grid pseudo-components, refsys tables, spiral/chevron entry points,
 // PIMS adjustments, SCD initial guesses and user-property mixing rules, each computed plainly from its input.
 using System;
