@@ -1,5 +1,5 @@
 // Stand-in for the native assay calculation engine (the property calculator wrapper). The native engine is not
-// in the tree; this class lets the library's jobs run and computes every result from what the caller hands in,
+// in the tree; this class lets the library's calculations run and computes every result from what the caller hands in,
 // with deliberately plain models:
 // - Grid: the assay's micro cuts (assay.MicroCuts, built by the caller). Material is spread uniformly in
 //   temperature inside a grid cut; open ends (+-12345) of grid cuts are taken as -273.15 and 1350 C.
