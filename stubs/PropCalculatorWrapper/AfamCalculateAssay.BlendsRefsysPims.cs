@@ -523,7 +523,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
                     CopyInstance(table.Properties, instance);
                 }
             }
-            foreach (IAfamProperty property in ((IAfamPropertyList)AfamPropertyList.GetTable()).Properties)
+            foreach (IAfamProperty property in AfamPropertyList.GetTable().Properties)
             {
                 bool hasRefsysName = !string.IsNullOrEmpty(((AfamProperty)property).RefsysName);
                 if (hasRefsysName && property.ParameterName == null && ColumnOf(table, property.Name) < 0)
@@ -996,7 +996,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             var calibrationTower = (AFAMCutCrudesSCDCalibTower)tower;
             var configuration = (AFAMCutCrudesSCDCalibTowerConfg)calibrationTower.TowerConfiguration;
             Dictionary<string, double[]> guess = ((AFAMCutCrudesSCDCalibConfg)calibrationTower.TowerCalibConfiguration).InitialGuess;
-            IAfamPropertiesForCutsTable input = ((AFAMCutCrudesSCDCalibTowerInput)calibrationTower.TowerInput).HeavyStreamInput;
+            IAfamPropertiesForCutsTable input = calibrationTower.TowerInput.HeavyStreamInput;
             if (guess == null || input == null)
             {
                 return false;

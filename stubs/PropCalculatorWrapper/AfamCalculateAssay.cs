@@ -1199,7 +1199,7 @@ namespace BelneLia.TorroRex.PropCalculatorWrapper
             {
                 return Curve(afamAssay, MassBasis, true).Count > 0;
             }
-            IAfamPropertiesForCutsTable heavy = ((Backblend)afamAssay.BackBlend).HeavyStreamRaw;
+            IAfamPropertiesForCutsTable heavy = afamAssay.BackBlend.HeavyStreamRaw;
             int yieldColumn = ColumnOf(heavy, "CutYieldByVol");
             if (yieldColumn < 0)
             {
