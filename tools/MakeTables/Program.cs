@@ -66,8 +66,7 @@ namespace MakeTables
                         break;
                     case "unit":
                         string[] f = rest.Split('|');
-                        IAfamUnitValue u = dim.CreateValue(f[0]);
-                        AfamUnitValue v = (AfamUnitValue)u;
+                        AfamUnitValue v = (AfamUnitValue)dim.CreateValue(f[0]);
                         v.Description = f[1];
                         v.ToSIA = double.Parse(f[2], Inv);
                         v.ToSIB = double.Parse(f[3], Inv);
