@@ -76,7 +76,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 int newCPCount = copyFromAndInto + 1;
 
-                var tmpTS = new AfamPropertyValue[newCPCount, _assayNames.Count];
+                var newValues = new AfamPropertyValue[newCPCount, _assayNames.Count];
 
                 // Rows above index are copied as they are, row index is computed fresh, and rows
                 // below move down one. For example, inserting at 1 into rows [A,B] gives
@@ -87,20 +87,20 @@ namespace BelneLia.TorroRex.AfamData
                     {
                         if (idxNewCP == index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
+                            newValues[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
                         }
                         else if (idxNewCP < index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
                         }
                         else
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
                         }
                     }
                 }
 
-                _values = tmpTS;
+                _values = newValues;
             }
 
             return true;
@@ -156,7 +156,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 int newCPCount = copyFromAndInto + 1;
 
-                var tmpTS = new AfamPropertyValue[newCPCount, _assayNames.Count];
+                var newValues = new AfamPropertyValue[newCPCount, _assayNames.Count];
 
                 for (int idxNewCP = 0; idxNewCP < newCPCount; idxNewCP++)
                 {
@@ -164,20 +164,20 @@ namespace BelneLia.TorroRex.AfamData
                     {
                         if (idxNewCP == index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
+                            newValues[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
                         }
                         else if (idxNewCP < index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
                         }
                         else
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
                         }
                     }
                 }
 
-                _values = tmpTS;
+                _values = newValues;
             }
 
             return cp;
@@ -264,7 +264,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 int newCPCount = copyFromAndInto + 1;
 
-                var tmpTS = new AfamPropertyValue[newCPCount, _assayNames.Count];
+                var newValues = new AfamPropertyValue[newCPCount, _assayNames.Count];
 
                 for (int idxNewCP = 0; idxNewCP < newCPCount; idxNewCP++)
                 {
@@ -272,20 +272,20 @@ namespace BelneLia.TorroRex.AfamData
                     {
                         if (idxNewCP == index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
+                            newValues[idxNewCP, idxAssay] = GetCutPropertyForAssay(idxAssay, cp);
                         }
                         else if (idxNewCP < index)
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP, idxAssay];
                         }
                         else
                         {
-                            tmpTS[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
+                            newValues[idxNewCP, idxAssay] = _values[idxNewCP - 1, idxAssay];
                         }
                     }
                 }
 
-                _values = tmpTS;
+                _values = newValues;
             }
 
             return cp;
@@ -300,11 +300,11 @@ namespace BelneLia.TorroRex.AfamData
             {
                 for (int i = 0; i < _cutProperties.Count; i++)
                     {
-                    var nrv = _cutProperties[i];
+                    var cutProperty = _cutProperties[i];
 
                     for (int j = 0; j < _assayNames.Count; j++)
                     {
-                        _values[i, j] = GetCutPropertyForAssay(j, nrv);
+                        _values[i, j] = GetCutPropertyForAssay(j, cutProperty);
                     }
                 }
             }
@@ -328,7 +328,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 int newCount = (count - 1);
 
-                AfamPropertyValue[,] tmpTs = new AfamPropertyValue[newCount, _assayNames.Count];
+                AfamPropertyValue[,] newValues = new AfamPropertyValue[newCount, _assayNames.Count];
 
                 for (int i = 0; i < newCount; i++)
                 {
@@ -347,11 +347,11 @@ namespace BelneLia.TorroRex.AfamData
 
                     for (int j = 0; j < _assayNames.Count; j++)
                     {
-                        tmpTs[i, j] = _values[idx, j];
+                        newValues[i, j] = _values[idx, j];
                     }
                 }
 
-                _values = tmpTs;
+                _values = newValues;
             }
 
             _cutProperties.RemoveAt(index);
@@ -615,13 +615,13 @@ namespace BelneLia.TorroRex.AfamData
             {
                 // The grid is widened by one column. Old columns keep their positions, and the new
                 // assay is first written into the last column.
-                AfamPropertyValue[,] tmpTonsil = new AfamPropertyValue[_cutProperties.Count, newCopyFromAndInto];
+                AfamPropertyValue[,] newValues = new AfamPropertyValue[_cutProperties.Count, newCopyFromAndInto];
 
                 for (int idxCP = 0; idxCP < _cutProperties.Count; idxCP++)
                 {
                     for (int idxAssayProperties = 0; idxAssayProperties < copyFromAndInto; idxAssayProperties++)
                     {
-                        tmpTonsil[idxCP, idxAssayProperties] = _values[idxCP, idxAssayProperties];
+                        newValues[idxCP, idxAssayProperties] = _values[idxCP, idxAssayProperties];
                     }
                 }
 
@@ -707,7 +707,7 @@ namespace BelneLia.TorroRex.AfamData
                         }
                     }
 
-                    tmpTonsil[idxCP, copyFromAndInto] = pv;
+                    newValues[idxCP, copyFromAndInto] = pv;
                 }
 
                 // Now move the new column to the specified positions (if we need to):
@@ -716,27 +716,27 @@ namespace BelneLia.TorroRex.AfamData
                     // Save a copy of the new column:
                     AfamPropertyValue[] newCol = new AfamPropertyValue[_cutProperties.Count];
                     for (int i = 0; i < _cutProperties.Count; i++) {
-                        newCol[i] = tmpTonsil[i, assayIndex];
+                        newCol[i] = newValues[i, assayIndex];
                     }
 
                     for (int idx = 0; idx < _cutProperties.Count; idx++) 
                     {
-                        tmpTonsil[idx, assayIndex] = tmpTonsil[idx, copyFromAndInto];
+                        newValues[idx, assayIndex] = newValues[idx, copyFromAndInto];
 
                         for (int j = copyFromAndInto; j > assayIndex; j--)
                         {
                             if (j == assayIndex + 1)
                             {
-                                tmpTonsil[idx, j] = newCol[idx];
+                                newValues[idx, j] = newCol[idx];
                                 break;
                             }
 
-                            tmpTonsil[idx, j] = tmpTonsil[idx, (j - 1)];
+                            newValues[idx, j] = newValues[idx, (j - 1)];
                         }
                     }
                 }
 
-                _values = tmpTonsil;
+                _values = newValues;
             }
         }
         /// <summary>
@@ -767,7 +767,7 @@ namespace BelneLia.TorroRex.AfamData
             {
                 int newCount = (count - 1);
 
-                AfamPropertyValue[,] toss = new AfamPropertyValue[_cutProperties.Count, newCount];
+                AfamPropertyValue[,] newValues = new AfamPropertyValue[_cutProperties.Count, newCount];
 
                 for (int i = 0; i < newCount; i++)
                 {
@@ -785,11 +785,11 @@ namespace BelneLia.TorroRex.AfamData
 
                     for (int j = 0; j < _cutProperties.Count; j++)
                     {
-                        toss[j, i] = _values[j, idx];
+                        newValues[j, i] = _values[j, idx];
                     }
                 }
 
-                _values = toss;
+                _values = newValues;
             }
 
             _assayNames.RemoveAt(nameIndex);
