@@ -836,7 +836,7 @@ namespace BelneLia.TorroRex.AfamData
 
             for (int i = 0; i < numProperties; i++)
             {
-                AfamCutProperty cutProperty = (AfamCutProperty)_cutProperties[i];
+                AfamCutProperty cutProperty = _cutProperties[i];
 
                 int propertyIndex = i;
 
