@@ -944,7 +944,7 @@ namespace BelneLia.TorroRex.AfamData
       }
 
       int[] codes;
-      int mySwitch = 0;
+      int instanceFlags = 0;
       // Codes under 40000 are read as decimal digit fields; 0x40000 is 262144, so every code Save
       // writes takes the bit-field path in Decode.
       if (ver < 40000)
@@ -954,7 +954,7 @@ namespace BelneLia.TorroRex.AfamData
 
       // codes[1] holds the instance flags: bit 0x1 means an instance was saved and bit 0x2 means a
       // parameter unit name follows the property name.
-      mySwitch = codes[1];
+      instanceFlags = codes[1];
       // _enumCodes has just been set by Decode or DecodeOld, so the payload read here matches the
       // type written by Save.
       switch (ValueTypeFromCode())
@@ -988,10 +988,10 @@ namespace BelneLia.TorroRex.AfamData
           _property = AfamPropertyList.GetTable().Find(name);
           // The instance is rebuilt from the property name alone, so it needs a property that Find
           // resolved; a name missing from the table leaves _property null here.
-          if ( (mySwitch & 0x01) == 0x001 )
+          if ( (instanceFlags & 0x01) == 0x001 )
           {
             _instance = new AfamPropertyInstance(_case, null, null, _property.Name);
-            if ( (mySwitch & 0x002) == 0x002)
+            if ( (instanceFlags & 0x002) == 0x002)
             {
               name = r.ReadString();
               // The unit name has already been read from the stream, so it stays consumed even
