@@ -1088,7 +1088,7 @@ namespace BelneLia.TorroRex.AfamData
     {
       int[] codes = new int[2];
 
-      int newCode = (int)(code % 10000);
+      int newCode = code % 10000;
       codes[0] = (code - newCode) / 10000;
 
       int segCode = newCode % 10;
@@ -1161,22 +1161,22 @@ namespace BelneLia.TorroRex.AfamData
       switch (vtype)
       {
         case AfamValueType.Real:
-          newCode += (int)1;
+          newCode += 1;
           break;
         case AfamValueType.Relative:
-          newCode += (int)2;
+          newCode += 2;
           break;
         case AfamValueType.String:
-          newCode += (int)3;
+          newCode += 3;
           break;
         case AfamValueType.Integer:
-          newCode += (int)4;
+          newCode += 4;
           break;
         case AfamValueType.Boolean:
-          newCode += (int)5;
+          newCode += 5;
           break;
         case AfamValueType.DateTime:
-          newCode += (int)6;
+          newCode += 6;
           break;
       }
       _enumCodes = newCode;
