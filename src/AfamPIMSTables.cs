@@ -141,7 +141,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                w.Write((bool)false);
+                w.Write(false);
             w.Flush();
 
             if (_propInfoList != null)
@@ -155,7 +155,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                w.Write((bool)false);
+                w.Write(false);
             w.Flush();
 
             if (_buyTable != null)
@@ -169,7 +169,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                w.Write((bool)false);
+                w.Write(false);
             w.Flush();
 
             if (_crdDistTable != null)
@@ -183,7 +183,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                w.Write((bool)false);
+                w.Write(false);
             w.Flush();
 
             if (_crdFractionationList != null)
@@ -197,7 +197,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                w.Write((bool)false);
+                w.Write(false);
             w.Flush();
 
 
