@@ -235,7 +235,7 @@ namespace BelneLia.TorroRex.AfamData
                 _pIMSTableAssays = new List<IAfamPIMSTableAssays>();
                 for (int i = 0; i < count; i++)
                 {
-                    AfamPIMSTableAssays item = new AfamPIMSTableAssays(_case) as AfamPIMSTableAssays;
+                    AfamPIMSTableAssays item = new AfamPIMSTableAssays(_case);
                     (item as IAfamObject).Restore(saveStream);
                     _pIMSTableAssays.Add(item);
                 }
@@ -251,7 +251,7 @@ namespace BelneLia.TorroRex.AfamData
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
-                        AfamCutCrudesSetUp item = new AfamCutCrudesSetUp() as AfamCutCrudesSetUp;
+                        AfamCutCrudesSetUp item = new AfamCutCrudesSetUp();
                         (item as IAfamObject).Restore(saveStream);
                         _setupList.Add(item);
                     }
@@ -264,7 +264,7 @@ namespace BelneLia.TorroRex.AfamData
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
-                        AfamCutCrudesPropertyInfo item = new AfamCutCrudesPropertyInfo(_case) as AfamCutCrudesPropertyInfo;
+                        AfamCutCrudesPropertyInfo item = new AfamCutCrudesPropertyInfo(_case);
                         (item as IAfamObject).Restore(saveStream);
                         _propInfoList.Add(item);
                     }
@@ -277,7 +277,7 @@ namespace BelneLia.TorroRex.AfamData
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
-                        AfamCutCrudesBuyTable item = new AfamCutCrudesBuyTable(_case) as AfamCutCrudesBuyTable;
+                        AfamCutCrudesBuyTable item = new AfamCutCrudesBuyTable(_case);
 
                         (item as IAfamObject).Restore(saveStream);
                         _buyTable.Add(item);
@@ -291,7 +291,7 @@ namespace BelneLia.TorroRex.AfamData
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
-                        AfamCutCrudesCrdDistTable item = new AfamCutCrudesCrdDistTable() as AfamCutCrudesCrdDistTable;
+                        AfamCutCrudesCrdDistTable item = new AfamCutCrudesCrdDistTable();
                         (item as IAfamObject).Restore(saveStream);
                         _crdDistTable.Add(item);
                     }
@@ -304,7 +304,7 @@ namespace BelneLia.TorroRex.AfamData
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
-                        AfamCutCrudesFracModelInfo item = new AfamCutCrudesFracModelInfo() as AfamCutCrudesFracModelInfo;
+                        AfamCutCrudesFracModelInfo item = new AfamCutCrudesFracModelInfo();
                         (item as IAfamObject).Restore(saveStream);
                         _crdFractionationList.Add(item);
                     }
