@@ -243,11 +243,11 @@ namespace BelneLia.TorroRex.AfamData
             // Null name and class are written as empty strings; Restore turns empty strings back
             // into null.
             if (_name == null)
-                bin.Write((string)"");
+                bin.Write("");
             else
                 bin.Write(_name);
             if (_class == null)
-                bin.Write((string)"");
+                bin.Write("");
             else
                 bin.Write(_class);
             // The flag tells Restore whether two bound values or a component name follow.
@@ -263,7 +263,7 @@ namespace BelneLia.TorroRex.AfamData
                 bin.Write(_component.Name);
             }
             if (_temperatureUnitValue == null)
-                bin.Write((string)"");
+                bin.Write("");
             else
                 bin.Write(_temperatureUnitValue.Name);
             bin.Write(_lightBasis);
