@@ -121,7 +121,7 @@ namespace BelneLia.TorroRex.AfamData
         /// <param name="rfile">the random access file - Afam file</param>
         public AfamCase(AfamCaseManager manager, AfamRandomFile rfile)
         {
-            _manager = (AfamCaseManager)manager;
+            _manager = manager;
             _rfile = rfile;
             _dirtyFlag = true;
             _isRestoring = false;
@@ -951,20 +951,20 @@ namespace BelneLia.TorroRex.AfamData
 
         public void AddFluidPackage(IAfamAssayRefsys fluid)
         {
-            (this.FluidPackages as List<IAfamAssayRefsys>).Add(fluid);
+            this.FluidPackages.Add(fluid);
         }
 
         public IAfamAssayRefsys CreateFluidPackage(string name)
         {
             IAfamAssayRefsys refsys = new AfamAssayRefsys();
             refsys.FluidPackageName = name;
-            (this.FluidPackages as List<IAfamAssayRefsys>).Add(refsys);
+            this.FluidPackages.Add(refsys);
             return refsys;
         }
 
         public IAfamAssayRefsys FindFluidPackage(string name)
         {
-            List<IAfamAssayRefsys> fluids = _fluidPackages as List<IAfamAssayRefsys>;
+            List<IAfamAssayRefsys> fluids = _fluidPackages;
             if (string.IsNullOrEmpty(name) || fluids == null)
                 return null;
 
@@ -982,7 +982,7 @@ namespace BelneLia.TorroRex.AfamData
 
         public IAfamAssayRefsys FindFluidPackage(Guid uuid)
         {
-            List<IAfamAssayRefsys> fluids = _fluidPackages as List<IAfamAssayRefsys>;
+            List<IAfamAssayRefsys> fluids = _fluidPackages;
             if (uuid == Guid.Empty || fluids == null)
                 return null;
 
@@ -1773,7 +1773,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             get
             {
-                return ((RunMode)((int)(GetAFAMRunMode())));
+                return (RunMode)GetAFAMRunMode();
             }
         }
 
