@@ -326,23 +326,23 @@ namespace BelneLia.TorroRex.AfamData
                         suffix++;
                     }
                 }
-                IAfamAssay assayviewhelper = CopyAssay(assay, name);
+                IAfamAssay importedAssay = CopyAssay(assay, name);
                 // Assays not from raw CSV have their RefSYS property table cleared; raw-CSV assays
                 // keep it but lose pure components whose CAS number contains "9999".
-                if (!assayviewhelper.IsFromRawCSV())
+                if (!importedAssay.IsFromRawCSV())
                 {
-                    assayviewhelper.RefSYSPropertyTable.Reset();
+                    importedAssay.RefSYSPropertyTable.Reset();
                 }
                 else
                 {
                     // The pairs are copied into a list first because the loop removes entries from
                     // the dictionary it reads.
-                    var PureRefsysCompPropsList = assayviewhelper.PureRefsysCompProps.ToList();
+                    var PureRefsysCompPropsList = importedAssay.PureRefsysCompProps.ToList();
                     foreach (KeyValuePair<string, double> pair in PureRefsysCompPropsList)
                     {
                         if (((AfamComponentList.GetTable().FindComponent(pair.Key)).CASNumber).Contains("9999"))
                         {
-                            assayviewhelper.PureRefsysCompProps.Remove(pair.Key);
+                            importedAssay.PureRefsysCompProps.Remove(pair.Key);
                         }
                     }
 
@@ -379,22 +379,22 @@ namespace BelneLia.TorroRex.AfamData
                         suffix++;
                     }
                 }
-                AfamAssay assayviewhelper = (AfamAssay)CopyAssay(assay, name);
+                AfamAssay importedAssay = (AfamAssay)CopyAssay(assay, name);
                 // The copy takes the source assay's Guid so the same assay keeps the same
                 // production model name across files.
-                assayviewhelper.SetGuid(assay.uuid);
-                if (!assayviewhelper.IsFromRawCSV())
+                importedAssay.SetGuid(assay.uuid);
+                if (!importedAssay.IsFromRawCSV())
                 {
-                    assayviewhelper.RefSYSPropertyTable.Reset();
+                    importedAssay.RefSYSPropertyTable.Reset();
                 }
                 else
                 {
-                    var PureRefsysCompPropsList = assayviewhelper.PureRefsysCompProps.ToList();
+                    var PureRefsysCompPropsList = importedAssay.PureRefsysCompProps.ToList();
                     foreach (KeyValuePair<string, double> pair in PureRefsysCompPropsList)
                     {
                         if (((AfamComponentList.GetTable().FindComponent(pair.Key)).CASNumber).Contains("9999"))
                         {
-                            assayviewhelper.PureRefsysCompProps.Remove(pair.Key);
+                            importedAssay.PureRefsysCompProps.Remove(pair.Key);
                         }
                     }
                 }
