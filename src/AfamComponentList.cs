@@ -631,7 +631,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 _groupNames[newValue].Add(c.Name);
             }
-            else if (item == 2)
+            else if (item == AfamComponentUpdateType.AddAlias)
             {
                 // Throws if the alias is already registered.
                 _aliasDirectory.Add(newValue.ToUpperInvariant(), c.Name.ToUpperInvariant());
