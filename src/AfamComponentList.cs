@@ -334,26 +334,26 @@ namespace BelneLia.TorroRex.AfamData
             {
                 return null;
             }
-            string lName = name.ToUpperInvariant();
-            if (!_componentDirectory.ContainsKey(lName))
+            string upperName = name.ToUpperInvariant();
+            if (!_componentDirectory.ContainsKey(upperName))
             {
-                if (!_aliasDirectory.ContainsKey(lName))
+                if (!_aliasDirectory.ContainsKey(upperName))
                 {
                     return null;
                 }
-                lName = _aliasDirectory[lName];
+                upperName = _aliasDirectory[upperName];
             }
             // Returns a new wrapper on each call. A name marked as table-backed that the table no
             // longer lists gives null.
-            if (_componentDirectory[lName])
+            if (_componentDirectory[upperName])
             {
-                if (_compTable.Components.IndexOf(lName) < 0)
+                if (_compTable.Components.IndexOf(upperName) < 0)
                 {
                     return null;
                 }
-                return new AfamComponent(lName, _compTable, this);
+                return new AfamComponent(upperName, _compTable, this);
             }
-            return _internalComponents[lName];
+            return _internalComponents[upperName];
         }
         /// <summary>
         /// Adds a user component, stored upper-cased, with the given name used as both display and
@@ -374,23 +374,23 @@ namespace BelneLia.TorroRex.AfamData
             // stops it from inserting the component early, which would make the Add to
             // _internalComponents throw a duplicate-key error.
             _suspendSave = true;
-            string lName = name.ToUpperInvariant();
-            AfamComponent c = new AfamComponent(lName, _compTable, this);
+            string upperName = name.ToUpperInvariant();
+            AfamComponent c = new AfamComponent(upperName, _compTable, this);
             c.CASNumber = casNumber;
             c.Formula = formula;
             c.DisplayName = name;
             c._groupName = groupName;
             c.HysysDisplayName = name;
-            _internalComponents.Add(lName, c);
-            _groupNames[groupName].Add(lName);
-            _componentDirectory.Add(lName, false);
-            if (!_displayDirectory.ContainsKey(lName))
+            _internalComponents.Add(upperName, c);
+            _groupNames[groupName].Add(upperName);
+            _componentDirectory.Add(upperName, false);
+            if (!_displayDirectory.ContainsKey(upperName))
             {
-                _displayDirectory.Add(lName, name);
+                _displayDirectory.Add(upperName, name);
             }
             if (!_displayNameToEngineDirectory.ContainsKey(name))
             {
-                _displayNameToEngineDirectory.Add(name, lName);
+                _displayNameToEngineDirectory.Add(name, upperName);
             }
             _suspendSave = false;
             // Only the global list forwards to the case. The case list receives the same instance
@@ -417,24 +417,24 @@ namespace BelneLia.TorroRex.AfamData
                 _groupNames.Add(groupName, nl);
             }
             _suspendSave = true;
-            string lName = name.ToUpperInvariant();
-            AfamComponent c = new AfamComponent(lName, _compTable, this);
+            string upperName = name.ToUpperInvariant();
+            AfamComponent c = new AfamComponent(upperName, _compTable, this);
             c.CASNumber = casNumber;
             c.Formula = formula;
             c.DisplayName = name;
             c._groupName = groupName;
             c.HysysDisplayName = name;
             c.HysysID = hysysID;
-            _internalComponents.Add(lName, c);
-            _groupNames[groupName].Add(lName);
-            _componentDirectory.Add(lName, false);
-            if (!_displayDirectory.ContainsKey(lName))
+            _internalComponents.Add(upperName, c);
+            _groupNames[groupName].Add(upperName);
+            _componentDirectory.Add(upperName, false);
+            if (!_displayDirectory.ContainsKey(upperName))
             {
-                _displayDirectory.Add(lName, name);
+                _displayDirectory.Add(upperName, name);
             }
             if (!_displayNameToEngineDirectory.ContainsKey(name))
             {
-                _displayNameToEngineDirectory.Add(name, lName);
+                _displayNameToEngineDirectory.Add(name, upperName);
             }
             _suspendSave = false;
             if (!_isCaseList && _caseList != null)
@@ -691,19 +691,19 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public string GetDisplayNameByComponentName(string compName)
         {
-            string lname = compName.ToUpperInvariant();
+            string upperName = compName.ToUpperInvariant();
             string retval;
-            if (_refFlag && _hysysDirectory != null && _hysysDirectory.TryGetValue(lname, out retval))
+            if (_refFlag && _hysysDirectory != null && _hysysDirectory.TryGetValue(upperName, out retval))
             {
                 return retval;
             }
-            if (_displayDirectory != null && _displayDirectory.TryGetValue(lname, out retval))
+            if (_displayDirectory != null && _displayDirectory.TryGetValue(upperName, out retval))
             {
                 return retval;
             }
-            if (_internalComponents != null && _internalComponents.ContainsKey(lname))
+            if (_internalComponents != null && _internalComponents.ContainsKey(upperName))
             {
-                retval = _internalComponents[lname].DisplayName;
+                retval = _internalComponents[upperName].DisplayName;
                 return retval;
             }
             return compName;
