@@ -841,7 +841,7 @@ namespace BelneLia.TorroRex.AfamData
         public void Restore(Stream saveStream)
         {
             BinaryReader bReader = new BinaryReader(saveStream);
-            int tId = bReader.ReadInt32();
+            int version = bReader.ReadInt32();
             // component count
             int count = bReader.ReadInt32();
             for (int ix1 = 0; ix1 < count; ix1++)
@@ -881,7 +881,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             // Data of version 0 ends after the components and carries no RefsysFlag.
-            if (tId > 0) // version 1 components can be reffed by hysys
+            if (version > 0) // version 1 components can be reffed by hysys
             {
                 _refFlag = bReader.ReadBoolean();
             }
