@@ -218,8 +218,8 @@ namespace BelneLia.TorroRex.AfamData
             _sITop = reader.ReadDouble();
             _sIBottom = reader.ReadDouble();
             // This first flag in the stream is the one SaveWithOption writes for the child list.
-            bool hasParentCuts = reader.ReadBoolean();
-            if (hasParentCuts == true && skipParentChild == false)
+            bool hasChildCuts = reader.ReadBoolean();
+            if (hasChildCuts == true && skipParentChild == false)
             {
                 int count = reader.ReadInt32();
                 _childCuts = new List<IAfamCutCrudesFracModelInfo>();
@@ -235,8 +235,8 @@ namespace BelneLia.TorroRex.AfamData
                 _childCuts = new List<IAfamCutCrudesFracModelInfo>();
             }
             // This second flag is the one written for the parent cut.
-            bool hasChildCuts = reader.ReadBoolean();
-            if (hasChildCuts == true && skipParentChild == false)
+            bool hasParentCut = reader.ReadBoolean();
+            if (hasParentCut == true && skipParentChild == false)
             {
                 _parentCut = new AfamCutCrudesFracModelInfo();
                 (_parentCut as AfamCutCrudesFracModelInfo).RestoreWithOption(saveStream, true);
