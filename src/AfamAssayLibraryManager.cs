@@ -143,7 +143,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     for (int i = 0; i < _userLibraries.Count(); i++)
                     {
-                        AfamAssayLibrary l = (AfamAssayLibrary)_userLibraries.ElementAt(i).Value;
+                        AfamAssayLibrary l = _userLibraries.ElementAt(i).Value;
                         userLibs.Add(_userLibraries.ElementAt(i).Key, l);
                     }
                 }
