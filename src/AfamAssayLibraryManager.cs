@@ -537,8 +537,7 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public IAfamAssayLibrary ExternalOpenLibrary(string fileName)
         {
-            AfamAssayLibrary library = OpenLibrary(fileName);
-            return library;
+            return OpenLibrary(fileName);
         }
 
         /// <summary>
@@ -546,8 +545,7 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public IAfamAssayLibrary ExternalCreateLibrary(string fileName)
         {
-            AfamAssayLibrary library = CreateLibrary(fileName);
-            return library;
+            return CreateLibrary(fileName);
         }
     }
 }
