@@ -83,7 +83,7 @@ namespace BelneLia.TorroRex.AfamData
         public void Restore(Stream saveStream)
         {
             BinaryReader binaryReader = new BinaryReader(saveStream);
-            int num = binaryReader.ReadInt32();
+            int version = binaryReader.ReadInt32();
             this.MCParamName = binaryReader.ReadString();
             this.MCClassName = binaryReader.ReadString();
             // Each flag tells whether the next value is present; if a flag is false, the field
@@ -100,7 +100,7 @@ namespace BelneLia.TorroRex.AfamData
             this.IsDependent = binaryReader.ReadBoolean();
             // Version 0 streams end after IsDependent; only later versions carry the validity
             // flag.
-            if (num <= 0)
+            if (version <= 0)
                 return;
             this._isValueValid = binaryReader.ReadBoolean();
         }
