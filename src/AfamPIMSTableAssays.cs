@@ -154,7 +154,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             System.IO.BinaryReader b = new System.IO.BinaryReader(saveStream);
 
-            var vLoad = b.ReadInt32();
+            var version = b.ReadInt32();
 
             _pIMSTableAssayName = b.ReadString();
             int length = b.ReadInt32();
@@ -191,7 +191,7 @@ namespace BelneLia.TorroRex.AfamData
             // Version 1 streams end after the cut crude block, so the load-time map is read only
             // for version 2 and later; for older data the map keeps whatever it held before
             // Restore.
-            if (vLoad > 1)
+            if (version > 1)
             {
                 length = b.ReadInt32();
                 if (length > 0)
