@@ -227,7 +227,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             BinaryReader reader = new BinaryReader(saveStream);
             // The version is read only to advance the stream.
-            Int32 int32Value = reader.ReadInt32();
+            Int32 version = reader.ReadInt32();
 
             if (reader.ReadBoolean() == true)
             {
