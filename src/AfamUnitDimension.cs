@@ -114,8 +114,7 @@ namespace BelneLia.TorroRex.AfamData
             bw.Flush();
             foreach (KeyValuePair<string, AfamUnitValue> kvp in _values)
             {
-                AfamUnitValue v = kvp.Value;
-                v.Save(saveStream, dver);
+                kvp.Value.Save(saveStream, dver);
             }
             bw.Flush();
         }
