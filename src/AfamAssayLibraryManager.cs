@@ -143,7 +143,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     for (int i = 0; i < _userLibraries.Count(); i++)
                     {
-                        AfamAssayLibrary l = (AfamAssayLibrary)_userLibraries.ElementAt(i).Value;
+                        AfamAssayLibrary l = _userLibraries.ElementAt(i).Value;
                         userLibs.Add(_userLibraries.ElementAt(i).Key, l);
                     }
                 }
@@ -537,8 +537,7 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public IAfamAssayLibrary ExternalOpenLibrary(string fileName)
         {
-            AfamAssayLibrary library = OpenLibrary(fileName);
-            return library;
+            return OpenLibrary(fileName);
         }
 
         /// <summary>
@@ -546,8 +545,7 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public IAfamAssayLibrary ExternalCreateLibrary(string fileName)
         {
-            AfamAssayLibrary library = CreateLibrary(fileName);
-            return library;
+            return CreateLibrary(fileName);
         }
     }
 }

@@ -944,7 +944,7 @@ namespace BelneLia.TorroRex.AfamData
       }
 
       int[] codes;
-      int mySwitch = 0;
+      int instanceFlags = 0;
       // Codes under 40000 are read as decimal digit fields; 0x40000 is 262144, so every code Save
       // writes takes the bit-field path in Decode.
       if (ver < 40000)
@@ -954,7 +954,7 @@ namespace BelneLia.TorroRex.AfamData
 
       // codes[1] holds the instance flags: bit 0x1 means an instance was saved and bit 0x2 means a
       // parameter unit name follows the property name.
-      mySwitch = codes[1];
+      instanceFlags = codes[1];
       // _enumCodes has just been set by Decode or DecodeOld, so the payload read here matches the
       // type written by Save.
       switch (ValueTypeFromCode())
@@ -988,10 +988,10 @@ namespace BelneLia.TorroRex.AfamData
           _property = AfamPropertyList.GetTable().Find(name);
           // The instance is rebuilt from the property name alone, so it needs a property that Find
           // resolved; a name missing from the table leaves _property null here.
-          if ( (mySwitch & 0x01) == 0x001 )
+          if ( (instanceFlags & 0x01) == 0x001 )
           {
             _instance = new AfamPropertyInstance(_case, null, null, _property.Name);
-            if ( (mySwitch & 0x002) == 0x002)
+            if ( (instanceFlags & 0x002) == 0x002)
             {
               name = r.ReadString();
               // The unit name has already been read from the stream, so it stays consumed even
@@ -1088,7 +1088,7 @@ namespace BelneLia.TorroRex.AfamData
     {
       int[] codes = new int[2];
 
-      int newCode = (int)(code % 10000);
+      int newCode = code % 10000;
       codes[0] = (code - newCode) / 10000;
 
       int segCode = newCode % 10;
@@ -1161,22 +1161,22 @@ namespace BelneLia.TorroRex.AfamData
       switch (vtype)
       {
         case AfamValueType.Real:
-          newCode += (int)1;
+          newCode += 1;
           break;
         case AfamValueType.Relative:
-          newCode += (int)2;
+          newCode += 2;
           break;
         case AfamValueType.String:
-          newCode += (int)3;
+          newCode += 3;
           break;
         case AfamValueType.Integer:
-          newCode += (int)4;
+          newCode += 4;
           break;
         case AfamValueType.Boolean:
-          newCode += (int)5;
+          newCode += 5;
           break;
         case AfamValueType.DateTime:
-          newCode += (int)6;
+          newCode += 6;
           break;
       }
       _enumCodes = newCode;
