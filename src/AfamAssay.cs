@@ -1044,16 +1044,16 @@ namespace BelneLia.TorroRex.AfamData
             if (property == null)
                 return false;
 
-            IAfamProperty pType = property.Property;
-            if (pType == null)
+            IAfamProperty prop = property.Property;
+            if (prop == null)
                 return false;
 
-            if (pType.ParameterType != AfamValueType.AFAM_UNDEF)
+            if (prop.ParameterType != AfamValueType.AFAM_UNDEF)
             {
                 if (property.Parameter == null)
                     return false;
 
-                if (property.Parameter.VType != pType.ParameterType)
+                if (property.Parameter.VType != prop.ParameterType)
                     return false;
             }
             return true;
@@ -1448,7 +1448,7 @@ namespace BelneLia.TorroRex.AfamData
                 return true;
             }
 
-            var pureRecucTable = PureCSVRecut();
+            var pureRecutTable = PureCSVRecut();
             double TPure = 0;
             // TPure is the total of the original pure fractions, including pures later dropped
             // from the list.
@@ -1457,7 +1457,7 @@ namespace BelneLia.TorroRex.AfamData
                 TPure += val;
             }
 
-            if (_case.Calculator().RefitPropertyTableCSV(this, pureRecucTable, _refsysOutputTable, TPure, useNBP))
+            if (_case.Calculator().RefitPropertyTableCSV(this, pureRecutTable, _refsysOutputTable, TPure, useNBP))
             {
                 NormalizePropertyTable();
                 return true;
@@ -1478,7 +1478,7 @@ namespace BelneLia.TorroRex.AfamData
                 return null;
             }
 
-            Dictionary<string, double> _refsysPurePropertyCompAdjusted = new Dictionary<string, double>();
+            Dictionary<string, double> adjustedPureComp = new Dictionary<string, double>();
 
             AfamPropertiesForCutsTable pureRecutTable = new AfamPropertiesForCutsTable(_refsysOutputTableOriginal, this);
             
@@ -1497,15 +1497,15 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (_refsysPurePropertyCompOriginal.ContainsKey(comp.AfamName))
                     {
-                        _refsysPurePropertyCompAdjusted.Add(comp.AfamName, _refsysPurePropertyCompOriginal[comp.AfamName]);
+                        adjustedPureComp.Add(comp.AfamName, _refsysPurePropertyCompOriginal[comp.AfamName]);
                     }
                     else
                     {
-                        _refsysPurePropertyCompAdjusted.Add(comp.AfamName, 0);
+                        adjustedPureComp.Add(comp.AfamName, 0);
                     }
                 }
             }
-            _refsysPurePropertyComp = _refsysPurePropertyCompAdjusted;
+            _refsysPurePropertyComp = adjustedPureComp;
             return pureRecutTable;
         }
 
@@ -1515,7 +1515,7 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public bool CalculatePureCSV()
         {
-            Dictionary<string, double> _refsysPurePropertyCompAdjusted = new Dictionary<string, double>();
+            Dictionary<string, double> adjustedPureComp = new Dictionary<string, double>();
             if (!_refsysObject.IsValid)
             {
                 return false;
@@ -1526,15 +1526,15 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (_refsysPurePropertyComp.ContainsKey(comp.AfamName))
                     {
-                        _refsysPurePropertyCompAdjusted.Add(comp.AfamName, _refsysPurePropertyComp[comp.AfamName]);
+                        adjustedPureComp.Add(comp.AfamName, _refsysPurePropertyComp[comp.AfamName]);
                     }
                     else
                     {
-                        _refsysPurePropertyCompAdjusted.Add(comp.AfamName, 0);
+                        adjustedPureComp.Add(comp.AfamName, 0);
                     }
                 }
             }
-            _refsysPurePropertyComp = _refsysPurePropertyCompAdjusted;
+            _refsysPurePropertyComp = adjustedPureComp;
             return true;
         }
 
@@ -1641,7 +1641,7 @@ namespace BelneLia.TorroRex.AfamData
 
             PureRefsysAdjustMW(recutTable);
 
-            List<string> nAfamNames = _refsysObject.PureComponentAfamNames();
+            List<string> pureAfamNames = _refsysObject.PureComponentAfamNames();
             foreach (IAfamCutDescription cut in _refsysOutputTable.Cuts.Cuts)
             {
                 IAfamPropertyInstance inst = _refsysOutputTable.Properties.PropertyInstancesForProperty("CutYieldByMol").First();
@@ -1650,7 +1650,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (pair.Key.Property.Name == "MoleComposition")
                     {
-                        if (pair.Key.Parameter != null && nAfamNames.Contains(pair.Key.Parameter.StringValue))
+                        if (pair.Key.Parameter != null && pureAfamNames.Contains(pair.Key.Parameter.StringValue))
                         {
                             totalMole += pair.Value.ValueSI;
                         }
@@ -2278,14 +2278,14 @@ namespace BelneLia.TorroRex.AfamData
                 }
 
                 IAfamPropertyInstance propInst = _refsysOutputTable.Properties.PropertyInstancesForProperty(propName).First();
-                string dimension = "MassComposition";
+                string compositionPropName = "MassComposition";
                 if (propInst.Property.BlendingMethod == "VolumeBlend")
                 {
-                    dimension = "VolumeComposition";
+                    compositionPropName = "VolumeComposition";
                 }
                 if (propInst.Property.BlendingMethod == "MoleBlend")
                 {
-                    dimension = "MoleComposition";
+                    compositionPropName = "MoleComposition";
                 }
 
                 foreach (IAfamCutDescription cut in table.Cuts.Cuts)
@@ -2302,7 +2302,7 @@ namespace BelneLia.TorroRex.AfamData
                     List<double> massFracs = new List<double>();
                     List<double> propVal = new List<double>();
 
-                    foreach (IAfamPropertyInstance pure in table.Properties.PropertyInstancesForProperty(dimension))
+                    foreach (IAfamPropertyInstance pure in table.Properties.PropertyInstancesForProperty(compositionPropName))
                     {
                         int pureIndex = table.Properties.IndexOf(pure);
                         string afamName = pure.Parameter.StringValue;
@@ -5357,7 +5357,7 @@ namespace BelneLia.TorroRex.AfamData
 
                     case CutSetChangeType.Change:
                         IAfamCutDescription changedCut = table.Cuts[cutChange.OldIndex];
-                        AfamCutDescription cutCopy = (AfamCutDescription)changedCut;
+                        AfamCutDescription changedAfamCut = (AfamCutDescription)changedCut;
 
                         // search for this cut in our change list. It may have been added in during this session.
                         Boolean foundAdd = false;
@@ -5365,7 +5365,7 @@ namespace BelneLia.TorroRex.AfamData
                         {
                             _characterizationChange test = _characterizationChanges[i];
                             // A change to a cut that is already recorded adds no new entry.
-                            if (test.tableFlag == tableFlag && test.isCutChange && cutCopy.CompareTo(test.cut) == 0)
+                            if (test.tableFlag == tableFlag && test.isCutChange && changedAfamCut.CompareTo(test.cut) == 0)
                             {
                                 foundAdd = true;
                                 break;
@@ -5446,14 +5446,14 @@ namespace BelneLia.TorroRex.AfamData
 
                     case PropertyInstanceListChangeType.Change:
                         IAfamPropertyInstance changedProp = table.Properties[propChange.OldIndex];
-                        AfamPropertyInstance propCopy = (AfamPropertyInstance)changedProp;
+                        AfamPropertyInstance changedAfamProp = (AfamPropertyInstance)changedProp;
 
                         // search for this property in our change list. It may have been added in during this session.
                         Boolean foundAdd2 = false;
                         for (int i = 0; i < _characterizationChanges.Count; ++i)
                         {
                             _characterizationChange test = _characterizationChanges[i];
-                            if (test.tableFlag == tableFlag && !test.isCutChange && propCopy.CompareTo(test.property) == 0)
+                            if (test.tableFlag == tableFlag && !test.isCutChange && changedAfamProp.CompareTo(test.property) == 0)
                             {
                                 foundAdd2 = true;
                                 break;
