@@ -5259,7 +5259,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             var microProps = _microTable.Properties;
             string lastProp = "";
-            foreach(IAfamProperty prop in ((IAfamPropertyList)AfamPropertyList.GetTable()).Properties)
+            foreach(IAfamProperty prop in AfamPropertyList.GetTable().Properties)
             {
                 if(prop.GenerateMicrocut && lastProp.CompareTo(prop.Name) != 0 && prop.ParameterName == null)
                 {
