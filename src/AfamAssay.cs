@@ -1078,8 +1078,6 @@ namespace BelneLia.TorroRex.AfamData
             cut.LowerTemperature.ValueSI = -12345;
             cut.UpperTemperature.ValueSI = 12345;
 
-            IAfamPropertyValue pvalue = new AfamPropertyValue(property.Property, _case);
-
             return _case.Calculator().PlotProperty(this, cut, property);
         }
 
@@ -2633,7 +2631,6 @@ namespace BelneLia.TorroRex.AfamData
                 return false;
             }
             _overWriteType = 3;
-            string notes = _desc.CharacterizationNotes;
             _desc.Status = AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE;
             _desc.CCStatus = AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE;
             _desc.MCStatus = AfamAssayStatus.AFAM_ASSAYSTATUS_REGRESSION;
@@ -2802,7 +2799,6 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                string notes = _desc.CharacterizationNotes;
                 _desc.Status = AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE;
                 if (MolecularCharacterization)
                 {
@@ -2925,7 +2921,6 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     FinalBoilingPoint.ValueSI = other.FinalBoilingPoint.ValueSI;
                 }
-                string notes = other._desc.CharacterizationNotes;
                 _desc.Status = AfamAssayStatus.AFAM_ASSAYSTATUS_UPTODATE;
                 if (MolecularCharacterization)
                 {
