@@ -532,26 +532,26 @@ namespace BelneLia.TorroRex.AfamData
             }
             while (ienb.Current != null)
             {
-                AfamPropertyInstance thisproperty = (AfamPropertyInstance)ienb.Current;
+                AfamPropertyInstance otherInstance = (AfamPropertyInstance)ienb.Current;
 
                 // find where property belongs
-                int ij = -1;
-                int thisi = 0;
+                int matchIndex = -1;
+                int position = 0;
                 foreach (AfamPropertyInstance pi in _propertyInstances)
                 {
-                    if (pi.CompareTo(thisproperty) == 0)
+                    if (pi.CompareTo(otherInstance) == 0)
                     {
-                        ij = thisi;
+                        matchIndex = position;
                         break;
                     }
-                    thisi++;
+                    position++;
                 }
-                if (ij == -1)
+                if (matchIndex == -1)
                 {
                     // set doesn't have this - make it have it
                     AfamPropertyInstance copy = _assay == null
-                        ? new AfamPropertyInstance(thisproperty, this, _case)
-                        : new AfamPropertyInstance(thisproperty, this, _assay, _case);
+                        ? new AfamPropertyInstance(otherInstance, this, _case)
+                        : new AfamPropertyInstance(otherInstance, this, _assay, _case);
                     if (_propertyInstanceChanged == null)
                     {
                         _propertyInstanceChanged = new PropertyInstanceChangedEventHandler(list_PropertyInstanceChanged);
@@ -563,7 +563,7 @@ namespace BelneLia.TorroRex.AfamData
                 else
                 {
                     // set has this - restore numbers
-                    actions[ij] = 3;
+                    actions[matchIndex] = 3;
                 }
                 ienb.MoveNext();
             }
@@ -683,22 +683,22 @@ namespace BelneLia.TorroRex.AfamData
 
         public void Restore(Stream saveStream)
         {
-            BinaryReader wr = new BinaryReader(saveStream);
+            BinaryReader br = new BinaryReader(saveStream);
             int i;
             int size;
 
             // The version written by Save is read and discarded; the layout after it is the same
             // whatever value was stored.
-            wr.ReadInt32(); // for possible future needs
+            br.ReadInt32(); // for possible future needs
 
             // do pis
-            size = wr.ReadInt32();
+            size = br.ReadInt32();
             // Clear runs before any instance is read, so a stream that fails partway leaves the
             // list holding only the instances restored so far.
             _propertyInstances.Clear();
             for (i = 0; i < size; i++)
             {
-                string pname = wr.ReadString();
+                string pname = br.ReadString();
                 // Any saved property name containing "Acidity" is restored as "TotalAcidNumber",
                 // so older saves load under the current property name.
                 if (pname.Contains("Acidity"))
