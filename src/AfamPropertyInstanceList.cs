@@ -677,7 +677,7 @@ namespace BelneLia.TorroRex.AfamData
                 // The writer is flushed before the instance writes to the raw stream, so the name
                 // lands ahead of the instance data.
                 wr.Flush();
-                ((IAfamObject)pi).Save(saveStream, dver);
+                pi.Save(saveStream, dver);
             }
         }
 
