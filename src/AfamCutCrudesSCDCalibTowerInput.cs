@@ -198,12 +198,12 @@ namespace BelneLia.TorroRex.AfamData
                     {
                         uppertemppoint = _towerconfg.CutNewFBP[thecutname];
                     }
-                    IAfamCutDescription dummcut1 = dataset.CreateCut();
-                    dummcut1.Name = thecutname;
+                    IAfamCutDescription newCut = dataset.CreateCut();
+                    newCut.Name = thecutname;
                     // The values are converted from the configuration's CutTempUnit to SI before
                     // they are set.
-                    dummcut1.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
-                    dummcut1.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
+                    newCut.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
+                    newCut.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
                 }
             }
             return status;
@@ -274,10 +274,10 @@ namespace BelneLia.TorroRex.AfamData
                         continue;
                     }
 
-                    IAfamCutDescription dummcut1 = dataset.CreateCut();
-                    dummcut1.Name = thecutname;
-                    dummcut1.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
-                    dummcut1.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
+                    IAfamCutDescription newCut = dataset.CreateCut();
+                    newCut.Name = thecutname;
+                    newCut.LowerTemperature.SetValueSI(ToSITemperature(lowertemppoint));
+                    newCut.UpperTemperature.SetValueSI(ToSITemperature(uppertemppoint));
                 }
             }
             return status;
@@ -291,19 +291,19 @@ namespace BelneLia.TorroRex.AfamData
         public void Save(Stream saveStream, double dver = -1.0)
         {
             // Create a binary writer on the stream.
-            BinaryWriter peer = new BinaryWriter(saveStream);
+            BinaryWriter bw = new BinaryWriter(saveStream);
 
             // Write a version number as the first data, so the Restore methods can
             // know what to expect:
-            peer.Write(_internalVersion);
+            bw.Write(_internalVersion);
             // Flushes the version before the tables write directly to the same stream, so the
             // bytes stay in order.
-            peer.Flush();
+            bw.Flush();
             // The light table is written first and then the heavy one. Restore reads them in the
             // same order.
             _lightStreamInput.Save(saveStream, dver);
             _heavyStreamInput.Save(saveStream, dver);
-            peer.Flush();
+            bw.Flush();
         }
 
         /// <summary>
@@ -314,9 +314,9 @@ namespace BelneLia.TorroRex.AfamData
         public void Restore(Stream saveStream)
         {
             // Create a binary reader on the stream.
-            BinaryReader peer = new BinaryReader(saveStream);
+            BinaryReader br = new BinaryReader(saveStream);
             // Read the version number worth of data first
-            peer.ReadInt32();
+            br.ReadInt32();
 
             // The version is read but not checked. Both tables restore from the raw stream right
             // after it.
