@@ -131,9 +131,7 @@ namespace BelneLia.TorroRex.AfamData
             // Its result is discarded, which is harmless only because GetDefaultGC always returns
             // true.
             GetDefaultGC();
-            bool def1 = GetDefaultDistillation();
-            // Evaluates to def1 alone.
-            return (def1 && def1);
+            return GetDefaultDistillation();
         }
 
         /// <summary>
