@@ -421,16 +421,16 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (!String.IsNullOrEmpty(_property.ParameterName))
                     {
-                        IAfamProperty propertyTable = AfamPropertyList.GetTable().Find(_property.ParameterName);
-                        if (propertyTable != null)
+                        IAfamProperty parameterProperty = AfamPropertyList.GetTable().Find(_property.ParameterName);
+                        if (parameterProperty != null)
                         {
-                            if (propertyTable.DefaultUnit != null)
+                            if (parameterProperty.DefaultUnit != null)
                             {
-                                return propertyTable.DefaultUnit;
+                                return parameterProperty.DefaultUnit;
                             }
-                            if (propertyTable.Units != null)
+                            if (parameterProperty.Units != null)
                             {
-                                return _case.CurrentUnits.GetUnitValueForDimension(propertyTable.UnitDimensionName);
+                                return _case.CurrentUnits.GetUnitValueForDimension(parameterProperty.UnitDimensionName);
                             }
                         }
                     }
