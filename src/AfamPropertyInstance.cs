@@ -787,8 +787,8 @@ namespace BelneLia.TorroRex.AfamData
             if (other.UnitValue != null) otherUnitValueName = other.UnitValue.Name;
             result = unitValueName.CompareTo(otherUnitValueName);
             if (result != 0) return result;
-            IAfamPropertyValue parameter = this.Parameter as IAfamPropertyValue;
-            IAfamPropertyValue otherParameter = other.Parameter as IAfamPropertyValue;
+            IAfamPropertyValue parameter = this.Parameter;
+            IAfamPropertyValue otherParameter = other.Parameter;
             if (parameter == null && otherParameter == null)
             {
                 if (Method == null && other.Method == null) return 0;
