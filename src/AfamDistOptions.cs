@@ -118,7 +118,7 @@ namespace BelneLia.TorroRex.AfamData
         public void Save(System.IO.Stream saveStream, double dver = -1)
         {
             System.IO.BinaryWriter saveFile = new System.IO.BinaryWriter(saveStream);
-            saveFile.Write(_intervalVersion);
+            saveFile.Write(_internalVersion);
             saveFile.Flush();
             saveFile.Write(_ibp);
             saveFile.Write(_fbp);
@@ -157,7 +157,7 @@ namespace BelneLia.TorroRex.AfamData
             _manager.Calculator.SetPCOptions(_ibp, _fbp, _D2887option, _curveFitOption, _D86method);
         }
 
-        private int _intervalVersion;
+        private int _internalVersion;
         private double _ibp;
         private double _fbp;
         private int _D2887option;
