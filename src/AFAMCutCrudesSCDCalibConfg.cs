@@ -77,7 +77,7 @@ namespace BelneLia.TorroRex.AfamData
             BinaryWriter sw = new BinaryWriter(saveStream);
             sw.Write(_internalVersion);
             sw.Flush();
-            sw.Write((Int32)_weightFactors.Count());
+            sw.Write(_weightFactors.Count());
             for (int i = 0; i < _weightFactors.Count(); i++)
             {
                 sw.Write(_weightFactors.ElementAt(i).Key);

@@ -49,13 +49,13 @@ namespace BelneLia.TorroRex.AfamData
             sw.Flush();
             // Every collection is written with an Int32 count first, and Restore relies on that
             // count to know how many records follow.
-            sw.Write((Int32)_pIMSCutCodes.Count());
+            sw.Write(_pIMSCutCodes.Count());
             for (int i = 0; i < _pIMSCutCodes.Count(); i++)
             {
                 sw.Write(_pIMSCutCodes[i]);
             }
             sw.Flush();
-            sw.Write((Int32)_tunedParam.Count());
+            sw.Write(_tunedParam.Count());
             for (int i = 0; i < _tunedParam.Count(); i++)
             {
                 sw.Write(_tunedParam.ElementAt(i).Key);
@@ -66,7 +66,7 @@ namespace BelneLia.TorroRex.AfamData
                     sw.Write(_arr[j]);
                 }
             }
-            sw.Write((Int32)_tableResults.Count());
+            sw.Write(_tableResults.Count());
             for (int i = 0; i < _tableResults.Count(); i++)
             {
                 sw.Write(_tableResults.ElementAt(i).Key);
@@ -77,7 +77,7 @@ namespace BelneLia.TorroRex.AfamData
                     sw.Write(_arr[j]);
                 }
             }
-            sw.Write((Int32)_plotResults.Count());
+            sw.Write(_plotResults.Count());
             for (int i = 0; i < _plotResults.Count(); i++)
             {
                 sw.Write(_plotResults.ElementAt(i).Key);
