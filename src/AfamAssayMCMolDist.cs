@@ -172,7 +172,7 @@ namespace BelneLia.TorroRex.AfamData
             if (DiscreteProfileProbability == null)
             {
                 //if we don't have any discrete probabilities, just write 0
-                bw.Write((int)0);
+                bw.Write(0);
             }
             else
             {
