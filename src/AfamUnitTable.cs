@@ -261,14 +261,14 @@ namespace BelneLia.TorroRex.AfamData
             BinaryReader br = new BinaryReader(saveStream);
             br.ReadInt32();
             int numDims = br.ReadInt32();
-            int numUnits = br.ReadInt32();
+            int numUnitSets = br.ReadInt32();
             for (int i = 0; i < numDims; i++)
             {
                 AfamUnitDimension uDim = new AfamUnitDimension("", this);
                 uDim.Restore(saveStream);
                 _dimensions[uDim.Name.ToUpperInvariant()] = uDim;
             }
-            for (int i = 0; i < numUnits; i++)
+            for (int i = 0; i < numUnitSets; i++)
             {
                 AfamUnitSet uSet = new AfamUnitSet("", this, null);
                 uSet.Restore(saveStream);
