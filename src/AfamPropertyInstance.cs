@@ -421,16 +421,16 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (!String.IsNullOrEmpty(_property.ParameterName))
                     {
-                        IAfamProperty propertyTable = AfamPropertyList.GetTable().Find(_property.ParameterName);
-                        if (propertyTable != null)
+                        IAfamProperty parameterProperty = AfamPropertyList.GetTable().Find(_property.ParameterName);
+                        if (parameterProperty != null)
                         {
-                            if (propertyTable.DefaultUnit != null)
+                            if (parameterProperty.DefaultUnit != null)
                             {
-                                return propertyTable.DefaultUnit;
+                                return parameterProperty.DefaultUnit;
                             }
-                            if (propertyTable.Units != null)
+                            if (parameterProperty.Units != null)
                             {
-                                return _case.CurrentUnits.GetUnitValueForDimension(propertyTable.UnitDimensionName);
+                                return _case.CurrentUnits.GetUnitValueForDimension(parameterProperty.UnitDimensionName);
                             }
                         }
                     }
@@ -787,8 +787,8 @@ namespace BelneLia.TorroRex.AfamData
             if (other.UnitValue != null) otherUnitValueName = other.UnitValue.Name;
             result = unitValueName.CompareTo(otherUnitValueName);
             if (result != 0) return result;
-            IAfamPropertyValue parameter = this.Parameter as IAfamPropertyValue;
-            IAfamPropertyValue otherParameter = other.Parameter as IAfamPropertyValue;
+            IAfamPropertyValue parameter = this.Parameter;
+            IAfamPropertyValue otherParameter = other.Parameter;
             if (parameter == null && otherParameter == null)
             {
                 if (Method == null && other.Method == null) return 0;
