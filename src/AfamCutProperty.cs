@@ -104,46 +104,46 @@ namespace BelneLia.TorroRex.AfamData
             switch (_descriptionItem)
             {
                 case AfamDescriptionItemType.TBPStream1:
-                    bin.Write((string)"A");
+                    bin.Write("A");
                     break;
                 case AfamDescriptionItemType.TBPStream2:
-                    bin.Write((string)"B");
+                    bin.Write("B");
                     break;
                 case AfamDescriptionItemType.TBPCut:
-                    bin.Write((string)"C");
+                    bin.Write("C");
                     break;
                 case AfamDescriptionItemType.Density:
-                    bin.Write((string)"D");
+                    bin.Write("D");
                     break;
                 case AfamDescriptionItemType.LightCut:
-                    bin.Write((string)"L");
+                    bin.Write("L");
                     break;
                 case AfamDescriptionItemType.LightStream2:
-                    bin.Write((string)"K");
+                    bin.Write("K");
                     break;
                 case AfamDescriptionItemType.LightStream1:
-                    bin.Write((string)"N");
+                    bin.Write("N");
                     break;
                 case AfamDescriptionItemType.MolecularWeight:
-                    bin.Write((string)"P");
+                    bin.Write("P");
                     break;
                 case AfamDescriptionItemType.ReducedCrudeOilCut:
-                    bin.Write((string)"R");
+                    bin.Write("R");
                     break;
                 case AfamDescriptionItemType.SulfurWeightPercent:
-                    bin.Write((string)"S");
+                    bin.Write("S");
                     break;
                 case AfamDescriptionItemType.IP:
-                    bin.Write((string)"I");
+                    bin.Write("I");
                     break;
                 case AfamDescriptionItemType.Miscellaneous:
-                    bin.Write((string)"Z");
+                    bin.Write("Z");
                     break;
                 case AfamDescriptionItemType.WindowCut:
-                    bin.Write((string)"W");
+                    bin.Write("W");
                     break;
                 default:
-                    bin.Write((string)"X");
+                    bin.Write("X");
                     break;
             }
             // Each optional part is preceded by a presence flag, and Restore reads the flags in
@@ -179,7 +179,7 @@ namespace BelneLia.TorroRex.AfamData
                 _property.Save(saveStream, dver);
             }
             if (_name == null)
-                bin.Write((string)"");
+                bin.Write("");
             else
                 bin.Write(_name);
         }
