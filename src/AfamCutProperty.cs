@@ -5,8 +5,8 @@ namespace BelneLia.TorroRex.AfamData
 {
     internal class AfamCutProperty : IAfamCutProperty
     {
-        // interal vesion 2 adds the description item type
-        private const int _intervalVersion = 2;
+        // internal version 2 adds the description item type
+        private const int _internalVersion = 2;
         private AfamCase _case;
         private bool _isWholeCrude;
         private AfamDescriptionItemType _descriptionItem;
@@ -98,7 +98,7 @@ namespace BelneLia.TorroRex.AfamData
         public void Save(Stream saveStream, double dver = -1)
         {
             BinaryWriter bin = new BinaryWriter(saveStream);
-            bin.Write(_intervalVersion);
+            bin.Write(_internalVersion);
             // Each item type is stored as one letter, and Restore maps the same letters back; any
             // type not listed is written as "X", which reads back as Unknown.
             switch (_descriptionItem)
