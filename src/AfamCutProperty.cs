@@ -257,10 +257,10 @@ namespace BelneLia.TorroRex.AfamData
                 _upperTemperature = null;
             if (bin.ReadBoolean())
             {
-                var tempProper = bin.ReadString();
+                var propertyName = bin.ReadString();
                 // Names from older files pass through FixupName before lookup.
-                tempProper = AfamProperty.FixupName(tempProper);
-                _property = new AfamPropertyInstance(_case, tempProper);
+                propertyName = AfamProperty.FixupName(propertyName);
+                _property = new AfamPropertyInstance(_case, propertyName);
                 _property.Restore(saveStream);
             }
             else
