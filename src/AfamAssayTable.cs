@@ -420,10 +420,10 @@ namespace BelneLia.TorroRex.AfamData
         {
             if (MergedRawData != null)
             {
-                // Reading MergedRawData builds _mergedTable if it is missing, so the cast below
+                // Reading MergedRawData builds _mergedTable if it is missing, so the copy below
                 // sees the rebuilt table. It can still be null when there are no cut tables to
                 // merge.
-                _characterizationTable = new AfamPropertiesForCutsTable((AfamPropertiesForCutsTable)_mergedTable);
+                _characterizationTable = new AfamPropertiesForCutsTable(_mergedTable);
             }
             base.CreateCharacterizationTable();
         }
@@ -432,7 +432,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             if (ComponentData != null)
             {
-                _characterizedComponents = new AfamPropertiesForCutsTable((AfamPropertiesForCutsTable)_componentTable);
+                _characterizedComponents = new AfamPropertiesForCutsTable(_componentTable);
             }
             base.CreateCharacterizedComponents();
         }
@@ -441,7 +441,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             if (DistillationData != null)
             {
-                _characterizedDistillation = new AfamPropertiesForCutsTable((AfamPropertiesForCutsTable)_distillationTable);
+                _characterizedDistillation = new AfamPropertiesForCutsTable(_distillationTable);
             }
             base.CreateCharacterizedDistillation();
         }
@@ -745,7 +745,7 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                (_mergedTable as AfamPropertiesForCutsTable).Reset();
+                _mergedTable.Reset();
             }
 
             foreach (String nm in _cutTables.Keys)
