@@ -790,45 +790,45 @@ namespace BelneLia.TorroRex.AfamData
         private void HideRawDataOld()
         {
             IAfamCutSet ics = new AfamCutSet("Library Cuts", _case, this);
-            IAfamCutDescription id90 = ics.CreateCut();
-            id90.Name = "Whole Crude";
-            id90.LowerTemperature.ValueSI = -12345;
-            id90.UpperTemperature.ValueSI = 12345;
+            IAfamCutDescription openEndedCut = ics.CreateCut();
+            openEndedCut.Name = "Whole Crude";
+            openEndedCut.LowerTemperature.ValueSI = -12345;
+            openEndedCut.UpperTemperature.ValueSI = 12345;
 
-            IAfamCutDescription id9 = ics.CreateCut();
-            id9.Name = "Off Gases";
-            id9.LowerTemperature.ValueSI = -12345;
-            id9.UpperTemperature.ValueSI = 70;
+            IAfamCutDescription cut = ics.CreateCut();
+            cut.Name = "Off Gases";
+            cut.LowerTemperature.ValueSI = -12345;
+            cut.UpperTemperature.ValueSI = 70;
 
-            id9 = ics.CreateCut();
-            id9.Name = "Light Naphtha";
-            id9.LowerTemperature.ValueSI = 70;
-            id9.UpperTemperature.ValueSI = 110;
+            cut = ics.CreateCut();
+            cut.Name = "Light Naphtha";
+            cut.LowerTemperature.ValueSI = 70;
+            cut.UpperTemperature.ValueSI = 110;
 
-            id9 = ics.CreateCut();
-            id9.Name = "Heavy Naphtha";
-            id9.LowerTemperature.ValueSI = 110;
-            id9.UpperTemperature.ValueSI = 221.1;
+            cut = ics.CreateCut();
+            cut.Name = "Heavy Naphtha";
+            cut.LowerTemperature.ValueSI = 110;
+            cut.UpperTemperature.ValueSI = 221.1;
 
-            id9 = ics.CreateCut();
-            id9.Name = "Light Distillate";
-            id9.LowerTemperature.ValueSI = 221.1;
-            id9.UpperTemperature.ValueSI = 304.4;
+            cut = ics.CreateCut();
+            cut.Name = "Light Distillate";
+            cut.LowerTemperature.ValueSI = 221.1;
+            cut.UpperTemperature.ValueSI = 304.4;
 
-            id9 = ics.CreateCut();
-            id9.Name = "Heavy Distillate";
-            id9.LowerTemperature.ValueSI = 304.4;
-            id9.UpperTemperature.ValueSI = 371.1;
+            cut = ics.CreateCut();
+            cut.Name = "Heavy Distillate";
+            cut.LowerTemperature.ValueSI = 304.4;
+            cut.UpperTemperature.ValueSI = 371.1;
 
-            id9 = ics.CreateCut();
-            id9.Name = "Gas Oil";
-            id9.LowerTemperature.ValueSI = 371.1;
-            id9.UpperTemperature.ValueSI = 537.8;
+            cut = ics.CreateCut();
+            cut.Name = "Gas Oil";
+            cut.LowerTemperature.ValueSI = 371.1;
+            cut.UpperTemperature.ValueSI = 537.8;
 
-            id90 = ics.CreateCut();
-            id90.Name = "Residue";
-            id90.LowerTemperature.ValueSI = 537.8;
-            id90.UpperTemperature.ValueSI = 12345;
+            openEndedCut = ics.CreateCut();
+            openEndedCut.Name = "Residue";
+            openEndedCut.LowerTemperature.ValueSI = 537.8;
+            openEndedCut.UpperTemperature.ValueSI = 12345;
 
             CopyToMerged(ics);
         }
@@ -842,12 +842,12 @@ namespace BelneLia.TorroRex.AfamData
         private void HideRawDataNew()
         {
             IAfamCutSet ics = new AfamCutSet("Library Cuts", _case, this);
-            IAfamCutDescription id90 = ics.CreateCut();
-            id90.Name = "Whole Crude";
+            IAfamCutDescription wholeCrudeCut = ics.CreateCut();
+            wholeCrudeCut.Name = "Whole Crude";
             double assayIBP = _ibp.ValueSI;
             double assayFBP = _fbp.ValueSI;
-            id90.LowerTemperature.ValueSI = -12345;
-            id90.UpperTemperature.ValueSI = 12345;
+            wholeCrudeCut.LowerTemperature.ValueSI = -12345;
+            wholeCrudeCut.UpperTemperature.ValueSI = 12345;
 
             double dibp = -273.15;
             // Rounds IBP up to 36, then to the next 10 below 100, then to the next 100 below 1000.
@@ -1118,12 +1118,12 @@ namespace BelneLia.TorroRex.AfamData
                 this.RemoveInvalidCutandProp(recut, cuts);
                 this._mergedTable = new AfamPropertiesForCutsTable(_case, this);
                 _mergedTable.MergeAndOverwrite(recut);
-                AfamPropertiesForCutsTable rtnTable3 = new AfamPropertiesForCutsTable(_case, this);
-                rtnTable3.MergeAndOverwrite(recut);
+                AfamPropertiesForCutsTable inputTable = new AfamPropertiesForCutsTable(_case, this);
+                inputTable.MergeAndOverwrite(recut);
                 // _tableChanged may still be null here, in which case the new Input table gets no
                 // handler.
-                rtnTable3.TableChanged += this._tableChanged;
-                _cutTables.Add("Input", rtnTable3);
+                inputTable.TableChanged += this._tableChanged;
+                _cutTables.Add("Input", inputTable);
 
                 this._characterizationTable = recut;
             }
@@ -1174,10 +1174,10 @@ namespace BelneLia.TorroRex.AfamData
 
                 AfamPropertiesForCutsTable recut = new AfamPropertiesForCutsTable(_case, this);
                 IAfamCutSet cuts1 = new AfamCutSet("Component Cuts", _case, this);
-                IAfamCutDescription id90 = cuts1.CreateCut();
-                id90.Name = "Whole Crude";
-                id90.LowerTemperature.ValueSI = -12345;
-                id90.UpperTemperature.ValueSI = 12345;
+                IAfamCutDescription wholeCrudeCut = cuts1.CreateCut();
+                wholeCrudeCut.Name = "Whole Crude";
+                wholeCrudeCut.LowerTemperature.ValueSI = -12345;
+                wholeCrudeCut.UpperTemperature.ValueSI = 12345;
                 recut.Cuts.Merge(cuts1);
                 recut.Properties.Merge(_characterizedComponents.Properties);
                 this.RemovePropertyInstanceUnitValue(recut);
@@ -1249,10 +1249,10 @@ namespace BelneLia.TorroRex.AfamData
 
                 AfamPropertiesForCutsTable recut = new AfamPropertiesForCutsTable(_case, this);
                 IAfamCutSet cuts1 = new AfamCutSet("Component Cuts", _case, this);
-                IAfamCutDescription id90 = cuts1.CreateCut();
-                id90.Name = "Whole Crude";
-                id90.LowerTemperature.ValueSI = -12345;
-                id90.UpperTemperature.ValueSI = 12345;
+                IAfamCutDescription wholeCrudeCut = cuts1.CreateCut();
+                wholeCrudeCut.Name = "Whole Crude";
+                wholeCrudeCut.LowerTemperature.ValueSI = -12345;
+                wholeCrudeCut.UpperTemperature.ValueSI = 12345;
                 recut.Cuts.Merge(cuts1);
                 recut.Properties.Merge(_characterizedDistillation.Properties);
                 this.RemovePropertyInstanceUnitValue(recut);
@@ -1295,10 +1295,10 @@ namespace BelneLia.TorroRex.AfamData
                 this.RemoveInvalidCutandProp(recut, cuts);
                 this._mergedTable = new AfamPropertiesForCutsTable(_case, this);
                 _mergedTable.MergeAndOverwrite(recut);
-                AfamPropertiesForCutsTable rtnTable3 = new AfamPropertiesForCutsTable(_case, this);
-                rtnTable3.MergeAndOverwrite(recut);
-                rtnTable3.TableChanged += this._tableChanged;
-                _cutTables.Add("Input", rtnTable3);
+                AfamPropertiesForCutsTable inputTable = new AfamPropertiesForCutsTable(_case, this);
+                inputTable.MergeAndOverwrite(recut);
+                inputTable.TableChanged += this._tableChanged;
+                _cutTables.Add("Input", inputTable);
                 this._characterizationTable = recut;
             }
             else
