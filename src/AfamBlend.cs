@@ -292,8 +292,8 @@ namespace BelneLia.TorroRex.AfamData {
             // When the case regression utility is used, the MC result comes from regressing case
             // parameters rather than from the MC blend calculation.
             bool bUseMCCaseRegUtility = calculator.UseMCCaseRegressionUtility();
-            var assrctrl = calculator.UseMCCaseRegressionUtility();
-            var assrcrl = calculator.UseMCCaseRegressionUtility();
+            calculator.UseMCCaseRegressionUtility();
+            calculator.UseMCCaseRegressionUtility();
 
             int iRet = -1;
             if (!bUseMCCaseRegUtility)
