@@ -63,7 +63,7 @@ namespace BelneLia.TorroRex.AfamData {
                 _assayInfo newAssayInfo = new _assayInfo();
                 // Each member is held as a private copy, so later edits to the case assay reach
                 // the blend only through UpdateAssay.
-                AfamAssay newAssay = CopyAssay((AfamAssay)theAssayInfo._assay);
+                AfamAssay newAssay = CopyAssay(theAssayInfo._assay);
                 newAssayInfo._assay = newAssay;
                 newAssayInfo._fraction = theAssayInfo._fraction;
                 newAssayInfo._isDirty = false;
