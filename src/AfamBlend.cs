@@ -71,8 +71,8 @@ namespace BelneLia.TorroRex.AfamData {
                 
                 // The change handler is attached to the assay held by the case, not to the copy,
                 // so renames and modifications of the original mark this entry dirty.
-                AfamAssay blndAssay = (AfamAssay)_case.FindAssay(assayName);
-                if (blndAssay != null) blndAssay.AssayChanged += new AssayChangedEventHandler(theAssay_AssayChanged);
+                AfamAssay originalAssay = (AfamAssay)_case.FindAssay(assayName);
+                if (originalAssay != null) originalAssay.AssayChanged += new AssayChangedEventHandler(theAssay_AssayChanged);
             }
         }
 
