@@ -741,12 +741,12 @@ namespace BelneLia.TorroRex.AfamData {
             // follow.
             if (dver > -1.0) {
                 if (_versionMap.ContainsKey(dver)) {
-                    binaryWriter.Write((Int32)_versionMap[dver]);
+                    binaryWriter.Write(_versionMap[dver]);
                 } else {
-                    binaryWriter.Write((Int32)_internalVersion);
+                    binaryWriter.Write(_internalVersion);
                 }
             } else {
-                binaryWriter.Write((Int32)_internalVersion);
+                binaryWriter.Write(_internalVersion);
             }
             binaryWriter.Flush();
 
@@ -794,29 +794,29 @@ namespace BelneLia.TorroRex.AfamData {
             binaryWriter.Flush();
             // A presence flag comes before the list, so Restore knows whether to create one.
             if (_properties == null) {
-                binaryWriter.Write((Boolean)false);
+                binaryWriter.Write(false);
             }
             else {
-                binaryWriter.Write((Boolean)true);
+                binaryWriter.Write(true);
                 _properties.Save(saveStream,dver);
             }
             // The count written is the property list length, not _values.Length. Each slot then
             // holds a flag and, when set, a point count, followed by a flag and, when set, the saved value.
             if (_values == null) {
-                binaryWriter.Write((Int32)0);
+                binaryWriter.Write(0);
             } else {
                 binaryWriter.Write(_properties.Length);
                 for (int i = 0; i < _properties.Length; i++) {
                     if (_dataPointCounts == null || i >= _dataPointCounts.Length) {
-                        binaryWriter.Write((Boolean)false);
+                        binaryWriter.Write(false);
                     } else {
-                        binaryWriter.Write((Boolean)true);
+                        binaryWriter.Write(true);
                         binaryWriter.Write(_dataPointCounts[i]);
                     }
                     if (_values[i] == null) {
-                        binaryWriter.Write((Boolean)false);
+                        binaryWriter.Write(false);
                     } else {
-                        binaryWriter.Write((Boolean)true);
+                        binaryWriter.Write(true);
                         // The value writes straight to the stream, so buffered writer output is
                         // flushed first to keep the byte order.
                         binaryWriter.Flush();
@@ -852,7 +852,7 @@ namespace BelneLia.TorroRex.AfamData {
             WriteValueOrBlank(binaryWriter, this._profilename);
 
             // Read back only for format 4 and later.
-            binaryWriter.Write((Int32)this._characterizedtype);
+            binaryWriter.Write(this._characterizedtype);
 
             WriteValueOrBlank(binaryWriter, this._assayDateAsString);
             WriteValueOrBlank(binaryWriter, this._sampleDateAsString);
@@ -1418,7 +1418,7 @@ namespace BelneLia.TorroRex.AfamData {
                 r = "0";
             } else {
                 for (int i = 0; i < _regionList.Length; i++) {
-                    if ((string)(_regionList[i]) == _region) {
+                    if (_regionList[i] == _region) {
                         r = (i + 1).ToString();
                         break;
                     }
