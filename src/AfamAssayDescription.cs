@@ -820,9 +820,7 @@ namespace BelneLia.TorroRex.AfamData {
                         // The value writes straight to the stream, so buffered writer output is
                         // flushed first to keep the byte order.
                         binaryWriter.Flush();
-                        // Wordarounds because of bad symmetry in my virtual function overrides
-                        IAfamObject afamObj = _values[i] as IAfamObject;
-                        afamObj.Save(saveStream,dver);
+                        _values[i].Save(saveStream,dver);
                     }
                 }
             }
@@ -1089,7 +1087,7 @@ namespace BelneLia.TorroRex.AfamData {
                     // fields from the stream.
                     if (binaryReader.ReadBoolean()) {
                         _values[i] = new AfamPropertyValue(_properties[i].Property, _case);
-                        ((IAfamObject)_values[i]).Restore(saveStream);
+                        _values[i].Restore(saveStream);
                     }
                     else {
                         _values[i] = null;
