@@ -261,13 +261,13 @@ namespace BelneLia.TorroRex.AfamData {
         /// length is read after the change has been applied, so it is already the new size.
         /// </summary>
         void _properties_ListChanged(object sender, PropertyInstanceListChangedEventArgs e) {
-            int _valuesLength = _properties.Length;
+            int newLength = _properties.Length;
             // On Add the new slot is taken as the last one. For example, a list going from 3 to 4
             // entries gives insertIdx 3, and slots 0 to 2 are copied over.
-            int insertIdx = _valuesLength - 1;
+            int insertIdx = newLength - 1;
 
-            IAfamPropertyValue[] newValues = new IAfamPropertyValue[_valuesLength];
-            int[] newPointCounts = new int[_valuesLength];
+            IAfamPropertyValue[] newValues = new IAfamPropertyValue[newLength];
+            int[] newPointCounts = new int[newLength];
 
             switch (e.ChangeType) {
                 case PropertyInstanceListChangeType.Add: {
@@ -389,7 +389,7 @@ namespace BelneLia.TorroRex.AfamData {
                 // and oldIdx 1: new[0]=old[0], new[1]=old[2], new[2]=old[3].
                 case PropertyInstanceListChangeType.Remove:
                     int oldIdx = e.OldIndex;
-                    for (int i = 0; i < _valuesLength; i++ ) {
+                    for (int i = 0; i < newLength; i++ ) {
                         if (i < oldIdx) {
                             newPointCounts[i] = _dataPointCounts[i];
                             newValues[i] = _values[i];
