@@ -195,12 +195,11 @@ namespace BelneLia.TorroRex.AfamData
 
 
 
-                AfamCutDescription newCut = (AfamCutDescription)cut;
                 int cnt = 0;
                 bool done = false;
                 foreach(AfamCutDescription cd in this._inputCuts.Cuts)
                 {
-                    if(newCut.CompareTo(cd) == 0)
+                    if(cut.CompareTo(cd) == 0)
                     {
                         var flag = this._ignoreInputFlags[cnt];
                         ignoreInputFlags.Add(flag);
