@@ -771,14 +771,14 @@ namespace BelneLia.TorroRex.AfamData
                         break;
                     case CutSetChangeType.Change:
                         IAfamCutDescription cut = table.Cuts[ce.OldIndex];
-                        AfamCutDescription con = (AfamCutDescription)cut;
+                        AfamCutDescription cutDescription = (AfamCutDescription)cut;
                         bool cut_found = false;
                         for(int i=0;i<this._characterizationChanges.Count;i++)
                         {
                             _characterizationChange cc = _characterizationChanges[i];
                             // A cut already logged for this table is not logged again, so repeated
                             // edits leave a single change entry.
-                            if (cc.tableFlag == tableFlag && cc.isCutChange && con.CompareTo(cc.cut) == 0)
+                            if (cc.tableFlag == tableFlag && cc.isCutChange && cutDescription.CompareTo(cc.cut) == 0)
 				            {
 					            cut_found = true;
 					            break;
@@ -902,12 +902,12 @@ namespace BelneLia.TorroRex.AfamData
                         break;
                     case PropertyInstanceListChangeType.Change:
                         IAfamPropertyInstance prop = table.Properties[pe.OldIndex];
-                        AfamPropertyInstance copyProp = (AfamPropertyInstance)prop;
+                        AfamPropertyInstance propInstance = (AfamPropertyInstance)prop;
                         bool prop_found = false;
                         for(int i=0;i<_characterizationChanges.Count;i++)
 			            {
 				            _characterizationChange cc = _characterizationChanges[i];
-				            if (cc.tableFlag == tableFlag && !cc.isCutChange && copyProp.CompareTo(cc.property)==0)
+				            if (cc.tableFlag == tableFlag && !cc.isCutChange && propInstance.CompareTo(cc.property)==0)
 				            {
 					            prop_found = true;
 					            break;
