@@ -126,11 +126,11 @@ namespace BelneLia.TorroRex.AfamData
             _crdDistName = reader.ReadString();
             _crdDistText = reader.ReadString();
             // A count of zero or less still leaves a new, empty dictionary in place.
-            int tmpCrdDistConfig = reader.ReadInt32();
-            if (tmpCrdDistConfig > 0)
+            int configCount = reader.ReadInt32();
+            if (configCount > 0)
             {
                 _crdDistConfig = new Dictionary<string, double>();
-                for (int i = 0; i < tmpCrdDistConfig; i++)
+                for (int i = 0; i < configCount; i++)
                 {
                     string key = reader.ReadString();
                     double val = reader.ReadDouble();
