@@ -20,15 +20,15 @@ namespace BelneLia.TorroRex.AfamData
                 return siValue;
             }
 
-            IAfamUnitValue sourcev = null;
+            IAfamUnitValue currentUnit = null;
             if (acamCase.CurrentUnits != null)
             {
-                sourcev = acamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
+                currentUnit = acamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
             }
              
-            if (sourcev != null)
+            if (currentUnit != null)
             {
-                return sourcev.ConvertSIToThis(siValue);
+                return currentUnit.ConvertSIToThis(siValue);
             }
 
             //  if we didn't find the dimension as a unit, there's no conversion we can do,
