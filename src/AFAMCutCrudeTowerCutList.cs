@@ -109,7 +109,7 @@ namespace BelneLia.TorroRex.AfamData
                     ((IAfamObject)_cuts[i]).Save(saveStream, dver);
             }
             else
-                writer.Write((int)0);
+                writer.Write(0);
         }
 
         /// <summary>
