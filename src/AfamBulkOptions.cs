@@ -311,12 +311,10 @@ namespace BelneLia.TorroRex.AfamData
             // Keys are matched through DictionaryName, so all PONA instances map to one "PONA"
             // entry, and Distinct keeps only its first position in the merged table's order. Keys
             // with no instance in the merged table are left out of the list.
-            var propertyInstancesList = _assay.MergedRawData.Properties.PropertyInstances
+            return _assay.MergedRawData.Properties.PropertyInstances
              .Join(_propertyOptions.Keys, propInst => DictionaryName(propInst.Property.Name), keyName => keyName, (propInst, keyName) => keyName)
              .Distinct()
              .ToList();
-
-            return propertyInstancesList;
         }
 
 
