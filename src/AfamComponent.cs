@@ -163,8 +163,8 @@ namespace BelneLia.TorroRex.AfamData
                     throw new NotSupportedException("Unable to set Name for a Built-in component");
                 else
                 {
-                    string tempStr = _name;
-                    _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.Name, this, tempStr, value);
+                    string oldName = _name;
+                    _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.Name, this, oldName, value);
                     _name = value;
                 }
             }
@@ -369,12 +369,12 @@ namespace BelneLia.TorroRex.AfamData
                     throw new NotSupportedException("Unable to set GroupName for a Built-in component");
                 else
                 {
-                    string tempStr = _groupName;
+                    string oldGroup = _groupName;
                     _groupName = value;
                     // No update is sent the first time a group is set (old value null), so the
                     // parent list is not asked to move a component out of a group it was never in.
-                    if (tempStr != null)
-                        _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.GroupChanged, this, tempStr, _groupName);
+                    if (oldGroup != null)
+                        _parentList.UpdateComponent(AfamComponentList.AfamComponentUpdateType.GroupChanged, this, oldGroup, _groupName);
                 }
             }
         }
