@@ -708,22 +708,22 @@ namespace BelneLia.TorroRex.AfamData
             // display name and std deviation need 2; User boiling point needs 3; Hysys name 4;
             // Hysys id 5; max boiling point 6. Each check must match the version that added the
             // field to Save.
-            BinaryReader saveFile = new BinaryReader(saveStream);
-            int internalVer = saveFile.ReadInt32();
-            string temp = saveFile.ReadString();
+            BinaryReader reader = new BinaryReader(saveStream);
+            int internalVer = reader.ReadInt32();
+            string temp = reader.ReadString();
             _name = temp;
-            temp = saveFile.ReadString();
+            temp = reader.ReadString();
             // Read in the source (Built-in, User, Modified)
             if (temp.CompareTo("User") == 0)
             {
                 _source = AfamComponentSource.User;
                 if (internalVer > 0)
-                    _groupName = saveFile.ReadString();
+                    _groupName = reader.ReadString();
                 if (internalVer > 1)
                 {
-                    _formula = saveFile.ReadString();
-                    _casNumber = saveFile.ReadString();
-                    _displayName = saveFile.ReadString();
+                    _formula = reader.ReadString();
+                    _casNumber = reader.ReadString();
+                    _displayName = reader.ReadString();
                 }
             }
             else if (temp.CompareTo("Modified") == 0)
@@ -789,17 +789,17 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             //Read in the different property changes
-            int numSaved = saveFile.ReadInt32();
+            int numSaved = reader.ReadInt32();
             for (int i = 0; i < numSaved; i++)
             {
-                temp = saveFile.ReadString();
+                temp = reader.ReadString();
                 // An unknown property name gives Find's result straight to the value object; the
                 // value is still restored to keep the stream in step.
                 AfamPropertyValue val = new AfamPropertyValue(AfamPropertyList.GetTable().Find(temp), null);
                 val.Restore(saveStream);
                 _propertyValues.Add(temp, val);
             }
-            temp = saveFile.ReadString();
+            temp = reader.ReadString();
             if (temp.Length > 0)
             {
                 _PIMSTag = temp;
@@ -808,7 +808,7 @@ namespace BelneLia.TorroRex.AfamData
                 _PIMSTag = null;
             if (internalVer > 0)
             {
-                numSaved = saveFile.ReadInt32();
+                numSaved = reader.ReadInt32();
                 if (numSaved == 0)
                     _aliases = null;
                 else
@@ -816,25 +816,25 @@ namespace BelneLia.TorroRex.AfamData
                     _aliases = new List<string>(numSaved);
                     for (int i = 0; i < numSaved; i++)
                     {
-                        temp = saveFile.ReadString();
+                        temp = reader.ReadString();
                         _aliases.Add(temp);
                     }
                 }
             }
             if (internalVer > 1)
-                _stdDeviation = saveFile.ReadDouble();
+                _stdDeviation = reader.ReadDouble();
 
             if (internalVer > 2 && bpSaved)
-                _bp = saveFile.ReadDouble();
+                _bp = reader.ReadDouble();
 
             if (internalVer > 3)
-                _hysysName = saveFile.ReadString();
+                _hysysName = reader.ReadString();
 
             if (internalVer > 4)
-                _hysysID = saveFile.ReadInt32();
+                _hysysID = reader.ReadInt32();
 
             if (internalVer > 5)
-                _maxBP = saveFile.ReadDouble();
+                _maxBP = reader.ReadDouble();
         }
 
         /// <summary>
