@@ -261,13 +261,13 @@ namespace BelneLia.TorroRex.AfamData {
         /// length is read after the change has been applied, so it is already the new size.
         /// </summary>
         void _properties_ListChanged(object sender, PropertyInstanceListChangedEventArgs e) {
-            int _valuesLength = _properties.Length;
+            int newLength = _properties.Length;
             // On Add the new slot is taken as the last one. For example, a list going from 3 to 4
             // entries gives insertIdx 3, and slots 0 to 2 are copied over.
-            int insertIdx = _valuesLength - 1;
+            int insertIdx = newLength - 1;
 
-            IAfamPropertyValue[] newValues = new IAfamPropertyValue[_valuesLength];
-            int[] newPointCounts = new int[_valuesLength];
+            IAfamPropertyValue[] newValues = new IAfamPropertyValue[newLength];
+            int[] newPointCounts = new int[newLength];
 
             switch (e.ChangeType) {
                 case PropertyInstanceListChangeType.Add: {
@@ -389,7 +389,7 @@ namespace BelneLia.TorroRex.AfamData {
                 // and oldIdx 1: new[0]=old[0], new[1]=old[2], new[2]=old[3].
                 case PropertyInstanceListChangeType.Remove:
                     int oldIdx = e.OldIndex;
-                    for (int i = 0; i < _valuesLength; i++ ) {
+                    for (int i = 0; i < newLength; i++ ) {
                         if (i < oldIdx) {
                             newPointCounts[i] = _dataPointCounts[i];
                             newValues[i] = _values[i];
@@ -741,12 +741,12 @@ namespace BelneLia.TorroRex.AfamData {
             // follow.
             if (dver > -1.0) {
                 if (_versionMap.ContainsKey(dver)) {
-                    binaryWriter.Write((Int32)_versionMap[dver]);
+                    binaryWriter.Write(_versionMap[dver]);
                 } else {
-                    binaryWriter.Write((Int32)_internalVersion);
+                    binaryWriter.Write(_internalVersion);
                 }
             } else {
-                binaryWriter.Write((Int32)_internalVersion);
+                binaryWriter.Write(_internalVersion);
             }
             binaryWriter.Flush();
 
@@ -794,35 +794,33 @@ namespace BelneLia.TorroRex.AfamData {
             binaryWriter.Flush();
             // A presence flag comes before the list, so Restore knows whether to create one.
             if (_properties == null) {
-                binaryWriter.Write((Boolean)false);
+                binaryWriter.Write(false);
             }
             else {
-                binaryWriter.Write((Boolean)true);
+                binaryWriter.Write(true);
                 _properties.Save(saveStream,dver);
             }
             // The count written is the property list length, not _values.Length. Each slot then
             // holds a flag and, when set, a point count, followed by a flag and, when set, the saved value.
             if (_values == null) {
-                binaryWriter.Write((Int32)0);
+                binaryWriter.Write(0);
             } else {
                 binaryWriter.Write(_properties.Length);
                 for (int i = 0; i < _properties.Length; i++) {
                     if (_dataPointCounts == null || i >= _dataPointCounts.Length) {
-                        binaryWriter.Write((Boolean)false);
+                        binaryWriter.Write(false);
                     } else {
-                        binaryWriter.Write((Boolean)true);
+                        binaryWriter.Write(true);
                         binaryWriter.Write(_dataPointCounts[i]);
                     }
                     if (_values[i] == null) {
-                        binaryWriter.Write((Boolean)false);
+                        binaryWriter.Write(false);
                     } else {
-                        binaryWriter.Write((Boolean)true);
+                        binaryWriter.Write(true);
                         // The value writes straight to the stream, so buffered writer output is
                         // flushed first to keep the byte order.
                         binaryWriter.Flush();
-                        // Wordarounds because of bad symmetry in my virtual function overrides
-                        IAfamObject afamObj = _values[i] as IAfamObject;
-                        afamObj.Save(saveStream,dver);
+                        _values[i].Save(saveStream,dver);
                     }
                 }
             }
@@ -852,7 +850,7 @@ namespace BelneLia.TorroRex.AfamData {
             WriteValueOrBlank(binaryWriter, this._profilename);
 
             // Read back only for format 4 and later.
-            binaryWriter.Write((Int32)this._characterizedtype);
+            binaryWriter.Write(this._characterizedtype);
 
             WriteValueOrBlank(binaryWriter, this._assayDateAsString);
             WriteValueOrBlank(binaryWriter, this._sampleDateAsString);
@@ -1089,7 +1087,7 @@ namespace BelneLia.TorroRex.AfamData {
                     // fields from the stream.
                     if (binaryReader.ReadBoolean()) {
                         _values[i] = new AfamPropertyValue(_properties[i].Property, _case);
-                        ((IAfamObject)_values[i]).Restore(saveStream);
+                        _values[i].Restore(saveStream);
                     }
                     else {
                         _values[i] = null;
@@ -1418,7 +1416,7 @@ namespace BelneLia.TorroRex.AfamData {
                 r = "0";
             } else {
                 for (int i = 0; i < _regionList.Length; i++) {
-                    if ((string)(_regionList[i]) == _region) {
+                    if (_regionList[i] == _region) {
                         r = (i + 1).ToString();
                         break;
                     }

@@ -63,7 +63,7 @@ namespace BelneLia.TorroRex.AfamData {
                 _assayInfo newAssayInfo = new _assayInfo();
                 // Each member is held as a private copy, so later edits to the case assay reach
                 // the blend only through UpdateAssay.
-                AfamAssay newAssay = CopyAssay((AfamAssay)theAssayInfo._assay);
+                AfamAssay newAssay = CopyAssay(theAssayInfo._assay);
                 newAssayInfo._assay = newAssay;
                 newAssayInfo._fraction = theAssayInfo._fraction;
                 newAssayInfo._isDirty = false;
@@ -71,8 +71,8 @@ namespace BelneLia.TorroRex.AfamData {
                 
                 // The change handler is attached to the assay held by the case, not to the copy,
                 // so renames and modifications of the original mark this entry dirty.
-                AfamAssay blndAssay = (AfamAssay)_case.FindAssay(assayName);
-                if (blndAssay != null) blndAssay.AssayChanged += new AssayChangedEventHandler(theAssay_AssayChanged);
+                AfamAssay originalAssay = (AfamAssay)_case.FindAssay(assayName);
+                if (originalAssay != null) originalAssay.AssayChanged += new AssayChangedEventHandler(theAssay_AssayChanged);
             }
         }
 
@@ -292,8 +292,8 @@ namespace BelneLia.TorroRex.AfamData {
             // When the case regression utility is used, the MC result comes from regressing case
             // parameters rather than from the MC blend calculation.
             bool bUseMCCaseRegUtility = calculator.UseMCCaseRegressionUtility();
-            var assrctrl = calculator.UseMCCaseRegressionUtility();
-            var assrcrl = calculator.UseMCCaseRegressionUtility();
+            calculator.UseMCCaseRegressionUtility();
+            calculator.UseMCCaseRegressionUtility();
 
             int iRet = -1;
             if (!bUseMCCaseRegUtility)
