@@ -125,7 +125,6 @@ namespace BelneLia.TorroRex.AfamData
             var assayIsc = assay.InitialBoilingPoint.ValueSI;
             var assayIec = assay.FinalBoilingPoint.ValueSI;
 
-            //TP-23029
             //Assumed IBP/FBP based on assay IBP and FBP
             double iBP = -273.15; //IBP
             if (assayIsc < 36)
@@ -173,9 +172,8 @@ namespace BelneLia.TorroRex.AfamData
             var dStep = (fBP - xfirst) / count;
             var cutSeg = new List<Tuple<double, double>>();
 
-            //TP-22819 Default Aspen Plus input for cuts if the distillation curve is not present in the assay 
+            //Default Aspen Plus input for cuts if the distillation curve is not present in the assay 
 
-            //TP-23029
             if (assayIsc < 36)
             {
                 // First cut runs from the open light boundary to 40, so the interior cuts start at
@@ -215,7 +213,7 @@ namespace BelneLia.TorroRex.AfamData
                     cutSeg.Add(new Tuple<double, double>(xstart, xend));
                 }
 
-                //create additional cut after FBP to absorb everything not distilled in assay -- TP-22627
+                //create additional cut after FBP to absorb everything not distilled in assay
                 if (assayIec - fBP > 50.0)
                 {
                     cutSeg.Add(new Tuple<double, double>(fBP, fBP + 50));
@@ -241,7 +239,7 @@ namespace BelneLia.TorroRex.AfamData
         {
             return new List<string>()
             {
-                "CutYieldByVol", //TP-21926
+                "CutYieldByVol",
                 "StdLiquidDensity",
                 "AnilinePoint",
                 "FlashPoint",
@@ -250,7 +248,7 @@ namespace BelneLia.TorroRex.AfamData
                 "BasicNitrogenByWt",
                 "HydrogenByWt",
                 "OxygenContent",
-                //TP-22059 add Naphtha properties
+                //add Naphtha properties
                 "ParaffinsByWt",
                 "NaphthenesByWt",
                 "OlefinsByWt",
@@ -261,7 +259,6 @@ namespace BelneLia.TorroRex.AfamData
 
                 "CarbonByWt",
 
-                //TPTP-23029
                 "PourPoint",
 
 
@@ -279,7 +276,6 @@ namespace BelneLia.TorroRex.AfamData
                 "AsphalteneByWt",
                 "BromineNumber",           
                 
-                //TP - 23198
                 "CetaneNumber",
                 //Metals
                 "MetalByWt"
@@ -315,7 +311,6 @@ namespace BelneLia.TorroRex.AfamData
 
         private static void GenerateParameterProperties(IAfamPropertyInstanceList propList)
         {
-            //TP-21827
             //"KinematicViscosity" - 5 Temp values
             var requiredTemps = new List<double>();
             requiredTemps.Add(20); //"20 C"
@@ -326,7 +321,7 @@ namespace BelneLia.TorroRex.AfamData
 
             // One viscosity instance per temperature; the simulator reads each as a separate
             // property.
-            foreach (var temp in requiredTemps) //TP-23104
+            foreach (var temp in requiredTemps)
             {
                 propList.CreatePropertyInstance("KinematicViscosity").Parameter.SetValueSI(temp, false);
             }
@@ -335,7 +330,7 @@ namespace BelneLia.TorroRex.AfamData
             propList.CreatePropertyInstance("RefractIdx").Parameter.SetValueSI(20 /*temp*/, false);
         }
 
-        //TP-21926 - implemented with performed bounds
+        //implemented with performed bounds
         public static double GetCentroidPercent(IAfamAssay assay, IAfamCutDescription cut, bool byVol, IAfamCalculateAssay calculator)
         {
             var centroidTemp = assay.CreatePropertyInstance("CentroidBoilTemp");
@@ -348,7 +343,7 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             //Calculate the yield at the "Centroid Boiling Temperature" by Distillation
-            var propertyName = byVol ? "Distillation Vol @ Temp" : "Distillation Mass @ Temp";//TP-21792
+            var propertyName = byVol ? "Distillation Vol @ Temp" : "Distillation Mass @ Temp";
             var yieldProp = assay.CreatePropertyInstance(propertyName);
             yieldProp.Parameter.SetValueSI(centroidValue.ValueSI, /*convert unit*/false);
             yieldProp.Method = "TBP";
