@@ -84,19 +84,19 @@ namespace BelneLia.TorroRex.AfamData
             // Each distillation value becomes an upper cut boundary, sorted ascending so each cut
             // starts where the previous one ended. The first cut starts at the open light
             // boundary. Points the engine could not calculate are left out.
-            var prop = distTable.ValuesForCut(cut)
+            var cutPoints = distTable.ValuesForCut(cut)
                 .Where(distResult => distResult.Value.VType == AfamValueType.Defined && distResult.Value.ValueSI != FEMPTY)
                 .Select(distResult => distResult.Value.ValueSI)
                 .OrderBy(x => x)
                 .ToList();
 
-            if (prop.Count == 0)
+            if (cutPoints.Count == 0)
             {
                 return false;
             }
 
             var ibp = _IBP;
-            foreach (var point in prop)
+            foreach (var point in cutPoints)
             {
                 var cut1 = cutSet.CreateCut();
                 cut1.LowerTemperature.SetValueSI(ibp, false);
@@ -122,47 +122,47 @@ namespace BelneLia.TorroRex.AfamData
         //Generate the Cut based on Assay IBP and FBP
         private static void GenerateCutsFromCutYield(IAfamAssay assay, IAfamCutSet cutSet, int nPoints)
         {
-            var assayIsc = assay.InitialBoilingPoint.ValueSI;
-            var assayIec = assay.FinalBoilingPoint.ValueSI;
+            var assayIbp = assay.InitialBoilingPoint.ValueSI;
+            var assayFbp = assay.FinalBoilingPoint.ValueSI;
 
             //Assumed IBP/FBP based on assay IBP and FBP
             double iBP = -273.15; //IBP
-            if (assayIsc < 36)
+            if (assayIbp < 36)
             {
                 iBP = 36;
             }
-            else if (36 < assayIsc && assayIsc < 100)
+            else if (36 < assayIbp && assayIbp < 100)
             {
                 // Rounds IBP up to the next 10, so 42.5 becomes 50. Values of exactly 36 or 100
                 // match no branch and keep -273.15.
-                iBP = Math.Ceiling(assayIsc / 10) * 10;
+                iBP = Math.Ceiling(assayIbp / 10) * 10;
             }
-            else if (100 < assayIsc && assayIsc < 1000)
+            else if (100 < assayIbp && assayIbp < 1000)
             {
-                iBP = Math.Ceiling(assayIsc / 100) * 100;
+                iBP = Math.Ceiling(assayIbp / 100) * 100;
             }
 
             double fBP = 2000; //FBP
-            if (assayIec < 2000)
+            if (assayFbp < 2000)
             {
                 // Rounds FBP down to the next 100 below 2000, so 1680 becomes 1600. Exactly 2000
                 // or 10000 keeps the default 2000.
-                fBP = Math.Floor(assayIec / 100) * 100;
+                fBP = Math.Floor(assayFbp / 100) * 100;
             }
-            else if(2000 < assayIec && assayIec < 10000)
+            else if(2000 < assayFbp && assayFbp < 10000)
             {
-                fBP = Math.Floor(assayIec / 1000) * 1000;
+                fBP = Math.Floor(assayFbp / 1000) * 1000;
             }
-            else if(assayIec > 10000)
+            else if(assayFbp > 10000)
             {
-                fBP = Math.Floor(assayIec / 10000) * 10000;
+                fBP = Math.Floor(assayFbp / 10000) * 10000;
             }
 
             // With nPoints at 3 or less, count is zero or negative: no interior cuts are made and
             // dStep can divide by zero.
             var count = nPoints - 3;
             var xfirst = 40.0;
-            if (assayIsc > 36)
+            if (assayIbp > 36)
             {
                 xfirst = iBP;
             }
@@ -174,7 +174,7 @@ namespace BelneLia.TorroRex.AfamData
 
             //Default Aspen Plus input for cuts if the distillation curve is not present in the assay 
 
-            if (assayIsc < 36)
+            if (assayIbp < 36)
             {
                 // First cut runs from the open light boundary to 40, so the interior cuts start at
                 // 40 even when the assay IBP is lower.
@@ -187,9 +187,9 @@ namespace BelneLia.TorroRex.AfamData
                 }
 
                 // When the assay FBP lies more than 50 above the rounded fBP, an extra cut of
-                // width 50 is split off before the open heavy cut. For assayIec 1680 and fBP 1600,
+                // width 50 is split off before the open heavy cut. For assayFbp 1680 and fBP 1600,
                 // this yields cuts 1600 to 1650 and 1650 to the heavy boundary.
-                if (assayIec - fBP > 50.0)
+                if (assayFbp - fBP > 50.0)
                 {
                     cutSeg.Add(new Tuple<double, double>(fBP, fBP + 50));
                     cutSeg.Add(new Tuple<double, double>(fBP + 50, _FBP));
@@ -207,14 +207,14 @@ namespace BelneLia.TorroRex.AfamData
                 for (int n = 0; n < count; n++)
                 {
                     // This branch starts at iBP while dStep was computed from xfirst; the two are
-                    // equal only when assayIsc > 36.
+                    // equal only when assayIbp > 36.
                     var xstart = iBP + n * dStep;
                     var xend = iBP + (n + 1) * dStep;
                     cutSeg.Add(new Tuple<double, double>(xstart, xend));
                 }
 
                 //create additional cut after FBP to absorb everything not distilled in assay
-                if (assayIec - fBP > 50.0)
+                if (assayFbp - fBP > 50.0)
                 {
                     cutSeg.Add(new Tuple<double, double>(fBP, fBP + 50));
                     cutSeg.Add(new Tuple<double, double>(fBP + 50, _FBP));
