@@ -119,16 +119,16 @@ namespace BelneLia.TorroRex.AfamData
             }
             // Any single ProductAssay cut on the tower suppresses the OGS entry. If the tower has
             // no cuts at all, the flag stays true and OGS is still added.
-            bool isOffourGasDefined = true;
+            bool addOffGasCut = true;
             for (int indx = 0; indx < _theTower.CutList.Cuts.Count<IAfamCutCrudesTowerCut>(); ++indx)
             {
                 if (_theTower.CutList.Cuts.ElementAt(indx).Type == AFAMCutCrudesTowerCutType.ProductAssay)
                 {
-                    isOffourGasDefined = false;
+                    addOffGasCut = false;
                     break;
                 }
             }
-            if (isOffourGasDefined)
+            if (addOffGasCut)
             {
                 // Each table is checked separately, so a second call, or a call after Restore,
                 // does not throw on duplicate keys. It also does not overwrite an OGS entry that
@@ -295,62 +295,62 @@ namespace BelneLia.TorroRex.AfamData
         public void Save(Stream saveStream, double dver = -1.0)
         {
             // Create a binary writer on the stream.
-            BinaryWriter peer = new BinaryWriter(saveStream);
+            BinaryWriter writer = new BinaryWriter(saveStream);
 
             // Write a version number as the first data, so the Restore methods can
             // know what to expect:
-            peer.Write(_internalVersion);
+            writer.Write(_internalVersion);
             // Flushes before the rest is written. The writer is never disposed, so the caller's
             // stream stays open.
-            peer.Flush();
+            writer.Flush();
 
             // Write the component list
-            peer.Write(_cutCode.Count());
+            writer.Write(_cutCode.Count());
             // Order here is the format: the code list, then description, type, SI top and SI
             // bottom as count plus key/value pairs, then the temperature unit. Restore must read
             // in exactly this sequence.
             for (int indx = 0; indx < _cutCode.Count(); ++indx)
             {
-                peer.Write(_cutCode[indx]);
+                writer.Write(_cutCode[indx]);
             }
 
             // Write the desc
-            peer.Write(_cutDesc.Count());
+            writer.Write(_cutDesc.Count());
             for (int indx = 0; indx < _cutDesc.Count(); ++indx)
             {
-                peer.Write(_cutDesc.ElementAt(indx).Key);
-                peer.Write(_cutDesc.ElementAt(indx).Value);
+                writer.Write(_cutDesc.ElementAt(indx).Key);
+                writer.Write(_cutDesc.ElementAt(indx).Value);
             }
 
             // Write the type
-            peer.Write(_cutType.Count());
+            writer.Write(_cutType.Count());
             for (int indx = 0; indx < _cutType.Count(); ++indx)
             {
-                peer.Write(_cutType.ElementAt(indx).Key);
-                peer.Write(_cutType.ElementAt(indx).Value);
+                writer.Write(_cutType.ElementAt(indx).Key);
+                writer.Write(_cutType.ElementAt(indx).Value);
             }
 
             // Write the SI top
-            peer.Write(_cutSItop.Count());
+            writer.Write(_cutSItop.Count());
             for (int indx = 0; indx < _cutSItop.Count(); ++indx)
             {
-                peer.Write(_cutSItop.ElementAt(indx).Key);
-                peer.Write(_cutSItop.ElementAt(indx).Value);
+                writer.Write(_cutSItop.ElementAt(indx).Key);
+                writer.Write(_cutSItop.ElementAt(indx).Value);
             }
 
             // Write the SI BOT
-            peer.Write(_cutSIbot.Count());
+            writer.Write(_cutSIbot.Count());
             for (int indx = 0; indx < _cutSIbot.Count(); ++indx)
             {
-                peer.Write(_cutSIbot.ElementAt(indx).Key);
-                peer.Write(_cutSIbot.ElementAt(indx).Value);
+                writer.Write(_cutSIbot.ElementAt(indx).Key);
+                writer.Write(_cutSIbot.ElementAt(indx).Value);
             }
             // IBP, FBP and the pure-component flags are not written. After a restore they stay
             // empty unless GetDefaultCalibTowerConfig is run again.
-            peer.Flush();
+            writer.Flush();
             // Added in version 2. Restore reads it only when the stored version is greater than 1.
-            peer.Write(_cutTempUnit);
-            peer.Flush();
+            writer.Write(_cutTempUnit);
+            writer.Flush();
         }
 
         /// <summary>
@@ -363,16 +363,16 @@ namespace BelneLia.TorroRex.AfamData
         public void Restore(Stream saveStream)
         {
             // Create a binary reader on the stream.
-            BinaryReader peer = new BinaryReader(saveStream);
+            BinaryReader reader = new BinaryReader(saveStream);
 
             // Read the version number worth of data first
-            int us = peer.ReadInt32();
+            int version = reader.ReadInt32();
 
             // Read the components in the list
-            int size = peer.ReadInt32();
+            int size = reader.ReadInt32();
             for (int i = 0; i < size; i++)
             {
-                string thecode = peer.ReadString();
+                string thecode = reader.ReadString();
                 // Merges into the current contents rather than replacing them. Entries that are
                 // already present keep their old values, and the stored values are dropped.
                 if (!_cutCode.Contains(thecode))
@@ -382,11 +382,11 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Read the CutDesc
-            size = peer.ReadInt32();
+            size = reader.ReadInt32();
             for (int i = 0; i < size; i++)
             {
-                string thekey = peer.ReadString();
-                string thevalue = peer.ReadString();
+                string thekey = reader.ReadString();
+                string thevalue = reader.ReadString();
                 if (!_cutDesc.ContainsKey(thekey))
                 {
                     _cutDesc.Add(thekey, thevalue);
@@ -394,11 +394,11 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Read the DataType
-            size = peer.ReadInt32();
+            size = reader.ReadInt32();
             for (int i = 0; i < size; i++)
             {
-                string thekey = peer.ReadString();
-                string thevalue = peer.ReadString();
+                string thekey = reader.ReadString();
+                string thevalue = reader.ReadString();
                 if (!_cutType.ContainsKey(thekey))
                 {
                     _cutType.Add(thekey, thevalue);
@@ -406,11 +406,11 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Read the SI top
-            size = peer.ReadInt32();
+            size = reader.ReadInt32();
             for (int i = 0; i < size; i++)
             {
-                string thekey = peer.ReadString();
-                double thevalue = peer.ReadDouble();
+                string thekey = reader.ReadString();
+                double thevalue = reader.ReadDouble();
                 if (!_cutSItop.ContainsKey(thekey))
                 {
                     _cutSItop.Add(thekey, thevalue);
@@ -418,11 +418,11 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Read the SI bottom
-            size = peer.ReadInt32();
+            size = reader.ReadInt32();
             for (int i = 0; i < size; i++)
             {
-                string thekey = peer.ReadString();
-                double thevalue = peer.ReadDouble();
+                string thekey = reader.ReadString();
+                double thevalue = reader.ReadDouble();
                 if (!_cutSIbot.ContainsKey(thekey))
                 {
                     _cutSIbot.Add(thekey, thevalue);
@@ -430,9 +430,9 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             // Version 1 records end before the unit, so the default "C" is kept for them.
-            if (us > 1)
+            if (version > 1)
             {
-                _cutTempUnit = peer.ReadString();
+                _cutTempUnit = reader.ReadString();
             }
         }
 
