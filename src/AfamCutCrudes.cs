@@ -123,10 +123,10 @@ namespace BelneLia.TorroRex.AfamData
                 _propertyCutTableDic = new Dictionary<string, Dictionary<string, bool>>();
                 foreach (KeyValuePair<string, Dictionary<string, bool>> item0 in other._propertyCutTableDic)
                 {
-                    var aa = new Dictionary<string, bool>();
+                    var cutRow = new Dictionary<string, bool>();
                     foreach (KeyValuePair<string, bool> item1 in item0.Value)
-                        aa.Add(item1.Key, item1.Value);
-                    _propertyCutTableDic.Add(item0.Key, aa);
+                        cutRow.Add(item1.Key, item1.Value);
+                    _propertyCutTableDic.Add(item0.Key, cutRow);
                 }
             }
             _propertyCutTableInfoDic = null;
@@ -135,15 +135,15 @@ namespace BelneLia.TorroRex.AfamData
                 _propertyCutTableInfoDic = new Dictionary<string, Dictionary<string,IAfamPropertyCutTableInfo>>();
                 foreach (KeyValuePair<string, Dictionary<string, IAfamPropertyCutTableInfo>> item0 in other._propertyCutTableInfoDic)
                 {
-                    var aa = new Dictionary<string, IAfamPropertyCutTableInfo>();
+                    var cutRow = new Dictionary<string, IAfamPropertyCutTableInfo>();
                     foreach (KeyValuePair<string, IAfamPropertyCutTableInfo> item1 in item0.Value)
                     {
                         // Each cell info is cloned, not shared. The cast means every value must
                         // really be an AfamPropertyCutTableInfo.
-                        IAfamPropertyCutTableInfo bb = new AfamPropertyCutTableInfo(item1.Value as AfamPropertyCutTableInfo);
-                        aa.Add(item1.Key, bb);
+                        IAfamPropertyCutTableInfo cellCopy = new AfamPropertyCutTableInfo(item1.Value as AfamPropertyCutTableInfo);
+                        cutRow.Add(item1.Key, cellCopy);
                     }
-                    _propertyCutTableInfoDic.Add(item0.Key, aa);
+                    _propertyCutTableInfoDic.Add(item0.Key, cutRow);
                 }
             }
             _buyTable = new List<IAfamCutCrudesBuyTable>();
@@ -255,9 +255,9 @@ namespace BelneLia.TorroRex.AfamData
                     props = _propertyCutTable[0].Count();
                 bs.Write(cuts);
                 bs.Write(props);
-                for (int p = 0; p < cuts; p++)
-                    for (int c = 0; c < props; c++)
-                        bs.Write(_propertyCutTable[p][c]);
+                for (int cutIndex = 0; cutIndex < cuts; cutIndex++)
+                    for (int propIndex = 0; propIndex < props; propIndex++)
+                        bs.Write(_propertyCutTable[cutIndex][propIndex]);
             }
             else
                 bs.Write(false);
@@ -464,9 +464,9 @@ for(int i=0;i<nPI;i++)
                 _propertyCutTable = new bool[cuts][];
 for(int i=0;i<cuts;i++)
     _propertyCutTable[i] = new bool[props];
-for(int p=0;p<cuts;p++)
-    for(int c=0;c<props;c++)
-        _propertyCutTable[p][c] = bs.ReadBoolean();
+for(int cutIndex=0;cutIndex<cuts;cutIndex++)
+    for(int propIndex=0;propIndex<props;propIndex++)
+        _propertyCutTable[cutIndex][propIndex] = bs.ReadBoolean();
             }
             else
                 _propertyCutTable = null;
@@ -499,9 +499,9 @@ for(int i=0;i<nCDT;i++)
                 int nCFL = bs.ReadInt32();
 for(int i=0;i<nCFL;i++)
 {
-    IAfamCutCrudesFracModelInfo apply = new AfamCutCrudesFracModelInfo();
-    ((IAfamObject) apply).Restore(saveStream);
-    _crdFractionationList.Add(apply);
+    IAfamCutCrudesFracModelInfo fracModel = new AfamCutCrudesFracModelInfo();
+    ((IAfamObject) fracModel).Restore(saveStream);
+    _crdFractionationList.Add(fracModel);
 }
             }
             else
@@ -544,16 +544,16 @@ for(int i=0;i<nCFL;i++)
                     for (int i2 = 0; i2 < n2; i2++)
                     {
                         string key0 = bs.ReadString();
-                        Dictionary<string, IAfamPropertyCutTableInfo> aa2 = new Dictionary<string, IAfamPropertyCutTableInfo>();
+                        Dictionary<string, IAfamPropertyCutTableInfo> cutRow = new Dictionary<string, IAfamPropertyCutTableInfo>();
                         int n3 = bs.ReadInt32();
                         for (int j2 = 0; j2 < n3; j2++)
                         {
                             string key1 = bs.ReadString();
-                            AfamPropertyCutTableInfo t = new AfamPropertyCutTableInfo();
-                            t.Restore(saveStream);
-                            aa2.Add(key1, t);
+                            AfamPropertyCutTableInfo cellInfo = new AfamPropertyCutTableInfo();
+                            cellInfo.Restore(saveStream);
+                            cutRow.Add(key1, cellInfo);
                         }
-                        _propertyCutTableInfoDic.Add(key0, aa2);
+                        _propertyCutTableInfoDic.Add(key0, cutRow);
                     }
                 }
             }
@@ -825,8 +825,8 @@ for(int i=0;i<nCFL;i++)
                 Dictionary<string, IAfamPropertyCutTableInfo> ad = new Dictionary<string, IAfamPropertyCutTableInfo>();
                 for (int j = 0; j < propNames.Count; j++)
                 {
-                    IAfamPropertyCutTableInfo ss = new AfamPropertyCutTableInfo();
-                    ad.Add(propNames[j], ss);
+                    IAfamPropertyCutTableInfo cellInfo = new AfamPropertyCutTableInfo();
+                    ad.Add(propNames[j], cellInfo);
                 }
                 result.Add(cutNames[i], ad);
             }
