@@ -611,11 +611,10 @@ for(int i=0;i<nCFL;i++)
         /// </summary>
         public bool SetSwingCutOption(string PropertyTag, int methodidx)
         {
-            bool ret = true;
             if (_userPropertySwingCutOption == null || !_userPropertySwingCutOption.ContainsKey(PropertyTag))
                 return false;
             _userPropertySwingCutOption[PropertyTag] = methodidx;
-            return ret;
+            return true;
         }
         /// <summary>
         /// Empties the map but keeps the instance, so references taken through
@@ -623,11 +622,10 @@ for(int i=0;i<nCFL;i++)
         /// </summary>
         public bool ClearUpSwingCutOption()
         {
-            bool ret = true;
             if (_userPropertySwingCutOption == null)
                 return false;
             _userPropertySwingCutOption.Clear();
-            return ret;
+            return true;
         }
         public Dictionary<string, int> UserPropertySwingCutOption
         {
@@ -1010,11 +1008,10 @@ for(int i=0;i<nCFL;i++)
         /// </summary>
         public bool InitializeSCDCalib()
         {
-            bool ret = true;
             if (_case == null)
                 return false;
             _SCDCalib = new AFAMCutCrudesSCDCalibTowerList(_case, this);
-            return ret;
+            return true;
         }
 
         /// <summary>
