@@ -343,7 +343,7 @@ namespace BelneLia.TorroRex.AfamData
                     }
                 }
                 else
-                    bs.Write((int)0);
+                    bs.Write(0);
                 // A single bool encodes the map mode: false means All and true means Particular.
                 // Restore decodes it the same way.
                 if (_propertyCutMapMode == AFAMCutCrudesPropertyCutMapMode.PropertyCutMapModeAll)
@@ -388,7 +388,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
                 else
                 {
-                    bs.Write((int)0);
+                    bs.Write(0);
                 }
                 bs.Flush();
             }
