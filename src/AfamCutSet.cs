@@ -283,7 +283,7 @@ namespace BelneLia.TorroRex.AfamData
                     results[ir++] = 2;
                 }
                 else
-                    results[i] = 3;
+                    results[i] = (int)CutSetMergeMapping.BothNonDuplicate;
                 othercuts.MoveNext();
 
             }
