@@ -135,11 +135,11 @@ namespace BelneLia.TorroRex.AfamData
             int ver = reader.ReadInt32();
             _pIMSAssayCode = reader.ReadString();
             _buyTableText = reader.ReadString();
-            int tmpBuySpecify = reader.ReadInt32();
-            if (tmpBuySpecify > 0)
+            int buySpecifyCount = reader.ReadInt32();
+            if (buySpecifyCount > 0)
             {
                 _buySpecify = new Dictionary<string, double>();
-                for (int i = 0; i < tmpBuySpecify; i++)
+                for (int i = 0; i < buySpecifyCount; i++)
                 {
                     string key = reader.ReadString();
                     double val = reader.ReadDouble();
