@@ -414,7 +414,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                bw.Write((int)0);
+                bw.Write(0);
             bw.Flush();
             if (_dicGCStdDev != null)
             {
@@ -427,7 +427,7 @@ namespace BelneLia.TorroRex.AfamData
                 }
             }
             else
-                bw.Write((int)0);
+                bw.Write(0);
             bw.Flush();
             // Files older than 34 hold only the max-BP and std-dev dictionaries, matching the
             // internal version 1 that Restore expects for them.
@@ -446,7 +446,7 @@ namespace BelneLia.TorroRex.AfamData
                     }
                 }
                 else
-                    bw.Write((int)0);
+                    bw.Write(0);
                 bw.Flush();
             }
             if (dver == -1 || dver >= 35)
@@ -479,7 +479,7 @@ namespace BelneLia.TorroRex.AfamData
                     }
                 }
                 else
-                    bw.Write((int)0);
+                    bw.Write(0);
                 bw.Flush();
             }
             if (dver == -1 || dver >= 35)
