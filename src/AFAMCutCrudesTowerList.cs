@@ -117,7 +117,7 @@ namespace BelneLia.TorroRex.AfamData
                     ((IAfamObject)_towers[i]).Save(saveStream, dver);
             }
             else
-                writer.Write((int)0);
+                writer.Write(0);
 
             writer.Flush();
         }
