@@ -86,7 +86,7 @@ namespace BelneLia.TorroRex.AfamData
 			IAfamPropertyValue val = null;
 			if (_assayTable.HasAssay(name))
 			{
-				val =  ((IAfamAssay)_assayTable.FindAssay(name)).BulkProperty(pi);
+				val =  _assayTable.FindAssay(name).BulkProperty(pi);
 			}
 			
 			return val;
@@ -267,7 +267,7 @@ namespace BelneLia.TorroRex.AfamData
 			// to the open file.
 			OpenLibrary(true); // Keep the library open while coping, clode later 
 			
-			 AfamAssay assay = ((IAfamAssay)Assays.ElementAt(index)) as AfamAssay;
+			 AfamAssay assay = Assays.ElementAt(index) as AfamAssay;
 			
             // make a copy, otherwise "assay" will be removed from above destructor
             AfamAssayDescription assaydesc = new AfamAssayDescription(assay.Description as AfamAssayDescription);
