@@ -560,8 +560,8 @@ namespace BelneLia.TorroRex.AfamData
 			// unique within the library.
 			if (replace)
 			{
-				IAfamAssay remm = FindAssay(assay.Name);
-				RemoveAssay(remm);
+				IAfamAssay existing = FindAssay(assay.Name);
+				RemoveAssay(existing);
 			}
 
 
@@ -627,8 +627,8 @@ namespace BelneLia.TorroRex.AfamData
 
 			if (replace)
 			{
-				IAfamAssay remm = FindAssay(assay.Name);
-				RemoveAssay(remm);
+				IAfamAssay existing = FindAssay(assay.Name);
+				RemoveAssay(existing);
 			}
 
 			AfamAssay newAssay = CopyAssay(assay, assay.Name, -1) as AfamAssay;
