@@ -1595,7 +1595,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     if (_units != null)
                     {
-                        IAfamUnitValue v = (IAfamUnitValue)value;
+                        IAfamUnitValue v = value;
                         if (_units.FindValue(v.Name) != null)
                         {
                             _defaultUnit = v;
