@@ -1132,13 +1132,13 @@ namespace BelneLia.TorroRex.AfamData
             _outputFormat = reader.ReadString();
             // Restore deliberately never sets a unit dimension for CtoHRatioByWt, whatever name is
             // stored.
-            string UnitDimensionName = reader.ReadString();
+            string storedUnitName = reader.ReadString();
             if (_name == "CtoHRatioByWt")
-                UnitDimensionName = "";
+                storedUnitName = "";
             // The UnitDimensionName setter is used here because it looks the name up in the unit
             // table. A name that is not in the table leaves _units unchanged.
-            if (UnitDimensionName.Length > 0)
-                this.UnitDimensionName = UnitDimensionName;
+            if (storedUnitName.Length > 0)
+                this.UnitDimensionName = storedUnitName;
 
             // Version 0 records have no alias list. Aliases read here are appended to whatever
             // list is already present, not put in its place.
