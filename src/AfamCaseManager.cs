@@ -566,8 +566,7 @@ namespace BelneLia.TorroRex.AfamData
 
         public IAfamPropertyList ContPropTable()
         {
-            AfamPropertyList cpt = new AfamPropertyList(false);
-            return cpt;
+            return new AfamPropertyList(false);
         }
 
         public IAfamComponentList ComponentTable()

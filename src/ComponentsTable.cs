@@ -182,8 +182,7 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     return imiss;
                 }
-                int result = int.Parse(s, InvC);
-                return result;
+                return int.Parse(s, InvC);
             } else {
                 throw new IndexOutOfRangeException();
             }
