@@ -86,7 +86,7 @@ namespace BelneLia.TorroRex.AfamData
 			IAfamPropertyValue val = null;
 			if (_assayTable.HasAssay(name))
 			{
-				val =  ((IAfamAssay)_assayTable.FindAssay(name)).BulkProperty(pi);
+				val =  _assayTable.FindAssay(name).BulkProperty(pi);
 			}
 			
 			return val;
@@ -267,7 +267,7 @@ namespace BelneLia.TorroRex.AfamData
 			// to the open file.
 			OpenLibrary(true); // Keep the library open while coping, clode later 
 			
-			 AfamAssay assay = ((IAfamAssay)Assays.ElementAt(index)) as AfamAssay;
+			 AfamAssay assay = Assays.ElementAt(index) as AfamAssay;
 			
             // make a copy, otherwise "assay" will be removed from above destructor
             AfamAssayDescription assaydesc = new AfamAssayDescription(assay.Description as AfamAssayDescription);
@@ -560,8 +560,8 @@ namespace BelneLia.TorroRex.AfamData
 			// unique within the library.
 			if (replace)
 			{
-				IAfamAssay remm = FindAssay(assay.Name);
-				RemoveAssay(remm);
+				IAfamAssay existing = FindAssay(assay.Name);
+				RemoveAssay(existing);
 			}
 
 
@@ -627,8 +627,8 @@ namespace BelneLia.TorroRex.AfamData
 
 			if (replace)
 			{
-				IAfamAssay remm = FindAssay(assay.Name);
-				RemoveAssay(remm);
+				IAfamAssay existing = FindAssay(assay.Name);
+				RemoveAssay(existing);
 			}
 
 			AfamAssay newAssay = CopyAssay(assay, assay.Name, -1) as AfamAssay;
