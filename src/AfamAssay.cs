@@ -287,9 +287,9 @@ namespace BelneLia.TorroRex.AfamData
         #region Constructors
 
         #region Internal Constructors
-        public AfamAssay(string name, AfamCase acamCase, AfamAssayDescription desc)
+        public AfamAssay(string name, AfamCase afamCase, AfamAssayDescription desc)
         {
-            _case = acamCase;
+            _case = afamCase;
             _desc = desc;
             _desc.Name = name;       
             _microTable = null;
@@ -299,7 +299,7 @@ namespace BelneLia.TorroRex.AfamData
             _errorMessages = null;
             _properties = new AfamPropertyList(_case);
             _isDirty = true;
-            _bMolecularCharacterization = acamCase.bMolecularCharacterization;
+            _bMolecularCharacterization = afamCase.bMolecularCharacterization;
             _bMCFineTune = false;
             _refsysObject = new AfamAssayRefsys();
             _refsysOutputTable = null;

@@ -32,12 +32,12 @@ namespace BelneLia.TorroRex.AfamData
         /// <summary>
         /// Constructor
         /// </summary>
-        public AfamAssayFlashAssay(AfamCase acamCase, AfamAssay assay)
+        public AfamAssayFlashAssay(AfamCase afamCase, AfamAssay assay)
         {
             _bulkTable = null;
             _distTable = null;
 
-            _case = acamCase;
+            _case = afamCase;
             _assay = assay;
 
             _bFlashAssayInputExist = false;
@@ -46,9 +46,9 @@ namespace BelneLia.TorroRex.AfamData
         /// <summary>
         /// Copy constructor
         /// </summary>
-        public AfamAssayFlashAssay(AfamAssayFlashAssay other, AfamCase acamCase, AfamAssay assay)
+        public AfamAssayFlashAssay(AfamAssayFlashAssay other, AfamCase afamCase, AfamAssay assay)
         {
-            _case = acamCase;
+            _case = afamCase;
             _assay = assay;
             if (other._bulkTable == null)
             {

@@ -27,8 +27,8 @@ namespace BelneLia.TorroRex.AfamData
         private AfamBulkOptions _bulkOptions = null;
 
 
-        public AfamAssayTable(string name, AfamCase acamCase, AfamAssayDescription desc)
-            :base(name, acamCase, desc)
+        public AfamAssayTable(string name, AfamCase afamCase, AfamAssayDescription desc)
+            :base(name, afamCase, desc)
         {
             _mergedTable = null;
             _componentTable = null;
@@ -36,8 +36,8 @@ namespace BelneLia.TorroRex.AfamData
             _properties = new AfamPropertyList(_case);
         }
 
-        public AfamAssayTable(AfamAssayTable other, string name, AfamAssayDescription desc, AfamCase acamCase, bool par = false)
-            : base(other, name, desc, acamCase, par)
+        public AfamAssayTable(AfamAssayTable other, string name, AfamAssayDescription desc, AfamCase afamCase, bool par = false)
+            : base(other, name, desc, afamCase, par)
         {
             if (other._mergedTable == null)
             {

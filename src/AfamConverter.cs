@@ -13,7 +13,7 @@ namespace BelneLia.TorroRex.AfamData
         /// Returns siValue as is when the property has no units, the case has no current set, or
         /// the set has no unit for the dimension.
         /// </summary>
-        public static double FromSIToCurrent(double siValue, IAfamProperty property, AfamCase acamCase)
+        public static double FromSIToCurrent(double siValue, IAfamProperty property, AfamCase afamCase)
         {
             if (property.Units == null)
             {
@@ -21,9 +21,9 @@ namespace BelneLia.TorroRex.AfamData
             }
 
             IAfamUnitValue currentUnit = null;
-            if (acamCase.CurrentUnits != null)
+            if (afamCase.CurrentUnits != null)
             {
-                currentUnit = acamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
+                currentUnit = afamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
             }
              
             if (currentUnit != null)
@@ -40,11 +40,11 @@ namespace BelneLia.TorroRex.AfamData
 		/// Like FromSIToCurrent, a dimension missing from the current set leaves the value
 		/// unconverted.
 		/// </summary>
-		public static double FromCurrentToSI(double currentValue, IAfamProperty property, AfamCase acamCase)
+		public static double FromCurrentToSI(double currentValue, IAfamProperty property, AfamCase afamCase)
         {
-            if (property.Units != null && acamCase.CurrentUnits != null) 
+            if (property.Units != null && afamCase.CurrentUnits != null) 
             {
-                IAfamUnitValue unitval = acamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
+                IAfamUnitValue unitval = afamCase.CurrentUnits.GetUnitValueForDimension(property.UnitDimensionName);
                 if (unitval != null)
                     return unitval.ConvertToSI(currentValue);
             }
@@ -54,14 +54,14 @@ namespace BelneLia.TorroRex.AfamData
         /// <summary>
         /// double.Parse uses the current culture and throws on empty or malformed text.
         /// </summary>
-        public static double FromCurrentStringToSI(string svalue, IAfamProperty property, AfamCase acamCase)
+        public static double FromCurrentStringToSI(string svalue, IAfamProperty property, AfamCase afamCase)
         {
-            return AfamConverter.FromCurrentToSI(double.Parse(svalue), property, acamCase);
+            return AfamConverter.FromCurrentToSI(double.Parse(svalue), property, afamCase);
         }
 
-        public static string FromSIToCurrentString(double siValue, IAfamProperty property, AfamCase acamCase)
+        public static string FromSIToCurrentString(double siValue, IAfamProperty property, AfamCase afamCase)
         {
-            return AfamConverter.FromSIToCurrent(siValue, property, acamCase).ToString();
+            return AfamConverter.FromSIToCurrent(siValue, property, afamCase).ToString();
         }
 		
 		/// <summary>

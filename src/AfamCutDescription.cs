@@ -32,10 +32,10 @@ namespace BelneLia.TorroRex.AfamData
         /// Creates an empty temperature-range cut that belongs to cutset; the two bound values
         /// share the case's temperature property.
         /// </summary>
-        public AfamCutDescription(AfamCase acamCase, AfamCutSet cutset = null)
+        public AfamCutDescription(AfamCase afamCase, AfamCutSet cutset = null)
         {
             _temperatureProperty = AfamPropertyList.GetTable().Find("Temperature");
-            _case = acamCase;
+            _case = afamCase;
             _cutset = cutset;
             _tlower = new AfamPropertyValue(_temperatureProperty, _case);
             _tupper = new AfamPropertyValue(_temperatureProperty, _case);
@@ -67,14 +67,14 @@ namespace BelneLia.TorroRex.AfamData
 
         /// <summary>
         /// Copy constructor that re-parents the copy to cutset, with its own bound values wired to
-        /// its own handler; a null acamCase keeps the source's case.
+        /// its own handler; a null afamCase keeps the source's case.
         /// </summary>
-        public AfamCutDescription(AfamCutSet cutset, AfamCutDescription other, AfamCase acamCase = null)
+        public AfamCutDescription(AfamCutSet cutset, AfamCutDescription other, AfamCase afamCase = null)
         {
-            if(acamCase == null)
+            if(afamCase == null)
                 _case = other._case;
             else
-                _case = acamCase;
+                _case = afamCase;
             _cutset = cutset;
             _temperatureProperty = other._temperatureProperty;
             _tlower = new AfamPropertyValue(other._tlower);

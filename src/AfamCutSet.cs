@@ -53,10 +53,10 @@ namespace BelneLia.TorroRex.AfamData
         private AfamAssay _assay;
         public event CutSetChangedEventHandler CutSetChanged;
 
-        internal AfamCutSet(string name, AfamCase acamCase, AfamAssay assay)
+        internal AfamCutSet(string name, AfamCase afamCase, AfamAssay assay)
         {
             _name = name;
-            _case = acamCase;
+            _case = afamCase;
             _cuts = new List<AfamCutDescription>();
             _assay = assay;
             SetDirty();
@@ -84,12 +84,12 @@ namespace BelneLia.TorroRex.AfamData
         /// <summary>
         /// As above but moves the copies to a different assay and case.
         /// </summary>
-        internal AfamCutSet(string name, AfamCutSet other, AfamAssay assay, AfamCase acamCase)
+        internal AfamCutSet(string name, AfamCutSet other, AfamAssay assay, AfamCase afamCase)
         {
             _name = name;
             _name = name;
             _assay = assay;
-            _case = acamCase;
+            _case = afamCase;
             _cuts = new List<AfamCutDescription>(other._cuts.Count);
             foreach (AfamCutDescription cut in other._cuts)
             {

@@ -53,9 +53,9 @@ namespace BelneLia.TorroRex.AfamData
         /// Starts with empty cut and property lists and no values array. Marks the assay dirty, so
         /// _assay must not be null.
         /// </summary>
-        public AfamPropertiesForCutsTable(AfamCase acamCase, AfamAssay assay)
+        public AfamPropertiesForCutsTable(AfamCase afamCase, AfamAssay assay)
         {
-            _case = acamCase;
+            _case = afamCase;
             _assay = assay;
             _properties = new AfamPropertyInstanceList(_case, _assay); //owned by assay, not case
             // Handlers are attached after the lists exist, so later inserts, removes and moves

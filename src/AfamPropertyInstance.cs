@@ -41,9 +41,9 @@ namespace BelneLia.TorroRex.AfamData
         /// Starts with no property; it is expected to be assigned later through Property or
         /// Restore.
         /// </summary>
-        public AfamPropertyInstance(AfamCase acamCase, AfamAssay assay)
+        public AfamPropertyInstance(AfamCase afamCase, AfamAssay assay)
         {
-            _case = acamCase;
+            _case = afamCase;
             _assay = assay;
             _list = null;
             _property = null;
@@ -56,9 +56,9 @@ namespace BelneLia.TorroRex.AfamData
         /// The property is always taken from the global property table, never from an assay's own
         /// list.
         /// </summary>
-        public AfamPropertyInstance(AfamCase acamCase, string propertyName)
+        public AfamPropertyInstance(AfamCase afamCase, string propertyName)
         {
-            _case = acamCase;
+            _case = afamCase;
             _assay = null;
             _list = null;
             _property = (AfamProperty)AfamPropertyList.GetTable().Find (propertyName);
@@ -84,9 +84,9 @@ namespace BelneLia.TorroRex.AfamData
         /// Prefers the assay's own copy of the property. When only the global table has it, a copy
         /// is created in the assay list so later edits stay local to that assay.
         /// </summary>
-        public AfamPropertyInstance(AfamCase acamCase, AfamAssay assay, AfamPropertyInstanceList list, string propertyName)
+        public AfamPropertyInstance(AfamCase afamCase, AfamAssay assay, AfamPropertyInstanceList list, string propertyName)
         {
-            _case = acamCase;
+            _case = afamCase;
             _assay = assay;
             _list = list;
             _property = null;

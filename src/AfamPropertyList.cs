@@ -53,9 +53,9 @@ namespace BelneLia.TorroRex.AfamData
             _listType = PropertyListType.Global;
         }
 
-        public AfamPropertyList(IAfamCase acamCase)
+        public AfamPropertyList(IAfamCase afamCase)
         {
-            _case = acamCase;
+            _case = afamCase;
             _suspendSave = false;
             _groupList = new AfamPropertyGroupList(this);
             _listType = PropertyListType.Local;

@@ -33,11 +33,11 @@ namespace BelneLia.TorroRex.AfamData
       _case = null;
       _isParameterValue = false;
     }
-    internal AfamPropertyValue(IAfamProperty property, AfamCase acamCase)
+    internal AfamPropertyValue(IAfamProperty property, AfamCase afamCase)
     {
       _property = property;
       _converter = property;
-      _case = acamCase;
+      _case = afamCase;
       _isParameterValue = false;
     }
     internal AfamPropertyValue(IAfamProperty property)
@@ -51,7 +51,7 @@ namespace BelneLia.TorroRex.AfamData
     /// Parameter values convert through the table entry named by the property's ParameterName, not
     /// the property itself; if Find fails, _converter is null.
     /// </summary>
-    internal AfamPropertyValue(IAfamPropertyInstance propertyInstance, bool isParameter, AfamCase acamCase)
+    internal AfamPropertyValue(IAfamPropertyInstance propertyInstance, bool isParameter, AfamCase afamCase)
     {
       _instance = propertyInstance;
       _property = _instance.Property;
@@ -59,7 +59,7 @@ namespace BelneLia.TorroRex.AfamData
         _converter = AfamPropertyList.GetTable().Find(_property.ParameterName);
       else
         _converter = _property;
-      _case = acamCase;
+      _case = afamCase;
       _isParameterValue = isParameter;
     }
     /// <summary>
