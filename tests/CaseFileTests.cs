@@ -12,11 +12,6 @@ namespace BelneLia.TorroRex.AfamData.Tests
     {
         private static readonly AfamCaseManager _manager = AfamCaseManager.GetCaseManager();
 
-        private static string TempFile()
-        {
-            return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".afm");
-        }
-
         // Names, cuts, properties and values of the raw and distillation input tables, as text.
         private static string Dump(IAfamAssay a)
         {
@@ -90,7 +85,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 1);
             Cases.PlainAssay(c, "B", 2);
-            string before = DumpAll(c), f = TempFile();
+            string before = DumpAll(c), f = Cases.TempFile();
             Assert.Contains("Distillation Mass @ X Pct@50", before);
             Assert.True(_manager.SaveCaseAs(c, f, layout));
             Assert.False(c.IsDirty);
@@ -106,7 +101,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void SaveInPlaceKeepsUnloadedAssays()
         {
             AfamCase c = CaseOfThreeAssays();
-            string f = TempFile();
+            string f = Cases.TempFile();
             Assert.True(_manager.SaveCaseAs(c, f));
             _manager.CloseCase(c);
             AfamCase r = Cases.Open(f);
@@ -128,11 +123,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void FileConflictsRefused()
         {
             AfamCase c = Cases.New(), d = Cases.New();
-            string f = TempFile();
+            string f = Cases.TempFile();
             Assert.True(_manager.SaveCaseAs(c, f));
             Assert.Throws<Exception>(() => _manager.SaveCaseAs(d, f));
             _manager.CloseCase(c);
-            Assert.Throws<FileNotFoundException>(() => _manager.OpenCaseLicenseCheck(TempFile(), false, false));
+            Assert.Throws<FileNotFoundException>(() => _manager.OpenCaseLicenseCheck(Cases.TempFile(), false, false));
         }
 
         // Save-as without keeping the file open; the case keeps its assays.
@@ -141,7 +136,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         {
             AfamCase c = Cases.New();
             Cases.PlainAssay(c, "A", 1);
-            string f = TempFile();
+            string f = Cases.TempFile();
             Assert.True(_manager.SaveAsWithoutOpen(c, f));
             AfamCase r = Cases.Open(f);
             Assert.Equal(DumpAll(c), DumpAll(r));
@@ -153,7 +148,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
         public void ExportCarriesChosenAssays()
         {
             AfamCase c = CaseOfThreeAssays();
-            string f = TempFile();
+            string f = Cases.TempFile();
             AfamCase e = Cases.New();
             e.ExportAssays(c, f, new List<string> { "A", "C" });
             _manager.CloseCase(e);
@@ -170,7 +165,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase src = Cases.New();
             Cases.PlainAssay(src, "A", 1);
             Cases.PlainAssay(src, "A - 1", 2);
-            string f = TempFile();
+            string f = Cases.TempFile();
             Assert.True(_manager.SaveCaseAs(src, f));
             _manager.CloseCase(src);
             AfamCase c = Cases.New();
@@ -195,7 +190,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase src = Cases.New();
             AfamAssayTable a = Cases.PlainAssay(src, "A", 1);
             Assert.True(a.Characterize());
-            string f = TempFile();
+            string f = Cases.TempFile();
             Assert.True(_manager.SaveCaseAs(src, f));
             _manager.CloseCase(src);
             AfamCase c = Cases.New();

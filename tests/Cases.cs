@@ -25,12 +25,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         /// <summary>
+        /// A new case file name in the temporary folder.
+        /// </summary>
+        public static string TempFile()
+        {
+            return Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+        }
+
+        /// <summary>
         /// Saves the case to a new file through the manager, closes it and opens the file again.
         /// </summary>
         public static AfamCase SaveAndReopen(AfamCase theCase)
         {
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
-            string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+            string file = TempFile();
             Xunit.Assert.True(manager.SaveCaseAs(theCase, file));
             manager.CloseCase(theCase);
             return Open(file);

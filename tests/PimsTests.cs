@@ -50,7 +50,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             sulfur.AssayManagerPropName = "SulfurByWt";
             sulfur.AssayManagerPropInstance = new AfamPropertyInstance(back, "SulfurByWt");
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".afm");
+            string file = Cases.TempFile();
             Assert.True(manager.SaveCaseAs(back, file, "V8.7"));
             manager.CloseCase(back);
             AfamCase oldCase = Cases.Open(file);
