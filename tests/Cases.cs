@@ -33,13 +33,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
         }
 
         /// <summary>
-        /// Saves the case to a new file through the manager, closes it and opens the file again.
+        /// Saves the case to a new file through the manager, in the given layout ("" for the current one), closes it and
+        /// opens the file again.
         /// </summary>
-        public static AfamCase SaveAndReopen(AfamCase theCase)
+        public static AfamCase SaveAndReopen(AfamCase theCase, string layout = "")
         {
             AfamCaseManager manager = AfamCaseManager.GetCaseManager();
             string file = TempFile();
-            Xunit.Assert.True(manager.SaveCaseAs(theCase, file));
+            Xunit.Assert.True(manager.SaveCaseAs(theCase, file, layout));
             manager.CloseCase(theCase);
             return Open(file);
         }

@@ -49,18 +49,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCutCrudesPropertyInfo sulfur = (AfamCutCrudesPropertyInfo)bt.CreatePropertyInfo("SUL", back);
             sulfur.AssayManagerPropName = "SulfurByWt";
             sulfur.AssayManagerPropInstance = new AfamPropertyInstance(back, "SulfurByWt");
-            AfamCaseManager manager = AfamCaseManager.GetCaseManager();
-            string file = Cases.TempFile();
-            Assert.True(manager.SaveCaseAs(back, file, "V8.7"));
-            manager.CloseCase(back);
-            AfamCase oldCase = Cases.Open(file);
+            AfamCase oldCase = Cases.SaveAndReopen(back, "V8.7");
             AfamPIMSTables oldTables = (AfamPIMSTables)oldCase.PIMSTables;
             Assert.Equal("buy", ((AfamCutCrudesBuyTable)oldTables.BuyTable.Single()).BuyTableText);
             Assert.Equal("SulfurByWt", oldTables.PropInfoList.Last().AssayManagerPropInstance.Property.Name);
             AfamCutCrudes oldCutCrudes = (AfamCutCrudes)oldTables.PIMSTableAssays.Single().CutCrudes;
             Assert.Equal("LN1", oldCutCrudes.CutInfoList.Single().PIMSCutCode);
             Assert.Equal(0.25, oldCutCrudes.FindFracModelInfo("LN1").SIBottom);
-            manager.CloseCase(oldCase);
+            AfamCaseManager.GetCaseManager().CloseCase(oldCase);
         }
 
         // Cut-crudes with tower CDU of two activity-model cuts, their boiling ranges and fractionation models.
