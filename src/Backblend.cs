@@ -64,8 +64,8 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         /// <summary>
-        /// Copies the tables and makes a fresh copy of every plot point value, so editing the copy
-        /// leaves the plots of other untouched. The result-table handlers are attached right away,
+        /// Copies the tables and makes a fresh copy of every option and plot point value, so editing the copy
+        /// leaves the options and plots of other untouched. The result-table handlers are attached right away,
         /// unlike the primary constructor.
         /// </summary>
         public Backblend(Backblend other, AfamAssay assay, AfamCase afamcase)
@@ -82,6 +82,15 @@ namespace BelneLia.TorroRex.AfamData
             _lightStreamTable.TableChanged += new TableChangedEventHandler(_lightTableComponents_TableChanged);
             _heavyStreamTable = new AfamPropertiesForCutsTable(other._heavyStreamTable, assay, afamcase); 
             _heavyStreamTable.TableChanged += new TableChangedEventHandler(_heavyTable_TableChanged);
+
+            _options = new Dictionary<string, IAfamPropertyValue>();
+            if (other._options != null)
+            {
+                foreach (KeyValuePair<string, IAfamPropertyValue> pair in other._options)
+                {
+                    _options.Add(pair.Key, new AfamPropertyValue((AfamPropertyValue)pair.Value));
+                }
+            }
 
             _distPlotByWt = new Dictionary<string,Dictionary<double,IAfamPropertyValue>>();
             if (other._distPlotByWt != null)

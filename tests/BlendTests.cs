@@ -76,9 +76,14 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(40 * lightShare, lt[0, 1].ValueSI, 6);
             Assert.Equal(60 * lightShare, lt[0, 2].ValueSI, 6);
             Assert.Equal(heavySulfur / heavyMass, ht[0, s].ValueSI, 6);
-            Backblend back = (Backblend)((AfamAssay)Cases.SaveAndReopen(theCase).FindAssay("BB")).BackBlend;
+            // A copy of the back-blend assay keeps its options, also after save and reopen.
+            bb.Options["H2S by Difference"].BooleanValue = true;
+            Assert.True(((Backblend)((AfamAssay)theCase.CopyAssay(assay, "BB2")).BackBlend).Options["H2S by Difference"].BooleanValue);
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            Backblend back = (Backblend)((AfamAssay)reopened.FindAssay("BB")).BackBlend;
             Assert.Equal(lt[0, 1].ValueSI, back.LightStreamTable[0, 1].ValueSI);
             Assert.Equal(ht[0, s].ValueSI, back.HeavyStreamTable[0, s].ValueSI);
+            Assert.True(((Backblend)((AfamAssay)reopened.FindAssay("BB2")).BackBlend).Options["H2S by Difference"].BooleanValue);
         }
 
         // An assay characterized with MC on gives MC results from its own data; they come back
