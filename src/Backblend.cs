@@ -655,7 +655,7 @@ namespace BelneLia.TorroRex.AfamData
                         IAfamProperty prop = inst.Property;
                         if (prop.GenerateMicrocut)
                         {
-                            if (prop.ParameterName != null)
+                            if (prop.ParameterName != null && inst.Parameter.VType != AfamValueType.NotSet)
                             {
                                 IAfamPropertyInstance newMicroCutProp = _attachedAssay.MicroCuts.Properties.CreatePropertyInstance(prop.Name);
                                 newMicroCutProp.Parameter.ValueSI = inst.Parameter.ValueSI;

@@ -84,6 +84,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(lt[0, 1].ValueSI, back.LightStreamTable[0, 1].ValueSI);
             Assert.Equal(ht[0, s].ValueSI, back.HeavyStreamTable[0, s].ValueSI);
             Assert.True(((Backblend)((AfamAssay)reopened.FindAssay("BB2")).BackBlend).Options["H2S by Difference"].BooleanValue);
+            // A viscosity column, whose temperature parameter is set after it is added, can be added to the heavy input.
+            Assert.NotNull(back.HeavyStreamRaw.Properties.CreatePropertyInstance("KinematicViscosity"));
         }
 
         // An assay characterized with MC on gives MC results from its own data; they come back
