@@ -443,10 +443,9 @@ namespace BelneLia.TorroRex.AfamData
 
             // Each table's Restore consumes its own part of the shared stream, so these calls must
             // follow the same order as in Save: light raw, heavy raw, light table, heavy table.
+            // The input handlers stay subscribed from the constructor, as the tables are restored in place.
             _lightStreamRaw.Restore(saveStream);
-            _lightStreamRaw.TableChanged += new TableChangedEventHandler(lightStream_TableChanged);
             _heavyStreamRaw.Restore(saveStream);
-            _heavyStreamRaw.TableChanged += new TableChangedEventHandler(_heavyStreamInputChanged);
 
             _lightStreamTable.Restore(saveStream);
             _heavyStreamTable.Restore(saveStream);
