@@ -64,8 +64,8 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         /// <summary>
-        /// Copies the tables and makes a fresh copy of every plot point value, so editing the copy
-        /// leaves the plots of other untouched. The result-table handlers are attached right away,
+        /// Copies the tables and makes a fresh copy of every option and plot point value, so editing the copy
+        /// leaves the options and plots of other untouched. The result-table handlers are attached right away,
         /// unlike the primary constructor.
         /// </summary>
         public Backblend(Backblend other, AfamAssay assay, AfamCase afamcase)
@@ -82,6 +82,15 @@ namespace BelneLia.TorroRex.AfamData
             _lightStreamTable.TableChanged += new TableChangedEventHandler(_lightTableComponents_TableChanged);
             _heavyStreamTable = new AfamPropertiesForCutsTable(other._heavyStreamTable, assay, afamcase); 
             _heavyStreamTable.TableChanged += new TableChangedEventHandler(_heavyTable_TableChanged);
+
+            _options = new Dictionary<string, IAfamPropertyValue>();
+            if (other._options != null)
+            {
+                foreach (KeyValuePair<string, IAfamPropertyValue> pair in other._options)
+                {
+                    _options.Add(pair.Key, new AfamPropertyValue((AfamPropertyValue)pair.Value));
+                }
+            }
 
             _distPlotByWt = new Dictionary<string,Dictionary<double,IAfamPropertyValue>>();
             if (other._distPlotByWt != null)
@@ -434,10 +443,9 @@ namespace BelneLia.TorroRex.AfamData
 
             // Each table's Restore consumes its own part of the shared stream, so these calls must
             // follow the same order as in Save: light raw, heavy raw, light table, heavy table.
+            // The input handlers stay subscribed from the constructor, as the tables are restored in place.
             _lightStreamRaw.Restore(saveStream);
-            _lightStreamRaw.TableChanged += new TableChangedEventHandler(lightStream_TableChanged);
             _heavyStreamRaw.Restore(saveStream);
-            _heavyStreamRaw.TableChanged += new TableChangedEventHandler(_heavyStreamInputChanged);
 
             _lightStreamTable.Restore(saveStream);
             _heavyStreamTable.Restore(saveStream);
@@ -646,7 +654,7 @@ namespace BelneLia.TorroRex.AfamData
                         IAfamProperty prop = inst.Property;
                         if (prop.GenerateMicrocut)
                         {
-                            if (prop.ParameterName != null)
+                            if (prop.ParameterName != null && inst.Parameter.VType != AfamValueType.NotSet)
                             {
                                 IAfamPropertyInstance newMicroCutProp = _attachedAssay.MicroCuts.Properties.CreatePropertyInstance(prop.Name);
                                 newMicroCutProp.Parameter.ValueSI = inst.Parameter.ValueSI;
