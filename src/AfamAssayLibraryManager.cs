@@ -86,8 +86,8 @@ namespace BelneLia.TorroRex.AfamData
                 {
                     AfamRandomFile file = new AfamRandomFile();
                     string fileName = AfamCaseManager.LocalFileLocation + "\\" + "UserAssayLibrary.aal";
-                    // Returns null, not an exception, when another process holds the file. Callers
-                    // must handle null on this path.
+                    // Returns null, not an exception, when another process holds the file or it
+                    // fails to load. Callers must handle null on this path.
                     if (FileInUse(fileName))
                     {
                         return null;
@@ -102,15 +102,11 @@ namespace BelneLia.TorroRex.AfamData
                         }
                         catch (Exception ex)
                         {
-                            // The handle is closed before Delete, because an open handle would
-                            // make the delete fail.
+                            // The user's file is kept: a failure to open or load it gives null, as
+                            // a file in use does, rather than an empty library written over it.
                             file.Close(false);
-                            File.Delete(fileName);
-                            file.Open(fileName, FileMode.Create, FileAccess.ReadWrite);
-                            _userLibrary = new AfamAssayLibrary(_manager, file, false);
-                            _userLibrary.LastFileName = fileName;
-                            _userLibrary.SetDirty();
-                            _userLibrary.Store();
+                            _userLibrary = null;
+                            return null;
                         }
                     }
                     else
@@ -156,8 +152,8 @@ namespace BelneLia.TorroRex.AfamData
         /// </summary>
         public Boolean ResetUserLibrary()
         {
-            // Same open-or-recreate logic as UserLibrary, but it always reloads from disk even if
-            // a copy is already cached. It returns false only when the file is in use.
+            // Same open-or-create logic as UserLibrary, but it always reloads from disk even if
+            // a copy is already cached. It returns false when the file is in use or fails to load.
             AfamRandomFile file = new AfamRandomFile();
             string fileName = AfamCaseManager.LocalFileLocation + "\\" + "UserAssayLibrary.aal";
             if (FileInUse(fileName))
@@ -175,12 +171,8 @@ namespace BelneLia.TorroRex.AfamData
                 catch (Exception ex)
                 {
                     file.Close(false);
-                    File.Delete(fileName);
-                    file.Open(fileName, FileMode.Create, FileAccess.ReadWrite);
-                    _userLibrary = new AfamAssayLibrary(_manager, file, false);
-                    _userLibrary.LastFileName = fileName;
-                    _userLibrary.SetDirty();
-                    _userLibrary.Store();
+                    _userLibrary = null;
+                    return false;
                 }
             }
             else

@@ -161,6 +161,27 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.False(builtIn.AddToLibrary(c.FindAssay("Beta")));
             Assert.False(builtIn.RemoveFromLibrary("Beta"));
             Assert.False(builtIn.RenameAssayInLibrary("Beta", "X"));
+
+            // The default user library, in a temporary data folder: one that fails to load is kept, a missing one is made.
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), temp = TempFolder();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+            try
+            {
+                string userFile = AfamCaseManager.LocalFileLocation.Replace('\\', '/') + "/UserAssayLibrary.aal";
+                Assert.StartsWith(temp, userFile);
+                Directory.CreateDirectory(Path.GetDirectoryName(userFile));
+                File.WriteAllBytes(userFile, new byte[] { 1, 2, 3 });
+                Assert.Null(LibraryManager().UserLibrary);
+                Assert.False(LibraryManager().ResetUserLibrary());
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(userFile));
+                File.Delete(userFile);
+                Assert.NotNull(LibraryManager().UserLibrary);
+                Assert.True(new FileInfo(userFile).Length > 0);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
         }
 
         // Summary columns follow the case: a copy inserted at an index, a removal and a rename;
