@@ -731,9 +731,17 @@ namespace BelneLia.TorroRex.AfamData
             _propertyInstance.Restore(saveStream);
             _inputCuts.Restore(saveStream);
             // All cuts are rebuilt from the restored input cuts, and each guide point cut is added
-            // back into them below.
+            // back into them below. The predicted and adjusted rows are rebuilt with them, one
+            // empty value a cut, as Update rebuilds its lists.
             _allCuts = new AfamCutSet("GuidePointAllCuts", _case, _assay);
             _allCuts.Merge(_inputCuts);
+            _estimatedValues = new List<AfamPropertyValue>(_allCuts.Length);
+            _calculatedValues = new List<AfamPropertyValue>(_allCuts.Length);
+            foreach (AfamCutDescription allCut in _allCuts.Cuts)
+            {
+                _estimatedValues.Add(new AfamPropertyValue(_propertyInstance.Property, _case));
+                _calculatedValues.Add(new AfamPropertyValue(_propertyInstance.Property, _case));
+            }
             int count = br.ReadInt32();
             _inputValues = new List<AfamPropertyValue>(_inputCuts.Length);
             _ignoreInputFlags = new List<bool>(_inputCuts.Length);
@@ -766,8 +774,7 @@ namespace BelneLia.TorroRex.AfamData
                 cut.Name = string.Format("GuidePoint @ {0}", pnt.Temperature.ValueSI);
                 int index = _allCuts.IndexOf(cut);
                 AfamPropertyValue propVal = new AfamPropertyValue(_propertyInstance.Property, _case);
-                // Inserted into the existing predicted and adjusted lists at the cut's index;
-                // nothing here resets those lists first.
+                // Inserted into the rebuilt predicted and adjusted lists at the cut's index.
                 _estimatedValues.Insert(index, propVal);
                 propVal = new AfamPropertyValue(_propertyInstance.Property, _case);
                 _calculatedValues.Insert(index, propVal);

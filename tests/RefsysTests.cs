@@ -99,6 +99,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             copied.Temperature.ValueSI = 300;
             p.Value.ValueSI = 3.9;
             Assert.True(SulfurAt(assay, 145) > 1.0);
+            // With a raw cut removed after the table was built, the reopened guide point still moves the property.
+            IAfamCutSet rawCuts = assay.namedRawDataCuts["Cuts"].Cuts;
+            Assert.True(rawCuts.RemoveCut(rawCuts[0]));
+            var back = (AfamAssayTable)Cases.SaveAndReopen(theCase).FindAssay("G");
+            var moved = ((AfamGuidePointTable)back.GuidePointForProperty(gp.Property)).GuidePoints.First();
+            Assert.True(back.Characterize());
+            double unmoved = SulfurAt(back, 295);
+            moved.Temperature.ValueSI = 300;
+            Assert.True(SulfurAt(back, 295) > unmoved + 0.5);
         }
 
         // Sulfur and mass yield of the 200-350 C cut.
