@@ -653,6 +653,11 @@ namespace BelneLia.TorroRex.AfamData
                             {
                                 pv = (AfamPropertyValue)assay.CutProperty(propertyInstance, cp.LowerTemperature.ValueInCurrentUnits, cp.UpperTemperature.ValueInCurrentUnits);
                             }
+
+                            if (pv == null)
+                            {
+                                pv = new AfamPropertyValue(propertyInstance.Property, _case);
+                            }
                         }
                     }
                     else

@@ -186,6 +186,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(st.RemoveCutProperty(0));
             Assert.Equal("TB", st[0, 1].StringValue);
             Assert.Null(st[1, 0]);
+
+            // A copy whose bulk value can't be computed yet gets an empty cell, which a parameter
+            // set later fills.
+            IAfamCutProperty mass = st.AddBulkProperty("Distillation Mass @ X Pct", "Whole");
+            c.CopyAssay(c.FindAssay("C"), "D");
+            mass.Property.Parameter.ValueSI = 50.0;
+            Assert.Equal(st[1, 0].ValueSI, st[1, 2].ValueSI);
         }
     }
 }
