@@ -529,9 +529,14 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                // Description rows read from the assay description. An item type with no case here
-                // yields an empty value.
+                // Description rows read from the assay description. An item type with no case here,
+                // or a description that can no longer be found, yields an empty value.
                 retVal = new AfamPropertyValue();
+
+                if (ad == null)
+                {
+                    return retVal;
+                }
 
                 switch (cp.DescriptionItem)
                 {

@@ -193,6 +193,11 @@ namespace BelneLia.TorroRex.AfamData.Tests
             c.CopyAssay(c.FindAssay("C"), "D");
             mass.Property.Parameter.ValueSI = 50.0;
             Assert.Equal(st[1, 0].ValueSI, st[1, 2].ValueSI);
+
+            // A column whose assay description can no longer be found shows empty description items.
+            c.FindAssay("D").Description.Name = "E";
+            st.Refresh();
+            Assert.Equal(AfamValueType.None, st[0, 2].VType);
         }
     }
 }
