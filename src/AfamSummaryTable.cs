@@ -924,7 +924,8 @@ namespace BelneLia.TorroRex.AfamData
 
             writer.Write(myVersion);
 
-            writer.Write(exportAssays.Count());
+            // Only names of this table's columns are written, each once, so the count is taken from them.
+            writer.Write(_assayNames.Count(name => exportAssays.Contains(name)));
             writer.Write(_cutProperties.Count);
 
             foreach (string name in _assayNames)

@@ -118,6 +118,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
 
             AfamSummaryTable back = (AfamSummaryTable)Cases.SaveAndReopen(c).AssaySummaryTable;
             Assert.Equal(before, Grid(back));
+
+            // Exporting names one absent and one twice still reads back as just that column.
+            var stream = new MemoryStream();
+            st.Save(stream, new System.Collections.Generic.List<string> { "B", "Missing", "B" });
+            stream.Position = 0;
+            var onlyB = new AfamSummaryTable(c);
+            onlyB.Restore(stream);
+            Assert.Equal(new[] { "B" }, onlyB.Assays.Select(x => x.Name));
+            Assert.Equal("TB", onlyB[0, 0].StringValue);
         }
 
         private static string Grid(AfamSummaryTable st)
