@@ -529,9 +529,14 @@ namespace BelneLia.TorroRex.AfamData
             }
             else
             {
-                // Description rows read from the assay description. An item type with no case here
-                // yields an empty value.
+                // Description rows read from the assay description. An item type with no case here,
+                // or a description that can no longer be found, yields an empty value.
                 retVal = new AfamPropertyValue();
+
+                if (ad == null)
+                {
+                    return retVal;
+                }
 
                 switch (cp.DescriptionItem)
                 {
@@ -652,6 +657,11 @@ namespace BelneLia.TorroRex.AfamData
                             else
                             {
                                 pv = (AfamPropertyValue)assay.CutProperty(propertyInstance, cp.LowerTemperature.ValueInCurrentUnits, cp.UpperTemperature.ValueInCurrentUnits);
+                            }
+
+                            if (pv == null)
+                            {
+                                pv = new AfamPropertyValue(propertyInstance.Property, _case);
                             }
                         }
                     }
@@ -914,7 +924,8 @@ namespace BelneLia.TorroRex.AfamData
 
             writer.Write(myVersion);
 
-            writer.Write(exportAssays.Count());
+            // Only names of this table's columns are written, each once, so the count is taken from them.
+            writer.Write(_assayNames.Count(name => exportAssays.Contains(name)));
             writer.Write(_cutProperties.Count);
 
             foreach (string name in _assayNames)

@@ -118,6 +118,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
 
             AfamSummaryTable back = (AfamSummaryTable)Cases.SaveAndReopen(c).AssaySummaryTable;
             Assert.Equal(before, Grid(back));
+
+            // Exporting names one absent and one twice still reads back as just that column.
+            var stream = new MemoryStream();
+            st.Save(stream, new System.Collections.Generic.List<string> { "B", "Missing", "B" });
+            stream.Position = 0;
+            var onlyB = new AfamSummaryTable(c);
+            onlyB.Restore(stream);
+            Assert.Equal(new[] { "B" }, onlyB.Assays.Select(x => x.Name));
+            Assert.Equal("TB", onlyB[0, 0].StringValue);
         }
 
         private static string Grid(AfamSummaryTable st)
@@ -207,6 +216,18 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(st.RemoveCutProperty(0));
             Assert.Equal("TB", st[0, 1].StringValue);
             Assert.Null(st[1, 0]);
+
+            // A copy whose bulk value can't be computed yet gets an empty cell, which a parameter
+            // set later fills.
+            IAfamCutProperty mass = st.AddBulkProperty("Distillation Mass @ X Pct", "Whole");
+            c.CopyAssay(c.FindAssay("C"), "D");
+            mass.Property.Parameter.ValueSI = 50.0;
+            Assert.Equal(st[1, 0].ValueSI, st[1, 2].ValueSI);
+
+            // A column whose assay description can no longer be found shows empty description items.
+            c.FindAssay("D").Description.Name = "E";
+            st.Refresh();
+            Assert.Equal(AfamValueType.None, st[0, 2].VType);
         }
     }
 }
