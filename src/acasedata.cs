@@ -177,12 +177,12 @@ namespace BelneLia.TorroRex.AfamData
         internal void Save(Stream outStream, List<string> exportAssays, double dver = -1)
         {
             BinaryWriter writer = new BinaryWriter(outStream);
-            // The count is written before the entries, so it is found first by counting only
-            // export names that exist in this case.
+            // The count is written before the entries, so it is found first by counting this case's
+            // assays whose names are in the export list, as the loop below writes them.
             int nc = 0;
-            foreach (string assName in exportAssays)
+            foreach (string assName in _assayWrappers.Keys)
             {
-                if (_assayWrappers.ContainsKey(assName))
+                if (exportAssays.Contains(assName))
                 {
                     nc++;
                 }

@@ -155,6 +155,17 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.Open(f);
             Assert.Equal(Dump(c.FindAssay("A")) + "; " + Dump(c.FindAssay("C")), DumpAll(r));
             _manager.CloseCase(r);
+
+            // An assay list saved for export with a name given twice reads back as that one assay.
+            AfamRandomFile file = new AfamRandomFile();
+            file.Open(null, FileMode.Create, FileAccess.ReadWrite);
+            AfamAssaysInCase list = new AfamAssaysInCase(file, c), back = new AfamAssaysInCase(file, c);
+            list.AddWrapper(new AfamAssayWrapper(file, c, (AfamAssay)c.FindAssay("A")));
+            MemoryStream stream = new MemoryStream();
+            list.Save(stream, new List<string> { "A", "A" });
+            stream.Position = 0;
+            back.Restore(stream);
+            Assert.Equal(new[] { "A" }, back.AssayDescriptions.Select(d => d.Name));
         }
 
         // Assays and values arrive from another file, names made unique, with or without
