@@ -709,10 +709,15 @@ namespace BelneLia.TorroRex.AfamData
                 // from the same stream, so the record order must match Save: name, then instance
                 // data.
                 AfamPropertyInstance api = new AfamPropertyInstance(_case, _assay, this, pname);
-                // Restored instances are not subscribed to PropertyInstanceChanged, and no
-                // ListChanged or dirty mark is raised here.
+                // Each instance is subscribed to PropertyInstanceChanged only once restored, so
+                // restoring raises no ListChanged or dirty mark, while later edits do.
                 api.Restore(saveStream);
                 _propertyInstances.Add(api);
+                if (_propertyInstanceChanged == null)
+                {
+                    _propertyInstanceChanged = new PropertyInstanceChangedEventHandler(list_PropertyInstanceChanged);
+                }
+                api.PropertyInstanceChanged += _propertyInstanceChanged;
             }
 
         }

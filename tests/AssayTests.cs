@@ -51,6 +51,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             raw[1, Column(raw, "SulfurByWt")].ValueSI = 0.2;
             Assert.Equal(AfamAssayStatus.ChangedInputs, assay.Description.Status);
             Assert.True(inputChanges > 0);
+
+            // Reopening marks nothing changed; a column's method changed in the reopened case marks its input changed.
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            AfamAssayTable back = (AfamAssayTable)reopened.FindAssay("A");
+            IAfamPropertiesForCutsTable backRaw = back.namedRawDataCuts["Cuts"];
+            Assert.False(reopened.IsDirty);
+            Assert.True(back.Characterize());
+            backRaw.Properties[Column(backRaw, "SulfurByWt")].Method = "D4294";
+            Assert.Equal(AfamAssayStatus.ChangedInputs, back.Description.Status);
+            AfamCaseManager.GetCaseManager().CloseCase(reopened);
         }
 
         // A cut's and the whole crude's property come from the input around them; an instance moved
