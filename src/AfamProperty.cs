@@ -2138,7 +2138,18 @@ namespace BelneLia.TorroRex.AfamData
         }
 
 
-        public List<double> MixingParams => _mixingRules.FParams;
+        /// <summary>
+        /// Without a mixing rule there are no parameters, and null is returned.
+        /// </summary>
+        public List<double> MixingParams
+        {
+            get
+            {
+                if (_mixingRules == null)
+                    return null;
+                return _mixingRules.FParams;
+            }
+        }
 
 
         public double MinThreshold
