@@ -235,7 +235,7 @@ namespace BelneLia.TorroRex.AfamData
             // so older readers skip fields they do not know.
             if (dver > -1 && _versionMap.ContainsKey(dver))
                 bin.Write(_versionMap[dver]);
-            else if (dver > -1 && dver < 34)
+            else if (dver > -1 && dver < 36)
                 bin.Write(_versionMap[33d]);
             else
                 bin.Write(_internalVersion);
@@ -267,11 +267,9 @@ namespace BelneLia.TorroRex.AfamData
             else
                 bin.Write(_temperatureUnitValue.Name);
             bin.Write(_lightBasis);
-            // Files before version 34 end after the light basis.
-            if (dver > -1 && dver < 34)
+            // Files before version 36 end after the light basis, as internal version 3 does.
+            if (dver > -1 && dver < 36)
                 return;
-            // Versions 34 and 35 write no curve type, yet still get the stream type, so they line
-            // up only with internal version 4 readers in the version map.
             if (dver >= 36 || dver < 0) // scenerio for no iv
                 bin.Write(_curveType);
             bin.Flush();
@@ -350,8 +348,8 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         /// <summary>
-        /// Maps an external file version to the internal version to write; version 33 has no curve
-        /// type or stream type, matching internal version 3.
+        /// Maps an external file version to the internal version to write; versions before 36 have no
+        /// curve type or stream type, matching internal version 3.
         /// </summary>
         private static Dictionary<double, int> _versionMap = new Dictionary<double, int>
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using BelneLia.TorroRex.Infrastructure;
 using Xunit;
@@ -119,6 +120,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.NotNull(table[0, 0]);
             Assert.Null(table[0, 1]);
             Assert.NotNull(table[1, 1]);
+
+            // The light cut written for file version 34 reads back whole, with its basis.
+            MemoryStream saved = new MemoryStream();
+            ((AfamCutDescription)table.Cuts[0]).Save(saved, 34);
+            saved.Position = 0;
+            AfamCutDescription back = new AfamCutDescription(theCase);
+            back.Restore(saved);
+            Assert.Equal("mass", back.LightBasis);
+            Assert.Equal(saved.Length, saved.Position);
         }
 
         // The simulator export tables of a characterized assay hold its properties and its curve.
