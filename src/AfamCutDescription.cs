@@ -124,9 +124,12 @@ namespace BelneLia.TorroRex.AfamData
                     _tupper.ValueSI = _component.BoilingPoint.ValueSI;
                     _suspendNotification = false;
                     SetDirty();
-                    // Called without checking _cutset, so a cut with no owning set cannot take a
-                    // component name.
-                    _cutset.CutChanged(this);
+                    // A cut with no owning set, such as one read back from the characterization
+                    // changes, has no set to tell.
+                    if (_cutset != null)
+                    {
+                        _cutset.CutChanged(this);
+                    }
                 }
             }
         }

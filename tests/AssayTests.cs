@@ -105,6 +105,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             added.LowerTemperature.ValueSI = 150;
             added.UpperTemperature.ValueSI = 250;
             Assert.Equal(table[1, 1].ValueSI, ch[added, ch.Properties.PropertyInstancesForProperty("SulfurByWt").First()].ValueSI, 6);
+
+            // A pure-component cut added there is kept with the case.
+            ch.Cuts.CreateCut().ComponentName = "N-BUTANE";
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            IAfamCutSet cuts = ((AfamAssay)reopened.FindAssay("A")).Characterization.Cuts;
+            Assert.Contains("N-BUTANE", cuts.Cuts.Select(c => c.ComponentName));
+            AfamCaseManager.GetCaseManager().CloseCase(reopened);
         }
 
         // A cut with a light basis keeps only its yields and the compositions on that basis.
