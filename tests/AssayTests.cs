@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using BelneLia.TorroRex.Infrastructure;
 using Xunit;
@@ -51,6 +52,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             raw[1, Column(raw, "SulfurByWt")].ValueSI = 0.2;
             Assert.Equal(AfamAssayStatus.ChangedInputs, assay.Description.Status);
             Assert.True(inputChanges > 0);
+
+            // Reopening marks nothing changed; a column's method changed in the reopened case marks its input changed.
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            AfamAssayTable back = (AfamAssayTable)reopened.FindAssay("A");
+            IAfamPropertiesForCutsTable backRaw = back.namedRawDataCuts["Cuts"];
+            Assert.False(reopened.IsDirty);
+            Assert.True(back.Characterize());
+            backRaw.Properties[Column(backRaw, "SulfurByWt")].Method = "D4294";
+            Assert.Equal(AfamAssayStatus.ChangedInputs, back.Description.Status);
+            AfamCaseManager.GetCaseManager().CloseCase(reopened);
         }
 
         // A cut's and the whole crude's property come from the input around them; an instance moved
@@ -94,6 +105,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             added.LowerTemperature.ValueSI = 150;
             added.UpperTemperature.ValueSI = 250;
             Assert.Equal(table[1, 1].ValueSI, ch[added, ch.Properties.PropertyInstancesForProperty("SulfurByWt").First()].ValueSI, 6);
+
+            // A pure-component cut added there is kept with the case.
+            ch.Cuts.CreateCut().ComponentName = "N-BUTANE";
+            AfamCase reopened = Cases.SaveAndReopen(theCase);
+            IAfamCutSet cuts = ((AfamAssay)reopened.FindAssay("A")).Characterization.Cuts;
+            Assert.Contains("N-BUTANE", cuts.Cuts.Select(c => c.ComponentName));
+            AfamCaseManager.GetCaseManager().CloseCase(reopened);
         }
 
         // A cut with a light basis keeps only its yields and the compositions on that basis.
@@ -109,6 +127,15 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.NotNull(table[0, 0]);
             Assert.Null(table[0, 1]);
             Assert.NotNull(table[1, 1]);
+
+            // The light cut written for file version 34 reads back whole, with its basis.
+            MemoryStream saved = new MemoryStream();
+            ((AfamCutDescription)table.Cuts[0]).Save(saved, 34);
+            saved.Position = 0;
+            AfamCutDescription back = new AfamCutDescription(theCase);
+            back.Restore(saved);
+            Assert.Equal("mass", back.LightBasis);
+            Assert.Equal(saved.Length, saved.Position);
         }
 
         // The simulator export tables of a characterized assay hold its properties and its curve.
