@@ -109,6 +109,9 @@ namespace BelneLia.TorroRex.AfamData
         internal void Save()
         {
             if (!_file.CanWrite) {
+                // The read handle is closed first: it is not shared, so the file could not be
+                // opened again for writing while it is held.
+                _file.Close();
                 _file = File.Open(_file.Name, FileMode.Open);
             }
             // Data beads are written first. Bead 0 is written after them so the free table it

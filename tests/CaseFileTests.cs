@@ -116,6 +116,16 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("Z")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             _manager.CloseCase(r2);
+            // Opened for reading, as PeekInCase does, then stored in place.
+            AfamRandomFile readFile = new AfamRandomFile();
+            readFile.Open(f, FileMode.Open, FileAccess.Read);
+            AfamCase peeked = new AfamCase(_manager, readFile);
+            peeked.Load();
+            Assert.True(peeked.Store());
+            peeked.Close();
+            AfamCase r3 = Cases.Open(f);
+            Assert.Equal(0.5, ((IAfamAssayTable)r3.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            _manager.CloseCase(r3);
         }
 
         // Saving onto a file that another open case holds is refused; a missing file can't be opened.
