@@ -531,6 +531,11 @@ namespace BelneLia.TorroRex.AfamData
         public override void Close()
         {
         }
+
+        // Dispose, which a using block calls instead of Close, also leaves the cached image open.
+        protected override void Dispose(bool disposing)
+        {
+        }
     }
 
     class AfamRBinaryWriter : BinaryWriter
@@ -541,6 +546,12 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         public override void Close()
+        {
+            Flush();
+        }
+
+        // Dispose, like Close, only flushes, so the cached image stays open.
+        protected override void Dispose(bool disposing)
         {
             Flush();
         }

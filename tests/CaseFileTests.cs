@@ -126,6 +126,20 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r3 = Cases.Open(f);
             Assert.Equal(0.5, ((IAfamAssayTable)r3.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             _manager.CloseCase(r3);
+            // Beads used directly: writer and reader in using blocks.
+            AfamRandomFile beads = new AfamRandomFile();
+            beads.Open(Cases.TempFile(), FileMode.Create, FileAccess.ReadWrite);
+            int bead = beads.AllocateBead();
+            using (BinaryWriter writer = beads.Writer(bead))
+            {
+                writer.Write(7);
+            }
+            using (BinaryReader reader = beads.Reader(bead))
+            {
+                Assert.Equal(7, reader.ReadInt32());
+            }
+            Assert.Equal(7, beads.Reader(bead).ReadInt32());
+            beads.Close(false);
         }
 
         // Saving onto a file that another open case holds is refused; a missing file can't be opened.
