@@ -390,8 +390,9 @@ namespace BelneLia.TorroRex.AfamData
         public void ReleaseBeadNumber(int beadno)
         {
             // The released number becomes the head of the free list, linking to the previous head.
-            _table[beadno].Location = -1;
-            _table[beadno].Length = _firstFree;
+            // A fresh descriptor drops the cached image, so the number's next owner does not read
+            // the old bead.
+            _table[beadno] = new AfamRBeadDescriptor(-1, _firstFree);
             _firstFree = beadno;
         }
 
@@ -438,6 +439,9 @@ namespace BelneLia.TorroRex.AfamData
             int beadno = _firstFree;
             // Pops the head; the next free number is stored in the popped entry's Length.
             _firstFree = (int)_table[_firstFree].Length;
+            // The taken number holds nothing yet (Location and Length 0, not -1 and the link), so
+            // reading it gives an empty stream and freeing it returns an empty range, not a bogus one.
+            SetBeadInfo(beadno, 0, 0);
             return beadno;
         }
 

@@ -126,7 +126,8 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r3 = Cases.Open(f);
             Assert.Equal(0.5, ((IAfamAssayTable)r3.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             _manager.CloseCase(r3);
-            // Beads used directly: writer and reader in using blocks.
+            // Beads used directly: writer and reader in using blocks, a bead read before any write,
+            // and a read bead's number released and handed out again.
             AfamRandomFile beads = new AfamRandomFile();
             beads.Open(Cases.TempFile(), FileMode.Create, FileAccess.ReadWrite);
             int bead = beads.AllocateBead();
@@ -139,6 +140,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
                 Assert.Equal(7, reader.ReadInt32());
             }
             Assert.Equal(7, beads.Reader(bead).ReadInt32());
+            Assert.Equal(0, beads.Reader(beads.AllocateBead()).BaseStream.Length);
+            beads.FreeAllocatedSpace(bead);
+            Assert.Equal(0, beads.Reader(beads.AllocateBead()).BaseStream.Length);
             beads.Close(false);
         }
 
