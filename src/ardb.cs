@@ -88,6 +88,11 @@ namespace BelneLia.TorroRex.AfamData
                         return false;
                     }
                 }
+                if (!_file.CanRead) {
+                    // A file that SaveCloseFile closed is opened again, as Reader does, so its
+                    // beads can still be loaded for the new file.
+                    _file = File.Open(_file.Name, FileMode.Open, FileAccess.Read);
+                }
                 if (_file.CanRead) {
                     // Every bead image is loaded into memory before the old file is closed,
                     // because the old file cannot be read after that. The free table starts over

@@ -169,6 +169,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.Open(f);
             Assert.Equal(DumpAll(c), DumpAll(r));
             _manager.CloseCase(r);
+            // Reopened, saved this way with its assays unloaded, then saved as another file: that
+            // file holds the assays too.
+            AfamCase unloaded = Cases.Open(f);
+            Assert.True(_manager.SaveAsWithoutOpen(unloaded, Cases.TempFile()));
+            AfamCase r2 = Cases.SaveAndReopen(unloaded);
+            Assert.Equal(DumpAll(c), DumpAll(r2));
+            _manager.CloseCase(r2);
         }
 
         // The exported file holds just the chosen assays, with their tables.
