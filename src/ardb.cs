@@ -88,6 +88,11 @@ namespace BelneLia.TorroRex.AfamData
                         return false;
                     }
                 }
+                if (!_file.CanRead) {
+                    // A file that SaveCloseFile closed is opened again, as Reader does, so its
+                    // beads can still be loaded for the new file.
+                    _file = File.Open(_file.Name, FileMode.Open, FileAccess.Read);
+                }
                 if (_file.CanRead) {
                     // Every bead image is loaded into memory before the old file is closed,
                     // because the old file cannot be read after that. The free table starts over
@@ -109,6 +114,9 @@ namespace BelneLia.TorroRex.AfamData
         internal void Save()
         {
             if (!_file.CanWrite) {
+                // The read handle is closed first: it is not shared, so the file could not be
+                // opened again for writing while it is held.
+                _file.Close();
                 _file = File.Open(_file.Name, FileMode.Open);
             }
             // Data beads are written first. Bead 0 is written after them so the free table it
@@ -387,8 +395,9 @@ namespace BelneLia.TorroRex.AfamData
         public void ReleaseBeadNumber(int beadno)
         {
             // The released number becomes the head of the free list, linking to the previous head.
-            _table[beadno].Location = -1;
-            _table[beadno].Length = _firstFree;
+            // A fresh descriptor drops the cached image, so the number's next owner does not read
+            // the old bead.
+            _table[beadno] = new AfamRBeadDescriptor(-1, _firstFree);
             _firstFree = beadno;
         }
 
@@ -435,6 +444,9 @@ namespace BelneLia.TorroRex.AfamData
             int beadno = _firstFree;
             // Pops the head; the next free number is stored in the popped entry's Length.
             _firstFree = (int)_table[_firstFree].Length;
+            // The taken number holds nothing yet (Location and Length 0, not -1 and the link), so
+            // reading it gives an empty stream and freeing it returns an empty range, not a bogus one.
+            SetBeadInfo(beadno, 0, 0);
             return beadno;
         }
 
@@ -528,6 +540,11 @@ namespace BelneLia.TorroRex.AfamData
         public override void Close()
         {
         }
+
+        // Dispose, which a using block calls instead of Close, also leaves the cached image open.
+        protected override void Dispose(bool disposing)
+        {
+        }
     }
 
     class AfamRBinaryWriter : BinaryWriter
@@ -538,6 +555,12 @@ namespace BelneLia.TorroRex.AfamData
         }
 
         public override void Close()
+        {
+            Flush();
+        }
+
+        // Dispose, like Close, only flushes, so the cached image stays open.
+        protected override void Dispose(bool disposing)
         {
             Flush();
         }

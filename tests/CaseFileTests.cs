@@ -116,6 +116,34 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.Equal(0.5, ((IAfamAssayTable)r2.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             Assert.Equal(0.04, ((IAfamAssayTable)r2.FindAssay("Z")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
             _manager.CloseCase(r2);
+            // Opened for reading, as PeekInCase does, then stored in place.
+            AfamRandomFile readFile = new AfamRandomFile();
+            readFile.Open(f, FileMode.Open, FileAccess.Read);
+            AfamCase peeked = new AfamCase(_manager, readFile);
+            peeked.Load();
+            Assert.True(peeked.Store());
+            peeked.Close();
+            AfamCase r3 = Cases.Open(f);
+            Assert.Equal(0.5, ((IAfamAssayTable)r3.FindAssay("A")).namedRawDataCuts["Cuts"][0, 2].ValueSI);
+            _manager.CloseCase(r3);
+            // Beads used directly: writer and reader in using blocks, a bead read before any write,
+            // and a read bead's number released and handed out again.
+            AfamRandomFile beads = new AfamRandomFile();
+            beads.Open(Cases.TempFile(), FileMode.Create, FileAccess.ReadWrite);
+            int bead = beads.AllocateBead();
+            using (BinaryWriter writer = beads.Writer(bead))
+            {
+                writer.Write(7);
+            }
+            using (BinaryReader reader = beads.Reader(bead))
+            {
+                Assert.Equal(7, reader.ReadInt32());
+            }
+            Assert.Equal(7, beads.Reader(bead).ReadInt32());
+            Assert.Equal(0, beads.Reader(beads.AllocateBead()).BaseStream.Length);
+            beads.FreeAllocatedSpace(bead);
+            Assert.Equal(0, beads.Reader(beads.AllocateBead()).BaseStream.Length);
+            beads.Close(false);
         }
 
         // Saving onto a file that another open case holds is refused; a missing file can't be opened.
@@ -141,6 +169,13 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamCase r = Cases.Open(f);
             Assert.Equal(DumpAll(c), DumpAll(r));
             _manager.CloseCase(r);
+            // Reopened, saved this way with its assays unloaded, then saved as another file: that
+            // file holds the assays too.
+            AfamCase unloaded = Cases.Open(f);
+            Assert.True(_manager.SaveAsWithoutOpen(unloaded, Cases.TempFile()));
+            AfamCase r2 = Cases.SaveAndReopen(unloaded);
+            Assert.Equal(DumpAll(c), DumpAll(r2));
+            _manager.CloseCase(r2);
         }
 
         // The exported file holds just the chosen assays, with their tables.
