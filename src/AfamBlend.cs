@@ -567,6 +567,11 @@ namespace BelneLia.TorroRex.AfamData {
                 {
                     bool assayIsByWeight = myreader.ReadBoolean();
                 }
+                // A member the case no longer holds is left out, as UpdateAssay drops one.
+                if (theAssay == null)
+                {
+                    continue;
+                }
 
                 _assayInfo theAssayInfo = new _assayInfo();
                 theAssayInfo._assay = theAssay;

@@ -135,6 +135,26 @@ namespace BelneLia.TorroRex.AfamData.Tests
             Assert.True(blend.RemoveAssay(b));
             b.namedRawDataCuts["Cuts"][3, 2].ValueSI = 1.0;
             Assert.Empty(blend.UpdatedAssays);
+            // A blend in the older layout (version 1) names its members: one the case no longer holds is left
+            // out.
+            var stream = new System.IO.MemoryStream();
+            ((AfamBlend)theCase.CreateBlend()).Save(stream);
+            // The empty blend's version 2, by-weight flag and member count give way to the version 1 ones and members.
+            stream.SetLength(stream.Length - 9);
+            var older = new System.IO.BinaryWriter(stream);
+            older.Seek(0, System.IO.SeekOrigin.End);
+            older.Write(1);
+            older.Write(true);
+            older.Write(2);
+            older.Write("A2");
+            older.Write(0.5);
+            older.Write("Gone");
+            older.Write(0.5);
+            // Restore starts past the blend tag, as RestoreAssay reads it.
+            stream.Position = 4;
+            AfamBlend restored = new AfamBlend(theCase, new AfamAssayDescription(theCase));
+            restored.Restore(stream);
+            Assert.Equal(new[] { "A2" }, restored.Assays.Select(x => x.Name).ToArray());
         }
 
         // A blend with a member not characterized fails and is marked dirty; a blend is not kept under a taken name.
