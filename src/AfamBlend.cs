@@ -537,6 +537,12 @@ namespace BelneLia.TorroRex.AfamData {
                     theName = myreader.ReadString();
                     theAssay = _case.FindAssay(theName) as AfamAssay;
                     frac = myreader.ReadDouble();
+                    // As in AddAssay, the change handler goes on the case's assay, so renames and
+                    // modifications of it mark this entry dirty.
+                    if (theAssay != null)
+                    {
+                        theAssay.AssayChanged += new AssayChangedEventHandler(theAssay_AssayChanged);
+                    }
                 }
                 else
                 {

@@ -136,7 +136,7 @@ namespace BelneLia.TorroRex.AfamData.Tests
             b.namedRawDataCuts["Cuts"][3, 2].ValueSI = 1.0;
             Assert.Empty(blend.UpdatedAssays);
             // A blend in the older layout (version 1) names its members: one the case no longer holds is left
-            // out.
+            // out, and the other's rename and characterization are tracked.
             var stream = new System.IO.MemoryStream();
             ((AfamBlend)theCase.CreateBlend()).Save(stream);
             // The empty blend's version 2, by-weight flag and member count give way to the version 1 ones and members.
@@ -155,6 +155,9 @@ namespace BelneLia.TorroRex.AfamData.Tests
             AfamBlend restored = new AfamBlend(theCase, new AfamAssayDescription(theCase));
             restored.Restore(stream);
             Assert.Equal(new[] { "A2" }, restored.Assays.Select(x => x.Name).ToArray());
+            a.Name = "A3";
+            Assert.True(a.Characterize());
+            Assert.Equal(new[] { "A3" }, restored.UpdatedAssays.ToArray());
         }
 
         // A blend with a member not characterized fails and is marked dirty; a blend is not kept under a taken name.
