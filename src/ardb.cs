@@ -93,14 +93,12 @@ namespace BelneLia.TorroRex.AfamData
                     // beads can still be loaded for the new file.
                     _file = File.Open(_file.Name, FileMode.Open, FileAccess.Read);
                 }
-                if (_file.CanRead) {
-                    // Every bead image is loaded into memory before the old file is closed,
-                    // because the old file cannot be read after that. The free table starts over
-                    // for the new file, to which Save writes every loaded image.
-                    _beadTable.ReadBeads(_file);
-                    _freeTable = new AfamRFreeSpaceTable(_fileBootSize, 1000000000);
-                    _file.Close();
-                }
+                // Every bead image is loaded into memory before the old file is closed,
+                // because the old file cannot be read after that. The free table starts over
+                // for the new file, to which Save writes every loaded image.
+                _beadTable.ReadBeads(_file);
+                _freeTable = new AfamRFreeSpaceTable(_fileBootSize, 1000000000);
+                _file.Close();
                 _file = File.Open(newfilename, FileMode.OpenOrCreate, FileAccess.ReadWrite);
             }
             else
